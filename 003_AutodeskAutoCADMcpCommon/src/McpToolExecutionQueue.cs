@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Autodesk.AutoCAD.ApplicationServices.Core;
+using Autodesk.AutoCAD.Mcp.Common.Util;
 
 namespace Autodesk.AutoCAD.Mcp.Common;
 

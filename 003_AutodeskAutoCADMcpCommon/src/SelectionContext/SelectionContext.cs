@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Registry;
-using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Serializers;
 using Autodesk.AutoCAD.Mcp.Common.Util;
 
 namespace Autodesk.AutoCAD.Mcp.Common.SelectionContext;

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using DB = Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.AutoCAD.Mcp.Common.Util
 {

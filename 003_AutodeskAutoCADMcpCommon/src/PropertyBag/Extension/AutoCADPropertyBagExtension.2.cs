@@ -1,9 +1,6 @@
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Mcp.Common.Helpers.Extensions;
-using Autodesk.AutoCAD.Mcp.Common.Models;
-using Autodesk.AutoCAD.Mcp.Common.Models.Schemes;
 using System.ComponentModel;
 
 namespace Autodesk.AutoCAD.Mcp.Common.PropertyBag.Extension;

@@ -1,6 +1,4 @@
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.DatabaseServices.Filters;
-using Autodesk.AutoCAD.Mcp.Common.Common.AutoCAD;
 using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Schema;
 using System.Collections;
 using Point3d = Autodesk.AutoCAD.Geometry.Point3d;

@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Schema;
-using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Types;
 using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.Mcp.Common.PropertyBag.Extension;
@@ -96,4 +95,22 @@ public partial class AutoCADPropertyBagExtension : IPropertyBagExtension
             .AddField<AttributeDefinition>("invisible", BooleanType, attdef => attdef.Invisible)
             .AddField<AttributeDefinition>("isMTextDefinition", BooleanType, attdef => attdef.IsMTextAttributeDefinition);
     }
+
+    /// <summary>
+    /// The row type a table style keeps for one of its built-in cell styles; user-defined cell
+    /// styles have none.
+    /// </summary>
+    private static RowType StyleNameToRowType(string styleName) => styleName switch
+    {
+        "_TITLE" => RowType.TitleRow,
+        "_HEADER" => RowType.HeaderRow,
+        "_DATA" => RowType.DataRow,
+        _ => RowType.UnknownRow
+    };
+
+    /// <summary>
+    /// The grid line style of one edge of a cell style, as its enum name.
+    /// </summary>
+    private static string GridLineStyleFromGridLineType(TableStyle ts, string styleName, GridLineType type)
+        => ts.GridLineStyle(type, styleName).ToString();
 }

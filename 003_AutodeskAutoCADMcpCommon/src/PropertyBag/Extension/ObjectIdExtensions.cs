@@ -26,5 +26,20 @@ namespace Autodesk.AutoCAD.Mcp.Common.PropertyBag.Extension
             // true for a Line id.
             return id.ObjectClass.IsDerivedFrom(targetClass);
         }
+
+        /// <summary>
+        /// Registers an object id type whose properties are the objects the id opens as, one
+        /// property per type the builder names; resolve returns null for an id of another type.
+        /// </summary>
+        public static void RegisterProperties<T>(IPropertyTypeRegistry registry, string name, Func<ObjectId, T?> resolve, Action<ObjectIdPropertyBuilder> configure) where T : DBObject
+        {
+            var builder = new ObjectIdPropertyBuilder();
+            configure(builder);
+            registry.RegisterType<ObjectId>(name, (PropertyTypeBuilder<ObjectId> type) =>
+            {
+                foreach (var t in builder.Types)
+                    type.WithProperty(t.Name, id => resolve(id) is { } obj && t.IsInstanceOfType(obj) ? obj : null);
+            });
+        }
     }
 }

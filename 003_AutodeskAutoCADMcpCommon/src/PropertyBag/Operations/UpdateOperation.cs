@@ -41,7 +41,7 @@ public class UpdateOperation
             var fieldsToUpdate = FieldsToUpdate.Keys.ToArray();
             // forWriting limits the check to writable fields, so a readable but read-only field is
             // rejected here.
-            if (!TypeRegistry.AreValidFields(Type, fieldsToUpdate, forWriting: true))
+            if (!TypeRegistry.AreValidFields(Type, fieldsToUpdate, checkWritableOnly: true))
             {
                 var schemaDefinition = TypeRegistry.GetSchemaDefinition(Type);
                 var validFields = schemaDefinition?.WritableFields ?? Array.Empty<string>();

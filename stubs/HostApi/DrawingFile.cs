@@ -1,0 +1,223 @@
+// Stand-in for the DWG file format: the stand-in database saves and reads its own plain JSON,
+// one record per object with its stand-in class name, its handle and its stored properties.
+// References to other objects are written as handles; a hand-written drawing may leave out
+// handles and owners (entities then go to model space, table records to their table).
+using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.Geometry;
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public static class DrawingFile
+    {
+        private static IEnumerable<PropertyInfo> Stored(Type type) =>
+            type.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .Where(p => p.GetIndexParameters().Length == 0 && p.GetSetMethod(true) != null
+                    && (p.GetSetMethod() != null && p.GetGetMethod() != null || p.GetCustomAttribute<PersistAttribute>() != null)
+                    && p.Name is not ("Layer" or "Linetype" or "TextStyleName" or "ColorIndex" or "Comments" or "LayoutName" or "Diameter"));
+
+        /// <summary>The stored state of an object, as values that Restore puts back.</summary>
+        internal static Dictionary<string, object?> Capture(DBObject obj) =>
+            Stored(obj.GetType()).ToDictionary(p => p.Name, p => Copy(p.GetValue(obj)));
+
+        internal static void Restore(DBObject obj, Dictionary<string, object?> state)
+        {
+            foreach (var p in Stored(obj.GetType()))
+                if (state.TryGetValue(p.Name, out var v)) p.SetValue(obj, Copy(v));
+        }
+
+        private static object? Copy(object? v) => v switch
+        {
+            Dictionary<string, ObjectId> d => new Dictionary<string, ObjectId>(d, StringComparer.OrdinalIgnoreCase),
+            List<Point2d> l => new List<Point2d>(l),
+            List<Point3d> l => new List<Point3d>(l),
+            double[] a => (double[])a.Clone(),
+            _ => v,
+        };
+
+        public static void Write(Database db, string path)
+        {
+            var records = new JsonArray();
+            foreach (var obj in db.Objects.Values)
+            {
+                var props = new JsonObject();
+                foreach (var p in Stored(obj.GetType()))
+                    props[p.Name] = ToJson(p.GetValue(obj));
+                records.Add(new JsonObject { ["handle"] = obj.Handle.ToString(), ["type"] = obj.GetType().Name, ["props"] = props });
+            }
+            var header = new JsonObject();
+            foreach (var p in HeaderProperties)
+                header[p.Name] = ToJson(p.GetValue(db));
+            var root = new JsonObject { ["header"] = header, ["objects"] = records };
+            File.WriteAllText(path, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        }
+
+        private static IEnumerable<PropertyInfo> HeaderProperties =>
+            typeof(Database).GetProperties().Where(p => p.GetSetMethod() != null && p.Name != "Clayer");
+
+        public static void Read(Database db, string path)
+        {
+            var root = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
+            var records = root["objects"]?.AsArray() ?? new JsonArray();
+            bool hasDefaults = records.Any(r => r?["handle"] != null);
+            if (!hasDefaults || !db.Objects.Values.OfType<BlockTableRecord>().Any())
+                Seed(db);
+
+            // First pass: create or find every object, so that references in the second pass resolve.
+            var pending = new List<(DBObject obj, JsonObject props)>();
+            foreach (var node in records)
+            {
+                var rec = node!.AsObject();
+                string typeName = rec["type"]!.GetValue<string>();
+                long handle = rec["handle"] is { } h ? Convert.ToInt64(h.GetValue<string>(), 16) : 0;
+                DBObject obj;
+                if (handle != 0 && db.Objects.TryGetValue(handle, out var existing) && existing.GetType().Name == typeName)
+                    obj = existing;
+                else
+                {
+                    obj = (DBObject)Activator.CreateInstance(FindType(typeName))!;
+                    db.AddInternal(obj, ObjectId.Null, handle);
+                }
+                pending.Add((obj, rec["props"]?.AsObject() ?? new JsonObject()));
+            }
+
+            foreach (var (obj, props) in pending)
+            {
+                var type = obj.GetType();
+                foreach (var (name, value) in props)
+                {
+                    var p = type.GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                        ?? throw new InvalidDataException($"{path}: {type.Name} has no property {name}");
+                    p.SetValue(obj, FromJson(value, p.PropertyType, db));
+                }
+                if (obj.OwnerId.IsNull) obj.OwnerId = DefaultOwner(db, obj);
+                if (obj is Layout layout && !layout.BlockTableRecordId.IsNull)
+                {
+                    ((BlockTableRecord)db.Objects[layout.BlockTableRecordId.Handle.Value]).LayoutId = layout.ObjectId;
+                    var layouts = (DBDictionary)db.Objects[db.LayoutDictionaryId.Handle.Value];
+                    layouts.Entries[layout.LayoutName] = layout.ObjectId;
+                }
+            }
+
+            if (root["header"] is JsonObject header)
+                foreach (var (name, value) in header)
+                {
+                    var p = typeof(Database).GetProperty(name) ?? throw new InvalidDataException($"{path}: unknown header variable {name}");
+                    p.SetValue(db, FromJson(value, p.PropertyType, db));
+                }
+        }
+
+        /// <summary>A hand-written drawing starts from the objects a new drawing has.</summary>
+        private static void Seed(Database db)
+        {
+            var fresh = new Database(true, true);
+            foreach (var obj in fresh.Objects.Values.ToList())
+            {
+                if (db.Objects.ContainsKey(obj.Handle.Value)) continue;
+                var state = Capture(obj);
+                var copy = (DBObject)Activator.CreateInstance(obj.GetType())!;
+                db.AddInternal(copy, ObjectId.Null, obj.Handle.Value);
+                foreach (var p in Stored(obj.GetType()))
+                    p.SetValue(copy, Rebase(state[p.Name], db));
+            }
+        }
+
+        private static object? Rebase(object? v, Database db) => v switch
+        {
+            ObjectId id when !id.IsNull => db.GetObjectId(false, id.Handle, 0),
+            Dictionary<string, ObjectId> d => d.ToDictionary(e => e.Key, e => db.GetObjectId(false, e.Value.Handle, 0), StringComparer.OrdinalIgnoreCase),
+            _ => Copy(v),
+        };
+
+        private static ObjectId DefaultOwner(Database db, DBObject obj)
+        {
+            ObjectId Table<T>() => db.Objects.Values.OfType<T>().Cast<DBObject>().First().ObjectId;
+            return obj switch
+            {
+                LayerTableRecord => db.LayerTableId,
+                LinetypeTableRecord => db.LinetypeTableId,
+                TextStyleTableRecord => db.TextStyleTableId,
+                DimStyleTableRecord => db.DimStyleTableId,
+                BlockTableRecord => db.BlockTableId,
+                Layout => db.LayoutDictionaryId,
+                Entity => ((BlockTable)db.Objects[db.BlockTableId.Handle.Value]).GetId(BlockTableRecord.ModelSpace),
+                _ => db.NamedObjectsDictionaryId,
+            };
+        }
+
+        private static Type FindType(string name) =>
+            AppDomain.CurrentDomain.GetAssemblies()
+                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.OfType<Type>().ToArray(); } })
+                .FirstOrDefault(t => t.Name == name && typeof(DBObject).IsAssignableFrom(t) && !t.IsAbstract)
+            ?? throw new InvalidDataException($"Unknown object type {name}");
+
+        private static JsonNode? ToJson(object? v) => v switch
+        {
+            null => null,
+            ObjectId id => id.IsNull ? null : JsonValue.Create(id.Handle.ToString()),
+            Point3d p => new JsonArray(p.X, p.Y, p.Z),
+            Vector3d p => new JsonArray(p.X, p.Y, p.Z),
+            Point2d p => new JsonArray(p.X, p.Y),
+            Color c => JsonValue.Create(c.ToString()),
+            Transparency t => t.IsByAlpha ? JsonValue.Create((int)t.Alpha) : JsonValue.Create(t.TransparencyMethod.ToString()),
+            Enum e => JsonValue.Create(e.ToString()),
+            Dictionary<string, ObjectId> d => new JsonObject(d.Select(e => KeyValuePair.Create(e.Key, ToJson(e.Value)))),
+            System.Collections.IEnumerable list and not string => new JsonArray(list.Cast<object?>().Select(ToJson).ToArray()),
+            _ => JsonSerializer.SerializeToNode(v),
+        };
+
+        /// <summary>Reads a stored value; object references may be given as a handle, or by name for layers, linetypes, text styles and blocks.</summary>
+        private static object? FromJson(JsonNode? n, Type type, Database db)
+        {
+            if (n == null) return type.IsValueType ? Activator.CreateInstance(type) : null;
+            if (type == typeof(ObjectId))
+            {
+                string s = n.GetValue<string>();
+                if (long.TryParse(s, System.Globalization.NumberStyles.HexNumber, null, out long h) && db.Objects.ContainsKey(h))
+                    return db.GetObjectId(false, new Handle(h), 0);
+                foreach (var table in new[] { "layer", "linetype", "textstyle", "block", "dimstyle" })
+                    if (db.Lookup(table, s) is { IsNull: false } byName) return byName;
+                throw new InvalidDataException($"No object {s}");
+            }
+            if (type == typeof(Point3d) || type == typeof(Vector3d))
+            {
+                var a = n.AsArray().Select(x => x!.GetValue<double>()).ToArray();
+                return type == typeof(Point3d) ? new Point3d(a[0], a[1], a.Length > 2 ? a[2] : 0) : new Vector3d(a[0], a[1], a.Length > 2 ? a[2] : 0);
+            }
+            if (type == typeof(Point2d)) { var a = n.AsArray(); return new Point2d(a[0]!.GetValue<double>(), a[1]!.GetValue<double>()); }
+            if (type == typeof(Color)) return ParseColor(n.ToString());
+            if (type == typeof(Transparency))
+                return n.GetValueKind() == JsonValueKind.Number ? new Transparency((byte)n.GetValue<int>()) : new Transparency(Enum.Parse<TransparencyMethod>(n.GetValue<string>()));
+            if (type.IsEnum) return Enum.Parse(type, n.GetValue<string>(), true);
+            if (type == typeof(Dictionary<string, ObjectId>))
+                return n.AsObject().ToDictionary(e => e.Key, e => (ObjectId)FromJson(e.Value, typeof(ObjectId), db)!, StringComparer.OrdinalIgnoreCase);
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                var list = (System.Collections.IList)Activator.CreateInstance(type)!;
+                foreach (var item in n.AsArray()) list.Add(FromJson(item, type.GetGenericArguments()[0], db));
+                return list;
+            }
+            if (type.IsArray && type.GetElementType() is { } et && et != typeof(double))
+            {
+                var items = n.AsArray().Select(x => FromJson(x, et, db)).ToArray();
+                var arr = Array.CreateInstance(et, items.Length);
+                for (int i = 0; i < items.Length; i++) arr.SetValue(items[i], i);
+                return arr;
+            }
+            return n.Deserialize(type);
+        }
+
+        /// <summary>BYLAYER, BYBLOCK, an index 1-255, or "r,g,b".</summary>
+        internal static Color ParseColor(string s)
+        {
+            s = s.Trim();
+            if (s.Equals("BYLAYER", StringComparison.OrdinalIgnoreCase)) return Color.FromColorIndex(ColorMethod.ByLayer, 256);
+            if (s.Equals("BYBLOCK", StringComparison.OrdinalIgnoreCase)) return Color.FromColorIndex(ColorMethod.ByBlock, 0);
+            var parts = s.Split(',');
+            if (parts.Length == 3) return Color.FromRgb(byte.Parse(parts[0]), byte.Parse(parts[1]), byte.Parse(parts[2]));
+            return Color.FromColorIndex(ColorMethod.ByAci, short.Parse(s));
+        }
+    }
+}

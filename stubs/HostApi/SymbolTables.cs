@@ -1,0 +1,259 @@
+// Stand-in for the CAD host's symbol tables, dictionaries and layouts
+// (Autodesk.AutoCAD.DatabaseServices): named records kept by a table, entries kept by a
+// dictionary, both as plain maps of names to object ids.
+using System.Collections;
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.Geometry;
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public abstract class SymbolTable : DBObject, IEnumerable<ObjectId>
+    {
+        internal IEnumerable<SymbolTableRecord> Records =>
+            Database.Objects.Values.OfType<SymbolTableRecord>().Where(r => r.OwnerId == ObjectId && !r.IsErased);
+
+        internal ObjectId GetId(string name) =>
+            Records.FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase))?.ObjectId ?? ObjectId.Null;
+
+        public bool Has(string key) => !GetId(key).IsNull;
+        public bool Has(ObjectId id) => Records.Any(r => r.ObjectId == id);
+
+        public ObjectId this[string key] => GetId(key) is var id && !id.IsNull ? id : throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound);
+
+        public ObjectId Add(SymbolTableRecord value)
+        {
+            if (Has(value.Name)) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidKey, $"Duplicate record name: {value.Name}");
+            return Database.AddNew(value, ObjectId);
+        }
+
+        public IEnumerator<ObjectId> GetEnumerator() => Records.Select(r => r.ObjectId).ToList().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public abstract class SymbolTableRecord : DBObject
+    {
+        public string Name { get; set; } = "";
+        public bool IsDependent => Name.Contains('|');
+        public bool IsResolved => true;
+    }
+
+    public sealed class BlockTable : SymbolTable { }
+
+    public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
+    {
+        public const string ModelSpace = "*Model_Space";
+        public const string PaperSpace = "*Paper_Space";
+
+        private IEnumerable<Entity> Entities =>
+            Database.Objects.Values.OfType<Entity>().Where(e => e.OwnerId == ObjectId && !e.IsErased);
+
+        public string Comments { get; set; } = "";
+        public Point3d Origin { get; set; }
+        public UnitsValue Units { get; set; }
+        public string PathName { get; set; } = "";
+        public bool Explodable { get; set; } = true;
+        public bool BlockScaling { get; set; }
+        [Persist] public ObjectId LayoutId { get; internal set; }
+        public bool IsLayout => !LayoutId.IsNull;
+        public bool IsAnonymous => Name.StartsWith('*') && !IsLayout;
+        public bool IsFromExternalReference => !string.IsNullOrEmpty(PathName);
+        public bool IsFromOverlayReference { get; set; }
+        public bool IsUnloaded { get; set; }
+        public bool IsDynamicBlock { get; set; }
+        public bool HasAttributeDefinitions => Entities.OfType<AttributeDefinition>().Any();
+        public XrefStatus XrefStatus => IsFromExternalReference ? (File.Exists(PathName) ? XrefStatus.Resolved : XrefStatus.FileNotFound) : XrefStatus.NotAnXref;
+
+        public ObjectId AppendEntity(Entity entity) => Database.AddNew(entity, ObjectId);
+
+        public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity) =>
+            new(Database.Objects.Values.OfType<BlockReference>().Where(r => r.BlockTableRecord == ObjectId && !r.IsErased).Select(r => r.ObjectId));
+
+        public ObjectIdCollection GetAnonymousBlockIds() => new();
+
+        /// <summary>The stand-in keeps no external drawing loaded; the path is opened on request.</summary>
+        public Database? GetXrefDatabase(bool includeUnresolved)
+        {
+            if (!IsFromExternalReference || !File.Exists(PathName)) return null;
+            var db = new Database(false, true);
+            db.ReadDwgFile(PathName, FileOpenMode.OpenForReadAndAllShare, false, "");
+            return db;
+        }
+
+        public IEnumerator<ObjectId> GetEnumerator() => Entities.Select(e => e.ObjectId).ToList().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public enum XrefStatus { NotAnXref = 0, Resolved = 1, Unloaded = 2, Unreferenced = 3, FileNotFound = 4, Unresolved = 5 }
+
+    public sealed class LayerTable : SymbolTable
+    {
+        /// <summary>Marks each layer used or not by whether any entity refers to it.</summary>
+        public void GenerateUsageData()
+        {
+            var used = Database.Objects.Values.OfType<Entity>().Where(e => !e.IsErased).Select(e => e.LayerId).ToHashSet();
+            foreach (var layer in Records.OfType<LayerTableRecord>())
+                layer.IsUsed = used.Contains(layer.ObjectId) || layer.Name == "0";
+        }
+    }
+
+    public sealed class LayerTableRecord : SymbolTableRecord
+    {
+        public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
+        public bool IsOff { get; set; }
+        public bool IsFrozen { get; set; }
+        public bool IsLocked { get; set; }
+        public bool IsPlottable { get; set; } = true;
+        public bool IsHidden { get; set; }
+        public bool ViewportVisibilityDefault { get; set; }
+        public string Description { get; set; } = "";
+        public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
+        public Transparency Transparency { get; set; }
+        public string PlotStyleName { get; set; } = "Color_7";
+        public ObjectId LinetypeObjectId { get; set; }
+        public string Linetype { get => NameOf(LinetypeObjectId); set => LinetypeObjectId = Lookup("linetype", value); }
+        public bool IsUsed { get; internal set; }
+    }
+
+    public sealed class LinetypeTable : SymbolTable { }
+
+    public sealed class LinetypeTableRecord : SymbolTableRecord
+    {
+        public string AsciiDescription { get; set; } = "";
+        public string Comments { get => AsciiDescription; set => AsciiDescription = value; }
+        public double PatternLength { get; set; }
+        public int NumDashes => Dashes.Length;
+        public double[] Dashes { get; set; } = [];
+        public bool IsScaledToFit { get; set; }
+        public double DashLengthAt(int index) => Dashes[index];
+    }
+
+    public sealed class TextStyleTable : SymbolTable { }
+
+    public sealed class TextStyleTableRecord : SymbolTableRecord
+    {
+        public string FileName { get; set; } = "";
+        public double TextSize { get; set; }
+        public double XScale { get; set; } = 1;
+        public double ObliquingAngle { get; set; }
+    }
+
+    public sealed class DimStyleTable : SymbolTable { }
+
+    public sealed class DimStyleTableRecord : SymbolTableRecord
+    {
+        public double Dimscale { get; set; } = 1;
+        public double Dimtxt { get; set; } = 2.5;
+        public double Dimasz { get; set; } = 2.5;
+    }
+
+    public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
+    {
+        [Persist] internal Dictionary<string, ObjectId> Entries { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+
+        public int Count => Entries.Count;
+        public bool Contains(string key) => Entries.ContainsKey(key);
+        public bool Contains(ObjectId id) => Entries.ContainsValue(id);
+        public ObjectId GetAt(string key) => Entries.TryGetValue(key, out var id) ? id : throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound);
+        public ObjectId SetAt(string key, DBObject value)
+        {
+            var id = value.ObjectId.IsNull ? Database.AddNew(value, ObjectId) : value.ObjectId;
+            Entries[key] = id;
+            return id;
+        }
+        public void Remove(string key) => Entries.Remove(key);
+        public string NameAt(ObjectId id) => Entries.FirstOrDefault(e => e.Value == id).Key;
+
+        public IEnumerator<DBDictionaryEntry> GetEnumerator() =>
+            Entries.Select(e => new DBDictionaryEntry(e.Key, e.Value)).ToList().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public readonly struct DBDictionaryEntry
+    {
+        public DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; }
+        public string Key { get; }
+        public ObjectId Value { get; }
+    }
+
+    public class PlotSettings : DBObject
+    {
+        public string PlotSettingsName { get; set; } = "";
+        public string PlotConfigurationName { get; set; } = "None";
+        public string CanonicalMediaName { get; set; } = "";
+        public string CurrentStyleSheet { get; set; } = "";
+        public bool ModelType { get; set; }
+        public bool PlotCentered { get; set; }
+        public bool PlotPlotStyles { get; set; } = true;
+        public double CustomPrintScale { get; set; } = 1;
+        public PlotRotation PlotRotation { get; set; }
+        public PlotType PlotType { get; set; }
+        public PlotPaperUnit PlotPaperUnits { get; set; } = PlotPaperUnit.Millimeters;
+        public Point2d PlotPaperSize { get; set; } = new(297, 210);
+        public bool ScaleLineweights { get; set; }
+        public bool ShowPlotStyles { get; set; }
+        public bool UseStandardScale { get; set; } = true;
+    }
+
+    public enum PlotRotation { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }
+    public enum PlotType { Display = 0, Extents = 1, Limits = 2, View = 3, Window = 4, Layout = 5 }
+    public enum PlotPaperUnit { Inches = 0, Millimeters = 1, Pixels = 2 }
+
+    public sealed class Layout : PlotSettings
+    {
+        public string LayoutName { get => PlotSettingsName; set => PlotSettingsName = value; }
+        public int TabOrder { get; set; }
+        public bool TabSelected { get; set; }
+        [Persist] public ObjectId BlockTableRecordId { get; internal set; }
+
+        /// <summary>The layout's viewports in their number order: the paper-space viewport first.</summary>
+        public ObjectIdCollection GetViewports() =>
+            new(Database.Objects.Values.OfType<Viewport>().Where(v => v.OwnerId == BlockTableRecordId && !v.IsErased)
+                .OrderBy(v => v.Number).Select(v => v.ObjectId));
+    }
+
+    /// <summary>Switches the current layout of the working drawing (the CTAB system variable).</summary>
+    public sealed class LayoutManager
+    {
+        public static LayoutManager Current { get; } = new();
+
+        public event EventHandler<LayoutEventArgs>? LayoutSwitched;
+
+        private static Database Db => HostApplicationServices.WorkingDatabase;
+
+        private static DBDictionary Layouts => (DBDictionary)Db.LayoutDictionaryId.GetObject(OpenMode.ForRead);
+
+        public string CurrentLayout
+        {
+            get => Db.TileMode ? "Model" : Db.CurrentPaperLayout;
+            set
+            {
+                if (!Layouts.Contains(value)) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, $"No layout named {value}");
+                string name = Layouts.Entries.Keys.First(k => k.Equals(value, StringComparison.OrdinalIgnoreCase));
+                if (name == CurrentLayout) return;
+                Db.TileMode = name == "Model";
+                if (name != "Model") Db.CurrentPaperLayout = name;
+                LayoutSwitched?.Invoke(this, new LayoutEventArgs(name, GetLayoutId(name)));
+            }
+        }
+
+        public ObjectId GetLayoutId(string name) => Layouts.Contains(name) ? Layouts.GetAt(name) : ObjectId.Null;
+        public int LayoutCount => Layouts.Count;
+    }
+
+    public class LayoutEventArgs : EventArgs
+    {
+        public LayoutEventArgs(string name, ObjectId id) { Name = name; Id = id; }
+        public string Name { get; }
+        public ObjectId Id { get; }
+    }
+}
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public sealed class ViewTableRecord : SymbolTableRecord
+    {
+        public Geometry.Point2d CenterPoint { get; set; }
+        public double Height { get; set; }
+        public double Width { get; set; }
+    }
+}
