@@ -27,7 +27,7 @@ namespace Autodesk.AutoCAD.CustomMigrator {
             if (key == null) {
                 return null;
             }
-            return key.Split("/").Last();
+            return key.Split('/').Last();
         }
     }
 

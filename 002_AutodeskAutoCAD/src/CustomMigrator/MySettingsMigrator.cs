@@ -29,7 +29,7 @@ namespace Autodesk.AutoCAD.CustomMigrator
                 }
 
                 // iterate over all paths and add them to the ToolPalettePathsInProfiles list if not already present
-                foreach (var path in paths.SelectMany(path => path.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)))
+                foreach (var path in paths.SelectMany(path => path.Split(';').Select(p => p.Trim()).Where(p => p.Length > 0)))
                 {
                     // IsNullOrEmpty is always false here, because RemoveEmptyEntries together with
                     // TrimEntries already drops blank parts.
