@@ -16,6 +16,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public bool IsDynamicBlock => BlockTableRecord.IsValid && ((BlockTableRecord)BlockTableRecord.GetObject(OpenMode.ForRead)).IsDynamicBlock;
         public ObjectId DynamicBlockTableRecord => BlockTableRecord;
+
+        /// <summary>The scale from the block's units to the drawing's insertion units; 1 when either is unset.</summary>
+        public double UnitFactor =>
+            BlockTableRecord.IsValid && ((BlockTableRecord)BlockTableRecord.GetObject(OpenMode.ForRead)).Units is var from
+            && Meters(from) is double a && Meters(Database.Insunits) is double b ? a / b : 1;
+
+        private static double? Meters(UnitsValue units) => units switch
+        {
+            UnitsValue.Inches => 0.0254, UnitsValue.Feet => 0.3048, UnitsValue.Miles => 1609.344, UnitsValue.Millimeters => 0.001,
+            UnitsValue.Centimeters => 0.01, UnitsValue.Meters => 1, UnitsValue.Kilometers => 1000, _ => null,
+        };
         public AttributeCollection AttributeCollection => new(Database.Objects.Values.OfType<AttributeReference>().Where(a => a.OwnerId == ObjectId && !a.IsErased).Select(a => a.ObjectId));
 
         /// <summary>The block's own entities' extents, placed by the reference's position and scale.</summary>
@@ -47,6 +58,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Invisible { get; set; }
         public bool IsConstant { get; set; }
         public bool IsMTextAttribute { get; set; }
+        /// <summary>A copy of the multiline text of a multiline attribute; null otherwise.</summary>
+        public MText? MTextAttribute => IsMTextAttribute ? new MText { Contents = TextString, Location = Position, TextHeight = Height, Rotation = Rotation, TextStyleId = TextStyleId } : null;
     }
 
     public class AttributeDefinition : DBText
@@ -58,6 +71,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Verifiable { get; set; }
         public bool Preset { get; set; }
         public bool IsMTextAttributeDefinition { get; set; }
+        /// <summary>A copy of the multiline text of a multiline attribute definition; null otherwise.</summary>
+        public MText? MTextAttributeDefinition => IsMTextAttributeDefinition ? new MText { Contents = TextString, Location = Position, TextHeight = Height, Rotation = Rotation, TextStyleId = TextStyleId } : null;
     }
 
     public class Viewport : Entity
@@ -75,6 +90,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Locked { get; set; }
         public bool On { get; set; } = true;
         public bool NonRectClipOn { get; set; }
+        public bool FrontClipOn { get; set; }
+        public bool BackClipOn { get; set; }
+        public double FrontClipDistance { get; set; }
+        public double BackClipDistance { get; set; }
         [Persist] internal List<ObjectId> FrozenLayers { get; set; } = new();
         public bool IsLayerFrozenInViewport(ObjectId layerId) => FrozenLayers.Contains(layerId);
         public void FreezeLayersInViewport(System.Collections.IEnumerator layerIds) { while (layerIds.MoveNext()) FrozenLayers.Add((ObjectId)layerIds.Current); }

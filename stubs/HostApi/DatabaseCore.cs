@@ -223,6 +223,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public static HostApplicationServices Current { get; } = new();
 
+        /// <summary>The product the host reports itself as; the runner sets it.</summary>
+        public string Product { get; set; } = "";
+
+        /// <summary>The per-user folder that roams with the user's profile.</summary>
+        public string RoamableRootFolder { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CadHost") + Path.DirectorySeparatorChar;
+
         public string FindFile(string fileName, Database database, FindFileHint hint) =>
             File.Exists(fileName) ? Path.GetFullPath(fileName) : throw new Runtime.Exception(ErrorStatus.FileNotFound);
     }

@@ -42,6 +42,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
             new(new(Math.Min(b.MinPoint.X, p.X), Math.Min(b.MinPoint.Y, p.Y), Math.Min(b.MinPoint.Z, p.Z)),
                 new(Math.Max(b.MaxPoint.X, p.X), Math.Max(b.MaxPoint.Y, p.Y), Math.Max(b.MaxPoint.Z, p.Z)));
 
+        /// <summary>Becomes the box around the eight transformed corners.</summary>
+        public void TransformBy(Matrix3d transform)
+        {
+            Extents3d? box = null;
+            foreach (double x in new[] { MinPoint.X, MaxPoint.X })
+                foreach (double y in new[] { MinPoint.Y, MaxPoint.Y })
+                    foreach (double z in new[] { MinPoint.Z, MaxPoint.Z })
+                        box = Grow(box, new Point3d(x, y, z).TransformBy(transform));
+            MinPoint = box!.Value.MinPoint;
+            MaxPoint = box.Value.MaxPoint;
+        }
+
         public void AddExtents(Extents3d other)
         {
             var grown = Grow(Grow(this, other.MinPoint), other.MaxPoint);
@@ -162,25 +174,48 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class Polyline : Curve
     {
         [Persist] internal List<Point2d> Vertices { get; set; } = new();
+        /// <summary>Each segment's bulge, the tangent of a quarter of its arc's angle (0 for a straight segment), by start vertex.</summary>
+        [Persist] internal List<double> Bulges { get; set; } = new();
         public bool IsClosed { get; set; }
         public override bool Closed => IsClosed;
         public double Elevation { get; set; }
         public double ConstantWidth { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public int NumberOfVertices => Vertices.Count;
-        public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) => Vertices.Insert(index, pt);
+        public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
+        {
+            while (Bulges.Count < Vertices.Count) Bulges.Add(0);
+            Vertices.Insert(index, pt);
+            Bulges.Insert(index, bulge);
+        }
+        private double BulgeAt(int index) => index < Bulges.Count ? Bulges[index] : 0;
+        public bool HasBulges => Bulges.Take(Vertices.Count).Any(b => b != 0);
         public Point2d GetPoint2dAt(int index) => Vertices[index];
         public Point3d GetPoint3dAt(int index) => new(Vertices[index].X, Vertices[index].Y, Elevation);
         public override Point3d StartPoint { get => Vertices.Count > 0 ? GetPoint3dAt(0) : Point3d.Origin; set { } }
         public override Point3d EndPoint { get => Vertices.Count > 0 ? GetPoint3dAt(Vertices.Count - 1) : Point3d.Origin; set { } }
 
-        private IEnumerable<(Point2d a, Point2d b)> Segments =>
-            Vertices.Zip(Vertices.Skip(1)).Concat(IsClosed && Vertices.Count > 2 ? [(Vertices[^1], Vertices[0])] : []);
+        private IEnumerable<(Point2d a, Point2d b, double bulge)> Segments =>
+            Vertices.Zip(Vertices.Skip(1)).Select((s, i) => (s.First, s.Second, BulgeAt(i)))
+                .Concat(IsClosed && Vertices.Count > 1 ? [(Vertices[^1], Vertices[0], BulgeAt(Vertices.Count - 1))] : []);
 
-        public double Length => Segments.Sum(s => Math.Sqrt(Math.Pow(s.b.X - s.a.X, 2) + Math.Pow(s.b.Y - s.a.Y, 2)));
+        private static double Chord((Point2d a, Point2d b, double bulge) s) => Math.Sqrt(Math.Pow(s.b.X - s.a.X, 2) + Math.Pow(s.b.Y - s.a.Y, 2));
 
-        /// <summary>Shoelace area of the closed outline.</summary>
-        public override double Area => Math.Abs(Vertices.Zip(Vertices.Skip(1).Append(Vertices.FirstOrDefault())).Sum(s => s.First.X * s.Second.Y - s.Second.X * s.First.Y)) / 2;
+        /// <summary>Straight segments by their chord; arc segments (angle 4 atan(bulge)) by their arc.</summary>
+        public double Length => Segments.Sum(s =>
+        {
+            double angle = Math.Abs(4 * Math.Atan(s.bulge));
+            return angle == 0 ? Chord(s) : angle * Chord(s) / (2 * Math.Sin(angle / 2));
+        });
+
+        /// <summary>Shoelace area of the closed outline, plus or minus the circular segment each arc adds.</summary>
+        public override double Area => Math.Abs(Segments.Sum(s =>
+        {
+            double straight = (s.a.X * s.b.Y - s.b.X * s.a.Y) / 2, angle = Math.Abs(4 * Math.Atan(s.bulge));
+            if (angle == 0) return straight;
+            double r = Chord(s) / (2 * Math.Sin(angle / 2));
+            return straight + Math.Sign(s.bulge) * r * r / 2 * (angle - Math.Sin(angle));
+        }) + (IsClosed || Vertices.Count < 3 ? 0 : (Vertices[^1].X * Vertices[0].Y - Vertices[0].X * Vertices[^1].Y) / 2));
 
         internal override IEnumerable<Point3d> ExtentPoints => Vertices.Select((_, i) => GetPoint3dAt(i));
     }
@@ -188,6 +223,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class DBPoint : Entity
     {
         public Point3d Position { get; set; }
+        public double Thickness { get; set; }
         internal override IEnumerable<Point3d> ExtentPoints => [Position];
     }
 

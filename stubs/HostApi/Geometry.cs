@@ -10,6 +10,15 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => $"({X},{Y})";
     }
 
+    public struct Vector2d
+    {
+        public Vector2d(double x, double y) { X = x; Y = y; }
+        public double X { get; set; }
+        public double Y { get; set; }
+        public double Length => Math.Sqrt(X * X + Y * Y);
+        public override string ToString() => $"({X},{Y})";
+    }
+
     public struct Vector3d
     {
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }

@@ -60,6 +60,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsFromOverlayReference { get; set; }
         public bool IsUnloaded { get; set; }
         public bool IsDynamicBlock { get; set; }
+        public AnnotativeStates Annotative { get; set; } = AnnotativeStates.False;
         public bool HasAttributeDefinitions => Entities.OfType<AttributeDefinition>().Any();
         public XrefStatus XrefStatus => IsFromExternalReference ? (File.Exists(PathName) ? XrefStatus.Resolved : XrefStatus.FileNotFound) : XrefStatus.NotAnXref;
 
@@ -165,7 +166,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public IEnumerator<DBDictionaryEntry> GetEnumerator() =>
             Entries.Select(e => new DBDictionaryEntry(e.Key, e.Value)).ToList().GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        /// <summary>Untyped enumeration (e.g. Cast&lt;DictionaryEntry&gt;()) yields key-value entries, as the host's does.</summary>
+        IEnumerator IEnumerable.GetEnumerator() => Entries.Select(e => new DictionaryEntry(e.Key, e.Value)).ToList().GetEnumerator();
     }
 
     public readonly struct DBDictionaryEntry
@@ -192,6 +195,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool ScaleLineweights { get; set; }
         public bool ShowPlotStyles { get; set; }
         public bool UseStandardScale { get; set; } = true;
+        public bool PrintLineweights { get; set; } = true;
+        [Persist] internal Point2d PlotWindowMin { get; set; }
+        [Persist] internal Point2d PlotWindowMax { get; set; }
+        public Extents2d PlotWindowArea => new(PlotWindowMin, PlotWindowMax);
+        /// <summary>The unprintable margins of the paper: left and bottom in MinPoint, right and top in MaxPoint.</summary>
+        [Persist] internal Point2d PaperMarginsLowerLeft { get; set; }
+        [Persist] internal Point2d PaperMarginsUpperRight { get; set; }
+        public Extents2d PlotPaperMargins => new(PaperMarginsLowerLeft, PaperMarginsUpperRight);
     }
 
     public enum PlotRotation { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }

@@ -175,7 +175,7 @@ public static class McpServerBuilderExtensions
     /// Extracts SelectionContextResult from Arguments.
     /// Path: Arguments["autodesk_assistant_context"]["conversation"]["product_context"]["selection"]
     /// </summary>
-    private static SelectionContextResult? ExtractFromArguments(IReadOnlyDictionary<string, System.Text.Json.JsonElement>? arguments)
+    private static SelectionContextResult? ExtractFromArguments(IDictionary<string, System.Text.Json.JsonElement>? arguments)
     {
         try
         {

@@ -6,10 +6,8 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Mcp.Common;
-using Autodesk.AutoCAD.Mcp.Common.Database;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using Autodesk.AutoCAD.Mcp.Common.Annotations;
 using Autodesk.AutoCAD.Mcp.Common.PropertyBag;
 using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Operations;
 using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Context;
@@ -96,7 +94,7 @@ public sealed class AcCanvasTool
         "Other: [{\"operation\":\"zoomScale\",\"scaleFactor\":2.0}], [{\"operation\":\"zoomWindow\",\"minPoint\":[0,0,0],\"maxPoint\":[100,100,0]}]")] string operationsJson)
     {
         
-        return ToolHelper.RunInCommandContextWithReturn<string>(() =>
+        return ToolHelper.RunInCommandContextWithReturn(() =>
         {
             try
             {
