@@ -491,15 +491,15 @@ public class McpConfigurationCommands
     }
 
     /// <summary>
-    /// Reads Server's private static fields by name, so renaming _isRunning or _currentPort makes
-    /// this report Stopped on port 0 with no error.
+    /// Reads HttpMcpServer's private static fields by name, so renaming _isRunning or _currentPort
+    /// makes this report Stopped on port 0 with no error.
     /// </summary>
     private (bool isRunning, int port) GetServerStatus()
     {
         try
         {
-            // Use reflection to access internal Server state
-            var serverType = typeof(Server);
+            // Use reflection to access internal HttpMcpServer state
+            var serverType = typeof(Autodesk.AutoCAD.Mcp.Http.HttpMcpServer);
             var isRunningField = serverType.GetField("_isRunning", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
             var currentPortField = serverType.GetField("_currentPort", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
             
