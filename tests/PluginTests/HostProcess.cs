@@ -10,6 +10,17 @@ internal static class HostProcess
 
     public static (int exitCode, string output) Run(string input, IDictionary<string, string>? environment = null, params string[] args)
     {
+        using var process = Start(environment, args);
+        var stdout = process.StandardOutput.ReadToEndAsync();
+        var stderr = process.StandardError.ReadToEndAsync();
+        process.StandardInput.Write(input);
+        process.StandardInput.Close();
+        Assert.True(process.WaitForExit(120_000), "the host runner did not exit");
+        return (process.ExitCode, stdout.Result + stderr.Result);
+    }
+
+    private static Process Start(IDictionary<string, string>? environment, string[] args)
+    {
         var start = new ProcessStartInfo("dotnet")
         {
             RedirectStandardInput = true,
@@ -21,13 +32,59 @@ internal static class HostProcess
         foreach (var a in args) start.ArgumentList.Add(a);
         foreach (var (key, value) in environment ?? new Dictionary<string, string>())
             start.Environment[key] = value;
-        using var process = Process.Start(start)!;
-        var stdout = process.StandardOutput.ReadToEndAsync();
-        var stderr = process.StandardError.ReadToEndAsync();
-        process.StandardInput.Write(input);
-        process.StandardInput.Close();
-        Assert.True(process.WaitForExit(120_000), "the host runner did not exit");
-        return (process.ExitCode, stdout.Result + stderr.Result);
+        return Process.Start(start)!;
+    }
+
+    /// <summary>Starts the host runner for a test that types lines while it watches the output (e.g. to reach an HTTP server the runner starts).</summary>
+    public static Session StartSession(IDictionary<string, string>? environment = null, params string[] args) => new(Start(environment, args));
+
+    public sealed class Session : IDisposable
+    {
+        private readonly Process _process;
+        private readonly System.Text.StringBuilder _output = new();
+
+        internal Session(Process process)
+        {
+            _process = process;
+            process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+        }
+
+        public string Output { get { lock (_output) return _output.ToString(); } }
+
+        public void Type(string lines)
+        {
+            _process.StandardInput.Write(lines);
+            _process.StandardInput.Flush();
+        }
+
+        /// <summary>Waits until the output matches the pattern and returns the match.</summary>
+        public System.Text.RegularExpressions.Match WaitFor(string pattern)
+        {
+            for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromSeconds(60); Thread.Sleep(50))
+            {
+                var match = System.Text.RegularExpressions.Regex.Match(Output, pattern);
+                if (match.Success) return match;
+            }
+            throw new Xunit.Sdk.XunitException($"no \"{pattern}\" in the output:\n{Output}");
+        }
+
+        /// <summary>Ends the input (the host quits) and returns all output.</summary>
+        public string End()
+        {
+            _process.StandardInput.Close();
+            Assert.True(_process.WaitForExit(120_000), "the host runner did not exit");
+            _process.WaitForExit();
+            return Output;
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited) _process.Kill();
+            _process.Dispose();
+        }
     }
 
     /// <summary>An assistant line that sends one JSON-RPC request to the in-process MCP server.</summary>
