@@ -46,7 +46,8 @@ public class CommandsAndChannelsTests
     [Fact]
     public async Task HttpServerServesAnMcpClientOnThisMachineAndStops()
     {
-        using var host = HostProcess.StartSession(ConfigFile("""{"toolsConfiguration":{"enableHttpServer":true}}"""), HostProcess.Drawing("selection.json"));
+        var environment = ConfigFile("""{"toolsConfiguration":{"enableHttpServer":true}}""");
+        using var host = HostProcess.StartSession(environment, HostProcess.Drawing("selection.json"));
         string url = host.WaitFor(@"started on (http://localhost:\d+/mcp)").Groups[1].Value;
 
         using var http = new HttpClient();
@@ -61,9 +62,15 @@ public class CommandsAndChannelsTests
             return await response.Content.ReadAsStringAsync();
         }
 
-        Assert.Contains("autodesk-autocad-mcp-server", await Post("""{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"test","version":"1"}}}"""));
-        await Post("""{"jsonrpc":"2.0","method":"notifications/initialized"}""");
-        Assert.Contains("\"name\":\"manipulateDrawingCanvas\"", await Post("""{"jsonrpc":"2.0","id":2,"method":"tools/list"}"""));
+        async Task<string> InitializeAndListTools()
+        {
+            session = null;
+            Assert.Contains("autodesk-autocad-mcp-server", await Post("""{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"test","version":"1"}}}"""));
+            await Post("""{"jsonrpc":"2.0","method":"notifications/initialized"}""");
+            return await Post("""{"jsonrpc":"2.0","id":2,"method":"tools/list"}""");
+        }
+
+        Assert.Contains("\"name\":\"manipulateDrawingCanvas\"", await InitializeAndListTools());
         Assert.Contains("Current selection is empty.", await Post("""{"jsonrpc":"2.0","id":3,"method":"tools/call","params":{"name":"manipulateDrawingCanvas","arguments":{"operationsJson":"[{\"operation\":\"getSelection\"}]"}}}"""));
 
         host.Type("MCPCONFIG\nShow\nMCPHTTPSTART\nMCPHTTPSTOP\n");
@@ -73,8 +80,13 @@ public class CommandsAndChannelsTests
         var refused = await Assert.ThrowsAsync<HttpRequestException>(() => Post("""{"jsonrpc":"2.0","id":4,"method":"tools/list"}"""));
         Assert.Equal(System.Net.Sockets.SocketError.ConnectionRefused, (refused.InnerException as System.Net.Sockets.SocketException)?.SocketErrorCode);
 
-        host.Type("MCPHTTPSTART\n");
-        host.WaitFor(@"started on http://localhost:\d+/mcp(?s).*started on http://localhost:\d+/mcp");
+        // A tool the loaded configuration disables is gone once the server restarts.
+        File.WriteAllText(environment["ACMCP_TOOLS_CONFIG_FILE"], """{"toolsConfiguration":{"disabledTools":["AcCanvasTool"]}}""");
+        host.Type("MCPCONFIG\nLoad\nMCPHTTPSTART\n");
+        url = host.WaitFor(@"(?s)started on http://localhost:\d+/mcp.*started on (http://localhost:\d+/mcp)").Groups[1].Value;
+        var tools = await InitializeAndListTools();
+        Assert.Contains("\"name\":\"discoverAutoCADTypes\"", tools);
+        Assert.DoesNotContain("\"name\":\"manipulateDrawingCanvas\"", tools);
         host.End();
     }
 
