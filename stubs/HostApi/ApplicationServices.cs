@@ -33,11 +33,13 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         {
             "CTAB" => LayoutManager.Current.CurrentLayout,
             "TILEMODE" => (short)(Db?.TileMode != false ? 1 : 0),
-            "CVPORT" => (short)(DocumentManager.MdiActiveDocument?.Editor.CurrentViewportNumber ?? 2),
+            "CVPORT" => (short)(Db?.TileMode != false ? 2 : DocumentManager.MdiActiveDocument!.Editor.CurrentViewportNumber),
             "UCSNAME" => Db?.Ucsname ?? "",
             "WORLDUCS" => (short)(Db is { } db && db.Ucsorg == Geometry.Point3d.Origin && db.Ucsxdir.X == 1 && db.Ucsydir.Y == 1 ? 1 : 0),
             "CMDNAMES" => DocumentManager.MdiActiveDocument?.CommandInProgress ?? "",
             "DWGNAME" => Path.GetFileName(DocumentManager.MdiActiveDocument?.Name ?? ""),
+            "VIEWCTR" => DocumentManager.MdiActiveDocument?.Editor.GetCurrentView() is { } v ? new Geometry.Point3d(v.CenterPoint.X, v.CenterPoint.Y, 0) : Geometry.Point3d.Origin,
+            "VIEWSIZE" => DocumentManager.MdiActiveDocument?.Editor.GetCurrentView().Height ?? 0.0,
             _ => _variables.TryGetValue(name, out var v) ? v : throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, $"Unknown system variable {name}"),
         };
 
@@ -160,8 +162,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
             Editor = new Editor(this);
             LayoutManager.Current.LayoutSwitched += (_, e) =>
             {
-                if (HostApplicationServices.WorkingDatabase == Database)
-                    LayoutSwitched?.Invoke(this, new LayoutSwitchedEventArgs(e.Name));
+                if (HostApplicationServices.WorkingDatabase != Database) return;
+                // A layout opens on its paper space (CVPORT 1).
+                Editor.SwitchToPaperSpace();
+                LayoutSwitched?.Invoke(this, new LayoutSwitchedEventArgs(e.Name));
             };
         }
 

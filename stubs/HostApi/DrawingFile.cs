@@ -113,15 +113,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private static void Seed(Database db)
         {
             var fresh = new Database(true, true);
+            var copies = new List<(DBObject copy, Dictionary<string, object?> state)>();
             foreach (var obj in fresh.Objects.Values.ToList())
             {
-                if (db.Objects.ContainsKey(obj.Handle.Value)) continue;
-                var state = Capture(obj);
-                var copy = (DBObject)Activator.CreateInstance(obj.GetType())!;
-                db.AddInternal(copy, ObjectId.Null, obj.Handle.Value);
-                foreach (var p in Stored(obj.GetType()))
-                    p.SetValue(copy, Rebase(state[p.Name], db));
+                var copy = db.Objects.TryGetValue(obj.Handle.Value, out var existing) ? existing : (DBObject)Activator.CreateInstance(obj.GetType())!;
+                if (existing == null) db.AddInternal(copy, ObjectId.Null, obj.Handle.Value);
+                copies.Add((copy, Capture(obj)));
             }
+            // References are rebased once every object has its handle here.
+            foreach (var (copy, state) in copies)
+                foreach (var p in Stored(copy.GetType()))
+                    p.SetValue(copy, Rebase(state[p.Name], db));
         }
 
         private static object? Rebase(object? v, Database db) => v switch

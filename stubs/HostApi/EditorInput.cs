@@ -148,9 +148,26 @@ namespace Autodesk.AutoCAD.EditorInput
 
         internal int CurrentViewportNumber { get; private set; } = 2;
 
-        public ViewTableRecord GetCurrentView() => (ViewTableRecord)_view.Clone();
+        /// <summary>The viewport that is current in a layout's model space, else null (model tab or paper space).</summary>
+        private Viewport? ActiveViewport =>
+            !_document.Database.TileMode && CurrentViewportNumber > 1 && ViewportIdFromNumber(CurrentViewportNumber) is { IsNull: false } id
+                ? (Viewport)id.GetObject(OpenMode.ForRead) : null;
 
-        public void SetCurrentView(ViewTableRecord view) => _view = (ViewTableRecord)view.Clone();
+        public ViewTableRecord GetCurrentView() => ActiveViewport is { } vp
+            ? new ViewTableRecord { CenterPoint = vp.ViewCenter, Height = vp.ViewHeight, Width = vp.Height > 0 ? vp.ViewHeight * vp.Width / vp.Height : vp.ViewHeight }
+            : (ViewTableRecord)_view.Clone();
+
+        public void SetCurrentView(ViewTableRecord view)
+        {
+            if (ActiveViewport is { } vp)
+            {
+                vp.UpgradeOpen();
+                vp.ViewCenter = view.CenterPoint;
+                vp.ViewHeight = view.Height;
+            }
+            else
+                _view = (ViewTableRecord)view.Clone();
+        }
 
         internal void SetCurrentViewport(int number)
         {
@@ -194,16 +211,19 @@ namespace Autodesk.AutoCAD.EditorInput
                 case "EXTENT":
                 case "EXTENTS":
                 case "E":
-                    ZoomToEntities(_document.Database.Objects.Values.OfType<Entity>()
-                        .Where(e => e.OwnerId == _document.Database.CurrentSpaceId && !e.IsErased));
+                    var db = _document.Database;
+                    var space = ActiveViewport != null ? ((BlockTable)db.BlockTableId.GetObject(OpenMode.ForRead))[BlockTableRecord.ModelSpace] : db.CurrentSpaceId;
+                    ZoomToEntities(db.Objects.Values.OfType<Entity>().Where(e => e.OwnerId == space && !e.IsErased));
                     break;
                 case "OBJECT":
                     ZoomToEntities(parameter.Skip(2).OfType<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).OfType<Entity>());
                     break;
                 case "SCALE":
                     double factor = Convert.ToDouble(parameter[2]);
-                    _view.Height /= factor;
-                    _view.Width /= factor;
+                    var scaled = GetCurrentView();
+                    scaled.Height /= factor;
+                    scaled.Width /= factor;
+                    SetCurrentView(scaled);
                     break;
                 default:
                     throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, $"Unknown ZOOM option {parameter[1]}");
@@ -218,11 +238,11 @@ namespace Autodesk.AutoCAD.EditorInput
             if (box is { } b) ZoomTo(b.MinPoint, b.MaxPoint);
         }
 
-        private void ZoomTo(Point3d min, Point3d max)
+        private void ZoomTo(Point3d min, Point3d max) => SetCurrentView(new ViewTableRecord
         {
-            _view.CenterPoint = new Point2d((min.X + max.X) / 2, (min.Y + max.Y) / 2);
-            _view.Height = Math.Max(Math.Abs(max.Y - min.Y), 1e-9);
-            _view.Width = Math.Max(Math.Abs(max.X - min.X), 1e-9);
-        }
+            CenterPoint = new Point2d((min.X + max.X) / 2, (min.Y + max.Y) / 2),
+            Height = Math.Max(Math.Abs(max.Y - min.Y), 1e-9),
+            Width = Math.Max(Math.Abs(max.X - min.X), 1e-9),
+        });
     }
 }

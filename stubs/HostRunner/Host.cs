@@ -142,7 +142,8 @@ public sealed class Host : IHostConsole
         var doc = CoreApplication.DocumentManager.MdiActiveDocument;
         if (!TryFindCommand(name, out var method))
         {
-            Write($"\nUnknown command \"{name.ToUpperInvariant()}\".  Press F1 for help.\n");
+            if (!TrySystemVariable(name))
+                Write($"\nUnknown command \"{name.ToUpperInvariant()}\".  Press F1 for help.\n");
             return;
         }
         if (doc != null) doc.CommandInProgress = method.GetCustomAttribute<CommandMethodAttribute>()!.GlobalName.ToUpperInvariant();
@@ -155,6 +156,18 @@ public sealed class Host : IHostConsole
         {
             if (doc != null) doc.CommandInProgress = "";
         }
+    }
+
+    /// <summary>A system variable typed as a command: its value is shown and a new one may be entered.</summary>
+    private bool TrySystemVariable(string name)
+    {
+        object value;
+        try { value = CoreApplication.GetSystemVariable(name); }
+        catch (Autodesk.AutoCAD.Runtime.Exception) { return false; }
+        string? answer = ReadLine($"\nEnter new value for {name.ToUpperInvariant()} <{value}>: ");
+        if (!string.IsNullOrWhiteSpace(answer))
+            CoreApplication.SetSystemVariable(name, value is string ? answer.Trim() : Convert.ChangeType(answer.Trim(), value.GetType()));
+        return true;
     }
 
     /// <summary>Commands of the loaded assemblies that use the host's API, where every condition attribute evaluates true.</summary>
