@@ -103,6 +103,9 @@ public sealed class Host : IHostConsole
             Monitor.PulseAll(_gate);
         }
         Run(CoreApplication.RaiseQuitWillStart);
+        // A plug-in stops by unregistering its callbacks from the palette.
+        if (NativeHost.InvokeAssistant("mcpServers", "{}") != null || NativeHost.LaunchPalette("{}"))
+            Write("\n[host] a palette callback is still registered after quit\n");
         _ui.Complete();
         _ui.Join();
     }

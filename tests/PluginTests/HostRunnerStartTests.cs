@@ -20,5 +20,6 @@ public class HostRunnerStartTests
         Assert.Contains("""{"error":{"code":-32603""", output);
         // Stopping on QuitWillStart unregisters the servers from the assistant.
         Assert.EndsWith("""[UpdateMCPServer] {"MCPServer":{}}""", output.TrimEnd());
+        Assert.DoesNotContain("still registered after quit", output);
     }
 }
