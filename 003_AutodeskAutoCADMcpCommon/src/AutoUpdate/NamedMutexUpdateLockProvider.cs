@@ -7,6 +7,22 @@ public class NamedMutexUpdateLockProvider : IUpdateLockProvider
 {
     public IDisposable? TryAcquireLock()
     {
+        // A mutex belongs to the thread that took it, while callers release the lock after awaits,
+        // on another thread: a thread of its own takes the mutex, holds it, and releases it.
+        IDisposable? handle = null;
+        using var tried = new ManualResetEventSlim();
+        new Thread(() =>
+        {
+            handle = Acquire();
+            tried.Set();
+            (handle as MutexHandle)?.HoldUntilDisposed();
+        }) { IsBackground = true }.Start();
+        tried.Wait();
+        return handle;
+    }
+
+    private static IDisposable? Acquire()
+    {
         // The Global prefix shares the lock across all sessions on the machine, so only one update
         // pass runs at a time.
         var mutex = new Mutex(false, "Global\\AcMCP_AutoUpdate");
@@ -37,11 +53,26 @@ public class NamedMutexUpdateLockProvider : IUpdateLockProvider
     private sealed class MutexHandle : IDisposable
     {
         private readonly Mutex _mutex;
+        private readonly Thread _owner = Thread.CurrentThread;
+        private readonly ManualResetEventSlim _releaseRequested = new();
         private bool _disposed;
 
         public MutexHandle(Mutex mutex)
         {
             _mutex = mutex;
+        }
+
+        /// <summary>Runs on the owning thread until Dispose, then releases the mutex there.</summary>
+        public void HoldUntilDisposed()
+        {
+            _releaseRequested.Wait();
+            try
+            {
+                _mutex.ReleaseMutex();
+            }
+            catch { }
+
+            _mutex.Dispose();
         }
 
         /// <summary>
@@ -56,16 +87,9 @@ public class NamedMutexUpdateLockProvider : IUpdateLockProvider
             }
 
             _disposed = true;
-
-            try
-            {
-                // Release throws if the calling thread does not own the mutex; that is ignored so
-                // the handle is still disposed.
-                _mutex.ReleaseMutex();
-            }
-            catch { }
-
-            _mutex.Dispose();
+            // Returns once the owning thread has released the mutex, so the lock is free again.
+            _releaseRequested.Set();
+            _owner.Join();
         }
     }
 }
