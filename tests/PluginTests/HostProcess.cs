@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 using Xunit;
 
 namespace PluginTests;
@@ -8,7 +9,11 @@ internal static class HostProcess
 {
     public static string Drawing(string name) => Path.Combine(AppContext.BaseDirectory, "Drawings", name);
 
-    public static (int exitCode, string output) Run(string input, IDictionary<string, string>? environment = null, params string[] args)
+    public static (int exitCode, string output) Run(string input, IDictionary<string, string>? environment = null, params string[] args) =>
+        RunUntil(input, null, environment, args);
+
+    /// <summary>As Run, but the input stays open (the host keeps running) until the output shows <paramref name="awaited"/>, for work the plug-in does in the background.</summary>
+    public static (int exitCode, string output) RunUntil(string input, string? awaited, IDictionary<string, string>? environment, params string[] args)
     {
         var start = new ProcessStartInfo("dotnet")
         {
@@ -22,12 +27,27 @@ internal static class HostProcess
         foreach (var (key, value) in environment ?? new Dictionary<string, string>())
             start.Environment[key] = value;
         using var process = Process.Start(start)!;
-        var stdout = process.StandardOutput.ReadToEndAsync();
+        var stdout = new StringBuilder();
+        var reading = Task.Run(() =>
+        {
+            var buffer = new char[4096];
+            for (int n; (n = process.StandardOutput.Read(buffer, 0, buffer.Length)) > 0;)
+                lock (stdout) stdout.Append(buffer, 0, n);
+        });
         var stderr = process.StandardError.ReadToEndAsync();
         process.StandardInput.Write(input);
+        process.StandardInput.Flush();
+        var waited = Stopwatch.StartNew();
+        while (awaited != null && waited.Elapsed < TimeSpan.FromSeconds(60) && !process.HasExited)
+        {
+            lock (stdout)
+                if (stdout.ToString().Contains(awaited)) break;
+            Thread.Sleep(100);
+        }
         process.StandardInput.Close();
         Assert.True(process.WaitForExit(120_000), "the host runner did not exit");
-        return (process.ExitCode, stdout.Result + stderr.Result);
+        reading.Wait();
+        return (process.ExitCode, stdout + stderr.Result);
     }
 
     /// <summary>An assistant line that sends one JSON-RPC request to the in-process MCP server.</summary>
