@@ -8,15 +8,18 @@ internal static class HostProcess
 {
     public static string Drawing(string name) => Path.Combine(AppContext.BaseDirectory, "Drawings", name);
 
-    public static (int exitCode, string output) Run(string input, IDictionary<string, string>? environment = null, params string[] args)
+    public static (int exitCode, string output) Run(string input, IDictionary<string, string>? environment = null, params string[] args) =>
+        RunUntil(input, null, environment, args);
+
+    /// <summary>As Run, but the input stays open (the host keeps running) until the output shows <paramref name="awaited"/>, for work the plug-in does in the background.</summary>
+    public static (int exitCode, string output) RunUntil(string input, string? awaited, IDictionary<string, string>? environment, params string[] args)
     {
-        using var process = Start(environment, args);
-        var stdout = process.StandardOutput.ReadToEndAsync();
-        var stderr = process.StandardError.ReadToEndAsync();
-        process.StandardInput.Write(input);
-        process.StandardInput.Close();
-        Assert.True(process.WaitForExit(120_000), "the host runner did not exit");
-        return (process.ExitCode, stdout.Result + stderr.Result);
+        using var session = StartSession(environment, args);
+        session.Type(input);
+        if (awaited != null)
+            session.WaitFor(System.Text.RegularExpressions.Regex.Escape(awaited));
+        string output = session.End();
+        return (session.ExitCode, output);
     }
 
     private static Process Start(IDictionary<string, string>? environment, string[] args)
@@ -53,6 +56,8 @@ internal static class HostProcess
         }
 
         public string Output { get { lock (_output) return _output.ToString(); } }
+
+        public int ExitCode => _process.ExitCode;
 
         public void Type(string lines)
         {
