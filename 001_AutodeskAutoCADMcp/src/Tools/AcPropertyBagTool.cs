@@ -33,7 +33,7 @@ namespace Autodesk.AutoCAD.Mcp.Tools
                 return JsonSerializer.Serialize(emptyParamsError);
             }
 
-            return TypeRegistry.DescribeTypes(types);
+            return TypeRegistry.DescribeTypes(types, includeSchemas: true);
         }
 
 

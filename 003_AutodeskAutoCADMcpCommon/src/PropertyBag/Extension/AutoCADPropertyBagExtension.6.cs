@@ -52,9 +52,9 @@ public partial class AutoCADPropertyBagExtension : IPropertyBagExtension
     {
         level
             .WithDescription("Table cell styles")
-            .WithCustomResolver(_ => Array.Empty<char>())
+            .WithCustomResolver(ts => ((TableStyle)ts).CellStyles.Select(name => ((TableStyle)ts, name)).ToArray())
             .AddField<(TableStyle, string)>("textStyle", ObjectReferenceType, ctx => ctx.Item1.TextStyleId)
-            .AddField<(TableStyle, string)>("textHeight", NumberType, ctx => ctx.Item1.TextHeight)
+            .AddField<(TableStyle, string)>("textHeight", NumberType, ctx => ctx.Item1.TextHeight(ctx.Item2))
             .AddField<(TableStyle, string)>("alignment", StringType, ctx => CellAlignmentFromStyleName(ctx.Item1, ctx.Item2))
             .AddField<(TableStyle, string)>("horizontalTopLinetype", ObjectReferenceType, ctx => ctx.Item1.GridLineLinetype(GridLineType.HorizontalTop, StyleNameToRowType(ctx.Item2)))
             .AddField<(TableStyle, string)>("horizontalInsideLinetype", ObjectReferenceType, ctx => ctx.Item1.GridLineLinetype(GridLineType.HorizontalInside, StyleNameToRowType(ctx.Item2)))

@@ -75,3 +75,18 @@ public class DrawingUnitsData
 
 /// <summary>One named property of an object, as the extractors hand it out.</summary>
 public sealed record PropertyBagEntry(string Name, string PropertyType, object? GetValue, bool IsSimpleValueDisplay = false);
+
+/// <summary>
+/// A linetype as the linetype type reports it: its pattern and how long the pattern is drawn in
+/// the drawing once the global linetype scale is applied.
+/// </summary>
+public class LinetypeData
+{
+    public string? Name { get; set; }
+    public string? Description { get; set; }
+    public double PatternLength { get; set; }
+    public double[]? PatternSegments { get; set; }
+    public double Scaling { get; set; }
+    public double? ScaleInDrawingLength { get; set; }
+    public string? DrawingLengthUnit { get; set; }
+}

@@ -15,11 +15,12 @@ public interface IPropertyTypeRegistry
 
 public sealed class PropertyTypeBuilder<T>
 {
-    public List<(string Name, Func<T, object?> Getter)> Properties { get; } = new();
+    /// <summary>Each property with the type its getter returns, which names its schema type.</summary>
+    public List<(string Name, Type ValueType, Func<T, object?> Getter)> Properties { get; } = new();
 
-    public PropertyTypeBuilder<T> WithProperty(string name, Func<T, object?> getter)
+    public PropertyTypeBuilder<T> WithProperty<TValue>(string name, Func<T, TValue> getter)
     {
-        Properties.Add((name, getter));
+        Properties.Add((name, typeof(TValue), obj => getter(obj)));
         return this;
     }
 }

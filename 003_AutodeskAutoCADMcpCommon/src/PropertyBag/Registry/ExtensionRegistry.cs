@@ -55,7 +55,12 @@ public static class ExtensionRegistry
                 {
                     // Only concrete types with a public parameterless constructor can be created
                     // by Activator; others are skipped silently.
-                    var extensionTypes = assembly.GetTypes()
+                    // Types that cannot be loaded (e.g. WPF controls where WPF is absent) are
+                    // left out, as GetAllAvailableToolTypes does, rather than the whole assembly.
+                    Type[] types;
+                    try { types = assembly.GetTypes(); }
+                    catch (ReflectionTypeLoadException e) { types = e.Types.OfType<Type>().ToArray(); }
+                    var extensionTypes = types
                         .Where(t => typeof(IPropertyBagExtension).IsAssignableFrom(t)
                                     && !t.IsInterface
                                     && !t.IsAbstract
