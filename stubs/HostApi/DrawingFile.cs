@@ -113,12 +113,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private static void Seed(Database db)
         {
             var fresh = new Database(true, true);
+            // All copies exist before their references are rebased, so references to later handles resolve.
+            var copies = new List<(DBObject obj, DBObject copy)>();
             foreach (var obj in fresh.Objects.Values.ToList())
             {
-                if (db.Objects.ContainsKey(obj.Handle.Value)) continue;
-                var state = Capture(obj);
+                // The tables and dictionaries an empty database already has take the new drawing's entries.
+                if (db.Objects.TryGetValue(obj.Handle.Value, out var existing))
+                {
+                    if (existing.GetType() == obj.GetType()) copies.Add((obj, existing));
+                    continue;
+                }
                 var copy = (DBObject)Activator.CreateInstance(obj.GetType())!;
                 db.AddInternal(copy, ObjectId.Null, obj.Handle.Value);
+                copies.Add((obj, copy));
+            }
+            foreach (var (obj, copy) in copies)
+            {
+                var state = Capture(obj);
                 foreach (var p in Stored(obj.GetType()))
                     p.SetValue(copy, Rebase(state[p.Name], db));
             }

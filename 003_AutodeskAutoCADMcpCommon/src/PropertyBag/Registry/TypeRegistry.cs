@@ -393,6 +393,8 @@ namespace Autodesk.AutoCAD.Mcp.Common.PropertyBag.Registry
         /// <returns>Complete schema with all inherited fields, or null if not found</returns>
         public static JsonSchemaDefinition? GetSchemaDefinition(string typeName)
         {
+            // Names are stored lower-case.
+            typeName = typeName.ToLowerInvariant();
             // Check cache first
             if (_completeSchemaCache.TryGetValue(typeName, out var cachedSchema))
             {
