@@ -33,7 +33,8 @@ public class DrawingObjectToolTests
     {
         var (_, list) = HostProcess.Run(HostProcess.McpExecute(1, "tools/list"), null, HostProcess.Drawing("plan.json"));
         Assert.Contains("Core: drawing, entity", list);
-        Assert.Matches("AutoCAD: [^\\\\]*\\bblockreference\\b[^\\\\]*\\bline\\b", list);
+        Assert.Contains("blockreference, circle, datalinkdefinition", list);
+        Assert.Contains("layer, layout, leader, line, linetype", list);
 
         var r = Call(("discoverAutoCADTypes", "{\"types\":[\"line\",\"layer\"]}"),
             ("discoverAutoCADTypes", "{\"types\":[]}"),

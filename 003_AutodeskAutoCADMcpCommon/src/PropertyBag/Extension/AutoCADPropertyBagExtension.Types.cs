@@ -33,7 +33,7 @@ public partial class AutoCADPropertyBagExtension
             .Build(), GetAllEntities, GenericCategory);
 
         RegisterType("drawing", typeof(Database), JsonSchemaBuilder.Create<Database>()
-            .WithDescription("AutoCAD drawing database")
+            .WithDescription("The drawing database")
             .AddField<Database>("fileName", StringType, db => db.Filename)
             .AddField<Database>("coordinateSystem", ObjectType, db => BuildCoordinateSystemBase(db), "UCS geometry and settings")
             .Build(), db => new object[] { db }, GenericCategory);
