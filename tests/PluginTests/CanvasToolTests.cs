@@ -28,7 +28,8 @@ public class CanvasToolTests
             + Canvas(6, """[{"operation":"zoomWindow","minPoint":[0,0,0],"maxPoint":[10,10,0]}]""") + "VIEWCTR\n\nVIEWSIZE\n\n"
             + Canvas(7, """[{"operation":"zoomScale","scaleFactor":2}]""") + "VIEWSIZE\n\n"
             + Canvas(8, """[{"operation":"zoomObjects","handles":["102"]}]""") + "VIEWCTR\n\n"
-            + Canvas(9, """[{"operation":"zoomScale"},{"operation":"zoomWindow","minPoint":[0,0],"maxPoint":[1,1]},{"operation":"spin"}]"""),
+            + Canvas(9, """[{"operation":"zoomScale"},{"operation":"zoomWindow","minPoint":[0,0],"maxPoint":[1,1]},{"operation":"spin"}]""")
+            + Canvas(10, """[{"operation":"select","handleFilters":{"line":"layer.name = 'WALLS'"}},{"operation":"getSelection"}]"""),
             null, HostProcess.Drawing("canvas.json"));
 
         // getSelection runs after select whatever the request order.
@@ -46,6 +47,7 @@ public class CanvasToolTests
         Assert.Contains("scaleFactor is required for zoomScale.", errors);
         Assert.Contains("minPoint and maxPoint (3-element arrays) are required for zoomWindow.", errors);
         Assert.Contains("Invalid operation type", errors);
+        Assert.Contains("\"count\":3,\"handles\":[\"100\",\"101\",\"106\"]", Result(output, 10));
     }
 
     [Fact]
