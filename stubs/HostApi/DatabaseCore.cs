@@ -73,6 +73,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectIdCollection(ObjectId[] ids) : base(ids) { }
     }
 
+    public class DBObjectCollection : List<DBObject> { }
+
     public abstract class Drawable : RXObject { }
 
     public class DBObject : Drawable

@@ -7,7 +7,16 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d(double x, double y) { X = x; Y = y; }
         public double X { get; set; }
         public double Y { get; set; }
+        public bool IsEqualTo(Point2d p) => Math.Abs(p.X - X) < 1e-10 && Math.Abs(p.Y - Y) < 1e-10;
         public override string ToString() => $"({X},{Y})";
+    }
+
+    public class Point2dCollection : List<Point2d> { }
+
+    public class Point3dCollection : List<Point3d>
+    {
+        public Point3dCollection() { }
+        public Point3dCollection(IEnumerable<Point3d> points) : base(points) { }
     }
 
     public struct Vector2d

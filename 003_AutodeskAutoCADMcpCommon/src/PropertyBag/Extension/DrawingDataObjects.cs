@@ -74,4 +74,15 @@ public class DrawingUnitsData
 }
 
 /// <summary>One named property of an object, as the extractors hand it out.</summary>
+public class LinetypeData
+{
+    public string? Name { get; set; }
+    public string? Description { get; set; }
+    public double PatternLength { get; set; }
+    public int PatternSegments { get; set; }
+    public double Scaling { get; set; }
+    public double? ScaleInDrawingLength { get; set; }
+    public string? DrawingLengthUnit { get; set; }
+}
+
 public sealed record PropertyBagEntry(string Name, string PropertyType, object? GetValue, bool IsSimpleValueDisplay = false);

@@ -22,7 +22,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
     private void RegisterCorridorSchema()
     {
         // Build corridor schema with multi-level structure: Corridor → Baselines → BaselineRegions
-        this.Register(JsonSchemaBuilder.Create<Corridor>()
+        JsonSchemaRegistrationExtensions.Register(JsonSchemaBuilder.Create<Corridor>()
             .WithDescription("Civil3D corridor entity with baselines and regions")
             .WithCategory("Civil3D_Entities")
             .InheritsFrom("civil3d_entity")

@@ -11,7 +11,6 @@ using Autodesk.AutoCAD.Runtime;
 using doc = Autodesk.AutoCAD.ApplicationServices.Application;
 using ACADException = Autodesk.AutoCAD.Runtime.Exception;
 using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Extension;
-using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Controller;
 using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Schema;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.Mcp.C3DUtil;

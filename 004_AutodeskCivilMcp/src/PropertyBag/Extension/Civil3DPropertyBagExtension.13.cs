@@ -246,6 +246,6 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                 .AddField<Parcel>("address", "string", obj => obj.Address, "Address of the parcel (returns empty string if not set)")
                 .Build(),
             "civil3d_parcel",
-            GetParcelEntities);
+            GetParcels);
     }
 }

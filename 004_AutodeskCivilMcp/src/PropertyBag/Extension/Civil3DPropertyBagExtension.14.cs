@@ -170,7 +170,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                 .AddField<object>("flowAnalysisDarcyWeisbach", "number", obj => ExtractPartDataValueFromPartData(obj as PartDataRecord, PartContextType.FLOW_ANALYSIS_DARCY_WEISBACH))
             )
             .Build()
-            .Register("civil3d_pipe", GetAllPipes);
+            .Register("civil3d_pipe", GetPipes);
 
         JsonSchemaBuilder.Create<Structure>()
             .WithDescription("Civil3D structure entity (manholes, inlets, etc.)")
@@ -266,6 +266,6 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                 .AddField<object>("apronWidth", "number", obj => ExtractPartDataValueFromPartData(((dynamic)obj).partData, PartContextType.APRON_WIDTH))
             )
             .Build()
-            .Register("civil3d_structure", GetAllStructures);
+            .Register("civil3d_structure", GetStructures);
     }
 }

@@ -293,7 +293,7 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                     })
                     .Build(),
                 "civil3d_pressurepipe",
-                GetPressurePipeEntities);
+                GetPressurePipes);
 
             // Register pressure fitting schema
             JsonSchemaRegistrationExtensions.Register(
@@ -349,7 +349,7 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                     })
                     .Build(),
                 "civil3d_pressurefitting",
-                GetPressureFittingEntities);
+                GetPressureFittings);
 
             // Register pressure appurtenance schema
             JsonSchemaRegistrationExtensions.Register(
@@ -419,7 +419,7 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                     })
                     .Build(),
                 "civil3d_pressureappurtenance",
-                GetPressureAppurtenanceEntities);
+                GetPressureAppurtenances);
         }
     }
 }

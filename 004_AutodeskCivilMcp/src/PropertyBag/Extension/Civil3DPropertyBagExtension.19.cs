@@ -51,7 +51,7 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                         .AddField<object>("sectionName", "string", row => GetField(row, "sectionName"))
                         .AddField<object>("labelGroupIds", "array[object{name?:string, handle:string}]", row => GetField(row, "labelGroupIds")))
                     .AddLevel<object>("topBandItems", level => level
-                        .WithCustomResolver(obj => ExtractBandRows(obj as SectionView, isTopBand: true))
+                        .WithCustomResolver(obj => ExtractBandRows(obj as SectionView, top: true))
                         .AddField<object>("type", "string", row => GetField(row, "type"))
                         .AddField<object>("bandType", "string", row => GetField(row, "bandType"))
                         .AddField<object>("style", "object{name?:string, handle:string}", row => GetField(row, "style"))
@@ -61,7 +61,7 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                         .AddField<object>("section2", "object{name?:string, handle:string}", row => GetField(row, "section2"))
                         .AddField<object>("sampleLine", "object{name?:string, handle:string}", row => GetField(row, "sampleLine")))
                     .AddLevel<object>("bottomBandItems", level => level
-                        .WithCustomResolver(obj => ExtractBandRows(obj as SectionView, isTopBand: false))
+                        .WithCustomResolver(obj => ExtractBandRows(obj as SectionView, top: false))
                         .AddField<object>("type", "string", row => GetField(row, "type"))
                         .AddField<object>("bandType", "string", row => GetField(row, "bandType"))
                         .AddField<object>("style", "object{name?:string, handle:string}", row => GetField(row, "style"))

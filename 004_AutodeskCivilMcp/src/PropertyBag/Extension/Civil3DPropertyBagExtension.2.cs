@@ -13,6 +13,8 @@ using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.Internal;
 using Autodesk.Civil.Settings;
 using Entity = Autodesk.Civil.DatabaseServices.Entity;
+using UnitType = Autodesk.Civil.Internal.UnitType;
+using DBObject = Autodesk.AutoCAD.DatabaseServices.DBObject;
 
 namespace Autodesk.Civil.Mcp.PropertyBag.Extension
 {

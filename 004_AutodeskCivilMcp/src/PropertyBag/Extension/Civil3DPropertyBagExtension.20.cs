@@ -1,7 +1,6 @@
 using Acdb = Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Extension;
 using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Schema;
-using Autodesk.AutoCAD.Mcp.Common.PropertyBag.TypeSystem;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil.DatabaseServices;
 using System.Collections.Generic;
@@ -205,9 +204,9 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                     .AddField<object>("id", "object{name?:string, handle:string}", dict => ((Dictionary<string, object?>)dict)["id"])
                     .AddField<object>("description", "string", dict => ((Dictionary<string, object?>)dict)["description"]))
                 .Build(),
-            schemaName: "civil3d_site",
-            databaseExtractor: db => GetEntitiesOfType<Site>(db, Autodesk.Civil.ApplicationServices.CivilDocument.GetCivilDocument(db).GetSiteIds().Cast<ObjectId>()).OrderBy(site => site.Name),
-            objectResolvers: System.Array.Empty<string>());
+            typeName: "civil3d_site",
+            collectionResolver: db => GetEntitiesOfType<Site>(db, Autodesk.Civil.ApplicationServices.CivilDocument.GetCivilDocument(db).GetSiteIds().Cast<ObjectId>()).OrderBy(site => site.Name),
+            aliases: System.Array.Empty<string>());
     }
 
 }

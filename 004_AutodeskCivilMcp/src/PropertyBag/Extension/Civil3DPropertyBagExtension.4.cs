@@ -5,9 +5,7 @@ using Autodesk.Civil.DatabaseServices;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Core;
 using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Extension;
-using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Interfaces;
 using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Schema;
 
 namespace Autodesk.Civil.Mcp.PropertyBag.Extension

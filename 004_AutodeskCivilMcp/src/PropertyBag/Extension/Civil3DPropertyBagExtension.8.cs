@@ -26,7 +26,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                 .WithDescription("Civil3D channel entity")
                 .WithCategory("Civil3D_Entities")
                 .InheritsFrom("civil3d_entity")
-                .AddLevel("model", level => level
+                .AddLevel<object>("model", level => level
                     .WithDescription("Baseline references, station limits along the baseline, channel length, elevations, and overall longitudinal slope.")
                     .WithCustomResolver(obj =>
                     {
@@ -46,7 +46,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                     .AddField<object>("length", "number", row => GetRowDouble(row, "length"))
                     .AddField<object>("longitudinalSlope", "number", row => GetRowDouble(row, "longitudinalSlope"))
                     .AddField<object>("isLongitudinalSlopesValid", "boolean", row => GetRowBool(row, "isLongitudinalSlopesValid")))
-                .AddLevel("longitudinalSegments", level => level
+                .AddLevel<object>("longitudinalSegments", level => level
                     .WithDescription("Piecewise longitudinal slope definition: station intervals, grades, elevations, and segment lengths.")
                     .WithCustomResolver(obj =>
                     {
@@ -60,7 +60,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                     .AddField<object>("startElevation", "number", segment => GetRowDouble(segment, "startElevation"))
                     .AddField<object>("endElevation", "number", segment => GetRowDouble(segment, "endElevation"))
                     .AddField<object>("length", "number", segment => GetRowDouble(segment, "length")))
-                .AddLevel("section", level => level
+                .AddLevel<object>("section", level => level
                     .WithDescription("Cross-section shape, size parameters, side slopes, and offset of the section relative to the baseline.")
                     .WithCustomResolver(obj =>
                     {
@@ -79,7 +79,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                     .AddField<object>("width", "number", row => GetRowDouble(row, "width"))
                     .AddField<object>("diameter", "number", row => GetRowDouble(row, "diameter"))
                     .AddField<object>("side", "string", row => GetRowString(row, "side")))
-                .AddLevel("analysis", level => level
+                .AddLevel<object>("analysis", level => level
                     .WithDescription("Hydraulic roughness, energy loss coefficients, and inlet/outlet structure or pond connections.")
                     .WithCustomResolver(obj =>
                     {

@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Extension;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using System.Linq;
-using Autodesk.AutoCAD.Crx.Runtime;
 
 namespace Autodesk.Civil.Mcp.PropertyBag.Extension;
 

@@ -79,6 +79,6 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                 .AddField<object>("asymmetricLength1", "number", dict => ((Dictionary<string, object?>)dict).TryGetValue("asymmetricLength1", out var value) ? value : null, description: "Length of parabola in (asymmetric parabola only)")
                 .AddField<object>("asymmetricLength2", "number", dict => ((Dictionary<string, object?>)dict).TryGetValue("asymmetricLength2", out var value) ? value : null, description: "Length of parabola out (asymmetric parabola only)"))
             .Build()
-            .Register("civil3d_profile", this.GetProfileEntities);
+            .Register("civil3d_profile", this.GetProfiles);
     }
 }

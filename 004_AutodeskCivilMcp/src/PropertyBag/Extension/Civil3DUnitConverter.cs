@@ -1,6 +1,7 @@
 using System.Reflection;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil.Internal;
+using UnitType = Autodesk.Civil.Internal.UnitType;
 
 namespace Autodesk.Civil.Mcp.PropertyBag.Extension;
 

@@ -2,6 +2,7 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
+using DBObject = Autodesk.AutoCAD.DatabaseServices.DBObject;
 
 namespace Autodesk.Civil.Mcp.PropertyBag.Extension;
 
@@ -109,6 +110,24 @@ public static partial class Utils
         // A null collection throws here, because Cast rejects null and this overload has no try
         // block.
         return GetAllIdsFromCollection(db, collection.Cast<ObjectId>(), idGetter);
+    }
+
+    /// <summary>
+    /// Opens each id as a TCollection and gathers the ids its getter returns; ids that are not a
+    /// TCollection are skipped.
+    /// </summary>
+    public static IEnumerable<ObjectId> GetAllIdsFromCollection<TCollection>(
+        Database db,
+        IEnumerable<ObjectId> collection,
+        Func<TCollection, ObjectIdCollection> idGetter) where TCollection : DBObject
+    {
+        var ids = new List<ObjectId>();
+        using var tr = db.TransactionManager.StartTransaction();
+        foreach (ObjectId id in collection)
+            if (tr.GetObject(id, OpenMode.ForRead) is TCollection owner)
+                ids.AddRange(idGetter(owner).Cast<ObjectId>());
+        tr.Commit();
+        return ids;
     }
 
     /// <summary>

@@ -43,7 +43,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
             .AddField<BridgeStructure>("contentCount", "number",
                 obj => obj.GetContentIds().Count)
             .Build(), "civil3d_bridgestructure",
-            GetBridgeStructureEntities);
+            GetBridgeStructures);
 
         // BridgeAbutment Schema
         JsonSchemaRegistrationExtensions.Register(JsonSchemaBuilder.Create<BridgeAbutment>()
@@ -53,7 +53,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
             .AddField<BridgeAbutment>("foundation", "object{name?:string, handle:string}",
                 obj => obj.FoundationId)
             .Build(), "civil3d_bridgeabutment",
-            GetBridgeAbutmentEntities);
+            GetBridgeAbutments);
 
         // BridgePier Schema
         JsonSchemaRegistrationExtensions.Register(JsonSchemaBuilder.Create<BridgePier>()
@@ -63,7 +63,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
             .AddField<BridgePier>("foundation", "object{name?:string, handle:string}",
                 obj => obj.FoundationId)
             .Build(), "civil3d_bridgepier",
-            GetBridgePierEntities);
+            GetBridgePiers);
 
         // BridgeDeck Schema
         JsonSchemaRegistrationExtensions.Register(
@@ -84,7 +84,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
             .AddField<BridgeFoundation>("pier", "object{name?:string, handle:string}",
                 obj => obj.PierId)
             .Build(), "civil3d_bridgefoundation",
-            GetBridgeFoundationEntities);
+            GetBridgeFoundations);
 
         // BridgeGirder Schema
         JsonSchemaRegistrationExtensions.Register(JsonSchemaBuilder.Create<BridgeGirder>()
@@ -94,7 +94,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
             .AddField<BridgeGirder>("girderGroup", "object{name?:string, handle:string}",
                 obj => obj.GirderGroupId)
             .Build(), "civil3d_bridgegirder",
-            GetBridgeGirderEntities);
+            GetBridgeGirders);
 
         // BridgeGirderGroup Schema
         JsonSchemaRegistrationExtensions.Register(JsonSchemaBuilder.Create<BridgeGirderGroup>()
@@ -105,7 +105,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                 obj => obj.GetGirderIds()?.Cast<ObjectId>().ToArray(),
                 "Girder references that belong to this specific girder group")
             .Build(), "civil3d_bridgegirdergroup",
-            GetBridgeGirderGroupEntities);
+            GetBridgeGirderGroups);
 
         // BridgeGenericObject Schema
         JsonSchemaRegistrationExtensions.Register(JsonSchemaBuilder.Create<BridgeGenericObject>()
@@ -115,6 +115,6 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
             .AddField<BridgeGenericObject>("genericObjectType", "string",
                 obj => obj.GenericObjectType)
             .Build(), "civil3d_bridgegenericobject",
-            GetBridgeGenericObjectEntities);
+            GetBridgeGenericObjects);
     }
 }

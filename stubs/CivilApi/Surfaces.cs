@@ -1,0 +1,149 @@
+// Stand-in for the civil add-on's surfaces (Autodesk.Civil.DatabaseServices): a TIN surface stores its points and triangles (three point indexes each), a grid surface its spacing and elevations; the general, TIN, terrain and volume properties are computed from them.
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+
+namespace Autodesk.Civil.DatabaseServices
+{
+    public class Surface : Entity
+    {
+        public bool AutoRebuild { get; set; }
+        public bool HasSnapshot { get; set; }
+        public bool IsOutOfDate { get; set; }
+        public bool IsSnapshotOutOfDate { get; set; }
+        public bool Lock { get; set; }
+        public int RevisionNumber { get; set; }
+        public string OriginationType { get; set; } = "Created";
+        public SurfaceOperationCollection Operations { get; set; } = new();
+        public List<Point3d> Points { get; set; } = new();
+        public List<SurfaceAnalysisSlopeData> SlopeRanges { get; set; } = new();
+        public virtual bool IsVolumeSurface => false;
+        public SurfaceAnalysis Analysis => new(this);
+        public void Rebuild() { IsOutOfDate = false; RevisionNumber++; }
+        public GeneralSurfaceProperties GetGeneralProperties() => new(Points, RevisionNumber);
+        internal override IEnumerable<Point3d> ExtentPoints => Points;
+    }
+
+    public class SurfaceOperationCollection : List<SurfaceOperation>
+    {
+    }
+
+    public class SurfaceOperation
+    {
+        public bool Enabled { get; set; } = true;
+    }
+
+    public class SurfaceAnalysisSlopeData
+    {
+        public SurfaceAnalysisSlopeData() { }
+        public SurfaceAnalysisSlopeData(double minimumSlope, double maximumSlope, Autodesk.AutoCAD.Colors.Color scheme) { MinimumSlope = minimumSlope; MaximumSlope = maximumSlope; Scheme = scheme; }
+        public double MinimumSlope { get; set; }
+        public double MaximumSlope { get; set; }
+        public Autodesk.AutoCAD.Colors.Color Scheme { get; set; }
+    }
+
+    public class SurfaceAnalysis
+    {
+        private readonly Surface _s;
+        internal SurfaceAnalysis(Surface s) { _s = s; }
+        public SurfaceAnalysisSlopeData[] GetSlopeData() => _s.SlopeRanges.ToArray();
+        public void SetSlopeData(SurfaceAnalysisSlopeData[] data) { _s.SlopeRanges = data.ToList(); _s.IsOutOfDate = true; }
+    }
+
+    public class GeneralSurfaceProperties
+    {
+        internal GeneralSurfaceProperties(List<Point3d> p, int revision) { RevisionNumber = revision; NumberOfPoints = p.Count; if (p.Count == 0) return; MinimumCoordinateX = p.Min(q => q.X); MinimumCoordinateY = p.Min(q => q.Y); MaximumCoordinateX = p.Max(q => q.X); MaximumCoordinateY = p.Max(q => q.Y); MinimumElevation = p.Min(q => q.Z); MaximumElevation = p.Max(q => q.Z); MeanElevation = p.Average(q => q.Z); }
+        public int RevisionNumber { get; }
+        public int NumberOfPoints { get; }
+        public double MinimumCoordinateX { get; }
+        public double MinimumCoordinateY { get; }
+        public double MaximumCoordinateX { get; }
+        public double MaximumCoordinateY { get; }
+        public double MinimumElevation { get; }
+        public double MaximumElevation { get; }
+        public double MeanElevation { get; }
+    }
+
+    public class TerrainSurfaceProperties
+    {
+        public double SurfaceArea2D { get; init; }
+        public double SurfaceArea3D { get; init; }
+        public double MinimumGradeOrSlope { get; init; }
+        public double MaximumGradeOrSlope { get; init; }
+        public double MeanGradeOrSlope { get; init; }
+    }
+
+    public class TinSurfaceProperties
+    {
+        public int NumberOfTriangles { get; init; }
+        public double MinimumTriangleArea { get; init; }
+        public double MaximumTriangleArea { get; init; }
+        public double MinimumTriangleLength { get; init; }
+        public double MaximumTriangleLength { get; init; }
+    }
+
+    public class GridSurfaceProperties
+    {
+        public double SpacingX { get; init; }
+        public double SpacingY { get; init; }
+        public double Orientation { get; init; }
+    }
+
+    public class VolumeSurfaceProperties
+    {
+        public ObjectId BaseSurface { get; init; }
+        public ObjectId ComparisonSurface { get; init; }
+        public double CutFactor { get; init; }
+        public double FillFactor { get; init; }
+        public double UnadjustedCutVolume { get; init; }
+        public double UnadjustedFillVolume { get; init; }
+        public double UnadjustedNetVolume => UnadjustedFillVolume - UnadjustedCutVolume;
+        public double AdjustedCutVolume => UnadjustedCutVolume * CutFactor;
+        public double AdjustedFillVolume => UnadjustedFillVolume * FillFactor;
+        public double AdjustedNetVolume => AdjustedFillVolume - AdjustedCutVolume;
+    }
+
+    public class TinSurface : Surface, ITinSurface, ITerrainSurface
+    {
+        public List<int[]> Triangles { get; set; } = new();
+        private IEnumerable<Point3d[]> Tris => Triangles.Select(t => new[] { Points[t[0]], Points[t[1]], Points[t[2]] });
+        private static double Area2d(Point3d[] t) => Math.Abs((t[1].X - t[0].X) * (t[2].Y - t[0].Y) - (t[2].X - t[0].X) * (t[1].Y - t[0].Y)) / 2;
+        private static double Area3d(Point3d[] t) => (t[1] - t[0]).CrossProduct(t[2] - t[0]).Length / 2;
+        private static double Slope(Point3d[] t) { var n = (t[1] - t[0]).CrossProduct(t[2] - t[0]); double h = Math.Sqrt(n.X * n.X + n.Y * n.Y); return n.Z == 0 ? double.PositiveInfinity : h / Math.Abs(n.Z); }
+        public TinSurfaceProperties GetTinProperties() { var t = Tris.ToList(); var edges = t.SelectMany(x => new[] { x[0].DistanceTo(x[1]), x[1].DistanceTo(x[2]), x[2].DistanceTo(x[0]) }).ToList(); return new() { NumberOfTriangles = t.Count, MinimumTriangleArea = t.Count == 0 ? 0 : t.Min(Area2d), MaximumTriangleArea = t.Count == 0 ? 0 : t.Max(Area2d), MinimumTriangleLength = edges.Count == 0 ? 0 : edges.Min(), MaximumTriangleLength = edges.Count == 0 ? 0 : edges.Max() }; }
+        public TerrainSurfaceProperties GetTerrainProperties() { var t = Tris.ToList(); double a2 = t.Sum(Area2d); return new() { SurfaceArea2D = a2, SurfaceArea3D = t.Sum(Area3d), MinimumGradeOrSlope = t.Count == 0 ? 0 : t.Min(Slope), MaximumGradeOrSlope = t.Count == 0 ? 0 : t.Max(Slope), MeanGradeOrSlope = a2 == 0 ? 0 : t.Sum(x => Slope(x) * Area2d(x)) / a2 }; }
+    }
+
+    public class TinVolumeSurface : TinSurface
+    {
+        public ObjectId BaseSurfaceId { get; set; }
+        public ObjectId ComparisonSurfaceId { get; set; }
+        public double CutFactor { get; set; } = 1;
+        public double FillFactor { get; set; } = 1;
+        public override bool IsVolumeSurface => true;
+        public VolumeSurfaceProperties GetVolumeProperties() => Volumes.Of(this, BaseSurfaceId, ComparisonSurfaceId, CutFactor, FillFactor);
+    }
+
+    public class GridSurface : Surface, IGridSurface, ITerrainSurface
+    {
+        public double SpacingX { get; set; } = 10;
+        public double SpacingY { get; set; } = 10;
+        public double Orientation { get; set; }
+        public GridSurfaceProperties GetGridProperties() => new() { SpacingX = SpacingX, SpacingY = SpacingY, Orientation = Orientation };
+        public TerrainSurfaceProperties GetTerrainProperties() => new() { SurfaceArea2D = Math.Max(0, Points.Count - 1) * SpacingX * SpacingY };
+    }
+
+    public class GridVolumeSurface : GridSurface
+    {
+        public ObjectId BaseSurfaceId { get; set; }
+        public ObjectId ComparisonSurfaceId { get; set; }
+        public double CutFactor { get; set; } = 1;
+        public double FillFactor { get; set; } = 1;
+        public override bool IsVolumeSurface => true;
+        public VolumeSurfaceProperties GetVolumeProperties() => Volumes.Of(this, BaseSurfaceId, ComparisonSurfaceId, CutFactor, FillFactor);
+    }
+
+    public static class Volumes
+    {
+        internal static VolumeSurfaceProperties Of(Surface s, ObjectId baseId, ObjectId comparisonId, double cut, double fill) { double c = 0, f = 0; foreach (var p in s.Points) { if (p.Z < 0) c -= p.Z; else f += p.Z; } return new() { BaseSurface = baseId, ComparisonSurface = comparisonId, CutFactor = cut, FillFactor = fill, UnadjustedCutVolume = c, UnadjustedFillVolume = f }; }
+    }
+}
