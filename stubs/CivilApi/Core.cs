@@ -53,8 +53,5 @@ namespace Autodesk.Civil.DatabaseServices
         public bool IsReferencedSourceExisting => IsReferenceObject && File.Exists(ReferenceSourceName);
         public bool IsReferenceStale => IsReferenceObject && !IsReferencedSourceExisting;
         public ReferenceInfo GetReferenceInfo() => new() { Name = Name, SourceDrawing = ReferenceSourceName };
-
-        /// <summary>Breaks the object into host entities: here, nothing the stand-in draws.</summary>
-        public void Explode(DBObjectCollection entitySet) { }
     }
 }

@@ -178,7 +178,7 @@ namespace Autodesk.Civil.DatabaseServices
         public double AverageLossCoefficient { get; set; }
         public ObjectId BaselineId { get; set; }
         public ChannelBaselineType BaselineType { get; set; }
-        public double CrossSectionBaseOffset { get; set; }
+        public Point2d CrossSectionBaseOffset { get; set; }
         public ChannelDesignCrossSection? CrossSectionData { get; set; }
         public ObjectId EndConnectionId { get; set; }
         public double EndElevation { get; set; }
@@ -189,12 +189,23 @@ namespace Autodesk.Civil.DatabaseServices
         public bool IsStationRangeDefined { get; set; }
         public double Length2D { get; set; }
         public double LongitudinalSlope { get; set; }
-        public List<double> LongitudinalSlopes { get; set; } = new();
+        public ChannelSlopeSegment[] LongitudinalSlopes { get; set; } = [];
         public double ManningCoefficient { get; set; }
         public ObjectId ProfileId { get; set; }
         public ObjectId StartConnectionId { get; set; }
         public double StartElevation { get; set; }
         public double StartStation { get; set; }
+    }
+
+    public class ChannelSlopeSegment
+    {
+        public string Name { get; set; } = "";
+        public double StartStation { get; set; }
+        public double EndStation { get; set; }
+        public double Slope { get; set; }
+        public double StartElevation { get; set; }
+        public double EndElevation { get; set; }
+        public double Length => EndStation - StartStation;
     }
 
     public class ChannelDesignCrossSectionRectangular : ChannelDesignCrossSection
@@ -215,11 +226,6 @@ namespace Autodesk.Civil.DatabaseServices
         public double Height { get; set; }
         public string Side { get; set; } = "";
         public double SideSlope { get; set; }
-    }
-
-    public class Civil3DPropertyBagExtension
-    {
-        public double GetProfileEntities { get; set; }
     }
 
     public class CogoPoint : Entity
@@ -403,6 +409,7 @@ namespace Autodesk.Civil.DatabaseServices
 
     public class Network : Entity
     {
+        public ObjectId PartsListId { get; set; }
         public ObjectIdCollection GetPipeIds() => CivilDb.Ids<Pipe>(Database, p => p.NetworkId == ObjectId);
         public ObjectIdCollection GetStructureIds() => CivilDb.Ids<Structure>(Database, p => p.NetworkId == ObjectId);
         public ObjectId ReferenceAlignmentId { get; set; }
@@ -438,7 +445,9 @@ namespace Autodesk.Civil.DatabaseServices
     {
         public double Area { get; set; }
         public ObjectId SiteId { get; set; }
-        public Point2d AreaLocation { get; set; }
+        public string TaxId { get; set; } = "";
+        public string Address { get; set; } = "";
+        public Point3d AreaLocation { get; set; }
         public Point3d EndPoint { get; set; }
         public int Number { get; set; }
         public Point3d StartPoint { get; set; }
@@ -710,8 +719,15 @@ namespace Autodesk.Civil.DatabaseServices
     {
         public double EndElevation { get; set; }
         public double EndStation { get; set; }
-        public string EntityType { get; set; } = "";
-        public double Length { get; set; }
+        public ProfileEntityType EntityType => this switch
+        {
+            ProfileTangent => ProfileEntityType.Tangent,
+            ProfileCircular => ProfileEntityType.Circular,
+            ProfileParabolaSymmetric => ProfileEntityType.ParabolaSymmetric,
+            ProfileParabolaAsymmetric => ProfileEntityType.ParabolaAsymmetric,
+            _ => ProfileEntityType.None
+        };
+        public double Length => EndStation - StartStation;
         public double StartElevation { get; set; }
         public double StartStation { get; set; }
     }
@@ -786,7 +802,7 @@ namespace Autodesk.Civil.DatabaseServices
         public bool LockToStation { get; set; }
         public int Number { get; set; }
         public double Station { get; set; }
-        public List<Point3d> Vertices { get; set; } = new();
+        public List<SampleLineVertex> Vertices { get; set; } = new();
     }
 
     public class SampleLineGroup : Entity
@@ -811,7 +827,7 @@ namespace Autodesk.Civil.DatabaseServices
         public double RightOffset { get; set; }
         public double RightSwathWidth { get; set; }
         public ObjectId SampleLineId { get; set; }
-        public List<Point3d> SectionPoints { get; set; } = new();
+        public List<SectionPoint> SectionPoints { get; set; } = new();
         public ObjectId SourceId { get; set; }
         public string SourceName { get; set; }
         public string SourceType { get; set; } = "TinSurface";
@@ -847,7 +863,7 @@ namespace Autodesk.Civil.DatabaseServices
         public ObjectIdCollection GetSectionViewOffsetElevationLabelIds() => new(SectionViewOffsetElevationLabelIds);
         public List<ObjectId> StructureSectionLabelIds { get; set; } = new();
         public ObjectIdCollection GetStructureSectionLabelIds() => new(StructureSectionLabelIds);
-        public List<object> GraphOverrides { get; set; } = new();
+        public List<SectionViewGraphOverride> GraphOverrides { get; set; } = new();
         public bool IsElevationRangeAutomatic { get; set; }
         public bool IsOffsetRangeAutomatic { get; set; }
         public Point3d Location { get; set; }
@@ -866,8 +882,31 @@ namespace Autodesk.Civil.DatabaseServices
         public ObjectId ProfileId { get; set; }
     }
 
-    public class Site : DBObject
+    public class SampleLineVertex
     {
+        public Point3d Location { get; set; }
+    }
+
+    public class SectionPoint
+    {
+        public Point3d Location { get; set; }
+    }
+
+    public class SectionViewGraphOverride
+    {
+        public bool Draw { get; set; }
+        public bool UseOverrideStyle { get; set; }
+        public string OverrideStyleName { get; set; } = "";
+        public ObjectId OverrideStyleId { get; set; }
+        public ObjectId SectionId { get; set; }
+        public string SectionName { get; set; } = "";
+        public List<ObjectId> SectionLabelGroupIds { get; set; } = new();
+        public ObjectIdCollection GetSectionLabelGroupIds() => new(SectionLabelGroupIds);
+    }
+
+    public class Site : Entity
+    {
+        public ObjectIdCollection GetAlignmentIds() => CivilDb.Ids<Alignment>(Database, p => p.SiteId == ObjectId);
         public ObjectIdCollection GetFeatureLineIds() => CivilDb.Ids<FeatureLine>(Database, p => p.SiteId == ObjectId);
         public ObjectIdCollection GetParcelIds() => CivilDb.Ids<Parcel>(Database, p => p.SiteId == ObjectId);
     }
@@ -993,7 +1032,7 @@ namespace Autodesk.Civil.DatabaseServices
         public string DisplayName { get; set; }
         public string LogicalName { get; set; }
         public string SubassemblyName { get; set; }
-        public List<ObjectId> TargetIds { get; set; } = new();
+        public ObjectIdCollection TargetIds { get; set; } = new();
         public string TargetToOption { get; set; } = "";
         public string TargetType { get; set; } = "";
         public bool UseSameSideTarget { get; set; }
@@ -1054,7 +1093,7 @@ namespace Autodesk.Civil.DatabaseServices
     public class SurfaceOperationAddGridPoint : SurfaceOperation
     {
         public double Elevation { get; set; }
-        public double Location { get; set; }
+        public GridLocation Location { get; set; }
     }
 
     public class SurfaceOperationAddImxFile : SurfaceOperation
@@ -1069,8 +1108,8 @@ namespace Autodesk.Civil.DatabaseServices
 
     public class SurfaceOperationAddLine : SurfaceOperation
     {
-        public double EndLocation { get; set; }
-        public double StartLocation { get; set; }
+        public Point2d EndLocation { get; set; }
+        public Point2d StartLocation { get; set; }
     }
 
     public class SurfaceOperationAddPointFile : SurfaceOperation
@@ -1110,7 +1149,7 @@ namespace Autodesk.Civil.DatabaseServices
 
     public class SurfaceOperationAddTinVertex : SurfaceOperation
     {
-        public double Location { get; set; }
+        public Point3d Location { get; set; }
     }
 
     public class SurfaceOperationAddXmlFile : SurfaceOperation
@@ -1132,12 +1171,12 @@ namespace Autodesk.Civil.DatabaseServices
 
     public class SurfaceOperationDeleteGridPoint : SurfaceOperation
     {
-        public double Location { get; set; }
+        public GridLocation Location { get; set; }
     }
 
     public class SurfaceOperationDeleteLine : SurfaceOperation
     {
-        public double MidLocation { get; set; }
+        public Point2d MidLocation { get; set; }
     }
 
     public class SurfaceOperationDeleteMultipleGridPoints : SurfaceOperation
@@ -1157,7 +1196,7 @@ namespace Autodesk.Civil.DatabaseServices
 
     public class SurfaceOperationDeleteTinVertex : SurfaceOperation
     {
-        public double Location { get; set; }
+        public Point2d Location { get; set; }
     }
 
     public class SurfaceOperationMinimizeFlatAreas : SurfaceOperation
@@ -1169,7 +1208,7 @@ namespace Autodesk.Civil.DatabaseServices
 
     public class SurfaceOperationModifyGridPointElevation : SurfaceOperation
     {
-        public double Location { get; set; }
+        public GridLocation Location { get; set; }
         public double NewElevation { get; set; }
     }
 
@@ -1189,14 +1228,14 @@ namespace Autodesk.Civil.DatabaseServices
 
     public class SurfaceOperationModifyTinVertexElevation : SurfaceOperation
     {
-        public double Location { get; set; }
+        public Point2d Location { get; set; }
         public double NewElevation { get; set; }
     }
 
     public class SurfaceOperationMoveTinVertex : SurfaceOperation
     {
-        public double NewLocation { get; set; }
-        public double OriginalLocation { get; set; }
+        public Point2d NewLocation { get; set; }
+        public Point2d OriginalLocation { get; set; }
     }
 
     public class SurfaceOperationPasteSurface : SurfaceOperation
@@ -1223,7 +1262,7 @@ namespace Autodesk.Civil.DatabaseServices
 
     public class SurfaceOperationSwapEdge : SurfaceOperation
     {
-        public double MidLocation { get; set; }
+        public Point2d MidLocation { get; set; }
     }
 
     public class SurfaceOperationTransformBy : SurfaceOperation
@@ -1282,6 +1321,14 @@ namespace Autodesk.Civil.DatabaseServices
 
     public class TurnoutCatalog : Entity
     {
+    }
+
+    public class TurnoutCatalogManager
+    {
+        private readonly Database _db;
+        private TurnoutCatalogManager(Database db) => _db = db;
+        public static TurnoutCatalogManager GetTurnoutCatalogManager(Database db) => new(db);
+        public ObjectIdCollection GetAllCatalogIds() => CivilDb.Ids<TurnoutCatalog>(_db);
     }
 
     public class AlignmentLabelGroup : LabelGroup

@@ -17,12 +17,6 @@ namespace Autodesk.Civil.Internal
 
     public enum DrainageDesignUnitType { DrainageDesign_Unit_SideInfiltrationRate = 1, DrainageDesign_Unit_BottomInfiltrationRate = 2 }
 
-    /// <summary>A wrapped style property value.</summary>
-    public interface IProperty
-    {
-        object? Value { get; }
-    }
-
     public static class UnitValueFormatter
     {
         private static readonly Dictionary<string, string> Suffix = new()

@@ -53,6 +53,12 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         public string Contents { get; set; } = "";
     }
 
+    /// <summary>A wrapped style property value.</summary>
+    public interface IProperty
+    {
+        object? Value { get; }
+    }
+
     public sealed class Property<T> : IProperty
     {
         private readonly Func<T> _get;

@@ -17,7 +17,7 @@ namespace Autodesk.Civil.DatabaseServices
         public bool AppliedAtProfileHighLowPoints { get; set; }
         public bool AppliedAtSuperelevationCriticalPoints { get; set; }
         public bool AppliedAdjacentToOffsetTargetStartEnd { get; set; }
-        public bool AdditionalAppliedAssemblies { get; set; }
+        public List<double> AdditionalAppliedAssemblies { get; set; } = new();
         public double FrequencyAlongTangents { get; set; } = 25;
         public double FrequencyAlongCurves { get; set; } = 25;
         public double FrequencyAlongSpirals { get; set; } = 25;
@@ -43,8 +43,13 @@ namespace Autodesk.Civil.DatabaseServices
 
     public class BandItem
     {
-        public string Name { get; set; } = "";
-        public ObjectId StyleId { get; set; }
+        public string BandType { get; set; } = "";
+        public ObjectId BandStyleId { get; set; }
+        public bool ShowLabels { get; set; }
+        public double Gap { get; set; }
+        public ObjectId Section1Id { get; set; }
+        public ObjectId Section2Id { get; set; }
+        public ObjectId SampleLineId { get; set; }
     }
 
     public class BandSet

@@ -102,6 +102,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public Extents3d? Bounds => ExtentPoints.Any() ? GeometricExtents : null;
+
+        /// <summary>Breaks the entity into simpler entities: the stand-in keeps no simpler pieces, so it adds none.</summary>
+        public virtual void Explode(DBObjectCollection entitySet) { }
     }
 
     public abstract class Curve : Entity
