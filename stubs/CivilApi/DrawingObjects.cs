@@ -1,14 +1,15 @@
-// Stand-in for GENERATED
+// Stand-in for the civil add-on's drawing objects that the other files here do not hold
+// (Autodesk.Civil.DatabaseServices): corridors, baselines, assemblies and subassemblies, profiles and
+// profile views, sample lines, sections and section views, gravity, pressure and drainage networks
+// (catchments, ponds, channels), parcels and sites, cogo points and point groups, feature lines,
+// bridges, intersections, rail turnouts, labels, and the recorded surface edit operations. Stored
+// data are public settable properties; id getters read the drawing's objects; derived values are
+// computed from stored data.
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.Civil.DatabaseServices
 {
-    public class AlignmentStyle
-    {
-        public string Name { get; set; }
-    }
-
     public class AppliedAssembly
     {
         public ObjectId AssemblyId { get; set; }
@@ -27,11 +28,6 @@ namespace Autodesk.Civil.DatabaseServices
     {
         public List<ObjectId> SubassemblyIds { get; set; } = new();
         public ObjectIdCollection GetSubassemblyIds() => new(SubassemblyIds);
-        public string Name { get; set; }
-    }
-
-    public class AssemblyStyle
-    {
         public string Name { get; set; }
     }
 
@@ -277,11 +273,6 @@ namespace Autodesk.Civil.DatabaseServices
         public ObjectId StyleId { get; set; }
     }
 
-    public class CorridorStyle
-    {
-        public string Name { get; set; }
-    }
-
     public class CorridorSurface
     {
         public List<object> Boundaries { get; set; } = new();
@@ -445,17 +436,12 @@ namespace Autodesk.Civil.DatabaseServices
     {
         public double Area { get; set; }
         public ObjectId SiteId { get; set; }
-        public string TaxId { get; set; } = "";
+        public int TaxId { get; set; }
         public string Address { get; set; } = "";
         public Point3d AreaLocation { get; set; }
         public Point3d EndPoint { get; set; }
         public int Number { get; set; }
         public Point3d StartPoint { get; set; }
-    }
-
-    public class ParcelStyle
-    {
-        public string Name { get; set; }
     }
 
     public class Part : Entity
@@ -523,11 +509,6 @@ namespace Autodesk.Civil.DatabaseServices
         public double StartStation { get; set; }
         public ObjectId StartStructureId { get; set; }
         public string SubEntityType { get; set; } = "Straight";
-    }
-
-    public class PipeStyle
-    {
-        public string Name { get; set; }
     }
 
     public class PointGroup : DBObject
@@ -761,11 +742,6 @@ namespace Autodesk.Civil.DatabaseServices
         public double Radius { get; set; }
     }
 
-    public class ProfileStyle
-    {
-        public string Name { get; set; }
-    }
-
     public class ProfileTangent : ProfileEntity
     {
         public double Grade { get; set; }
@@ -987,18 +963,6 @@ namespace Autodesk.Civil.DatabaseServices
         public ObjectId get_ConnectedPipe(int index) => ConnectedPipes[index];
     }
 
-    public class StructureStyle
-    {
-        public string Name { get; set; }
-    }
-
-    public class StylesRootPressurePipesExtension
-    {
-        public double GetPressureAppurtenanceStyles { get; set; }
-        public double GetPressureFittingStyles { get; set; }
-        public double GetPressurePipeStyles { get; set; }
-    }
-
     public class Subassembly : Entity
     {
         public ObjectId AssemblyId { get; set; }
@@ -1041,7 +1005,7 @@ namespace Autodesk.Civil.DatabaseServices
     public class SurfaceOperationAddBoundary : SurfaceOperation
     {
         public string BoundaryType { get; set; } = "";
-        public double Count { get; set; }
+        public int Count { get; set; }
         public bool IsTrimmed { get; set; }
         public double MidOrdinateDistance { get; set; }
         public string Name { get; set; }
@@ -1050,7 +1014,7 @@ namespace Autodesk.Civil.DatabaseServices
     public class SurfaceOperationAddBreakline : SurfaceOperation
     {
         public string BreaklineType { get; set; } = "";
-        public double Count { get; set; }
+        public int Count { get; set; }
         public string Description { get; set; }
         public double MaximumDistance { get; set; }
         public double MidOrdinateDistance { get; set; }
@@ -1069,24 +1033,24 @@ namespace Autodesk.Civil.DatabaseServices
         public string Description { get; set; }
         public double MaximumDistance { get; set; }
         public double MidOrdinateDistance { get; set; }
-        public double Summary { get; set; }
+        public string Summary { get; set; } = "";
         public double WeedingAngle { get; set; }
         public double WeedingDistance { get; set; }
     }
 
     public class SurfaceOperationAddDEMFile : SurfaceOperation
     {
-        public double CoordinateSystemCode { get; set; }
+        public string CoordinateSystemCode { get; set; } = "";
         public double CustomeNullElevation { get; set; }
         public string DEMFileName { get; set; } = "";
-        public double FileSize { get; set; }
+        public long FileSize { get; set; }
         public bool UseCustomNullElevation { get; set; }
     }
 
     public class SurfaceOperationAddDrawingObject : SurfaceOperation
     {
         public string Description { get; set; }
-        public double MaintainEdge { get; set; }
+        public bool MaintainEdge { get; set; }
         public string ObjectType { get; set; } = "";
     }
 
@@ -1098,11 +1062,11 @@ namespace Autodesk.Civil.DatabaseServices
 
     public class SurfaceOperationAddImxFile : SurfaceOperation
     {
-        public double DoCoordinateConversion { get; set; }
-        public double FileSize { get; set; }
-        public double GitHash { get; set; }
+        public bool DoCoordinateConversion { get; set; }
+        public long FileSize { get; set; }
+        public string GitHash { get; set; } = "";
         public string ImxFileName { get; set; } = "";
-        public double Query { get; set; }
+        public string Query { get; set; } = "";
         public string SurfaceName { get; set; } = "";
     }
 
@@ -1116,8 +1080,8 @@ namespace Autodesk.Civil.DatabaseServices
     {
         public PointFileFormat? FileFormat { get; set; }
         public string PointFileName { get; set; } = "";
-        public double ShouldExpandCoordinateData { get; set; }
-        public double ShouldTransformPointCoordinates { get; set; }
+        public bool ShouldExpandCoordinateData { get; set; }
+        public bool ShouldTransformPointCoordinates { get; set; }
         public bool UseAdjustedElevation { get; set; }
     }
 
@@ -1129,16 +1093,16 @@ namespace Autodesk.Civil.DatabaseServices
     public class SurfaceOperationAddSurveyQuery : SurfaceOperation
     {
         public string Description { get; set; }
-        public double ProjectGuid { get; set; }
+        public string ProjectGuid { get; set; } = "";
         public string ProjectName { get; set; } = "";
-        public double QueryGuid { get; set; }
+        public string QueryGuid { get; set; } = "";
         public string QueryName { get; set; } = "";
         public string SurveyQueryType { get; set; } = "";
     }
 
     public class SurfaceOperationAddTinFile : SurfaceOperation
     {
-        public double FileSize { get; set; }
+        public long FileSize { get; set; }
         public string TinFileName { get; set; } = "";
     }
 
@@ -1201,8 +1165,8 @@ namespace Autodesk.Civil.DatabaseServices
 
     public class SurfaceOperationMinimizeFlatAreas : SurfaceOperation
     {
-        public double CountOfAddedPoints { get; set; }
-        public double CountOfRemovedPoints { get; set; }
+        public int CountOfAddedPoints { get; set; }
+        public int CountOfRemovedPoints { get; set; }
         public MinimizeFlatAreaOptions MinimizeFlatAreaOptions { get; set; } = new();
     }
 
@@ -1250,7 +1214,7 @@ namespace Autodesk.Civil.DatabaseServices
 
     public class SurfaceOperationSimplify : SurfaceOperation
     {
-        public double CountOfRemovedPoints { get; set; }
+        public int CountOfRemovedPoints { get; set; }
         public SimplifyOptions? SimplifyOptions { get; set; }
     }
 
@@ -1267,13 +1231,8 @@ namespace Autodesk.Civil.DatabaseServices
 
     public class SurfaceOperationTransformBy : SurfaceOperation
     {
-        public double TransformMatrix { get; set; }
+        public Matrix3d TransformMatrix { get; set; }
         public string TransformType { get; set; } = "";
-    }
-
-    public class SurfaceStyle
-    {
-        public string Name { get; set; }
     }
 
     public class SurveyFigure : Entity
@@ -1288,7 +1247,7 @@ namespace Autodesk.Civil.DatabaseServices
         public static ObjectIdCollection GetAllTurnoutIds(Database db) => CivilDb.Ids<Turnout>(db);
         public ObjectId MainAlignmentId { get; set; }
         public ObjectId MainProfileId { get; set; }
-        public double TurnoutDirection { get; set; }
+        public string TurnoutDirection { get; set; } = "";
         public string TurnoutModelName { get; set; }
         public string TurnoutOwnSide { get; set; } = "";
         public string TurnoutSide { get; set; } = "";
