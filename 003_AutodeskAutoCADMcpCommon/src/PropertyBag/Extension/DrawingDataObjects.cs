@@ -73,7 +73,6 @@ public class DrawingUnitsData
     public Civil3DAmbientUnits? AmbientSettings { get; set; }
 }
 
-/// <summary>One named property of an object, as the extractors hand it out.</summary>
 public class LinetypeData
 {
     public string? Name { get; set; }
@@ -85,4 +84,5 @@ public class LinetypeData
     public string? DrawingLengthUnit { get; set; }
 }
 
+/// <summary>One named property of an object, as the extractors hand it out.</summary>
 public sealed record PropertyBagEntry(string Name, string PropertyType, object? GetValue, bool IsSimpleValueDisplay = false);
