@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Extension;
+using Autodesk.AutoCAD.Mcp.Common.PropertyBag.Schema;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 
@@ -246,6 +247,6 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                 .AddField<Parcel>("address", "string", obj => obj.Address, "Address of the parcel (returns empty string if not set)")
                 .Build(),
             "civil3d_parcel",
-            GetParcelEntities);
+            GetParcels);
     }
 }
