@@ -73,17 +73,6 @@ public class DrawingUnitsData
     public Civil3DAmbientUnits? AmbientSettings { get; set; }
 }
 
-public class LinetypeData
-{
-    public string? Name { get; set; }
-    public string? Description { get; set; }
-    public double PatternLength { get; set; }
-    public int PatternSegments { get; set; }
-    public double Scaling { get; set; }
-    public double? ScaleInDrawingLength { get; set; }
-    public string? DrawingLengthUnit { get; set; }
-}
-
 /// <summary>One named property of an object, as the extractors hand it out.</summary>
 public sealed record PropertyBagEntry(string Name, string PropertyType, object? GetValue, bool IsSimpleValueDisplay = false);
 
