@@ -158,11 +158,36 @@ namespace Autodesk.AutoCAD.DatabaseServices
             };
         }
 
-        private static Type FindType(string name) =>
+        private static Type FindType(string name) => FindType(name, typeof(DBObject));
+
+        private static Type FindType(string name, Type baseType) =>
             AppDomain.CurrentDomain.GetAssemblies()
                 .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.OfType<Type>().ToArray(); } })
-                .FirstOrDefault(t => t.Name == name && typeof(DBObject).IsAssignableFrom(t) && !t.IsAbstract)
+                .FirstOrDefault(t => t.Name == name && baseType.IsAssignableFrom(t) && !t.IsAbstract)
             ?? throw new InvalidDataException($"Unknown object type {name}");
+
+        /// <summary>A value held inside an object (not an object of the database): its class and its settable properties.</summary>
+        private static bool IsNested(Type t) =>
+            t.IsClass && t != typeof(string) && !typeof(DBObject).IsAssignableFrom(t) && !typeof(System.Collections.IEnumerable).IsAssignableFrom(t)
+            && t.Namespace?.StartsWith("Autodesk.", StringComparison.Ordinal) == true;
+
+        private static JsonObject NestedToJson(object v)
+        {
+            var o = new JsonObject { ["$type"] = v.GetType().Name };
+            foreach (var p in v.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0 && p.GetSetMethod() != null && p.GetGetMethod() != null))
+                o[p.Name] = ToJson(p.GetValue(v));
+            return o;
+        }
+
+        private static object NestedFromJson(JsonObject o, Type type, Database db)
+        {
+            if (o["$type"] is { } t) type = FindType(t.GetValue<string>(), type);
+            var v = Activator.CreateInstance(type, nonPublic: true)!;
+            foreach (var (name, value) in o)
+                if (name != "$type")
+                    (type.GetProperty(name) ?? throw new InvalidDataException($"{type.Name} has no property {name}")).SetValue(v, FromJson(value, type.GetProperty(name)!.PropertyType, db));
+            return v;
+        }
 
         private static JsonNode? ToJson(object? v) => v switch
         {
@@ -176,6 +201,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Enum e => JsonValue.Create(e.ToString()),
             Dictionary<string, ObjectId> d => new JsonObject(d.Select(e => KeyValuePair.Create(e.Key, ToJson(e.Value)))),
             System.Collections.IEnumerable list and not string => new JsonArray(list.Cast<object?>().Select(ToJson).ToArray()),
+            _ when IsNested(v.GetType()) => NestedToJson(v),
             _ => JsonSerializer.SerializeToNode(v),
         };
 
@@ -217,6 +243,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 for (int i = 0; i < items.Length; i++) arr.SetValue(items[i], i);
                 return arr;
             }
+            if (n is JsonObject nested && (IsNested(type) || type == typeof(object)))
+                return NestedFromJson(nested, type, db);
+            if (type == typeof(object))
+                return n.GetValueKind() switch { JsonValueKind.Number => n.GetValue<double>(), JsonValueKind.True or JsonValueKind.False => n.GetValue<bool>(), _ => n.ToString() };
             return n.Deserialize(type);
         }
 
