@@ -1,7 +1,9 @@
 // Stand-in for the civil add-on's styles (Autodesk.Civil.DatabaseServices.Styles): styles are
 // objects stored in the drawing (a style's Kind names the collection it belongs to, e.g.
 // "AlignmentStyles", and a label style's Category its place under the label styles, e.g.
-// "AlignmentLabelStyles.CurveLabelStyles"); the collections are read from the drawing.
+// "AlignmentLabelStyles.CurveLabelStyles"); the collections are read from the drawing. A style's
+// display styles (one per component of its display enum, by view) and embedded styles (e.g. a
+// surface style's ContourStyle) are values stored inside it.
 using System.Collections;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil.Internal;
@@ -29,7 +31,11 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         }
     }
 
-    public class AlignmentStyle : StyleBase { }
+    public class AlignmentStyle : StyleBase
+    {
+        public bool EnableRadiusSnap { get; set; }
+        public double RadiusSnapValue { get; set; }
+    }
 
     public class AssemblyStyle : StyleBase { }
 
@@ -43,7 +49,45 @@ namespace Autodesk.Civil.DatabaseServices.Styles
 
     public class StructureStyle : StyleBase { }
 
-    public class SurfaceStyle : StyleBase { }
+    public enum SurfaceDisplayStyleType { Points, Triangles, Boundary, MajorContour, MinorContour, UserContours, Directions, Elevations, Slopes, SlopeArrows, Watersheds }
+
+    /// <summary>How one component of a style is drawn in one view.</summary>
+    public class DisplayStyle
+    {
+        public bool Visible { get; set; } = true;
+        public string Layer { get; set; } = "0";
+        public Autodesk.AutoCAD.Colors.Color Color { get; set; } = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByLayer, 256);
+        public string Linetype { get; set; } = "ByLayer";
+        public LineWeight Lineweight { get; set; } = LineWeight.ByLayer;
+        public double LinetypeScale { get; set; } = 1;
+        public string PlotStyle { get; set; } = "ByLayer";
+
+        /// <summary>The display style of a component: its place in the list is the component's value; components not yet stored get the defaults.</summary>
+        internal static DisplayStyle Of(List<DisplayStyle> view, Enum component)
+        {
+            int i = Convert.ToInt32(component);
+            while (view.Count <= i) view.Add(new DisplayStyle());
+            return view[i];
+        }
+    }
+
+    /// <summary>The contour settings embedded in a surface style.</summary>
+    public class ContourStyle
+    {
+        public double BaseElevation { get; set; }
+        public double MajorInterval { get; set; } = 5;
+        public double MinorInterval { get; set; } = 1;
+        public bool SmoothContours { get; set; }
+    }
+
+    public class SurfaceStyle : StyleBase
+    {
+        public ContourStyle ContourStyle { get; set; } = new();
+        [Persist] internal List<DisplayStyle> PlanDisplayStyles { get; set; } = new();
+        [Persist] internal List<DisplayStyle> ModelDisplayStyles { get; set; } = new();
+        public DisplayStyle GetDisplayStylePlan(SurfaceDisplayStyleType component) => DisplayStyle.Of(PlanDisplayStyles, component);
+        public DisplayStyle GetDisplayStyleModel(SurfaceDisplayStyleType component) => DisplayStyle.Of(ModelDisplayStyles, component);
+    }
 
     public class LabelStyleComponent : CivilDBObject
     {

@@ -52,6 +52,10 @@ public sealed class Host : IHostConsole
         CoreApplication.DocumentManager.Host = this;
         Run(() =>
         {
+            // The civil product carries the civil add-on's managed API from its start, so the civil
+            // objects of the drawings it opens are known.
+            if (product == "C3D")
+                Assembly.Load("CivilApi");
             if (drawings.Count == 0)
                 CoreApplication.DocumentManager.Add("Drawing1.dwg");
             foreach (var drawing in drawings)

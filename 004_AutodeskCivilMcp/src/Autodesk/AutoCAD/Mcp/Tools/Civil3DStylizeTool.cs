@@ -1604,7 +1604,7 @@ public class Civil3DStylizeTool
         {
             data["name"] = civilStyle.Name;
             // Only include safe properties on StyleBase - skip potentially unmanaged ones like IsModified
-            data["created_by"] = GetSafePropertyValue(civilStyle, "CreateBy") ?? "";
+            data["created_by"] = GetSafePropertyValue(civilStyle, "CreatedBy") ?? "";
             data["modified_by"] = GetSafePropertyValue(civilStyle, "ModifiedBy") ?? "";
             data["date_created"] = GetSafePropertyValue(civilStyle, "DateCreated") ?? "";
             data["date_modified"] = GetSafePropertyValue(civilStyle, "DateModified") ?? "";
