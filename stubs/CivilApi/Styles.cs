@@ -97,6 +97,28 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         public string Contents { get; set; } = "";
     }
 
+    /// <summary>A component's general settings, as its property groups show them.</summary>
+    public sealed class LabelStyleComponentGeneral
+    {
+        private readonly LabelStyleComponent _c;
+        internal LabelStyleComponentGeneral(LabelStyleComponent c) { _c = c; }
+        public Property<string> Name => new(() => _c.Name);
+        public Property<bool> Visible => new(() => _c.Visible);
+    }
+
+    public sealed class LabelStyleTextComponentText
+    {
+        private readonly LabelStyleComponent _c;
+        internal LabelStyleTextComponentText(LabelStyleComponent c) { _c = c; }
+        public Property<string> Contents => new(() => _c.Contents);
+    }
+
+    public class LabelStyleTextComponent : LabelStyleComponent
+    {
+        public LabelStyleComponentGeneral General => new(this);
+        public LabelStyleTextComponentText Text => new(this);
+    }
+
     /// <summary>A wrapped style property value.</summary>
     public interface IProperty
     {

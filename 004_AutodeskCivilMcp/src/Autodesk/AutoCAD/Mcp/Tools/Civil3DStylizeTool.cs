@@ -336,7 +336,7 @@ public class Civil3DStylizeTool
                 // the same call are kept, and the failures are reported in the results only.
                 trans.Commit();
 
-                return JsonSerializer.Serialize(results, new JsonSerializerOptions { WriteIndented = true });
+                return results as string ?? JsonSerializer.Serialize(results, new JsonSerializerOptions { WriteIndented = true });
             }
             catch (Exception)
             {
@@ -1559,8 +1559,8 @@ public class Civil3DStylizeTool
     }
 
     /// <summary>
-    /// Looks the style up through the collection's string indexer; any failure, including "not
-    /// found", gives ObjectId.Null.
+    /// Looks the style up through the collection's string indexer, or by name in a plain id
+    /// collection; any failure, including "not found", gives ObjectId.Null.
     /// </summary>
     private static ObjectId GetStyleIdFromCollection(object collection, string styleName)
     {
@@ -1580,6 +1580,13 @@ public class Civil3DStylizeTool
             {
                 // Style not found in the collection
             }
+        }
+        // The label styles come as a plain id collection without that indexer: their names are read.
+        else if (collection is System.Collections.IEnumerable ids)
+        {
+            foreach (ObjectId id in ids)
+                if (id.GetObject(OpenMode.ForRead) is C3DStyles.StyleBase style && style.Name.Equals(styleName, StringComparison.OrdinalIgnoreCase))
+                    return id;
         }
 
         return ObjectId.Null;
