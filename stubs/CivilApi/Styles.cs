@@ -61,6 +61,7 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         public LineWeight Lineweight { get; set; } = LineWeight.ByLayer;
         public double LinetypeScale { get; set; } = 1;
         public string PlotStyle { get; set; } = "ByLayer";
+        internal object MemberwiseCopy() => MemberwiseClone();
 
         /// <summary>The display style of a component: its place in the list is the component's value; components not yet stored get the defaults.</summary>
         internal static DisplayStyle Of(List<DisplayStyle> view, Enum component)
@@ -78,6 +79,7 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         public double MajorInterval { get; set; } = 5;
         public double MinorInterval { get; set; } = 1;
         public bool SmoothContours { get; set; }
+        internal object MemberwiseCopy() => MemberwiseClone();
     }
 
     public class SurfaceStyle : StyleBase
@@ -87,6 +89,16 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         [Persist] internal List<DisplayStyle> ModelDisplayStyles { get; set; } = new();
         public DisplayStyle GetDisplayStylePlan(SurfaceDisplayStyleType component) => DisplayStyle.Of(PlanDisplayStyles, component);
         public DisplayStyle GetDisplayStyleModel(SurfaceDisplayStyleType component) => DisplayStyle.Of(ModelDisplayStyles, component);
+
+        /// <summary>A copy has its own contour and display styles.</summary>
+        public override AcDb.DBObject Clone()
+        {
+            var copy = (SurfaceStyle)base.Clone();
+            copy.ContourStyle = (ContourStyle)ContourStyle.MemberwiseCopy();
+            copy.PlanDisplayStyles = PlanDisplayStyles.Select(d => (DisplayStyle)d.MemberwiseCopy()).ToList();
+            copy.ModelDisplayStyles = ModelDisplayStyles.Select(d => (DisplayStyle)d.MemberwiseCopy()).ToList();
+            return copy;
+        }
     }
 
     public class LabelStyleComponent : CivilDBObject
