@@ -455,12 +455,13 @@ namespace Autodesk.Civil.DatabaseServices
         public PartType PartType { get; set; }
         public ObjectId RefAlignmentId { get; set; }
         public ObjectId RefSurfaceId { get; set; }
+        public PartDataRecord PartData { get; set; } = new();
     }
 
     public class PartDataRecord
     {
-        public Dictionary<string, object> Fields { get; set; } = new();
-        public PartDataField GetDataFieldBy(PartContextType contextType) => Fields.TryGetValue(contextType.ToString(), out var v) ? new PartDataField { Context = contextType, Value = v } : throw new ArgumentException($"No field {contextType}");
+        public List<PartDataField> DataFields { get; set; } = new();
+        public PartDataField GetDataFieldBy(PartContextType contextType) => DataFields.FirstOrDefault(f => f.Context == contextType) ?? throw new ArgumentException($"No field {contextType}");
     }
 
     public class Pipe : Part
@@ -500,8 +501,6 @@ namespace Autodesk.Civil.DatabaseServices
         public double MinimumCover { get; set; }
         public double OuterDiameterOrWidth { get; set; }
         public double Radius { get; set; }
-        public ObjectId RefAlignmentId { get; set; }
-        public ObjectId RefSurfaceId { get; set; }
         public double ReturnPeriod { get; set; }
         public double Slope => Length2D == 0 ? 0 : (EndPoint.Z - StartPoint.Z) / Length2D;
         public double StartOffset { get; set; }
@@ -577,6 +576,7 @@ namespace Autodesk.Civil.DatabaseServices
         public string PartType { get; set; } = "";
         public ObjectId ReferenceAlignmentId { get; set; }
         public ObjectId ReferenceSurfaceId { get; set; }
+        public PressureNetworkPartData PartData { get; set; } = new();
     }
 
     public class PressurePartConnection
@@ -606,7 +606,7 @@ namespace Autodesk.Civil.DatabaseServices
         public double Bulge { get; set; }
         public Point3d CenterPointLocation { get; set; }
         public double ChordLength { get; set; }
-        public Vector3d EndDir { get; set; }
+        public double EndDir { get; set; }
         public double EndElevation { get; set; }
         public double EndOffset { get; set; }
         public ObjectId EndPartId { get; set; }
@@ -625,7 +625,7 @@ namespace Autodesk.Civil.DatabaseServices
         public double NominalDiameter { get; set; }
         public double OuterDiameter { get; set; }
         public double Slope => Length2DCenterToCenter == 0 ? 0 : (EndPoint.Z - StartPoint.Z) / Length2DCenterToCenter;
-        public Vector3d StartDir { get; set; }
+        public double StartDir { get; set; }
         public double StartElevation { get; set; }
         public double StartOffset { get; set; }
         public ObjectId StartPartId { get; set; }
@@ -931,6 +931,7 @@ namespace Autodesk.Civil.DatabaseServices
 
     public class Structure : Part
     {
+        public Structure() { PartType = PartType.StructJunction; }
         public bool AutomaticRimSurfaceAdjustment { get; set; }
         public double CatchmentsArea { get; set; }
         public double CatchmentsRunoffCoefficient { get; set; }
@@ -947,11 +948,8 @@ namespace Autodesk.Civil.DatabaseServices
         public Point3d Location { get; set; }
         public string Material { get; set; } = "";
         public double Offset { get; set; }
-        public PartType PartType { get; set; } = PartType.StructJunction;
         public double PipeLowestBottomDepth { get; set; }
         public double PipeUpperTopDepth { get; set; }
-        public ObjectId RefAlignmentId { get; set; }
-        public ObjectId RefSurfaceId { get; set; }
         public double Rotation { get; set; }
         public Point3d StartPoint => Location;
         public double Station { get; set; }

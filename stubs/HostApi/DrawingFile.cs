@@ -230,10 +230,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (type.IsEnum) return Enum.Parse(type, n.GetValue<string>(), true);
             if (type == typeof(Dictionary<string, ObjectId>))
                 return n.AsObject().ToDictionary(e => e.Key, e => (ObjectId)FromJson(e.Value, typeof(ObjectId), db)!, StringComparer.OrdinalIgnoreCase);
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            // Lists, and collection classes derived from a list (their items may be of derived classes).
+            var listType = type;
+            while (listType != null && !(listType.IsGenericType && listType.GetGenericTypeDefinition() == typeof(List<>))) listType = listType.BaseType;
+            if (listType != null)
             {
                 var list = (System.Collections.IList)Activator.CreateInstance(type)!;
-                foreach (var item in n.AsArray()) list.Add(FromJson(item, type.GetGenericArguments()[0], db));
+                foreach (var item in n.AsArray()) list.Add(FromJson(item, listType.GetGenericArguments()[0], db));
                 return list;
             }
             if (type.IsArray && type.GetElementType() is { } et && et != typeof(double))

@@ -52,6 +52,9 @@ public sealed class Host : IHostConsole
         CoreApplication.DocumentManager.Host = this;
         Run(() =>
         {
+            // The civil product starts with the civil add-on loaded, so its objects read from drawings.
+            if (product == "C3D")
+                Assembly.Load("CivilApi");
             if (drawings.Count == 0)
                 CoreApplication.DocumentManager.Add("Drawing1.dwg");
             foreach (var drawing in drawings)

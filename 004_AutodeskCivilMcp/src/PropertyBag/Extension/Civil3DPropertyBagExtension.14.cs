@@ -74,9 +74,8 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
             });
 
         // The pipe schema inherits every civil3d_part field and adds geometry, elevations, cover,
-        // hydraulics and alignment data. Its partData level resolver returns the object unchanged,
-        // so each catalog field receives whatever that resolver passes and reads it through "as
-        // PartDataRecord". Anything that is not a PartDataRecord arrives as null.
+        // hydraulics and alignment data. Its partData level resolver returns the pipe's
+        // PartDataRecord, which each catalog field reads through "as PartDataRecord".
         JsonSchemaBuilder.Create<Pipe>()
             .WithDescription("Civil3D pipe entity within a pipe network")
             .WithCategory("Civil3D_Entities")
@@ -155,7 +154,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
             .AddField<Pipe>("holdOnResizeType", "string", obj => obj.HoldOnResizeType, "Pipe behavior when automatically resized (Invert, Crown, Centerline)")
             .AddLevel<object>("partData", level => level
                 .WithDescription("Complete catalog data properties for this pipe. The part type, size name, description, and family (see entity-level properties above) determine which catalog properties are available and populated in this level.")
-                .WithCustomResolver(obj => obj)
+                .WithCustomResolver(obj => ((Pipe)obj).PartData)
                 .AddField<object>("material", "string", obj => ExtractPartDataStringValueFromPartData(obj as PartDataRecord, PartContextType.MATERIAL))
                 .AddField<object>("wallThickness", "number", obj => ExtractPartDataValueFromPartData(obj as PartDataRecord, PartContextType.WALL_THICKNESS))
                 .AddField<object>("floorThickness", "number", obj => ExtractPartDataValueFromPartData(obj as PartDataRecord, PartContextType.FLOOR_THICKNESS))
@@ -199,7 +198,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
             .AddField<Structure>("catchmentsRunoffCoefficient", "number", obj => obj.CatchmentsRunoffCoefficient)
             .AddLevel<object>("partData", level => level
                 .WithDescription("Complete catalog data properties for this structure. The part type, size name, description, and family (see entity-level properties above) determine which catalog properties are available and populated in this level.")
-                .WithCustomResolver(obj => obj)
+                .WithCustomResolver(obj => new { partType = ((Structure)obj).PartType.ToString(), partData = ((Structure)obj).PartData })
                 .WithConditionalFields("partType", "StructJunction",
                     "material", "wallThickness", "floorThickness", "connectionType", "boundingShape",
                     "height", "diameter", "length", "width",

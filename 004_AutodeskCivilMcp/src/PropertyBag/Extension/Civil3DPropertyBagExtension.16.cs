@@ -244,11 +244,10 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                     .AddField("bulge", "number", (PressurePipe obj) => obj.Bulge)
                     .AddLevel<object>("partData", level =>
                     {
-                        // This resolver passes the entity itself down as the level object. The
-                        // fields below cast it with "as", which yields null when the object is not
-                        // a PressureNetworkPartData, and that value is handed to the extractor.
+                        // This resolver passes the part's catalog data down as the level object.
+                        // The fields below cast it with "as" and hand it to the extractor.
                         level.WithDescription("Complete catalog data properties for this pressure pipe. The part type, description, and family (see entity-level properties above) determine which catalog properties are available and populated in this level.")
-                            .WithCustomResolver(obj => obj);
+                            .WithCustomResolver(obj => ((PressurePart)obj).PartData);
                         
                         // Register all possible catalog properties
                         // These are nullable and will be null if not present in the catalog data
@@ -308,12 +307,12 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                     .AddField<PressureFitting>("resultantVerticalAngle", "number", obj => obj.ResultantVerticalAngle)
                     .AddLevel<object>("partData", level =>
                     {
-                        // Same pattern as the pipe level: the entity is passed through and cast
+                        // Same pattern as the pipe level: the part data is passed through and cast
                         // per field. The first thirteen string fields repeat the pipe list with
                         // the same names and types, so edits to one list should be mirrored in the
                         // others.
                         level.WithDescription("Complete catalog data properties for this pressure fitting. The part type, description, and family (see entity-level properties above) determine which catalog properties are available and populated in this level.")
-                            .WithCustomResolver(obj => obj);
+                            .WithCustomResolver(obj => ((PressurePart)obj).PartData);
 
                         // Register all possible catalog properties
                         // These are nullable and will be null if not present in the catalog data
@@ -365,7 +364,7 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                         // Same pass-through and per-field cast as the pipe and fitting levels. The
                         // shared fields keep identical names across all three partData levels.
                         level.WithDescription("Complete catalog data properties for this pressure appurtenance. The part type, description, and family (see entity-level properties above) determine which catalog properties are available and populated in this level.")
-                            .WithCustomResolver(obj => obj);
+                            .WithCustomResolver(obj => ((PressurePart)obj).PartData);
 
                         // Register all possible catalog properties
                         // These are nullable and will be null if not present in the catalog data
