@@ -77,10 +77,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                 ObjectIdCollection sampleLineGroupIds = new ObjectIdCollection(Utils.GetAllIdsFromCollection<Alignment>(db, civilDoc.GetAlignmentIds(),
                     (Alignment alignment) => alignment.GetSampleLineGroupIds()).ToArray());
 
-                var objectIds = Utils.GetAllIdsFromCollection<SampleLineGroup>(db, sampleLineGroupIds,
-                (SampleLineGroup group) => group.GetSampleLineIds());
-
-                return GetEntitiesOfType<SampleLineGroup>(db, objectIds);
+                return GetEntitiesOfType<SampleLineGroup>(db, sampleLineGroupIds.Cast<ObjectId>());
             });
 
         // Register SampleLine specific schema
