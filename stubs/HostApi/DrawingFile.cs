@@ -16,7 +16,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             type.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .Where(p => p.GetIndexParameters().Length == 0 && p.GetSetMethod(true) != null
                     && (p.GetSetMethod() != null && p.GetGetMethod() != null || p.GetCustomAttribute<PersistAttribute>() != null)
-                    && p.Name is not ("Layer" or "Linetype" or "TextStyleName" or "ColorIndex" or "Comments" or "LayoutName" or "Diameter"));
+                    && p.Name is not ("Layer" or "Linetype" or "TextStyleName" or "StyleName" or "ColorIndex" or "Comments" or "LayoutName" or "Diameter"));
 
         /// <summary>The stored state of an object, as values that Restore puts back.</summary>
         internal static Dictionary<string, object?> Capture(DBObject obj) =>

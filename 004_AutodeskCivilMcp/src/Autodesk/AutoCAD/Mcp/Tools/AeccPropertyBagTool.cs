@@ -136,6 +136,6 @@ NOTE: Any schema information in results uses compact field format: [""fieldName"
                     error = ex.Message
                 });
             }
-        });
+        }, null, ToolExecutionType.Mutation);
     }
 }
