@@ -25,7 +25,9 @@ namespace Autodesk.Civil.DatabaseServices
         public bool UseDesignCheckSet { get; set; }
         public bool UseDesignSpeed { get; set; }
         public bool UseDesignCriteriaFile { get; set; }
-        public AlignmentEntityCollection Entities { get; set; } = new();
+        private AlignmentEntityCollection _entities = new();
+        /// <summary>The geometry in order; each entity starts at the station where the ones before it end.</summary>
+        public AlignmentEntityCollection Entities { get { double s = StartingStation; foreach (var e in _entities) { e.StartStation = s; s += e.Length; } return _entities; } set => _entities = value; }
         public List<DesignSpeed> DesignSpeeds { get; set; } = new();
         public List<StationEquation> StationEquations { get; set; } = new();
         public List<SuperelevationCurve> SuperelevationCurves { get; set; } = new();
@@ -55,7 +57,8 @@ namespace Autodesk.Civil.DatabaseServices
     {
         public virtual int SubEntityCount => 1;
         public virtual string EntityType => GetType().Name.Replace("Alignment", "");
-        public AlignmentSubEntity this[int index] => SubEntity(index);
+        internal double StartStation { get; set; }
+        public AlignmentSubEntity this[int index] { get { var sub = SubEntity(index); sub.StartStation = StartStation; sub.EndStation = StartStation + sub.Length; return sub; } }
         protected virtual AlignmentSubEntity SubEntity(int index) => throw new ArgumentOutOfRangeException(nameof(index));
         public virtual double Length => 0;
         internal virtual IEnumerable<Point2d> Points => [];
