@@ -333,6 +333,12 @@ namespace Autodesk.Civil.DatabaseServices
 
     public class Intersection : Entity
     {
+        public Point3d Location { get; set; }
+        public ObjectId MainRoadAlignmentId { get; set; }
+        public ObjectId CrossingRoadAlignmentId { get; set; }
+        public ObjectId CorridorId { get; set; }
+        public string GradeRuleType { get; set; } = "PrimaryRoadCrownMaintained";
+        public string RoadwayDrivingDirection { get; set; } = "RightSideOfTheRoad";
         public List<IntersectionRegion> IntersectionRegions { get; set; } = new();
         public List<IntersectionRoad> IntersectionRoads { get; set; } = new();
     }
