@@ -12,11 +12,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public static class DrawingFile
     {
-        private static IEnumerable<PropertyInfo> Stored(Type type) =>
-            type.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+        // Reflection is done once per class: every opening for write captures the stored state.
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<Type, PropertyInfo[]> _stored = new();
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<(string, Type), Type> _types = new();
+
+        private static PropertyInfo[] Stored(Type type) => _stored.GetOrAdd(type, t =>
+            t.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .Where(p => p.GetIndexParameters().Length == 0 && p.GetSetMethod(true) != null
                     && (p.GetSetMethod() != null && p.GetGetMethod() != null || p.GetCustomAttribute<PersistAttribute>() != null)
-                    && p.Name is not ("Layer" or "Linetype" or "TextStyleName" or "StyleName" or "ColorIndex" or "Comments" or "LayoutName" or "Diameter"));
+                    && p.Name is not ("Layer" or "Linetype" or "TextStyleName" or "StyleName" or "ColorIndex" or "Comments" or "LayoutName" or "Diameter"))
+                .ToArray());
 
         /// <summary>The stored state of an object, as values that Restore puts back.</summary>
         internal static Dictionary<string, object?> Capture(DBObject obj) =>
@@ -160,7 +165,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         private static Type FindType(string name) => FindType(name, typeof(DBObject));
 
+        /// <summary>Found once per name: a name not found yet is looked for again, as assemblies load later.</summary>
         private static Type FindType(string name, Type baseType) =>
+            _types.TryGetValue((name, baseType), out var found) ? found : _types[(name, baseType)] =
             AppDomain.CurrentDomain.GetAssemblies()
                 .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.OfType<Type>().ToArray(); } })
                 .FirstOrDefault(t => t.Name == name && baseType.IsAssignableFrom(t) && !t.IsAbstract)
