@@ -688,7 +688,8 @@ namespace Autodesk.Civil.DatabaseServices
         public bool UseDesignCriteriaFile { get; set; }
     }
 
-    public class ProfileCircular : ProfileEntity
+    /// <summary>What the profile's vertical curves have in common.</summary>
+    public abstract class ProfileCurve : ProfileEntity
     {
         public string CurveType { get; set; } = "";
         public double GradeChange { get; set; }
@@ -699,6 +700,10 @@ namespace Autodesk.Civil.DatabaseServices
         public double K { get; set; }
         public double PVIElevation { get; set; }
         public double PVIStation { get; set; }
+    }
+
+    public class ProfileCircular : ProfileCurve
+    {
         public double Radius { get; set; }
     }
 
@@ -719,32 +724,14 @@ namespace Autodesk.Civil.DatabaseServices
         public double StartStation { get; set; }
     }
 
-    public class ProfileParabolaAsymmetric : ProfileEntity
+    public class ProfileParabolaAsymmetric : ProfileCurve
     {
         public double AsymmetricLength1 { get; set; }
         public double AsymmetricLength2 { get; set; }
-        public string CurveType { get; set; } = "";
-        public double GradeChange { get; set; }
-        public double GradeIn { get; set; }
-        public double GradeOut { get; set; }
-        public double HighLowPointElevation { get; set; }
-        public double HighLowPointStation { get; set; }
-        public double K { get; set; }
-        public double PVIElevation { get; set; }
-        public double PVIStation { get; set; }
     }
 
-    public class ProfileParabolaSymmetric : ProfileEntity
+    public class ProfileParabolaSymmetric : ProfileCurve
     {
-        public string CurveType { get; set; } = "";
-        public double GradeChange { get; set; }
-        public double GradeIn { get; set; }
-        public double GradeOut { get; set; }
-        public double HighLowPointElevation { get; set; }
-        public double HighLowPointStation { get; set; }
-        public double K { get; set; }
-        public double PVIElevation { get; set; }
-        public double PVIStation { get; set; }
         public double Radius { get; set; }
     }
 
