@@ -28,6 +28,7 @@ public class CanvasToolTests
             + Canvas(6, """[{"operation":"zoomWindow","minPoint":[0,0,0],"maxPoint":[10,10,0]}]""") + "VIEWCTR\n\nVIEWSIZE\n\n"
             + Canvas(7, """[{"operation":"zoomScale","scaleFactor":2}]""") + "VIEWSIZE\n\n"
             + Canvas(8, """[{"operation":"zoomObjects","handles":["102"]}]""") + "VIEWCTR\n\n"
+            + Canvas(11, """[{"operation":"zoomObjects","handles":["101","102"]}]""") + "VIEWCTR\n\n"
             + Canvas(9, """[{"operation":"zoomScale"},{"operation":"zoomWindow","minPoint":[0,0],"maxPoint":[1,1]},{"operation":"spin"}]""")
             + Canvas(10, """[{"operation":"select","handleFilters":{"line":"layer.name = 'WALLS'"}},{"operation":"getSelection"}]"""),
             null, HostProcess.Drawing("canvas.json"));
@@ -43,6 +44,8 @@ public class CanvasToolTests
         Assert.Contains("Enter new value for VIEWSIZE <10>", output);
         Assert.Contains("Enter new value for VIEWSIZE <5>", output);
         Assert.Contains("Enter new value for VIEWCTR <(50,50,0)>", output);
+        // Several objects: the window spans (10,0)-(52,52), not the origin.
+        Assert.Contains("Enter new value for VIEWCTR <(31,26,0)>", output);
         string errors = Result(output, 9);
         Assert.Contains("scaleFactor is required for zoomScale.", errors);
         Assert.Contains("minPoint and maxPoint (3-element arrays) are required for zoomWindow.", errors);

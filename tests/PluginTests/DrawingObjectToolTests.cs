@@ -97,7 +97,7 @@ public class DrawingObjectToolTests
             ("checkAutoCADObjects", "{\"queries\":[{\"type\":\"layer\",\"fields\":[\"name\",\"color\"]}],\"templatePath\":\"" + Template + "\"}"),
             ("checkAutoCADObjects", "{\"queries\":[{\"type\":\"layer\",\"fields\":[\"name\"]}],\"templatePath\":\"/no/such/template.json\"}"));
 
-        Assert.Contains("[[\"GRID\",{\"aci\":8},\"missing_in_current\"],[\"DOORS\",{\"aci\":3},\"current\"],[\"DOORS\",{\"aci\":5},\"template\"]]", r[0]);
+        Assert.Contains("[[\"GRID\",{\"colorIndex\":8},\"missing_in_current\"],[\"DOORS\",{\"colorIndex\":3},\"current\"],[\"DOORS\",{\"colorIndex\":5},\"template\"]]", r[0]);
         Assert.Contains("\"missingCount\":1,\"nonStandardCount\":0,\"differentCount\":1", r[0]);
         Assert.Contains("Template file does not exist: /no/such/template.json", r[1]);
     }

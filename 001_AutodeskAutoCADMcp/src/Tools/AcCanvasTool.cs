@@ -1164,11 +1164,10 @@ public sealed class AcCanvasTool
             }
             else
             {
-                // The Extents3d starts default-constructed and every entity is added to it. The
-                // extents are never seeded from the first entity the way
-                // CalculateEntitiesExtentsWithViewportScale does it, so whether the origin is
-                // drawn into the window depends on that default.
+                // The first entity's extents seed the union, as in
+                // CalculateEntitiesExtentsWithViewportScale, so the origin is not drawn in.
                 Extents3d extents = new Extents3d();
+                bool hasValidEntities = false;
                 foreach (ObjectId objId in validObjectIds)
                 {
                     var entity = trans.GetObject(objId, OpenMode.ForRead) as Entity;
@@ -1178,7 +1177,11 @@ public sealed class AcCanvasTool
                         // the whole zoom into an "Error" result rather than skipping that one
                         // entity.
                         Extents3d entityExtents = entity.GeometricExtents;
-                        extents.AddExtents(entityExtents);
+                        if (hasValidEntities)
+                            extents.AddExtents(entityExtents);
+                        else
+                            extents = entityExtents;
+                        hasValidEntities = true;
                     }
                 }
                 ZoomWindow(doc, extents.MinPoint, extents.MaxPoint);

@@ -471,17 +471,17 @@ public partial class AutoCADPropertyBagExtension : IPropertyBagExtension
             // Handle different color types
             if (color.IsByAci)
                 // Extract index without #cb: prefix
-                return new { aci = color.ColorIndex };
+                return new { colorIndex = color.ColorIndex };
             else if (color.IsByColor)
                 // Extract numeric RGB without category prefix
                 return new { r = color.Red, g = color.Green, b = color.Blue };
             else if (color.IsByLayer)
-                return new { layer = true };
+                return new { byLayer = true };
             else if (color.IsByBlock)
-                return new { block = true };
+                return new { byBlock = true };
             else
                 // Default fallback
-                return new { aci = color.ColorIndex };
+                return new { colorIndex = color.ColorIndex };
         }
         else if (value is Transparency transparency)
         {
@@ -492,15 +492,15 @@ public partial class AutoCADPropertyBagExtension : IPropertyBagExtension
                 // Alpha 255 means fully opaque and maps to 0 percent, and alpha 0 maps to 100
                 // percent. For example, alpha 128 gives (127 / 255) * 100 = 49.8, which rounds to
                 // 50.
-                return new { percent = (int)Math.Round((255 - alphaValue) / 255.0 * 100) };
+                return new { percentage = (int)Math.Round((255 - alphaValue) / 255.0 * 100) };
             }
             else if (transparency.IsByLayer)
             {
-                return new { layer = true };
+                return new { byLayer = true };
             }
             else if (transparency.IsByBlock)
             {
-                return new { block = true };
+                return new { byBlock = true };
             }
             else
             {
