@@ -17,7 +17,7 @@ namespace Autodesk.Civil.DatabaseServices.Styles
 
     public class StyleBase : CivilDBObject
     {
-        public string Kind { get; set; } = "";
+        [Persist] internal string Kind { get; set; } = "";
         public string CreatedBy { get; set; } = "";
 
         /// <summary>Copies the style under a new name into the same collection.</summary>
@@ -166,8 +166,8 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         public bool Visible { get; set; } = true;
         public string Layer { get; set; } = "0";
         public LabelStyleProperties Properties => new(this);
-        /// <summary>The stand-in's label styles take every kind of component.</summary>
-        public bool IsSupportedComponent(LabelStyleComponentType componentType) => true;
+        /// <summary>A label style supports the kinds of component it holds in the drawing.</summary>
+        public bool IsSupportedComponent(LabelStyleComponentType componentType) => GetComponents(componentType).Count > 0;
         public ObjectIdCollection GetComponents(LabelStyleComponentType componentType) =>
             CivilDb.Ids<LabelStyleComponent>(Database, c => c.StyleId == ObjectId && c.ComponentType == componentType);
     }

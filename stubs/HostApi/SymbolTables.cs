@@ -34,7 +34,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public string Name { get; set; } = "";
         public bool IsDependent => Name.Contains('|');
-        public bool IsResolved => true;
+        public virtual bool IsResolved => true;
     }
 
     public sealed class BlockTable : SymbolTable { }
@@ -63,6 +63,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public AnnotativeStates Annotative { get; set; } = AnnotativeStates.False;
         public bool HasAttributeDefinitions => Entities.OfType<AttributeDefinition>().Any();
         public XrefStatus XrefStatus => IsFromExternalReference ? (File.Exists(PathName) ? XrefStatus.Resolved : XrefStatus.FileNotFound) : XrefStatus.NotAnXref;
+        public override bool IsResolved => XrefStatus is XrefStatus.NotAnXref or XrefStatus.Resolved;
 
         public ObjectId AppendEntity(Entity entity) => Database.AddNew(entity, ObjectId);
 
