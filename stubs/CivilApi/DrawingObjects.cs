@@ -397,6 +397,10 @@ namespace Autodesk.Civil.DatabaseServices
         public string Mask { get; set; }
         public string RotationType { get; set; } = "";
         public ObjectId ViewId { get; set; }
+        /// <summary>The text the label draws, as DBText and MText pieces.</summary>
+        [Persist] internal List<Autodesk.AutoCAD.DatabaseServices.Entity> TextPieces { get; set; } = new();
+        /// <summary>Hands back copies of the text pieces, which are in no database.</summary>
+        public override void Explode(DBObjectCollection entitySet) => entitySet.AddRange(TextPieces.Select(p => p.Clone()));
     }
 
     public class LabelGroup : LabelBase

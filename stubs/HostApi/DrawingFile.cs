@@ -173,15 +173,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 .FirstOrDefault(t => t.Name == name && baseType.IsAssignableFrom(t) && !t.IsAbstract)
             ?? throw new InvalidDataException($"Unknown object type {name}");
 
-        /// <summary>A value held inside an object (not an object of the database): its class and its settable properties.</summary>
+        /// <summary>A value held inside an object: its class and its settable properties (for an entity held so, e.g. a label's text piece, the ones the drawing file stores).</summary>
         private static bool IsNested(Type t) =>
-            t.IsClass && t != typeof(string) && !typeof(DBObject).IsAssignableFrom(t) && !typeof(System.Collections.IEnumerable).IsAssignableFrom(t)
+            t.IsClass && t != typeof(string) && !typeof(System.Collections.IEnumerable).IsAssignableFrom(t)
             && t.Namespace?.StartsWith("Autodesk.", StringComparison.Ordinal) == true;
 
         private static JsonObject NestedToJson(object v)
         {
             var o = new JsonObject { ["$type"] = v.GetType().Name };
-            foreach (var p in v.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0 && p.GetSetMethod() != null && p.GetGetMethod() != null))
+            foreach (var p in v is DBObject ? Stored(v.GetType()) : v.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0 && p.GetSetMethod() != null && p.GetGetMethod() != null))
                 o[p.Name] = ToJson(p.GetValue(v));
             return o;
         }

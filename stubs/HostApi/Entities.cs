@@ -103,7 +103,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Extents3d? Bounds => ExtentPoints.Any() ? GeometricExtents : null;
 
-        /// <summary>Breaks the entity into simpler entities: the stand-in keeps no simpler pieces, so it adds none.</summary>
+        /// <summary>Breaks the entity into simpler entities: an entity whose stand-in keeps no simpler pieces adds none.</summary>
         public virtual void Explode(DBObjectCollection entitySet) { }
     }
 
