@@ -57,7 +57,7 @@ public class CivilToolsTests
         string[] types = ["alignment:geometryentities,profiles", "profile:entities", "profileview:labels", "surface:operations",
             "pipenetwork:statistics", "pipe:partData", "structure:partData", "pressurepipenetwork:statistics", "pressurepipe:partData",
             "parcel", "site:parcels", "cogopoint", "pointgroup", "corridor:baselines,baselines.regions", "assembly:groups",
-            "samplelinegroup", "sampleline"];
+            "samplelinegroup", "sampleline", "singlelabel:textblocks", "grouplabel:textblocks"];
         var queries = types.Select(t => t.Split(':')).Select(t => "{\"type\":\"civil3d_" + t[0] + "\"" + (t.Length > 1
             ? ",\"levelQueries\":[" + string.Join(",", t[1].Split(',').Select(l => "{\"level\":\"" + l + "\"}")) + "]" : "") + "}");
         var counts = types.Select(t => "{\"type\":\"civil3d_" + t.Split(':')[0] + "\",\"aggregations\":[{\"type\":\"count\"}]}");
@@ -75,6 +75,12 @@ public class CivilToolsTests
         Assert.Contains("\"parcels\":[{\"id\":{\"name\":\"Lot 1\",\"handle\":\"150\"}", r[0]);
         Assert.Contains("\"regions\":[{\"name\":\"Region (1)\",\"regionGuid\":null,\"assembly\":{\"name\":\"Lane\",\"handle\":\"170\"}", r[0]);
         Assert.Contains("\"name\":\"SLG-1\",\"parentAlignment\":{\"name\":\"Main Road\",\"handle\":\"101\"},\"sampleLines\":[{\"name\":\"SL-1\",\"handle\":\"181\"}]", r[0]);
+        // Labels' text, read by exploding them: a single label merges its pieces, a group keeps each.
+        Assert.Contains("\"extractedText\":\"STA 0+50\"", r[0]);
+        Assert.Contains("\"textblocks\":[{\"labelText\":\"STA 0+50\",\"extentMin\":[\"164.04'\",\"6.56'\",\"0.00'\"],\"extentMax\":[\"195.54'\",\"13.12'\",\"0.00'\"]", r[0]);
+        Assert.Contains("\"extractedText\":\"BC EC 1+00\"", r[0]);
+        Assert.Contains("\"subEntityCount\":2,\"textBlockCount\":2", r[0]);
+        Assert.Contains("\"textblocks\":[{\"labelText\":\"BC\",\"extentMin\":[\"32.81'\",\"13.12'\",\"0.00'\"],\"extentMax\":[\"36.75'\",\"16.40'\",\"0.00'\"]", r[0]);
         Assert.DoesNotContain("error", r[0], StringComparison.OrdinalIgnoreCase);
 
         var rows = JsonNode.Parse(r[1])!["results"]!["__rows"]!.AsArray();
