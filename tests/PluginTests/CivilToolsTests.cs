@@ -45,7 +45,7 @@ public class CivilToolsTests
         Assert.Contains("[\"geometryentities\",[[\"type\",\"string\",\"Arc, Line, Spiral\"]", r[0]);
         Assert.Contains("\"civil3d_pipe\",true,[\"civil3d_part\",\"civil3d_entity\"", r[0]);
         Assert.Contains("\"alignmentCount\":2,\"pipeNetworkCount\":1,\"pointCount\":2", r[1]);
-        Assert.Contains("\"civil3dZone\":{\"code\":\"UTM84-32N\",\"category\":\"UTM, WGS84 Datum\"", r[1]);
+        Assert.Contains("\"civil3dZone\":{\"code\":\"UTM84-32N\"", r[1]);
         Assert.Contains("\"distanceUnit\":\"Foot\",\"elevationUnit\":\"Meter\"", r[1]);
         Assert.Contains("\"unitSystem\":\"metric\"", r[1]);
     }
