@@ -21,6 +21,12 @@ namespace Autodesk.Civil.DatabaseServices
         public void Rebuild() { IsOutOfDate = false; RevisionNumber++; }
         public GeneralSurfaceProperties GetGeneralProperties() => new(Points, RevisionNumber);
         internal override IEnumerable<Point3d> ExtentPoints => Points;
+        /// <summary>The surface's triangles (three points each), from which its terrain and volume properties are computed.</summary>
+        internal virtual IEnumerable<Point3d[]> Tris => [];
+        internal static double Area2d(Point3d[] t) => Math.Abs((t[1].X - t[0].X) * (t[2].Y - t[0].Y) - (t[2].X - t[0].X) * (t[1].Y - t[0].Y)) / 2;
+        internal static double Area3d(Point3d[] t) => (t[1] - t[0]).CrossProduct(t[2] - t[0]).Length / 2;
+        internal static double Slope(Point3d[] t) { var n = (t[1] - t[0]).CrossProduct(t[2] - t[0]); double h = Math.Sqrt(n.X * n.X + n.Y * n.Y); return n.Z == 0 ? double.PositiveInfinity : h / Math.Abs(n.Z); }
+        public TerrainSurfaceProperties GetTerrainProperties() { var t = Tris.ToList(); double a2 = t.Sum(Area2d); return new() { SurfaceArea2D = a2, SurfaceArea3D = t.Sum(Area3d), MinimumGradeOrSlope = t.Count == 0 ? 0 : t.Min(Slope), MaximumGradeOrSlope = t.Count == 0 ? 0 : t.Max(Slope), MeanGradeOrSlope = a2 == 0 ? 0 : t.Sum(x => Slope(x) * Area2d(x)) / a2 }; }
     }
 
     public class SurfaceOperationCollection : List<SurfaceOperation>
@@ -105,12 +111,8 @@ namespace Autodesk.Civil.DatabaseServices
     public class TinSurface : Surface, ITinSurface, ITerrainSurface
     {
         public List<int[]> Triangles { get; set; } = new();
-        private IEnumerable<Point3d[]> Tris => Triangles.Select(t => new[] { Points[t[0]], Points[t[1]], Points[t[2]] });
-        private static double Area2d(Point3d[] t) => Math.Abs((t[1].X - t[0].X) * (t[2].Y - t[0].Y) - (t[2].X - t[0].X) * (t[1].Y - t[0].Y)) / 2;
-        private static double Area3d(Point3d[] t) => (t[1] - t[0]).CrossProduct(t[2] - t[0]).Length / 2;
-        private static double Slope(Point3d[] t) { var n = (t[1] - t[0]).CrossProduct(t[2] - t[0]); double h = Math.Sqrt(n.X * n.X + n.Y * n.Y); return n.Z == 0 ? double.PositiveInfinity : h / Math.Abs(n.Z); }
+        internal override IEnumerable<Point3d[]> Tris => Triangles.Select(t => new[] { Points[t[0]], Points[t[1]], Points[t[2]] });
         public TinSurfaceProperties GetTinProperties() { var t = Tris.ToList(); var edges = t.SelectMany(x => new[] { x[0].DistanceTo(x[1]), x[1].DistanceTo(x[2]), x[2].DistanceTo(x[0]) }).ToList(); return new() { NumberOfTriangles = t.Count, MinimumTriangleArea = t.Count == 0 ? 0 : t.Min(Area2d), MaximumTriangleArea = t.Count == 0 ? 0 : t.Max(Area2d), MinimumTriangleLength = edges.Count == 0 ? 0 : edges.Min(), MaximumTriangleLength = edges.Count == 0 ? 0 : edges.Max() }; }
-        public TerrainSurfaceProperties GetTerrainProperties() { var t = Tris.ToList(); double a2 = t.Sum(Area2d); return new() { SurfaceArea2D = a2, SurfaceArea3D = t.Sum(Area3d), MinimumGradeOrSlope = t.Count == 0 ? 0 : t.Min(Slope), MaximumGradeOrSlope = t.Count == 0 ? 0 : t.Max(Slope), MeanGradeOrSlope = a2 == 0 ? 0 : t.Sum(x => Slope(x) * Area2d(x)) / a2 }; }
     }
 
     public class TinVolumeSurface : TinSurface
@@ -129,7 +131,18 @@ namespace Autodesk.Civil.DatabaseServices
         public double SpacingY { get; set; } = 10;
         public double Orientation { get; set; }
         public GridSurfaceProperties GetGridProperties() => new() { SpacingX = SpacingX, SpacingY = SpacingY, Orientation = Orientation };
-        public TerrainSurfaceProperties GetTerrainProperties() => new() { SurfaceArea2D = Math.Max(0, Points.Count - 1) * SpacingX * SpacingY };
+        /// <summary>The points sit on a lattice of the spacing, turned by the orientation (radians) about the first point; a cell with all four corners is split into two triangles along its diagonal.</summary>
+        internal override IEnumerable<Point3d[]> Tris
+        {
+            get
+            {
+                var at = new Dictionary<(long, long), Point3d>();
+                double cos = Math.Cos(Orientation), sin = Math.Sin(Orientation);
+                foreach (var p in Points) { double dx = p.X - Points[0].X, dy = p.Y - Points[0].Y; at[((long)Math.Round((dx * cos + dy * sin) / SpacingX), (long)Math.Round((dy * cos - dx * sin) / SpacingY))] = p; }
+                foreach (var ((i, j), p) in at)
+                    if (at.TryGetValue((i + 1, j), out var q) && at.TryGetValue((i + 1, j + 1), out var r) && at.TryGetValue((i, j + 1), out var u)) { yield return [p, q, r]; yield return [p, r, u]; }
+            }
+        }
     }
 
     public class GridVolumeSurface : GridSurface
