@@ -157,6 +157,9 @@ namespace Autodesk.Civil.DatabaseServices
 
     public static class Volumes
     {
-        internal static VolumeSurfaceProperties Of(Surface s, ObjectId baseId, ObjectId comparisonId, double cut, double fill) { double c = 0, f = 0; foreach (var p in s.Points) { if (p.Z < 0) c -= p.Z; else f += p.Z; } return new() { BaseSurface = baseId, ComparisonSurface = comparisonId, CutFactor = cut, FillFactor = fill, UnadjustedCutVolume = c, UnadjustedFillVolume = f }; }
+        /// <summary>A volume surface's elevations are the comparison surface's less the base surface's: over each triangle the prism above zero is fill, below zero cut.</summary>
+        internal static VolumeSurfaceProperties Of(Surface s, ObjectId baseId, ObjectId comparisonId, double cut, double fill) { double c = 0, f = 0; foreach (var t in s.Tris) { var (tc, tf) = Prism(Surface.Area2d(t), t.Select(p => p.Z).Order().ToArray()); c += tc; f += tf; } return new() { BaseSurface = baseId, ComparisonSurface = comparisonId, CutFactor = cut, FillFactor = fill, UnadjustedCutVolume = c, UnadjustedFillVolume = f }; }
+        /// <summary>Cut and fill of one triangle of plan area a and sorted elevations z. Where z changes sign, the vertex alone on its side holds the corner up to the zero line, of volume a z³ / (3 (z - z') (z - z'')).</summary>
+        private static (double cut, double fill) Prism(double a, double[] z) { double net = a * z.Sum() / 3; if (z[0] >= 0) return (0, net); if (z[2] <= 0) return (-net, 0); double f = z[1] >= 0 ? net - a * Math.Pow(z[0], 3) / (3 * (z[0] - z[1]) * (z[0] - z[2])) : a * Math.Pow(z[2], 3) / (3 * (z[2] - z[0]) * (z[2] - z[1])); return (f - net, f); }
     }
 }
