@@ -84,6 +84,16 @@ public class CivilToolsTests
     }
 
     [Fact]
+    public void GridAndVolumeSurfacesAreMeasuredOverTheirCells()
+    {
+        // Grid EG is one 25 x 20 cell of the plane z = 10 + 0.1x + 0.05y; the volume surface holds Pad (z = 12) less Grid EG,
+        // 2 - 0.1x - 0.05y, which is fill where x/10 + y/20 < 2 and cut beyond.
+        var r = Civil(("queryAutoCADObjects", "{\"queries\":[{\"type\":\"civil3d_surface\",\"fields\":[\"name\",\"area2D\",\"area3D\",\"meanGradeOrSlope\",\"unadjustedCutVolume\",\"unadjustedFillVolume\"]}],\"context\":\"drawing\"}"));
+        Assert.Contains("{\"name\":\"Grid EG\",\"area2D\":\"500.00 m²\",\"area3D\":\"503.12 m²\",\"meanGradeOrSlope\":\"11.18%\"}", r[0]);
+        Assert.Contains("{\"name\":\"Pad - Grid EG\",\"unadjustedCutVolume\":\"108.33 m³\",\"unadjustedFillVolume\":\"233.33 m³\"}", r[0]);
+    }
+
+    [Fact]
     public void UpdateChangesByHandlesAndFilterRefusesInvalidOperationsAndRollsBackAFailure()
     {
         const string surfaces = "{\"queries\":[{\"type\":\"civil3d_surface\",\"fields\":[\"name\",\"slopeAnalysisData\"]}],\"context\":\"drawing\"}";
@@ -101,7 +111,8 @@ public class CivilToolsTests
 
         Assert.Contains("\"success\":true,\"summary\":{\"totalOperations\":1,\"successfulOperations\":1,\"failedOperations\":0,\"totalObjectsUpdated\":1,\"objectIds\":[\"120\"]}", r[0]);
         Assert.Contains("\"objectIds\":[\"121\"]", r[1]);
-        const string changed = "[{\"name\":\"EG\",\"slopeAnalysisData\":[{\"minSlope\":\"10.000:1\",\"maxSlope\":\"2.000:1\",\"colorIndex\":3}]},{\"name\":\"FG\",\"slopeAnalysisData\":[{\"minSlope\":\"4.000:1\",\"maxSlope\":\"2.000:1\",\"colorIndex\":3}]}]";
+        // Rows of the same fields come back as a table (__headers name, slopeAnalysisData; __rows).
+        const string changed = "[\"EG\",[{\"minSlope\":\"10.000:1\",\"maxSlope\":\"2.000:1\",\"colorIndex\":3}]],[\"FG\",[{\"minSlope\":\"4.000:1\",\"maxSlope\":\"2.000:1\",\"colorIndex\":3}]]";
         Assert.Contains(changed, r[2]);
         Assert.Contains("\"success\":false", r[3]);
         Assert.Contains("Operation 2 failed for civil3d_surface (handles: 121) (fields: slopeAnalysisData): Failed to update field 'slopeAnalysisData' on civil3d_surface: Invalid slope range: 0 to 0.5.", r[3]);
