@@ -1,6 +1,6 @@
-// Stand-in for the CAD host's block references, attributes, viewports, dimensions, leaders,
-// tables, their styles and the definitions of attached files (Autodesk.AutoCAD.DatabaseServices),
-// as plain stored data with the members the plug-in reads.
+// Stand-in for the CAD host's block references (with their scale factors), attributes and
+// viewports (Autodesk.AutoCAD.DatabaseServices), as plain stored data with the members the
+// plug-in reads.
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
 
