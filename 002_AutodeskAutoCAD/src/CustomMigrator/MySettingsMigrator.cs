@@ -31,8 +31,8 @@ namespace Autodesk.AutoCAD.CustomMigrator
                 // iterate over all paths and add them to the ToolPalettePathsInProfiles list if not already present
                 foreach (var path in paths.SelectMany(path => path.Split(';').Select(p => p.Trim()).Where(p => p.Length > 0)))
                 {
-                    // IsNullOrEmpty is always false here, because RemoveEmptyEntries together with
-                    // TrimEntries already drops blank parts.
+                    // IsNullOrEmpty is always false here, because the parts are trimmed and blank
+                    // ones already dropped.
                     if (!String.IsNullOrEmpty(path) && !ToolPalettePathsInProfiles.Contains(path))
                     {
                         ToolPalettePathsInProfiles.Add(path);

@@ -76,8 +76,8 @@ public class NamedMutexUpdateLockProvider : IUpdateLockProvider
         }
 
         /// <summary>
-        /// Dispose may be called more than once; only the first call releases and disposes the
-        /// mutex.
+        /// Dispose may be called more than once; only the first call has the owning thread release
+        /// and dispose the mutex.
         /// </summary>
         public void Dispose()
         {

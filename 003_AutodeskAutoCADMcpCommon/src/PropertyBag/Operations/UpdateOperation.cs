@@ -39,8 +39,8 @@ public class UpdateOperation
         if (FieldsToUpdate != null && FieldsToUpdate.Count > 0)
         {
             var fieldsToUpdate = FieldsToUpdate.Keys.ToArray();
-            // forWriting limits the check to writable fields, so a readable but read-only field is
-            // rejected here.
+            // checkWritableOnly limits the check to writable fields, so a readable but read-only
+            // field is rejected here.
             if (!TypeRegistry.AreValidFields(Type, fieldsToUpdate, checkWritableOnly: true))
             {
                 var schemaDefinition = TypeRegistry.GetSchemaDefinition(Type);

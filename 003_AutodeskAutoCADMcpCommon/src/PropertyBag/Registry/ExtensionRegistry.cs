@@ -70,8 +70,7 @@ public static class ExtensionRegistry
                     {
                         try
                         {
-                            // A constructor that throws drops only that extension; GetTypes
-                            // failing drops the whole assembly.
+                            // A constructor that throws drops only that extension.
                             var instance = (IPropertyBagExtension)System.Activator.CreateInstance(type)!;
                             if (instance != null)
                             {

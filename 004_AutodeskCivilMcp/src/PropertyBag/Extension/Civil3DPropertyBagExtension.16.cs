@@ -361,8 +361,9 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                     .AddField<PressureAppurtenance>("insertionPointOffset", "number", obj => obj.InsertionPointOffset)
                     .AddLevel<object>("partData", level =>
                     {
-                        // Same pass-through and per-field cast as the pipe and fitting levels. The
-                        // shared fields keep identical names across all three partData levels.
+                        // Same as the pipe and fitting levels: the part's catalog data is passed
+                        // down and cast per field. The shared fields keep identical names across
+                        // all three partData levels.
                         level.WithDescription("Complete catalog data properties for this pressure appurtenance. The part type, description, and family (see entity-level properties above) determine which catalog properties are available and populated in this level.")
                             .WithCustomResolver(obj => ((PressurePart)obj).PartData);
 

@@ -18,7 +18,7 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
         private void RegisterSectionViewSchema()
         {
             // The top and bottom band levels share one field layout and differ only in the
-            // isTopBand flag passed to the resolver.
+            // top flag passed to the resolver.
             JsonSchemaRegistrationExtensions.Register(
                 JsonSchemaBuilder.Create<SectionView>()
                     .WithDescription("Civil3D section view entity representing a sampled cross-section graph")

@@ -9,7 +9,7 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension;
 public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
 {
     /// <summary>
-    /// Registers the "civil3d_profile" schema, whose rows come from GetProfileEntities, and nests
+    /// Registers the "civil3d_profile" schema, whose rows come from GetProfiles, and nests
     /// one "entities" row per tangent or curve beneath each profile.
     /// </summary>
     private void RegisterProfileSchema()
