@@ -74,19 +74,6 @@ namespace Autodesk.AutoCAD.CustomMigrator
     }
 
     /// <summary>
-    /// Looks up files for a specialty product. There is none here, so the path is always empty.
-    /// </summary>
-    public class ProductSpecificFilePaths
-    {
-        public static ProductSpecificFilePaths Instance { get; } = new ProductSpecificFilePaths();
-
-        public string GetProductSpecificFilePath(string fileName)
-        {
-            return string.Empty;
-        }
-    }
-
-    /// <summary>
     /// The texts of the log and the summary report, from AdMigratorResources.resx.
     /// </summary>
     public class AdMigratorResources
