@@ -105,25 +105,25 @@ public partial class AutoCADPropertyBagExtension
         var described = new SchemaCollector();
         RegisterTypes(described);
 
-        void Entity<T>(string typeName, string key, string description, Action<JsonSchemaBuilder<T>>? more = null) where T : Entity =>
+        void DescribedEntity<T>(string typeName, string key, string description, Action<JsonSchemaBuilder<T>>? more = null) where T : Entity =>
             RegisterType(typeName, typeof(T), described.Build(key, description, more, "entity"),
                 db => GetEntitiesOfType<T>(db), AutoCADEntitiesCategory);
 
-        Entity<Line>("line", "Line", "Line segment");
-        Entity<Circle>("circle", "Circle", "Circle");
-        Entity<Arc>("arc", "Arc", "Circular arc");
-        Entity<Polyline>("polyline", "Polyline", "Lightweight polyline",
+        DescribedEntity<Line>("line", "Line", "Line segment");
+        DescribedEntity<Circle>("circle", "Circle", "Circle");
+        DescribedEntity<Arc>("arc", "Arc", "Circular arc");
+        DescribedEntity<Polyline>("polyline", "Polyline", "Lightweight polyline",
             s => s.AddField<Polyline>("vertices", "array[array[number]]", pl => ExtractPolylineVertices(pl)));
-        Entity<Polyline3d>("polyline3d", "Polyline3d", "3D polyline",
+        DescribedEntity<Polyline3d>("polyline3d", "Polyline3d", "3D polyline",
             s => s.AddField<Polyline3d>("vertices", "array[array[number]]", pl => ExtractPolyline3dVertices(pl)));
-        Entity<Ellipse>("ellipse", "Ellipse", "Ellipse or elliptical arc");
-        Entity<Spline>("spline", "Spline", "Spline",
+        DescribedEntity<Ellipse>("ellipse", "Ellipse", "Ellipse or elliptical arc");
+        DescribedEntity<Spline>("spline", "Spline", "Spline",
             s => s.AddField<Spline>("controlPoints", "array[array[number]]", sp => ExtractSplineControlPoints(sp))
                 .AddField<Spline>("fitPoints", "array[array[number]]", sp => ExtractSplineFitPoints(sp)));
-        Entity<Region>("region", "Region", "Region");
-        Entity<Hatch>("hatch", "Hatch", "Hatch or gradient fill");
-        Entity<DBPoint>("point", "DBPoint", "Point");
-        Entity<BlockReference>("blockreference", "BlockReference", "Block reference (insert) of a block definition",
+        DescribedEntity<Region>("region", "Region", "Region");
+        DescribedEntity<Hatch>("hatch", "Hatch", "Hatch or gradient fill");
+        DescribedEntity<DBPoint>("point", "DBPoint", "Point");
+        DescribedEntity<BlockReference>("blockreference", "BlockReference", "Block reference (insert) of a block definition",
             s => s.AddField<BlockReference>("blockDefinition", ObjectReferenceType, br => br.BlockTableRecord)
                 .AddLevel<AttributeReference>("attributes", level => level
                     .WithDescription("Attribute values of the reference")
@@ -131,7 +131,7 @@ public partial class AutoCADPropertyBagExtension
                     .AddField<AttributeReference>("handle", StringType, att => att.Handle.ToString())
                     .AddField<AttributeReference>("tag", StringType, att => att.Tag)
                     .AddField<AttributeReference>("value", StringType, att => GetAttributeReferenceValue(att))));
-        Entity<Table>("table", "Table", "Table", s => s.AddLevel<PropertyBagEntry>("properties", PropertiesLevel));
+        DescribedEntity<Table>("table", "Table", "Table", s => s.AddLevel<PropertyBagEntry>("properties", PropertiesLevel));
 
         // Dimensions and leaders have no field list of their own: their properties come from
         // TryExtractFor.
