@@ -13,7 +13,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position { get; set; }
         public double Rotation { get; set; }
         public Scale3d ScaleFactors { get; set; } = new(1, 1, 1);
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public bool IsDynamicBlock => BlockTableRecord.IsValid && ((BlockTableRecord)BlockTableRecord.GetObject(OpenMode.ForRead)).IsDynamicBlock;
         public ObjectId DynamicBlockTableRecord => BlockTableRecord;
 
@@ -55,8 +54,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class AttributeReference : DBText
     {
         public string Tag { get; set; } = "";
-        public bool Invisible { get; set; }
-        public bool IsConstant { get; set; }
         public bool IsMTextAttribute { get; set; }
         /// <summary>A copy of the multiline text of a multiline attribute; null otherwise.</summary>
         public MText? MTextAttribute => IsMTextAttribute ? new MText { Contents = TextString, Location = Position, TextHeight = Height, Rotation = Rotation, TextStyleId = TextStyleId } : null;
@@ -88,15 +85,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double TwistAngle { get; set; }
         public double CustomScale { get; set; } = 1;
         public bool Locked { get; set; }
-        public bool On { get; set; } = true;
-        public bool NonRectClipOn { get; set; }
         public bool FrontClipOn { get; set; }
         public bool BackClipOn { get; set; }
         public double FrontClipDistance { get; set; }
         public double BackClipDistance { get; set; }
         [Persist] internal List<ObjectId> FrozenLayers { get; set; } = new();
         public bool IsLayerFrozenInViewport(ObjectId layerId) => FrozenLayers.Contains(layerId);
-        public void FreezeLayersInViewport(System.Collections.IEnumerator layerIds) { while (layerIds.MoveNext()) FrozenLayers.Add((ObjectId)layerIds.Current); }
         internal override IEnumerable<Point3d> ExtentPoints =>
             [CenterPoint - new Vector3d(Width / 2, Height / 2, 0), CenterPoint + new Vector3d(Width / 2, Height / 2, 0)];
     }

@@ -8,9 +8,6 @@ namespace Autodesk.AutoCAD.Colors
         ByLayer = 0xC0,
         ByColor = 0xC2,
         ByAci = 0xC3,
-        ByPen = 0xC4,
-        Foreground = 0xC5,
-        None = 0xC8,
     }
 
     public sealed class Color
@@ -29,7 +26,6 @@ namespace Autodesk.AutoCAD.Colors
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
         public bool IsByAci => ColorMethod == ColorMethod.ByAci;
         public bool IsByColor => ColorMethod == ColorMethod.ByColor;
-        public string ColorNameForDisplay => ToString();
 
         public static Color FromColorIndex(ColorMethod method, short index) => method switch
         {
@@ -47,14 +43,5 @@ namespace Autodesk.AutoCAD.Colors
             ColorMethod.ByColor => $"{Red},{Green},{Blue}",
             _ => ColorIndex.ToString(),
         };
-
-        public override bool Equals(object? obj) => obj is Color c && c.ToString() == ToString();
-        public override int GetHashCode() => ToString().GetHashCode();
-    }
-
-    public struct EntityColor
-    {
-        public EntityColor(ColorMethod method) { ColorMethod = method; }
-        public ColorMethod ColorMethod { get; }
     }
 }

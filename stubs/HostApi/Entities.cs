@@ -27,8 +27,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsByLayer => TransparencyMethod == TransparencyMethod.ByLayer;
         public bool IsByBlock => TransparencyMethod == TransparencyMethod.ByBlock;
         public bool IsByAlpha => TransparencyMethod == TransparencyMethod.ByAlpha;
-        public bool IsClear => IsByAlpha && Alpha == 0;
-        public bool IsSolid => IsByAlpha && Alpha == 255;
     }
 
     public struct Extents3d
@@ -60,8 +58,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             MinPoint = grown.MinPoint;
             MaxPoint = grown.MaxPoint;
         }
-
-        public override string ToString() => $"({MinPoint},{MaxPoint})";
     }
 
     public readonly struct Extents2d
@@ -76,17 +72,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         [Persist] public ObjectId LayerId { get; set; }
         public string Layer { get => NameOf(LayerId); set => LayerId = Lookup("layer", value) is var id && !id.IsNull ? id : throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound, $"No layer named {value}"); }
         [Persist] public ObjectId LinetypeId { get; set; }
-        public string Linetype { get => LinetypeId.IsNull ? "ByLayer" : NameOf(LinetypeId); set => LinetypeId = Lookup("linetype", value); }
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
-        public int ColorIndex { get => Color.ColorIndex; set => Color = Color.FromColorIndex(ColorMethod.ByAci, (short)value); }
         public double LinetypeScale { get; set; } = 1;
         public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
         public Transparency Transparency { get; set; } = new(TransparencyMethod.ByLayer);
         public bool Visible { get; set; } = true;
         public string PlotStyleName { get; set; } = "ByLayer";
-        public string Material { get; set; } = "ByLayer";
         public ObjectId BlockId => OwnerId;
-        public string BlockName => NameOf(OwnerId);
 
         /// <summary>Points whose bounding box is the entity's extents; none means the entity has no geometry.</summary>
         internal virtual IEnumerable<Point3d> ExtentPoints => [];
@@ -117,9 +109,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Line : Curve
     {
-        public Line() { }
-        public Line(Point3d start, Point3d end) { StartPoint = start; EndPoint = end; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Thickness { get; set; }
         public Vector3d Delta => EndPoint - StartPoint;
         public double Length => Delta.Length;
@@ -131,9 +120,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public Point3d Center { get; set; }
         public double Radius { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Thickness { get; set; }
-        public double Diameter { get => 2 * Radius; set => Radius = value / 2; }
+        public double Diameter => 2 * Radius;
         public double Circumference => 2 * Math.PI * Radius;
         public override double Area => Math.PI * Radius * Radius;
         public override bool Closed => true;
@@ -148,7 +136,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Radius { get; set; }
         public double StartAngle { get; set; }
         public double EndAngle { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Thickness { get; set; }
         public double TotalAngle { get { double a = EndAngle - StartAngle; return a < 0 ? a + 2 * Math.PI : a; } }
         public double Length => Radius * TotalAngle;
@@ -183,17 +170,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override bool Closed => IsClosed;
         public double Elevation { get; set; }
         public double ConstantWidth { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public int NumberOfVertices => Vertices.Count;
-        public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
-        {
-            while (Bulges.Count < Vertices.Count) Bulges.Add(0);
-            Vertices.Insert(index, pt);
-            Bulges.Insert(index, bulge);
-        }
         private double BulgeAt(int index) => index < Bulges.Count ? Bulges[index] : 0;
         public bool HasBulges => Bulges.Take(Vertices.Count).Any(b => b != 0);
-        public Point2d GetPoint2dAt(int index) => Vertices[index];
         public Point3d GetPoint3dAt(int index) => new(Vertices[index].X, Vertices[index].Y, Elevation);
         public override Point3d StartPoint { get => Vertices.Count > 0 ? GetPoint3dAt(0) : Point3d.Origin; set { } }
         public override Point3d EndPoint { get => Vertices.Count > 0 ? GetPoint3dAt(Vertices.Count - 1) : Point3d.Origin; set { } }
@@ -237,9 +216,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Height { get; set; } = 2.5;
         public double Rotation { get; set; }
         public double WidthFactor { get; set; } = 1;
-        public double Oblique { get; set; }
         [Persist] public ObjectId TextStyleId { get; set; }
-        public string TextStyleName { get => NameOf(TextStyleId); set => TextStyleId = Lookup("textstyle", value); }
 
         /// <summary>A plain estimate of the text box: each character as wide as 0.6 of the height.</summary>
         internal override IEnumerable<Point3d> ExtentPoints =>
@@ -255,7 +232,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Width { get; set; }
         public double Rotation { get; set; }
         [Persist] public ObjectId TextStyleId { get; set; }
-        public string TextStyleName { get => NameOf(TextStyleId); set => TextStyleId = Lookup("textstyle", value); }
         internal override IEnumerable<Point3d> ExtentPoints =>
             [Location, Location + new Vector3d(Math.Max(Width, Contents.Length * TextHeight * 0.6), -TextHeight, 0)];
     }

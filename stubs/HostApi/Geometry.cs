@@ -24,8 +24,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector2d(double x, double y) { X = x; Y = y; }
         public double X { get; set; }
         public double Y { get; set; }
-        public double Length => Math.Sqrt(X * X + Y * Y);
-        public override string ToString() => $"({X},{Y})";
     }
 
     public struct Vector3d
@@ -44,7 +42,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d Negate() => new(-X, -Y, -Z);
         public static Vector3d operator *(Vector3d v, double f) => new(v.X * f, v.Y * f, v.Z * f);
         public static Vector3d operator +(Vector3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public double[] ToArray() => [X, Y, Z];
         public override string ToString() => $"({X},{Y},{Z})";
     }
 
@@ -58,7 +55,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double DistanceTo(Point3d p) => (p - this).Length;
         public Vector3d GetAsVector() => new(X, Y, Z);
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
-        public double[] ToArray() => [X, Y, Z];
         public static Vector3d operator -(Point3d a, Point3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator +(Point3d p, Vector3d v) => new(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static Point3d operator -(Point3d p, Vector3d v) => new(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
@@ -82,9 +78,6 @@ namespace Autodesk.AutoCAD.Geometry
         private double[] _m;
         private double[] M => _m ??= [1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1];
         private Matrix3d(double[] m) { _m = m; }
-
-        public static Matrix3d Identity => new([1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1]);
-        public double this[int row, int column] => M[row * 4 + column];
 
         public static Matrix3d Displacement(Vector3d v) => new([1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1]);
 
@@ -126,9 +119,6 @@ namespace Autodesk.AutoCAD.Geometry
                         r[i * 4 + j] += a.M[i * 4 + k] * b.M[k * 4 + j];
             return new Matrix3d(r);
         }
-
-        public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
-        public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
 
         internal Point3d Apply(Point3d p) => new(
             M[0] * p.X + M[1] * p.Y + M[2] * p.Z + M[3],
