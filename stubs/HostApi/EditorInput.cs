@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.EditorInput
 {
-    public enum PromptStatus { None = 5000, Modeless = 5027, Other = 5028, OK = 5100, Keyword = -5005, Cancel = -5002, Error = -5001 }
+    public enum PromptStatus { None = 5000, OK = 5100, Cancel = -5002 }
 
     public class PromptResult
     {
@@ -46,19 +46,11 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowNone { get; set; }
     }
 
-    public sealed class PromptStringOptions : PromptOptions
-    {
-        public PromptStringOptions(string message) : base(message) { }
-        public bool AllowSpaces { get; set; } = true;
-    }
-
     public sealed class PromptSaveFileOptions : PromptOptions
     {
         public PromptSaveFileOptions(string message) : base(message) { }
         public string Filter { get; set; } = "";
         public string InitialFileName { get; set; } = "";
-        public string InitialDirectory { get; set; } = "";
-        public string DialogCaption { get; set; } = "";
     }
 
     public sealed class SelectionSet
@@ -71,8 +63,7 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public sealed class PromptSelectionResult
     {
-        internal PromptSelectionResult(SelectionSet? value) { Value = value; Status = value == null ? PromptStatus.Error : PromptStatus.OK; }
-        public PromptStatus Status { get; }
+        internal PromptSelectionResult(SelectionSet? value) { Value = value; }
         public SelectionSet? Value { get; }
     }
 
@@ -85,11 +76,9 @@ namespace Autodesk.AutoCAD.EditorInput
 
         private IHostConsole? Host => ApplicationServices.Core.Application.DocumentManager.Host;
 
-        public Document Document => _document;
         public bool IsQuiescent => string.IsNullOrEmpty(_document.CommandInProgress);
 
         public void WriteMessage(string message) => Host?.Write(message);
-        public void WriteMessage(string message, params object[] parameter) => Host?.Write(string.Format(message, parameter));
 
         private string? Read(string message) => Host?.ReadLine(message);
 
@@ -114,11 +103,9 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        public PromptResult GetString(string message) => GetString(new PromptStringOptions(message));
-
-        public PromptResult GetString(PromptStringOptions options)
+        public PromptResult GetString(string message)
         {
-            string? answer = Read(options.Message);
+            string? answer = Read(message);
             return answer == null ? new PromptResult(PromptStatus.Cancel, "") : new PromptResult(PromptStatus.OK, answer);
         }
 
@@ -140,8 +127,6 @@ namespace Autodesk.AutoCAD.EditorInput
             _implied = ids;
             _document.RaiseImpliedSelectionChanged();
         }
-
-        public void SetImpliedSelection(SelectionSet selectionSet) => SetImpliedSelection(selectionSet.GetObjectIds());
 
         // The current view of model space: a center and a height and width in drawing units.
         private ViewTableRecord _view = new() { CenterPoint = new Point2d(0, 0), Height = 297, Width = 420 };
@@ -209,8 +194,6 @@ namespace Autodesk.AutoCAD.EditorInput
                     ZoomTo((Point3d)parameter[2], (Point3d)parameter[3]);
                     break;
                 case "EXTENT":
-                case "EXTENTS":
-                case "E":
                     var db = _document.Database;
                     var space = ActiveViewport != null ? ((BlockTable)db.BlockTableId.GetObject(OpenMode.ForRead))[BlockTableRecord.ModelSpace] : db.CurrentSpaceId;
                     ZoomToEntities(db.Objects.Values.OfType<Entity>().Where(e => e.OwnerId == space && !e.IsErased));

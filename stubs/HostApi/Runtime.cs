@@ -21,11 +21,8 @@ namespace Autodesk.AutoCAD.Runtime
     [Flags]
     public enum CommandFlags
     {
-        Modal = 0,
-        Transparent = 1,
         UsePickSet = 2,
         Redraw = 4,
-        NoPaperSpace = 64,
         Session = 0x200000,
         NoHistory = 0x800000,
         NoUndoMarker = 0x1000000,
@@ -34,19 +31,15 @@ namespace Autodesk.AutoCAD.Runtime
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class CommandMethodAttribute : Attribute
     {
-        public CommandMethodAttribute(string globalName) : this(globalName, CommandFlags.Modal) { }
-        public CommandMethodAttribute(string globalName, CommandFlags flags) { GlobalName = globalName; Flags = flags; }
+        public CommandMethodAttribute(string globalName, CommandFlags flags) { GlobalName = globalName; }
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
     }
 
     public enum ErrorStatus
     {
-        OK = 0,
         InvalidInput = 3,
         NullObjectId = 5,
         KeyNotFound = 54,
-        NotOpenForWrite = 81,
         WasErased = 86,
         FileNotFound = 148,
         InvalidKey = 167,
@@ -66,7 +59,7 @@ namespace Autodesk.AutoCAD.Runtime
         public void Dispose() { IsDisposed = true; }
     }
 
-    /// <summary>Runtime class of an object: one per CLR type, its parent being the base type's.</summary>
+    /// <summary>Runtime class of an object: one per CLR type.</summary>
     public sealed class RXClass
     {
         private static readonly Dictionary<Type, RXClass> _classes = new();
@@ -83,9 +76,6 @@ namespace Autodesk.AutoCAD.Runtime
             }
         }
 
-        public string Name => "AcDb" + _type.Name;
-        public string DxfName => _type.Name.ToUpperInvariant();
-        public RXClass? MyParent => _type.BaseType != null && typeof(RXObject).IsAssignableFrom(_type.BaseType) ? For(_type.BaseType) : null;
         public bool IsDerivedFrom(RXClass other) => other._type.IsAssignableFrom(_type);
     }
 
