@@ -130,7 +130,7 @@ public sealed class Host : IHostConsole
                         Write("\n[palette] no palette callback registered\n");
                     return;
                 }
-                string? reply = NativeHost.InvokeAssistant(message, args, out bool ok);
+                string? reply = NativeHost.InvokeAssistant(message, args);
                 Write(reply == null ? "\n[assistant] no assistant callback registered\n" : $"\n{reply}\n");
             }
             catch (System.Exception e)

@@ -103,14 +103,9 @@ public static class NativeHost
     /// its out string ("" when it gave none), or null when the plug-in registered no callback.
     /// Call it off the UI thread: the plug-in's tools post to the UI thread and wait.
     /// </summary>
-    public static string? InvokeAssistant(string message, string args) => InvokeAssistant(message, args, out _);
-
-    /// <inheritdoc cref="InvokeAssistant(string, string)"/>
-    /// <param name="callbackResult">What the callback returned (false when none is registered).</param>
-    public static string? InvokeAssistant(string message, string args, out bool callbackResult)
+    public static string? InvokeAssistant(string message, string args)
     {
         int rc = Loaded(_invokeAssistant)(message, args, out var result);
-        callbackResult = rc == 2;
         return rc == 0 ? null : result ?? "";
     }
 

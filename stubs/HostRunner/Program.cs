@@ -1,4 +1,4 @@
-// The host runner's command line: HostRunner [--product NAME] [--plugin PATH] [drawing.json ...]
+// The host runner's command line: HostRunner [--product NAME] [drawing.json ...]
 // Starts the CAD host's stand-in with the plug-in, then reads input lines until end of input or QUIT.
 using HostRunner;
 
@@ -10,7 +10,6 @@ for (int i = 0; i < args.Length; i++)
     switch (args[i])
     {
         case "--product": product = args[++i]; break;
-        case "--plugin": plugin = args[++i]; break;
         default: drawings.Add(args[i]); break;
     }
 }
