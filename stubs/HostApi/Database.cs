@@ -10,8 +10,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal readonly SortedDictionary<long, DBObject> Objects = new();
         private long _nextHandle = 1;
 
-        public Database() : this(true, false) { }
-
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
             TransactionManager = new TransactionManager();
@@ -24,15 +22,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
             NamedObjectsDictionaryId = AddInternal(new DBDictionary(), ObjectId.Null);
             LayoutDictionaryId = AddNamedDictionary("ACAD_LAYOUT");
             PlotSettingsDictionaryId = AddNamedDictionary("ACAD_PLOTSETTINGS");
-            MLeaderStyleDictionaryId = AddNamedDictionary("ACAD_MLEADERSTYLE");
-            TableStyleDictionaryId = AddNamedDictionary("ACAD_TABLESTYLE");
+            AddNamedDictionary("ACAD_MLEADERSTYLE");
+            AddNamedDictionary("ACAD_TABLESTYLE");
             if (!buildDefaultDrawing) return;
 
             AddRecord(LinetypeTableId, new LinetypeTableRecord { Name = "ByBlock" });
             AddRecord(LinetypeTableId, new LinetypeTableRecord { Name = "ByLayer" });
             var continuous = AddRecord(LinetypeTableId, new LinetypeTableRecord { Name = "Continuous", AsciiDescription = "Solid line" });
             AddRecord(LayerTableId, new LayerTableRecord { Name = "0", LinetypeObjectId = continuous });
-            AddRecord(TextStyleTableId, new TextStyleTableRecord { Name = "Standard", FileName = "txt" });
+            AddRecord(TextStyleTableId, new TextStyleTableRecord { Name = "Standard" });
             AddRecord(DimStyleTableId, new DimStyleTableRecord { Name = "Standard" });
             var model = AddRecord(BlockTableId, new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
             var paper = AddRecord(BlockTableId, new BlockTableRecord { Name = BlockTableRecord.PaperSpace });
@@ -105,10 +103,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId NamedObjectsDictionaryId { get; }
         public ObjectId LayoutDictionaryId { get; }
         public ObjectId PlotSettingsDictionaryId { get; }
-        public ObjectId MLeaderStyleDictionaryId { get; }
-        public ObjectId TableStyleDictionaryId { get; }
         public string Filename { get; internal set; } = "";
-        public string OriginalFileName => Filename;
 
         // Header variables the plug-in reads and sets.
         public bool TileMode { get; set; } = true;
@@ -129,7 +124,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int UcsOrthographic { get; set; }
         public int PucsOrthographic { get; set; }
         public string Ucsname { get; set; } = "";
-        public ObjectId Clayer { get; set; }
         internal string CurrentPaperLayout { get; set; } = "Layout1";
         public double Ltscale { get; set; } = 1;
 
@@ -139,31 +133,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId GetObjectId(bool createIfNotFound, Handle objHandle, int identifier) =>
             Objects.ContainsKey(objHandle.Value) ? new ObjectId(this, objHandle.Value) : ObjectId.Null;
 
-        public bool TryGetObjectId(Handle objHandle, out ObjectId id)
-        {
-            id = GetObjectId(false, objHandle, 0);
-            return !id.IsNull;
-        }
-
         public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password)
         {
             DrawingFile.Read(this, fileName);
             Filename = Path.GetFullPath(fileName);
         }
 
-        public void ReadDwgFile(string fileName, FileShare share, bool allowCPConversion, string password) =>
-            ReadDwgFile(fileName, FileOpenMode.OpenForReadAndAllShare, allowCPConversion, password);
-
-        public void SaveAs(string fileName, DwgVersion version)
-        {
-            DrawingFile.Write(this, fileName);
-            Filename = Path.GetFullPath(fileName);
-        }
-
         /// <summary>External references are not loaded by the stand-in; there is nothing to resolve.</summary>
         public void ResolveXrefs(bool useThreadEngine, bool doNewOnly) { }
 
-        public bool IsDisposed { get; private set; }
-        public void Dispose() { IsDisposed = true; }
+        public void Dispose() { }
     }
 }

@@ -1,23 +1,21 @@
 // Stand-in for the CAD host's drawing database (Autodesk.AutoCAD.DatabaseServices): objects are
 // plain CLR objects kept in memory by handle; a transaction hands them out and, when aborted,
-// puts back what was opened for write. Drawings are saved and read as the stand-in's own JSON
-// (DrawingFile.cs), not as DWG.
+// puts back what was opened for write. Drawings are read from the stand-in's own JSON
+// (DrawingFile.cs), not from DWG.
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
+    public enum OpenMode { ForRead = 0, ForWrite = 1 }
 
-    public enum FileOpenMode { OpenForReadAndReadShare = 1, OpenForReadAndWriteNoShare = 2, OpenForReadAndAllShare = 3, OpenTryForReadShare = 4 }
-
-    public enum DwgVersion { Current = 0 }
+    public enum FileOpenMode { OpenForReadAndAllShare = 3 }
 
     public enum MeasurementValue { English = 0, Metric = 1 }
 
     public enum UnitsValue { Undefined = 0, Inches = 1, Feet = 2, Miles = 3, Millimeters = 4, Centimeters = 5, Meters = 6, Kilometers = 7 }
 
-    public enum UnitType { Unitless = 0, Distance = 1, Angle = 2, Area = 3, Volume = 4, Currency = 5, Percentage = 6, AngleNotTransformed = 7 }
+    public enum UnitType { Distance = 1, Angle = 2, Area = 3, Volume = 4, AngleNotTransformed = 7 }
 
     public readonly struct Handle : IEquatable<Handle>
     {
@@ -26,8 +24,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Equals(Handle other) => Value == other.Value;
         public override bool Equals(object? obj) => obj is Handle h && h.Value == Value;
         public override int GetHashCode() => Value.GetHashCode();
-        public static bool operator ==(Handle a, Handle b) => a.Value == b.Value;
-        public static bool operator !=(Handle a, Handle b) => a.Value != b.Value;
         public override string ToString() => Value.ToString("X");
     }
 
@@ -43,7 +39,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNull => Database == null;
         public bool IsValid => Database != null && Database.Objects.ContainsKey(_handle);
         public bool IsErased => IsValid && Database.Objects[_handle].IsErased;
-        public bool IsEffectivelyErased => IsErased;
         public RXClass ObjectClass => IsValid ? RXObject.GetClass(Database.Objects[_handle].GetType()) : null;
 
         public DBObject GetObject(OpenMode mode) => GetObject(mode, false);
@@ -70,14 +65,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public ObjectIdCollection() { }
         public ObjectIdCollection(IEnumerable<ObjectId> ids) : base(ids) { }
-        public ObjectIdCollection(ObjectId[] ids) : base(ids) { }
     }
 
     public class DBObjectCollection : List<DBObject> { }
 
-    public abstract class Drawable : RXObject { }
-
-    public class DBObject : Drawable
+    public class DBObject : RXObject
     {
         private OpenMode _mode = OpenMode.ForRead;
         private Dictionary<string, object?>? _snapshot;
@@ -91,7 +83,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNewObject { get; internal set; }
         public bool IsReadEnabled => true;
         public bool IsWriteEnabled => _mode == OpenMode.ForWrite;
-        public ObjectId ExtensionDictionary => ObjectId.Null;
 
         internal void Opened(OpenMode mode)
         {
@@ -115,13 +106,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 DrawingFile.Restore(this, _snapshot);
             _snapshot = null;
             _mode = OpenMode.ForRead;
-        }
-
-        public void Erase() => Erase(true);
-        public void Erase(bool erasing)
-        {
-            UpgradeOpen();
-            IsErased = erasing;
         }
 
         public virtual DBObject Clone()
@@ -148,21 +132,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal Transaction(TransactionManager manager) { _manager = manager; }
 
-        public TransactionManager TransactionManager => _manager;
-
         internal void Track(DBObject obj)
         {
             if (!_opened.Contains(obj)) _opened.Add(obj);
         }
 
         public DBObject GetObject(ObjectId id, OpenMode mode) => id.GetObject(mode);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => id.GetObject(mode, openErased);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer) => id.GetObject(mode, openErased);
-
-        public void AddNewlyCreatedDBObject(DBObject obj, bool add)
-        {
-            if (add) Track(obj); else _opened.Remove(obj);
-        }
 
         public void Commit() => End(true);
         public void Abort() => End(false);
@@ -199,11 +174,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _stack.Push(tr);
             return tr;
         }
-        public Transaction StartOpenCloseTransaction() => StartTransaction();
         public Transaction? TopTransaction => _stack.Count > 0 ? _stack.Peek() : null;
-        public int NumberOfActiveTransactions => _stack.Count;
-        public DBObject GetObject(ObjectId id, OpenMode mode) => id.GetObject(mode);
-        public void AddNewlyCreatedDBObject(DBObject obj, bool add) => TopTransaction?.AddNewlyCreatedDBObject(obj, add);
 
         internal Transaction? Pop(Transaction tr)
         {
@@ -230,11 +201,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>The per-user folder that roams with the user's profile.</summary>
         public string RoamableRootFolder { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CadHost") + Path.DirectorySeparatorChar;
-
-        public string FindFile(string fileName, Database database, FindFileHint hint) =>
-            File.Exists(fileName) ? Path.GetFullPath(fileName) : throw new Runtime.Exception(ErrorStatus.FileNotFound);
     }
-
-    public enum FindFileHint { Default = 0 }
 }
 

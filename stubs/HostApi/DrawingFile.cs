@@ -1,6 +1,6 @@
-// Stand-in for the DWG file format: the stand-in database saves and reads its own plain JSON,
-// one record per object with its stand-in class name, its handle and its stored properties.
-// References to other objects are written as handles; a hand-written drawing may leave out
+// Stand-in for the DWG file format: the stand-in database reads its own plain JSON, one record
+// per object with its stand-in class name, its handle and its stored properties.
+// References to other objects are given as handles; a hand-written drawing may leave out
 // handles and owners (entities then go to model space, table records to their table).
 using System.Reflection;
 using System.Text.Json;
@@ -20,7 +20,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             t.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .Where(p => p.GetIndexParameters().Length == 0 && p.GetSetMethod(true) != null
                     && (p.GetSetMethod() != null && p.GetGetMethod() != null || p.GetCustomAttribute<PersistAttribute>() != null)
-                    && p.Name is not ("Layer" or "Linetype" or "TextStyleName" or "StyleName" or "ColorIndex" or "Comments" or "LayoutName" or "Diameter"))
+                    && p.Name is not ("Layer" or "Linetype" or "TextStyleName" or "StyleName" or "ColorIndex" or "LayoutName" or "Diameter"))
                 .ToArray());
 
         /// <summary>The stored state of an object, as values that Restore puts back.</summary>
@@ -41,26 +41,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             double[] a => (double[])a.Clone(),
             _ => v,
         };
-
-        public static void Write(Database db, string path)
-        {
-            var records = new JsonArray();
-            foreach (var obj in db.Objects.Values)
-            {
-                var props = new JsonObject();
-                foreach (var p in Stored(obj.GetType()))
-                    props[p.Name] = ToJson(p.GetValue(obj));
-                records.Add(new JsonObject { ["handle"] = obj.Handle.ToString(), ["type"] = obj.GetType().Name, ["props"] = props });
-            }
-            var header = new JsonObject();
-            foreach (var p in HeaderProperties)
-                header[p.Name] = ToJson(p.GetValue(db));
-            var root = new JsonObject { ["header"] = header, ["objects"] = records };
-            File.WriteAllText(path, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-        }
-
-        private static IEnumerable<PropertyInfo> HeaderProperties =>
-            typeof(Database).GetProperties().Where(p => p.GetSetMethod() != null && p.Name != "Clayer");
 
         public static void Read(Database db, string path)
         {
@@ -173,18 +153,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 .FirstOrDefault(t => t.Name == name && baseType.IsAssignableFrom(t) && !t.IsAbstract)
             ?? throw new InvalidDataException($"Unknown object type {name}");
 
-        /// <summary>A value held inside an object: its class and its settable properties (for an entity held so, e.g. a label's text piece, the ones the drawing file stores).</summary>
+        /// <summary>A value held inside an object (e.g. a label's text piece): its class and its settable properties.</summary>
         private static bool IsNested(Type t) =>
             t.IsClass && t != typeof(string) && !typeof(System.Collections.IEnumerable).IsAssignableFrom(t)
             && t.Namespace?.StartsWith("Autodesk.", StringComparison.Ordinal) == true;
-
-        private static JsonObject NestedToJson(object v)
-        {
-            var o = new JsonObject { ["$type"] = v.GetType().Name };
-            foreach (var p in v is DBObject ? Stored(v.GetType()) : v.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0 && p.GetSetMethod() != null && p.GetGetMethod() != null))
-                o[p.Name] = ToJson(p.GetValue(v));
-            return o;
-        }
 
         private static object NestedFromJson(JsonObject o, Type type, Database db)
         {
@@ -195,22 +167,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     (type.GetProperty(name) ?? throw new InvalidDataException($"{type.Name} has no property {name}")).SetValue(v, FromJson(value, type.GetProperty(name)!.PropertyType, db));
             return v;
         }
-
-        private static JsonNode? ToJson(object? v) => v switch
-        {
-            null => null,
-            ObjectId id => id.IsNull ? null : JsonValue.Create(id.Handle.ToString()),
-            Point3d p => new JsonArray(p.X, p.Y, p.Z),
-            Vector3d p => new JsonArray(p.X, p.Y, p.Z),
-            Point2d p => new JsonArray(p.X, p.Y),
-            Color c => JsonValue.Create(c.ToString()),
-            Transparency t => t.IsByAlpha ? JsonValue.Create((int)t.Alpha) : JsonValue.Create(t.TransparencyMethod.ToString()),
-            Enum e => JsonValue.Create(e.ToString()),
-            Dictionary<string, ObjectId> d => new JsonObject(d.Select(e => KeyValuePair.Create(e.Key, ToJson(e.Value)))),
-            System.Collections.IEnumerable list and not string => new JsonArray(list.Cast<object?>().Select(ToJson).ToArray()),
-            _ when IsNested(v.GetType()) => NestedToJson(v),
-            _ => JsonSerializer.SerializeToNode(v),
-        };
 
         /// <summary>Reads a stored value; object references may be given as a handle, or by name for layers, linetypes, text styles and blocks.</summary>
         private static object? FromJson(JsonNode? n, Type type, Database db)
