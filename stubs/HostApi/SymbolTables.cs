@@ -16,7 +16,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Records.FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase))?.ObjectId ?? ObjectId.Null;
 
         public bool Has(string key) => !GetId(key).IsNull;
-        public bool Has(ObjectId id) => Records.Any(r => r.ObjectId == id);
 
         public ObjectId this[string key] => GetId(key) is var id && !id.IsNull ? id : throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound);
 
@@ -33,7 +32,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public abstract class SymbolTableRecord : DBObject
     {
         public string Name { get; set; } = "";
-        public bool IsDependent => Name.Contains('|');
         public virtual bool IsResolved => true;
     }
 
@@ -51,8 +49,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Origin { get; set; }
         public UnitsValue Units { get; set; }
         public string PathName { get; set; } = "";
-        public bool Explodable { get; set; } = true;
-        public bool BlockScaling { get; set; }
         [Persist] public ObjectId LayoutId { get; internal set; }
         public bool IsLayout => !LayoutId.IsNull;
         public bool IsAnonymous => Name.StartsWith('*') && !IsLayout;
@@ -61,16 +57,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsUnloaded { get; set; }
         public bool IsDynamicBlock { get; set; }
         public AnnotativeStates Annotative { get; set; } = AnnotativeStates.False;
-        public bool HasAttributeDefinitions => Entities.OfType<AttributeDefinition>().Any();
         public XrefStatus XrefStatus => IsFromExternalReference ? (File.Exists(PathName) ? XrefStatus.Resolved : XrefStatus.FileNotFound) : XrefStatus.NotAnXref;
         public override bool IsResolved => XrefStatus is XrefStatus.NotAnXref or XrefStatus.Resolved;
 
-        public ObjectId AppendEntity(Entity entity) => Database.AddNew(entity, ObjectId);
-
         public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity) =>
             new(Database.Objects.Values.OfType<BlockReference>().Where(r => r.BlockTableRecord == ObjectId && !r.IsErased).Select(r => r.ObjectId));
-
-        public ObjectIdCollection GetAnonymousBlockIds() => new();
 
         /// <summary>The stand-in keeps no external drawing loaded; the path is opened on request.</summary>
         public Database? GetXrefDatabase(bool includeUnresolved)
@@ -85,7 +76,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public enum XrefStatus { NotAnXref = 0, Resolved = 1, Unloaded = 2, Unreferenced = 3, FileNotFound = 4, Unresolved = 5 }
+    public enum XrefStatus { NotAnXref = 0, Resolved = 1, FileNotFound = 4 }
 
     public sealed class LayerTable : SymbolTable
     {
@@ -105,14 +96,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsFrozen { get; set; }
         public bool IsLocked { get; set; }
         public bool IsPlottable { get; set; } = true;
-        public bool IsHidden { get; set; }
-        public bool ViewportVisibilityDefault { get; set; }
         public string Description { get; set; } = "";
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
         public Transparency Transparency { get; set; }
-        public string PlotStyleName { get; set; } = "Color_7";
         public ObjectId LinetypeObjectId { get; set; }
-        public string Linetype { get => NameOf(LinetypeObjectId); set => LinetypeObjectId = Lookup("linetype", value); }
         public bool IsUsed { get; internal set; }
     }
 
@@ -121,32 +108,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class LinetypeTableRecord : SymbolTableRecord
     {
         public string AsciiDescription { get; set; } = "";
-        public string Comments { get => AsciiDescription; set => AsciiDescription = value; }
         public double PatternLength { get; set; }
         public int NumDashes => Dashes.Length;
         public double[] Dashes { get; set; } = [];
-        public bool IsScaledToFit { get; set; }
         public double DashLengthAt(int index) => Dashes[index];
     }
 
     public sealed class TextStyleTable : SymbolTable { }
 
-    public sealed class TextStyleTableRecord : SymbolTableRecord
-    {
-        public string FileName { get; set; } = "";
-        public double TextSize { get; set; }
-        public double XScale { get; set; } = 1;
-        public double ObliquingAngle { get; set; }
-    }
+    public sealed class TextStyleTableRecord : SymbolTableRecord { }
 
     public sealed class DimStyleTable : SymbolTable { }
 
-    public sealed class DimStyleTableRecord : SymbolTableRecord
-    {
-        public double Dimscale { get; set; } = 1;
-        public double Dimtxt { get; set; } = 2.5;
-        public double Dimasz { get; set; } = 2.5;
-    }
+    public sealed class DimStyleTableRecord : SymbolTableRecord { }
 
     public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
     {
@@ -154,19 +128,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public int Count => Entries.Count;
         public bool Contains(string key) => Entries.ContainsKey(key);
-        public bool Contains(ObjectId id) => Entries.ContainsValue(id);
         public ObjectId GetAt(string key) => Entries.TryGetValue(key, out var id) ? id : throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound);
-        public ObjectId SetAt(string key, DBObject value)
-        {
-            var id = value.ObjectId.IsNull ? Database.AddNew(value, ObjectId) : value.ObjectId;
-            Entries[key] = id;
-            return id;
-        }
-        public void Remove(string key) => Entries.Remove(key);
-        public string NameAt(ObjectId id) => Entries.FirstOrDefault(e => e.Value == id).Key;
 
         public IEnumerator<DBDictionaryEntry> GetEnumerator() =>
-            Entries.Select(e => new DBDictionaryEntry(e.Key, e.Value)).ToList().GetEnumerator();
+            Entries.Select(e => new DBDictionaryEntry(e.Key)).ToList().GetEnumerator();
 
         /// <summary>Untyped enumeration (e.g. Cast&lt;DictionaryEntry&gt;()) yields key-value entries, as the host's does.</summary>
         IEnumerator IEnumerable.GetEnumerator() => Entries.Select(e => new DictionaryEntry(e.Key, e.Value)).ToList().GetEnumerator();
@@ -174,9 +139,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public readonly struct DBDictionaryEntry
     {
-        public DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; }
+        public DBDictionaryEntry(string key) { Key = key; }
         public string Key { get; }
-        public ObjectId Value { get; }
     }
 
     public class PlotSettings : DBObject
@@ -186,16 +150,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string CanonicalMediaName { get; set; } = "";
         public string CurrentStyleSheet { get; set; } = "";
         public bool ModelType { get; set; }
-        public bool PlotCentered { get; set; }
         public bool PlotPlotStyles { get; set; } = true;
-        public double CustomPrintScale { get; set; } = 1;
         public PlotRotation PlotRotation { get; set; }
         public PlotType PlotType { get; set; }
-        public PlotPaperUnit PlotPaperUnits { get; set; } = PlotPaperUnit.Millimeters;
-        public Point2d PlotPaperSize { get; set; } = new(297, 210);
-        public bool ScaleLineweights { get; set; }
-        public bool ShowPlotStyles { get; set; }
-        public bool UseStandardScale { get; set; } = true;
         public bool PrintLineweights { get; set; } = true;
         [Persist] internal Point2d PlotWindowMin { get; set; }
         [Persist] internal Point2d PlotWindowMax { get; set; }
@@ -208,7 +165,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum PlotRotation { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }
     public enum PlotType { Display = 0, Extents = 1, Limits = 2, View = 3, Window = 4, Layout = 5 }
-    public enum PlotPaperUnit { Inches = 0, Millimeters = 1, Pixels = 2 }
 
     public sealed class Layout : PlotSettings
     {
@@ -216,11 +172,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int TabOrder { get; set; }
         public bool TabSelected { get; set; }
         [Persist] public ObjectId BlockTableRecordId { get; internal set; }
-
-        /// <summary>The layout's viewports in their number order: the paper-space viewport first.</summary>
-        public ObjectIdCollection GetViewports() =>
-            new(Database.Objects.Values.OfType<Viewport>().Where(v => v.OwnerId == BlockTableRecordId && !v.IsErased)
-                .OrderBy(v => v.Number).Select(v => v.ObjectId));
     }
 
     /// <summary>Switches the current layout of the working drawing (the CTAB system variable).</summary>
@@ -244,19 +195,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (name == CurrentLayout) return;
                 Db.TileMode = name == "Model";
                 if (name != "Model") Db.CurrentPaperLayout = name;
-                LayoutSwitched?.Invoke(this, new LayoutEventArgs(name, GetLayoutId(name)));
+                LayoutSwitched?.Invoke(this, new LayoutEventArgs(name));
             }
         }
-
-        public ObjectId GetLayoutId(string name) => Layouts.Contains(name) ? Layouts.GetAt(name) : ObjectId.Null;
-        public int LayoutCount => Layouts.Count;
     }
 
     public class LayoutEventArgs : EventArgs
     {
-        public LayoutEventArgs(string name, ObjectId id) { Name = name; Id = id; }
+        public LayoutEventArgs(string name) { Name = name; }
         public string Name { get; }
-        public ObjectId Id { get; }
     }
 }
 
