@@ -32,12 +32,9 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static object GetSystemVariable(string name) => name.ToUpperInvariant() switch
         {
             "CTAB" => LayoutManager.Current.CurrentLayout,
-            "TILEMODE" => (short)(Db?.TileMode != false ? 1 : 0),
             "CVPORT" => (short)(Db?.TileMode != false ? 2 : DocumentManager.MdiActiveDocument!.Editor.CurrentViewportNumber),
             "UCSNAME" => Db?.Ucsname ?? "",
             "WORLDUCS" => (short)(Db is { } db && db.Ucsorg == Geometry.Point3d.Origin && db.Ucsxdir.X == 1 && db.Ucsydir.Y == 1 ? 1 : 0),
-            "CMDNAMES" => DocumentManager.MdiActiveDocument?.CommandInProgress ?? "",
-            "DWGNAME" => Path.GetFileName(DocumentManager.MdiActiveDocument?.Name ?? ""),
             "VIEWCTR" => DocumentManager.MdiActiveDocument?.Editor.GetCurrentView() is { } v ? new Geometry.Point3d(v.CenterPoint.X, v.CenterPoint.Y, 0) : Geometry.Point3d.Origin,
             "VIEWSIZE" => DocumentManager.MdiActiveDocument?.Editor.GetCurrentView().Height ?? 0.0,
             _ => _variables.TryGetValue(name, out var v) ? v : throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, $"Unknown system variable {name}"),
@@ -48,7 +45,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             switch (name.ToUpperInvariant())
             {
                 case "CTAB": LayoutManager.Current.CurrentLayout = (string)value; break;
-                case "TILEMODE": if (Db != null) LayoutManager.Current.CurrentLayout = Convert.ToInt32(value) == 1 ? "Model" : Db.CurrentPaperLayout; break;
                 case "CVPORT": DocumentManager.MdiActiveDocument?.Editor.SetCurrentViewport(Convert.ToInt32(value)); break;
                 default: _variables[name] = value; break;
             }
@@ -68,13 +64,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public static class Application
     {
         public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
-        public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
-        public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
         public static event EventHandler? Idle { add => Core.Application.Idle += value; remove => Core.Application.Idle -= value; }
-        public static event EventHandler? QuitWillStart { add => Core.Application.QuitWillStart += value; remove => Core.Application.QuitWillStart -= value; }
     }
 
-    public enum DocumentLockMode { NotLocked = 0, AutoWrite = 1, NotLockedAndExclusive = 2, Read = 4, ProtectedAutoWrite = 20, Write = 8, ExclusiveWrite = 16 }
+    public enum DocumentLockMode { NotLocked = 0 }
 
     /// <summary>What the host runner does for the documents: reads a prompt's answer, prints, queues typed input.</summary>
     public interface IHostConsole
@@ -100,11 +93,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 if (_active == value) return;
                 _active = value;
                 if (value != null) HostApplicationServices.WorkingDatabase = value.Database;
-                DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(value));
+                DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs());
             }
         }
-
-        public int Count => _documents.Count;
 
         /// <summary>True while no command runs: the host's application context.</summary>
         public bool IsApplicationContext => _active == null || string.IsNullOrEmpty(_active.CommandInProgress);
@@ -139,11 +130,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class DocumentCollectionEventArgs : EventArgs
-    {
-        public DocumentCollectionEventArgs(Document? document) { Document = document; }
-        public Document? Document { get; }
-    }
+    public class DocumentCollectionEventArgs : EventArgs { }
 
     public class LayoutSwitchedEventArgs : EventArgs
     {
@@ -153,8 +140,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public sealed class Document
     {
-        private int _locks;
-
         internal Document(Database db, string name)
         {
             Database = db;
@@ -181,23 +166,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         internal void RaiseImpliedSelectionChanged() => ImpliedSelectionChanged?.Invoke(this, EventArgs.Empty);
 
-        public DocumentLockMode LockMode() => _locks > 0 ? DocumentLockMode.Write : DocumentLockMode.NotLocked;
-
-        public DocumentLock LockDocument()
-        {
-            _locks++;
-            return new DocumentLock(() => _locks--);
-        }
+        /// <summary>The host runner takes no document locks.</summary>
+        public DocumentLockMode LockMode() => DocumentLockMode.NotLocked;
 
         /// <summary>Queues the text as typed input of this document; the host runner runs it when idle.</summary>
         public void SendStringToExecute(string command, bool bActivate, bool bWrapUpInactiveDoc, bool bEchoToCmdLine) =>
             Core.Application.DocumentManager.Host?.QueueInput(this, command);
-    }
-
-    public sealed class DocumentLock : IDisposable
-    {
-        private Action? _release;
-        internal DocumentLock(Action release) { _release = release; }
-        public void Dispose() { _release?.Invoke(); _release = null; }
     }
 }
