@@ -20,7 +20,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             t.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .Where(p => p.GetIndexParameters().Length == 0 && p.GetSetMethod(true) != null
                     && (p.GetSetMethod() != null && p.GetGetMethod() != null || p.GetCustomAttribute<PersistAttribute>() != null)
-                    && p.Name is not ("Layer" or "Linetype" or "TextStyleName" or "StyleName" or "ColorIndex" or "LayoutName" or "Diameter"))
+                    && p.Name is not ("Layer" or "Linetype" or "StyleName" or "LayoutName"))
                 .ToArray());
 
         /// <summary>The stored state of an object, as values that Restore puts back.</summary>

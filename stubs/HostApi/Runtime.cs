@@ -41,7 +41,6 @@ namespace Autodesk.AutoCAD.Runtime
         NullObjectId = 5,
         KeyNotFound = 54,
         WasErased = 86,
-        FileNotFound = 148,
         InvalidKey = 167,
     }
 
