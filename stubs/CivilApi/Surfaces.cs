@@ -1,4 +1,4 @@
-// Stand-in for the civil add-on's surfaces (Autodesk.Civil.DatabaseServices): a TIN surface stores its points and triangles (three point indexes each), a grid surface its spacing and elevations; the general, TIN, terrain and volume properties are computed from them.
+// Stand-in for the civil add-on's surfaces (Autodesk.Civil.DatabaseServices): a TIN surface stores its points and triangles (three point indexes each), a grid surface its spacing and elevations, a volume surface with no points of its own takes its elevations from its comparison surface less its base surface; the general, TIN, terrain and volume properties are computed from them.
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 
@@ -26,6 +26,17 @@ namespace Autodesk.Civil.DatabaseServices
         internal static double Area2d(Point3d[] t) => Math.Abs((t[1].X - t[0].X) * (t[2].Y - t[0].Y) - (t[2].X - t[0].X) * (t[1].Y - t[0].Y)) / 2;
         internal static double Area3d(Point3d[] t) => (t[1] - t[0]).CrossProduct(t[2] - t[0]).Length / 2;
         internal static double Slope(Point3d[] t) { var n = (t[1] - t[0]).CrossProduct(t[2] - t[0]); double h = Math.Sqrt(n.X * n.X + n.Y * n.Y); return n.Z == 0 ? double.PositiveInfinity : h / Math.Abs(n.Z); }
+        /// <summary>The elevation at a point's plan position, from the triangle that holds it; null outside the surface.</summary>
+        internal double? ElevationAt(Point3d p)
+        {
+            foreach (var t in Tris)
+            {
+                double d = (t[1].X - t[0].X) * (t[2].Y - t[0].Y) - (t[2].X - t[0].X) * (t[1].Y - t[0].Y);
+                double u = ((p.X - t[0].X) * (t[2].Y - t[0].Y) - (t[2].X - t[0].X) * (p.Y - t[0].Y)) / d, v = ((t[1].X - t[0].X) * (p.Y - t[0].Y) - (p.X - t[0].X) * (t[1].Y - t[0].Y)) / d;
+                if (d != 0 && u >= -1e-9 && v >= -1e-9 && u + v <= 1 + 1e-9) return t[0].Z + u * (t[1].Z - t[0].Z) + v * (t[2].Z - t[0].Z);
+            }
+            return null;
+        }
         public TerrainSurfaceProperties GetTerrainProperties() { var t = Tris.ToList(); double a2 = t.Sum(Area2d); return new() { SurfaceArea2D = a2, SurfaceArea3D = t.Sum(Area3d), MinimumGradeOrSlope = t.Count == 0 ? 0 : t.Min(Slope), MaximumGradeOrSlope = t.Count == 0 ? 0 : t.Max(Slope), MeanGradeOrSlope = a2 == 0 ? 0 : t.Sum(x => Slope(x) * Area2d(x)) / a2 }; }
     }
 
@@ -158,7 +169,14 @@ namespace Autodesk.Civil.DatabaseServices
     public static class Volumes
     {
         /// <summary>A volume surface's elevations are the comparison surface's less the base surface's: over each triangle the prism above zero is fill, below zero cut.</summary>
-        internal static VolumeSurfaceProperties Of(Surface s, ObjectId baseId, ObjectId comparisonId, double cut, double fill) { double c = 0, f = 0; foreach (var t in s.Tris) { var (tc, tf) = Prism(Surface.Area2d(t), t.Select(p => p.Z).Order().ToArray()); c += tc; f += tf; } return new() { BaseSurface = baseId, ComparisonSurface = comparisonId, CutFactor = cut, FillFactor = fill, UnadjustedCutVolume = c, UnadjustedFillVolume = f }; }
+        internal static VolumeSurfaceProperties Of(Surface s, ObjectId baseId, ObjectId comparisonId, double cut, double fill) { double c = 0, f = 0; foreach (var t in Differences(s, baseId, comparisonId)) { var (tc, tf) = Prism(Surface.Area2d(t), t.Select(p => p.Z).Order().ToArray()); c += tc; f += tf; } return new() { BaseSurface = baseId, ComparisonSurface = comparisonId, CutFactor = cut, FillFactor = fill, UnadjustedCutVolume = c, UnadjustedFillVolume = f }; }
+        /// <summary>The volume surface's own elevations; with none stored, the comparison surface's triangles less the base surface's elevation at each corner (triangles off the base surface are left out).</summary>
+        private static IEnumerable<Point3d[]> Differences(Surface s, ObjectId baseId, ObjectId comparisonId)
+        {
+            if (s.Points.Count > 0 || CivilDb.Get<Surface>(baseId) is not { } b || CivilDb.Get<Surface>(comparisonId) is not { } c) return s.Tris;
+            return c.Tris.Select(t => t.Select(p => b.ElevationAt(p) is double z ? new Point3d(p.X, p.Y, p.Z - z) : (Point3d?)null).ToArray())
+                .Where(t => t.All(p => p != null)).Select(t => t.Select(p => p!.Value).ToArray()).ToList();
+        }
         /// <summary>Cut and fill of one triangle of plan area a and sorted elevations z. Where z changes sign, the vertex alone on its side holds the corner up to the zero line, of volume a z³ / (3 (z - z') (z - z'')).</summary>
         private static (double cut, double fill) Prism(double a, double[] z) { double net = a * z.Sum() / 3; if (z[0] >= 0) return (0, net); if (z[2] <= 0) return (-net, 0); double f = z[1] >= 0 ? net - a * Math.Pow(z[0], 3) / (3 * (z[0] - z[1]) * (z[0] - z[2])) : a * Math.Pow(z[2], 3) / (3 * (z[2] - z[0]) * (z[2] - z[1])); return (f - net, f); }
     }
