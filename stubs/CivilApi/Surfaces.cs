@@ -23,7 +23,9 @@ namespace Autodesk.Civil.DatabaseServices
         internal override IEnumerable<Point3d> ExtentPoints => Points;
         /// <summary>The surface's triangles (three points each), from which its terrain and volume properties are computed.</summary>
         internal virtual IEnumerable<Point3d[]> Tris => [];
-        internal static double Area2d(Point3d[] t) => Math.Abs((t[1].X - t[0].X) * (t[2].Y - t[0].Y) - (t[2].X - t[0].X) * (t[1].Y - t[0].Y)) / 2;
+        /// <summary>Twice the signed plan area of the triangle o, a, b.</summary>
+        private static double Cross(Point3d o, Point3d a, Point3d b) => (a.X - o.X) * (b.Y - o.Y) - (b.X - o.X) * (a.Y - o.Y);
+        internal static double Area2d(Point3d[] t) => Math.Abs(Cross(t[0], t[1], t[2])) / 2;
         internal static double Area3d(Point3d[] t) => (t[1] - t[0]).CrossProduct(t[2] - t[0]).Length / 2;
         internal static double Slope(Point3d[] t) { var n = (t[1] - t[0]).CrossProduct(t[2] - t[0]); double h = Math.Sqrt(n.X * n.X + n.Y * n.Y); return n.Z == 0 ? double.PositiveInfinity : h / Math.Abs(n.Z); }
         /// <summary>The elevation at a point's plan position, from the triangle that holds it; null outside the surface.</summary>
@@ -31,9 +33,10 @@ namespace Autodesk.Civil.DatabaseServices
         {
             foreach (var t in Tris)
             {
-                double d = (t[1].X - t[0].X) * (t[2].Y - t[0].Y) - (t[2].X - t[0].X) * (t[1].Y - t[0].Y);
-                double u = ((p.X - t[0].X) * (t[2].Y - t[0].Y) - (t[2].X - t[0].X) * (p.Y - t[0].Y)) / d, v = ((t[1].X - t[0].X) * (p.Y - t[0].Y) - (p.X - t[0].X) * (t[1].Y - t[0].Y)) / d;
-                if (d != 0 && u >= -1e-9 && v >= -1e-9 && u + v <= 1 + 1e-9) return t[0].Z + u * (t[1].Z - t[0].Z) + v * (t[2].Z - t[0].Z);
+                double d = Cross(t[0], t[1], t[2]);
+                if (d == 0) continue;
+                double u = Cross(t[0], p, t[2]) / d, v = Cross(t[0], t[1], p) / d;
+                if (u >= -1e-9 && v >= -1e-9 && u + v <= 1 + 1e-9) return t[0].Z + u * (t[1].Z - t[0].Z) + v * (t[2].Z - t[0].Z);
             }
             return null;
         }
