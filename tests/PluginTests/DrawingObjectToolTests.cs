@@ -12,6 +12,9 @@ public class DrawingObjectToolTests
 {
     private static readonly string Template = HostProcess.Drawing("template.json");
 
+    /// <summary>The assistant's selection (line 1B), as it rides in a call's _meta.</summary>
+    private const string Selection = ",\"_meta\":{\"autodesk_assistant_context\":{\"conversation\":{\"product_context\":{\"selection\":{\"hasSelection\":true,\"groups\":[{\"type\":\"line\",\"handles\":[\"1B\"]}]}}}}}";
+
     /// <summary>Calls the tools in order (ids 1, 2, ...) and returns the text of each reply.</summary>
     private static string[] Call(params (string tool, string args)[] calls) =>
         Send(calls.Select((c, i) => HostProcess.CallTool(i + 1, c.tool, c.args)).ToArray());
@@ -49,7 +52,6 @@ public class DrawingObjectToolTests
     [Fact]
     public void QueryReadsFieldsFiltersPagesLevelsAndOtherDrawings()
     {
-        const string selection = ",\"_meta\":{\"autodesk_assistant_context\":{\"conversation\":{\"product_context\":{\"selection\":{\"hasSelection\":true,\"groups\":[{\"type\":\"line\",\"handles\":[\"1B\"]}]}}}}}";
         var r = Send(
             HostProcess.CallTool(1, "queryAutoCADObjects", Query("[{\"type\":\"Line\",\"fields\":[\"length\",\"layer.name\"],\"filter\":\"length > 4 AND length < 10 OR layer.name = doors\"}]")),
             HostProcess.CallTool(2, "queryAutoCADObjects", Query("[{\"type\":\"entity\",\"fields\":[\"handle\"],\"filter\":\"layer.name != WALLS AND linetype = null\",\"skip\":1,\"take\":2}]")),
@@ -57,8 +59,8 @@ public class DrawingObjectToolTests
             HostProcess.CallTool(4, "queryAutoCADObjects", Query("[{\"type\":\"blockreference\",\"fields\":[\"effectiveName\"],\"levelQueries\":[{\"level\":\"attributes\",\"fields\":[\"tag\",\"value\"]}]}]")),
             HostProcess.CallTool(5, "queryAutoCADObjects", Query("[{\"type\":\"circle\"}]")),
             HostProcess.CallTool(6, "queryAutoCADObjects", "{\"queries\":[{\"type\":\"layer\",\"fields\":[\"name\"],\"filter\":\"name = GRID\"}],\"context\":\"drawing\",\"sideDrawingPath\":\"" + Template + "\"}"),
-            HostProcess.McpExecute(7, "tools/call", "{\"name\":\"queryAutoCADObjects\",\"arguments\":" + Query("[{\"type\":\"line\",\"fields\":[\"handle\"]}]", "auto") + selection + "}"),
-            HostProcess.McpExecute(8, "tools/call", "{\"name\":\"queryAutoCADObjects\",\"arguments\":" + Query("[{\"type\":\"line\",\"fields\":[\"handle\"]}]") + selection + "}"));
+            HostProcess.McpExecute(7, "tools/call", "{\"name\":\"queryAutoCADObjects\",\"arguments\":" + Query("[{\"type\":\"line\",\"fields\":[\"handle\"]}]", "auto") + Selection + "}"),
+            HostProcess.McpExecute(8, "tools/call", "{\"name\":\"queryAutoCADObjects\",\"arguments\":" + Query("[{\"type\":\"line\",\"fields\":[\"handle\"]}]") + Selection + "}"));
 
         Assert.Contains("[{\"length\":\"5.0000\",\"layer.name\":\"WALLS\"},{\"length\":\"3.0000\",\"layer.name\":\"DOORS\"}]", r[0]);
         // Six entities are not on WALLS (1C, 1D, 1E, 1F, 20, A0); skip 1, take 2.
@@ -93,12 +95,15 @@ public class DrawingObjectToolTests
     [Fact]
     public void CheckReportsTheLayersThatDifferFromTheTemplate()
     {
-        var r = Call(
-            ("checkAutoCADObjects", "{\"queries\":[{\"type\":\"layer\",\"fields\":[\"name\",\"color\"]}],\"templatePath\":\"" + Template + "\"}"),
-            ("checkAutoCADObjects", "{\"queries\":[{\"type\":\"layer\",\"fields\":[\"name\"]}],\"templatePath\":\"/no/such/template.json\"}"));
+        var r = Send(
+            HostProcess.CallTool(1, "checkAutoCADObjects", "{\"queries\":[{\"type\":\"layer\",\"fields\":[\"name\",\"color\"]}],\"templatePath\":\"" + Template + "\"}"),
+            HostProcess.CallTool(2, "checkAutoCADObjects", "{\"queries\":[{\"type\":\"layer\",\"fields\":[\"name\"]}],\"templatePath\":\"/no/such/template.json\"}"),
+            // A selection sent with the call narrows neither drawing: all three lines meet the template's one.
+            HostProcess.McpExecute(3, "tools/call", "{\"name\":\"checkAutoCADObjects\",\"arguments\":{\"queries\":[{\"type\":\"line\",\"fields\":[\"layer.name\"]}],\"templatePath\":\"" + Template + "\",\"compareByField\":\"layer.name\"}" + Selection + "}"));
 
         Assert.Contains("[[\"GRID\",{\"colorIndex\":8},\"missing_in_current\"],[\"DOORS\",{\"colorIndex\":3},\"current\"],[\"DOORS\",{\"colorIndex\":5},\"template\"]]", r[0]);
         Assert.Contains("\"missingCount\":1,\"nonStandardCount\":0,\"differentCount\":1", r[0]);
         Assert.Contains("Template file does not exist: /no/such/template.json", r[1]);
+        Assert.Contains("[[\"GRID\",\"missing_in_current\"],[\"DOORS\",\"non_standard\"],[\"WALLS\",\"non_standard\"]]", r[2]);
     }
 }

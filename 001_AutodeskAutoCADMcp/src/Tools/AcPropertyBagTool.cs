@@ -302,6 +302,9 @@ Limits to 500 diffs per type/level - use field/type filters if truncated.
 
                 // The same query array is used on the active drawing and then on the template. It
                 // must not be changed between the two runs, or the comparison would be one-sided.
+                // Both drawings are compared whole, so a selection sent with the call is not used
+                // for either query; the call's selection context ends with the call.
+                ToolHelper.SelectionContext = null;
                 string currentJson = await ToolHelper.RunOnDatabaseWithTransaction(db =>
                 {
                     var service = new PropertyBagService(new ContextProvider(db));
