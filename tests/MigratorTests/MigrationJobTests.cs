@@ -101,7 +101,17 @@ namespace MigratorTests
             Assert.Equal("Source", Xml(storage, "/StorageRoot/AcApData/ToolsInfo/@Tools"));
             Assert.Equal("Source", Xml(storage, "/StorageRoot/ToolPaletteScheme/@Scheme"));
 
-            File.Delete((string)m_source.ProfileValue("ProfileStorage"));
+            // A source without StartupInfo and ToolsInfo still has its name and palettes migrated.
+            string source = (string)m_source.ProfileValue("ProfileStorage");
+            var doc = new XmlDocument();
+            doc.Load(source);
+            foreach (XmlNode node in doc.SelectNodes("/StorageRoot/AcApData/StartupInfo | /StorageRoot/AcApData/ToolsInfo"))
+                node.ParentNode.RemoveChild(node);
+            doc.Save(source);
+            Assert.True(Example.MigrateProfileStorage(m_logger, m_source, m_target));
+            Assert.Equal("Source", Xml(storage, "/StorageRoot/@Name"));
+
+            File.Delete(source);
             Assert.True(Example.MigrateProfileStorage(m_logger, m_source, m_target));
             Assert.Equal("Shipped", Xml(storage, "/StorageRoot/@Name"));
         }

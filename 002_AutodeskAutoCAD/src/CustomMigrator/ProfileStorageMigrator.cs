@@ -162,14 +162,14 @@ namespace Autodesk.AutoCAD.CustomMigrator
 
         protected void MigrateStartUpInfo()
         {
-            // If the source has no StartupInfo, ImportNode receives null. ImportNode is needed
+            // If the source has no StartupInfo, nothing is migrated. ImportNode is needed
             // because a node from one XmlDocument cannot be inserted into another.
             XmlNode srcAcApDataNode = SrcParser.AcApDataSection;
             if (srcAcApDataNode != null)
             {
                 XmlNode startupInfoNode1 = srcAcApDataNode.SelectSingleNode("StartupInfo");
                 XmlNode dstAcApDataNode = DstParser.GetAcApDataSection();
-                if (dstAcApDataNode == null)
+                if (dstAcApDataNode == null || startupInfoNode1 == null)
                     return;
                 XmlNode startupInfoNode2 = dstAcApDataNode.SelectSingleNode("StartupInfo");
                 if (startupInfoNode2 == null)
@@ -195,7 +195,7 @@ namespace Autodesk.AutoCAD.CustomMigrator
                 // replaced whole when present.
                 XmlNode toolsInfoNode1 = srcAcApDataNode.SelectSingleNode("ToolsInfo");
                 XmlNode dstAcApDataNode = DstParser.GetAcApDataSection();
-                if (dstAcApDataNode == null)
+                if (dstAcApDataNode == null || toolsInfoNode1 == null)
                     return;
                 XmlNode toolsInfoNode2 = dstAcApDataNode.SelectSingleNode("ToolsInfo");
                 if (toolsInfoNode2 == null)
