@@ -78,11 +78,15 @@ namespace MigratorTests
         {
             // The profile migration registers the releases' folders, as the example runs it.
             Example.MigrateProfiles(m_rules, m_source, m_target, m_logger);
+            // A variable that is a number stays a number.
+            string source = MySettingsMigrator.GetMySettingsFile(m_source.Info);
+            File.WriteAllText(source, File.ReadAllText(source).Replace("\"ProjectOnly\"", "\"Variables\":{\"PICKBOX\":5},\"ProjectOnly\""));
             Assert.True(new MySettingsMigrator().Migrate(m_source.Info, m_target.Info, m_target.RootKey, m_logger));
 
             string migrated = MySettingsMigrator.GetMySettingsFile(m_target.Info);
             string json = File.ReadAllText(migrated);
             Assert.DoesNotContain(m_source.Folder, json);
+            Assert.Contains("\"PICKBOX\": 5", json);
             Assert.Contains(m_target.Local.Replace("\\", "\\\\") + "Template", json);
             Assert.True(File.Exists(m_target.Roaming + @"Support\symbols.shx"));
 

@@ -86,8 +86,9 @@ namespace Autodesk.AutoCAD.CustomMigrator
             if (jsonValue != null)
             {
                 this.CurrentValType = ValType.String;
-                // GetValue<string> throws if the JSON value is not a string, for example a number.
-                StringVal = jsonValue.GetValue<string>();
+                // A JSON value that is not a string, for example a number, keeps its JSON text.
+                string jsonString;
+                StringVal = jsonValue.TryGetValue<string>(out jsonString) ? jsonString : jsonValue.ToJsonString();
             }
         }
 

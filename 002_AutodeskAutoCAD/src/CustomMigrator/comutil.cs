@@ -512,7 +512,10 @@ namespace Autodesk.AutoCAD.CustomMigrator {
                     destinationFolderFileName = null;
                 }
             }
-            jsonValue!.ReplaceWith(JsonValue.Create(destinationFolderFileName));
+            // A value the translation leaves as it was is not replaced, so a number or a boolean
+            // keeps its JSON type.
+            if (destinationFolderFileName != StringVal)
+                jsonValue!.ReplaceWith(JsonValue.Create(destinationFolderFileName));
             return true;
         }
 
