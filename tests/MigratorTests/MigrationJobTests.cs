@@ -137,6 +137,16 @@ namespace MigratorTests
         }
 
         [Fact]
+        public void AMenuFileNamedWithoutItsExtensionIsPackagedWithItsPartialMenus()
+        {
+            using (RegistryKey config = Registry.CurrentUser.CreateSubKey(m_source.RootKey + @"\FixedProfile\General Configuration"))
+                config.SetValue("MenuFile", m_source.Roaming + @"Support\custom");
+            ProductInfo package = Example.Export(m_rules, m_source, Path.Combine(m_work, "settings.zip"), m_logger);
+            using (ZipArchive zip = ZipFile.OpenRead(package.zipInt.ZipFile))
+                Assert.Contains(zip.Entries, e => e.Name == "partial.cuix");
+        }
+
+        [Fact]
         public void UnreadableMySettingsFileIsLoggedAndReportedAsFailure()
         {
             File.WriteAllText(MySettingsMigrator.GetMySettingsFile(m_source.Info), "{ not json");

@@ -147,7 +147,7 @@ namespace Autodesk.AutoCAD.CustomMigrator {
                             CurrentValType == SettingsEntry.ValType.String) {
 
                             // Find all partialCUIs includes
-                            var cust = new CustomizationSection(StringVal);
+                            var cust = new CustomizationSection(file1ToCopy);
                             // Partial customization files named inside a menu file are resolved
                             // against the default support search path and archived with it, so the
                             // new version can still load them.
