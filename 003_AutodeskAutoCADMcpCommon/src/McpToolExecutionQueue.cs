@@ -107,6 +107,10 @@ class McpToolExecutionQueue
       // The flag is reset in finally so that a thrown exception cannot leave the queue blocked for
       // good.
       _isProcessingQueue = false;
+      Thread.MemoryBarrier();
+      // A request queued while the flag was still set sent no command, so one is sent for it here.
+      if (_queue.TryPeek(out var next))
+        TriggerCommandExecution(next.ExecutionType);
     }
   }
 }
