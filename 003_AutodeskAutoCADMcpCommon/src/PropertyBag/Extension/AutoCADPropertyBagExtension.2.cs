@@ -21,10 +21,10 @@ public partial class AutoCADPropertyBagExtension : IPropertyBagExtension
 
         try
         {
-            // Use current space UCS by default. If TILEMODE is off (paperspace active), use PUCS*.
-            var usePucs = !db.TileMode;
-            // TILEMODE off means a layout is active, where the paper-space PUCS* variables apply
-            // instead of UCS*.
+            // Use current space UCS by default. If TILEMODE is off and paper space itself is active (CVPORT 1), use PUCS*.
+            var usePucs = !db.TileMode && Application.GetSystemVariable("CVPORT") is short cvport && cvport == 1;
+            // TILEMODE off with CVPORT 1 means a layout's paper space is active, where the paper-space
+            // PUCS* variables apply instead of UCS*; inside a floating viewport UCS* applies.
             if (usePucs)
             {
                 data.UcsOrigin = new[] { db.Pucsorg.X, db.Pucsorg.Y, db.Pucsorg.Z };
