@@ -115,13 +115,13 @@ namespace Autodesk.AutoCAD.Mcp.Common.PropertyBag.Filtering
                 return groups;
 
             // Split by 'or' operator first
-            var orGroups = Regex.Split(expression, @"\s+or\s+", RegexOptions.IgnoreCase);
+            var orGroups = Regex.Split(expression, @"\s+or\s+(?=(?:[^']*'[^']*')*[^']*$)(?=(?:[^""]*""[^""]*"")*[^""]*$)", RegexOptions.IgnoreCase);
 
             foreach (var orGroup in orGroups)
             {
                 // "and" binds tighter than "or": "a=1 and b=2 or c=3" becomes the groups [a=1,
                 // b=2] and [c=3].
-                var andConditions = Regex.Split(orGroup.Trim(), @"\s+and\s+", RegexOptions.IgnoreCase);
+                var andConditions = Regex.Split(orGroup.Trim(), @"\s+and\s+(?=(?:[^']*'[^']*')*[^']*$)(?=(?:[^""]*""[^""]*"")*[^""]*$)", RegexOptions.IgnoreCase);
                 var conditions = new List<FilterCondition>();
 
                 foreach (var conditionText in andConditions)
@@ -448,8 +448,8 @@ namespace Autodesk.AutoCAD.Mcp.Common.PropertyBag.Filtering
             // Try method invocation (parameterless getters)
             var method = objType.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)
                 ?.FirstOrDefault(m => m.GetParameters().Length == 0 && !m.IsSpecialName &&
-                                     (m.Name.Equals($"Get{propertyName}", StringComparison.OrdinalIgnoreCase) ||
-                                      m.Name.Equals(propertyName, StringComparison.OrdinalIgnoreCase)));
+                                     m.ReturnType != typeof(void) &&
+                                     m.Name.Equals($"Get{propertyName}", StringComparison.OrdinalIgnoreCase));
             if (method != null)
             {
                 return method.Invoke(obj, null);
