@@ -29,7 +29,7 @@ public class CanvasToolTests
             + Canvas(7, """[{"operation":"zoomScale","scaleFactor":2}]""") + "VIEWSIZE\n\n"
             + Canvas(8, """[{"operation":"zoomObjects","handles":["102"]}]""") + "VIEWCTR\n\n"
             + Canvas(11, """[{"operation":"zoomObjects","handles":["101","102"]}]""") + "VIEWCTR\n\n"
-            + Canvas(9, """[{"operation":"zoomScale"},{"operation":"zoomWindow","minPoint":[0,0],"maxPoint":[1,1]},{"operation":"spin"}]""")
+            + Canvas(9, """[{"operation":"zoomScale"},{"operation":"zoomWindow","minPoint":[0,0],"maxPoint":[1,1]},{"operation":"spin"},{"operation":"select","handleFilters":{"nosuch":"name = X"}}]""")
             + Canvas(10, """[{"operation":"select","handleFilters":{"line":"layer.name = 'WALLS'"}},{"operation":"getSelection"}]"""),
             null, HostProcess.Drawing("canvas.json"));
 
@@ -50,6 +50,7 @@ public class CanvasToolTests
         Assert.Contains("scaleFactor is required for zoomScale.", errors);
         Assert.Contains("minPoint and maxPoint (3-element arrays) are required for zoomWindow.", errors);
         Assert.Contains("Invalid operation type", errors);
+        Assert.Contains("Query failed for 1 type(s): nosuch: No collection resolver registered for type 'nosuch'", errors.Replace("\\u0027", "'"));
         Assert.Contains("\"count\":3,\"handles\":[\"100\",\"101\",\"106\"]", Result(output, 10));
     }
 

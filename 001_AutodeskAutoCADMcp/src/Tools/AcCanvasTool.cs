@@ -1449,6 +1449,8 @@ public sealed class AcCanvasTool
                 // missing "results", a missing "data", or a non-array value yields an empty list,
                 // not an error.
                 var firstResult = results.EnumerateArray().FirstOrDefault();
+                if (firstResult.ValueKind != JsonValueKind.Undefined && firstResult.TryGetProperty("error", out var queryError))
+                    return (handles, queryError.GetString() ?? string.Empty);
                 if (firstResult.ValueKind != JsonValueKind.Undefined && 
                     firstResult.TryGetProperty("data", out var queryData) && 
                     queryData.ValueKind == JsonValueKind.Array)

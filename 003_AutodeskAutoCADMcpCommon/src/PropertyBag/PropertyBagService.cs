@@ -901,7 +901,7 @@ public class PropertyBagService
                 var currentContext = new Dictionary<string, Dictionary<string, string>>(parentContext);
 
                 // Capture rollup fields from current level
-                if (levelIndex < levelParts.Length - 1 && rollupBy.ContainsKey(nextLevel))
+                if (levelParts.Length > 1 && rollupBy.ContainsKey(nextLevel))
                 {
                     var levelRollupFields = new Dictionary<string, string>();
                     foreach (var field in rollupBy[nextLevel])
@@ -1398,7 +1398,7 @@ public class PropertyBagService
                 ["meta"] = new Dictionary<string, object>
                 {
                     ["totalCount"] = queryResult.GetProperty("totalCount").GetInt32(),
-                    ["returnedCount"] = queryResult.GetProperty("returnedCount").GetInt32(),
+                    ["returnedCount"] = queryResult.TryGetProperty("returnedCount", out var retProp) ? retProp.GetInt32() : 0,
                     ["omittedCount"] = queryResult.TryGetProperty("omittedCount", out var omitProp) ? omitProp.GetInt32() : 0,
                     ["hasMore"] = queryResult.GetProperty("hasMore").GetBoolean(),
 
@@ -1406,6 +1406,10 @@ public class PropertyBagService
                     ["context"] = context
                 }
             };
+
+            // A query that failed carries its error, so the caller sees why no data came back.
+            if (queryResult.TryGetProperty("error", out var errorProp))
+                result["error"] = errorProp.GetString();
 
             // Only add notices if the flag was set during the query
             if (isNeededAddNotices)
