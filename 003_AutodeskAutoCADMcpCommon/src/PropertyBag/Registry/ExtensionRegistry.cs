@@ -88,11 +88,9 @@ public static class ExtensionRegistry
             {
                 var aType = a.GetType();
                 var bType = b.GetType();
-                // Only types on one inheritance chain are ordered; unrelated types compare equal,
-                // and List.Sort is unstable, so their relative order is not fixed.
-                if (aType.IsAssignableFrom(bType)) return -1;
-                if (bType.IsAssignableFrom(aType)) return 1;
-                return 0;
+                // Ordered by inheritance depth, so a base always precedes its derived types;
+                // types of equal depth compare equal, and List.Sort is unstable, so their relative order is not fixed.
+                return InheritanceDepth(aType).CompareTo(InheritanceDepth(bType));
             });
 
             // Create derived-to-base order (reverse)
@@ -100,6 +98,13 @@ public static class ExtensionRegistry
             _derivedToBase.Reverse();
         }
         catch { }
+    }
+
+    private static int InheritanceDepth(System.Type type)
+    {
+        var depth = 0;
+        for (var t = type.BaseType; t != null; t = t.BaseType) depth++;
+        return depth;
     }
 
     /// <summary>
