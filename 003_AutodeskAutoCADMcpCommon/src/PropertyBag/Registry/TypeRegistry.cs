@@ -198,7 +198,9 @@ namespace Autodesk.AutoCAD.Mcp.Common.PropertyBag.Registry
                 Type = baseSchema.Type, // Preserve the original type
                 Description = extensionSchema.Description ?? baseSchema.Description,
                 BaseTypes = baseSchema.BaseTypes, // Preserve base types
-                Category = extensionSchema.Category ?? baseSchema.Category
+                Category = extensionSchema.Category ?? baseSchema.Category,
+                DiscriminatorField = extensionSchema.DiscriminatorField ?? baseSchema.DiscriminatorField,
+                ConditionalFields = extensionSchema.ConditionalFields ?? baseSchema.ConditionalFields
             };
             
             // Merge Fields arrays
@@ -265,11 +267,11 @@ namespace Autodesk.AutoCAD.Mcp.Common.PropertyBag.Registry
             
             // Collect all fields from the inheritance chain
             var allFields = new List<JsonFieldDefinition>();
-            // Walking the chain in reverse puts the most derived type first and the root base
-            // last; since Last() wins below, a root base definition overrides a same-named field
-            // from a nearer type, while the type's own fields, appended after the loop, still win
-            // over all of them.
-            foreach (var baseType in inheritanceChain.AsEnumerable().Reverse()) // Start from the most derived type
+            // Walking the chain in order puts the root base first and the most derived type
+            // last; since Last() wins below, a nearer type's definition overrides a same-named
+            // field from a further base, while the type's own fields, appended after the loop,
+            // still win over all of them.
+            foreach (var baseType in inheritanceChain) // Start from the root base type
             {
                 if (_allSchemas.ContainsKey(baseType))
                 {
@@ -289,7 +291,7 @@ namespace Autodesk.AutoCAD.Mcp.Common.PropertyBag.Registry
             
             // Apply similar logic for Levels arrays
             var allLevels = new List<JsonLevelDefinition>();
-            foreach (var baseType in inheritanceChain.AsEnumerable().Reverse()) // Start from the most derived type
+            foreach (var baseType in inheritanceChain) // Start from the root base type
             {
                 if (_allSchemas.ContainsKey(baseType))
                 {
@@ -958,7 +960,9 @@ namespace Autodesk.AutoCAD.Mcp.Common.PropertyBag.Registry
                 if (IsTypeInheritedFrom(yLower, xLower))
                     return 1;
 
-                // No inheritance relationship - sort alphabetically
+                // No inheritance relationship - sort by chain depth, then alphabetically
+                var depthCompare = GetInheritanceChain(xLower).Length.CompareTo(GetInheritanceChain(yLower).Length);
+                if (depthCompare != 0) return depthCompare;
                 return string.Compare(x, y, StringComparison.OrdinalIgnoreCase);
             }
 
