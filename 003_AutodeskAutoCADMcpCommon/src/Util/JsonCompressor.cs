@@ -97,11 +97,11 @@ public static class JsonCompressor
       // This step runs last, so rows and headers can hold "$/N" and "#/N" references produced by
       // the earlier steps.
       var result = CompressArrays(compressed, settings);
+      var resultJson = JsonSerializer.Serialize(result);
 
-      if (result != compressed)
+      if (resultJson != JsonSerializer.Serialize(compressed))
       {
-        var tokensAfter = TokenizerUtil.CountTokens(
-          JsonSerializer.Serialize(result));
+        var tokensAfter = TokenizerUtil.CountTokens(resultJson);
         var saved = originalTokens - tokensAfter;
 
         hasArrayCompression = true;
@@ -365,6 +365,11 @@ public static class JsonCompressor
           break;
 
         case object[] arr:
+          if (arr.GetType() != typeof(object[]) && replaceCallback != null)
+          {
+            arr = arr.Cast<object>().ToArray();
+            replaceCallback(arr);
+          }
           for (int i = 0; i < arr.Length; i++)
           {
             if (arr[i] != null)
@@ -378,6 +383,11 @@ public static class JsonCompressor
           break;
 
         case IList list when obj is not string:
+          if (list is not List<object> && replaceCallback != null)
+          {
+            list = list.Cast<object>().ToList();
+            replaceCallback(list);
+          }
           for (int i = 0; i < list.Count; i++)
           {
             if (list[i] != null)
