@@ -133,7 +133,7 @@ public static class ToolHelper
         });
 
         // Also cancel if AutoCAD is shutting down
-        _shutdownCts.Token.Register(() =>
+        using CancellationTokenRegistration shutdownRegistration = _shutdownCts.Token.Register(() =>
         {
             // Shares the same completion source as the timeout, so shutdown and timeout race
             // harmlessly and only the first message is returned.
@@ -266,11 +266,6 @@ public static class ToolHelper
             return false;
         }
 
-        // The query document is recorded before the command check, so a query rejected by a
-        // running command still counts as the last queried drawing.
-        if (toolExecution == ToolExecutionType.Query)
-            LastDocumentForQuerry = ActiveDocument;
-
         // Make sure there is no command active
         if (!string.IsNullOrWhiteSpace(ActiveDocument.CommandInProgress))
         {
@@ -311,6 +306,11 @@ public static class ToolHelper
             tcs.TrySetResult($"Tools are not supported while editing the object named '{currentBlock}' in-place. Please close the reference edit (REFCLOSE command) and try again.");
             return false;
         }
+
+        // The query document is recorded only after every check passes, so a rejected query
+        // does not count as the last queried drawing.
+        if (toolExecution == ToolExecutionType.Query)
+            LastDocumentForQuerry = ActiveDocument;
 
         // Locking happens last, so no earlier rejection leaves the layout handler attached.
         LockLayoutChange(ActiveDocument);
