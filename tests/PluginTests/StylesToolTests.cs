@@ -56,7 +56,8 @@ public class StylesToolTests
             (Tool, "{\"operation\":\"get_embedded_style\"," + style + ",\"embeddedStyleName\":\"ContourStyle\"}"),
             (Tool, "{\"operation\":\"list_display_components\"," + plan + "}"),
             (Tool, "{\"operation\":\"modify_display_component\"," + plan + ",\"componentName\":\"Triangles\",\"propertyName\":\"Visible,Color,Layer\",\"propertyValue\":\"true,red,C-TOPO-NEW\"}"),
-            (Tool, "{\"operation\":\"get_display_component_properties\"," + plan + ",\"componentName\":\"Triangles\"}"));
+            (Tool, "{\"operation\":\"get_display_component_properties\"," + plan + ",\"componentName\":\"Triangles\"}"),
+            (Tool, "{\"operation\":\"modify_display_component\"," + plan + ",\"componentName\":\"Triangels,Boundary\",\"propertyName\":\"Color\",\"propertyValue\":\"black\"}"));
 
         Assert.Contains("\"availableEmbeddedStyles\":[\"ContourStyle\"]", r[0]);
         Assert.Contains("\"successCount\":2,\"failureCount\":0", r[1]);
@@ -65,6 +66,8 @@ public class StylesToolTests
         Assert.Contains("[\"Triangles\",\"DisplayStyle\",{\"component_name\":\"Triangles\",\"type\":\"DisplayStyle\",\"Visible\":false,\"Layer\":\"C-TOPO-TRIS\"", r[3]);
         Assert.Contains("\"successCount\":3,\"failureCount\":0", r[4]);
         Assert.Contains("\"Visible\":true,\"Layer\":\"C-TOPO-NEW\",\"Color\":{\"Color\":1,\"Type\":\"AutoCAD_Color\"}", r[5]);
+        // A misspelled component is reported, not taken for the whole plan display style.
+        Assert.Contains("\"successCount\":1,\"failureCount\":1,\"results\":[{\"componentName\":\"Triangels\",\"error\":\"Display style for component \u0027Triangels\u0027 and view type \u0027Plan\u0027 not found", r[6]);
     }
 
     [Fact]

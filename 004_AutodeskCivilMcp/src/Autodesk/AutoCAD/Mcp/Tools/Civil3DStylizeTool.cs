@@ -170,9 +170,8 @@ public class Civil3DStylizeTool
                         }
                     }
 
-                    // An unrecognised component name falls through to the parameterless overload
-                    // rather than failing. The caller then gets the whole-view display style, not
-                    // null.
+                    // An unrecognised component name gives null, so the caller reports the
+                    // component as not found instead of using the whole-view display style.
                     if (enumValue != null)
                     {
                         // The lookup asks for the exact enum-parameter signature, so the
@@ -183,6 +182,10 @@ public class Civil3DStylizeTool
                         {
                             return method.Invoke(style, new[] { enumValue });
                         }
+                    }
+                    else
+                    {
+                        return null;
                     }
                 }
             }
@@ -1256,8 +1259,7 @@ public class Civil3DStylizeTool
         
         try
         {
-            // An unrecognised component name falls back to the whole-view display style rather
-            // than failing.
+            // An unrecognised component name gives null and is reported as not found.
             var displayStyle = GetDisplayStyleWithComponent(style, viewType, componentName);
             if (displayStyle == null)
                 throw new ArgumentException($"Display style for component '{componentName}' and view type '{viewType}' not found on style '{styleName}'");
