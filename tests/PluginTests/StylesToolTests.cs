@@ -68,6 +68,8 @@ public class StylesToolTests
         Assert.Contains("\"Visible\":true,\"Layer\":\"C-TOPO-NEW\",\"Color\":{\"Color\":1,\"Type\":\"AutoCAD_Color\"}", r[5]);
         // A misspelled component is reported, not taken for the whole plan display style.
         Assert.Contains("\"successCount\":1,\"failureCount\":1,\"results\":[{\"componentName\":\"Triangels\",\"error\":\"Display style for component \u0027Triangels\u0027 and view type \u0027Plan\u0027 not found", r[6]);
+        // Black is true-colour black; index 0 would be ByBlock.
+        Assert.Contains("\"componentName\":\"Boundary\",\"propertyName\":\"Color\",\"originalValue\":\"1\",\"newValue\":\"0,0,0\"", r[6]);
     }
 
     [Fact]

@@ -112,7 +112,7 @@ public static class Civil3DUtils
             case "surface":
                 foreach (ObjectId id in civilDoc.GetSurfaceIds())
                 {
-                    var obj = (Autodesk.Civil.DatabaseServices.TinSurface)id.GetObject(OpenMode.ForRead);
+                    var obj = (Autodesk.Civil.DatabaseServices.Surface)id.GetObject(OpenMode.ForRead);
                     if (obj.Name.ToLower() == name.ToLower())
                     {
                         objectIds.Add(id);
@@ -361,6 +361,11 @@ public static class Civil3DUtils
             }
 
             // Handle color names (e.g., "red", "blue", "bylayer")
+            // Black has no plain ACI index (0 is ByBlock), so it is given as true RGB black.
+            if (value.Equals("black", StringComparison.OrdinalIgnoreCase))
+            {
+                return CreateColorFromRgb(0, 0, 0);
+            }
             var namedColorIndex = GetAutoCADColorIndexFromName(value.ToLowerInvariant());
             if (namedColorIndex != -1)
             {
