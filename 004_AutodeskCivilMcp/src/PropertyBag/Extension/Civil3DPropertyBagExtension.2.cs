@@ -295,9 +295,9 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                     if (transparency.IsByAlpha)
                     {
                         int alpha = transparency.Alpha;
-                        // Alpha 255 is fully opaque, so opacity is (255 - alpha) / 255 as a
+                        // Alpha 255 is fully opaque, so opacity is alpha / 255 as a
                         // percent; alpha 0 gives 0 and alpha 128 gives 50.
-                        int opacityPercent = (int)Math.Round(((255.0 - alpha) / 255.0) * 100.0);
+                        int opacityPercent = (int)Math.Round((alpha / 255.0) * 100.0);
                         safeValue = new { opacityPercent };
                     }
                     else if (transparency.IsByLayer)
