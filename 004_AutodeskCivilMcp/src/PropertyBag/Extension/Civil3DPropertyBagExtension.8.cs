@@ -105,9 +105,9 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
     private static object[] BuildChannelModelRows(Channel channel)
     {
         ObjectId? profileId = null;
-        if (channel.BaselineType == ChannelBaselineType.Feature)
+        if (channel.BaselineType != ChannelBaselineType.Feature)
         {
-            // ProfileId is read only for feature-line baselines; if the property throws for a
+            // ProfileId is not read for feature-line baselines; if the property throws for a
             // channel, the row still builds and carries a null profile reference instead of
             // failing the whole level.
             try { profileId = ToNullableObjectId(channel.ProfileId); } catch { profileId = null; }
