@@ -321,7 +321,7 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                 "drawing_units",
                 db => new[] { GetDrawingUnitsForCivil3D(db) });
 
-            // Ambient linetype.scale is in drawing units; convert to drawing length (feet or meters) for consumers
+            // Ambient linetype.scale is in drawing units; convert to meters for consumers
             WrapCollectionResolver("linetype", (db, items) =>
                 items.Select(item =>
                 {
@@ -339,16 +339,8 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                         UnitsValue.Centimeters => 0.01,
                         _ => 1.0
                     };
-                    // This name has to agree with the factor above: feet and inches convert to
-                    // meters yet are still labelled "feet" and "inches", while centimeters and
-                    // every other unit are labelled "meters". Any new case added to the factor
-                    // switch needs a matching decision here.
-                    string unitName = db.Insunits switch
-                    {
-                        UnitsValue.Feet => "feet",
-                        UnitsValue.Inches => "inches",
-                        _ => "meters"
-                    };
+                    // Every factor above converts to meters, so the scale is labelled "meters".
+                    string unitName = "meters";
                     // A new LinetypeData is built instead of changing the incoming item, so the
                     // object the inner resolver returned is left as it was. Every field that
                     // should survive the wrap has to be copied here by hand.
