@@ -39,8 +39,6 @@ namespace Autodesk.Civil.DatabaseServices
         public string BaselineType { get; set; } = "MainBaseline";
         public double EndStation { get; set; }
         public ObjectId FeatureLineId { get; set; }
-        public List<AppliedAssembly> AppliedAssemblies { get; set; } = new();
-        public AppliedAssembly GetAppliedAssemblyAtIndex(int index) => AppliedAssemblies[index];
         public SubassemblyTargetInfoCollection GetTargets() => new(Targets);
         public List<SubassemblyTargetInfo> Targets { get; set; } = new();
         public bool IsFeatureLineBased() => !FeatureLineId.IsNull;

@@ -362,10 +362,9 @@ namespace Autodesk.Civil.Mcp.PropertyExtractors
                     properties.Add($"Baseline {i + 1} Region {j + 1} FrequencyAlongTangents", region.AppliedAssemblySetting.FrequencyAlongTangents.ToString());
                     properties.Add($"Baseline {i + 1} Region {j + 1} FrequencyAlongSpirals", region.AppliedAssemblySetting.FrequencyAlongSpirals.ToString());
 
-                    // The applied assembly is fetched by the region index j, which pairs each
-                    // region with the assembly applied to it.
-                    AppliedAssembly appliedAssembly = baseline.GetAppliedAssemblyAtIndex(j);
-                    Autodesk.Civil.DatabaseServices.Assembly assembly = trans.GetObject(appliedAssembly.AssemblyId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Assembly;
+                    // The assembly is read from the region itself, which names the assembly
+                    // applied to it.
+                    Autodesk.Civil.DatabaseServices.Assembly assembly = trans.GetObject(region.AssemblyId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Assembly;
                     if (assembly != null)
                     {
                         properties.Add($"Baseline {i + 1} Region {j + 1} Assembly Name", assembly.Name);
