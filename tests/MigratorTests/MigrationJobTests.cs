@@ -78,11 +78,15 @@ namespace MigratorTests
         {
             // The profile migration registers the releases' folders, as the example runs it.
             Example.MigrateProfiles(m_rules, m_source, m_target, m_logger);
+            // A variable that is a number stays a number.
+            string source = MySettingsMigrator.GetMySettingsFile(m_source.Info);
+            File.WriteAllText(source, File.ReadAllText(source).Replace("\"ProjectOnly\"", "\"Variables\":{\"PICKBOX\":5},\"ProjectOnly\""));
             Assert.True(new MySettingsMigrator().Migrate(m_source.Info, m_target.Info, m_target.RootKey, m_logger));
 
             string migrated = MySettingsMigrator.GetMySettingsFile(m_target.Info);
             string json = File.ReadAllText(migrated);
             Assert.DoesNotContain(m_source.Folder, json);
+            Assert.Contains("\"PICKBOX\": 5", json);
             Assert.Contains(m_target.Local.Replace("\\", "\\\\") + "Template", json);
             Assert.True(File.Exists(m_target.Roaming + @"Support\symbols.shx"));
 
@@ -101,7 +105,17 @@ namespace MigratorTests
             Assert.Equal("Source", Xml(storage, "/StorageRoot/AcApData/ToolsInfo/@Tools"));
             Assert.Equal("Source", Xml(storage, "/StorageRoot/ToolPaletteScheme/@Scheme"));
 
-            File.Delete((string)m_source.ProfileValue("ProfileStorage"));
+            // A source without StartupInfo and ToolsInfo still has its name and palettes migrated.
+            string source = (string)m_source.ProfileValue("ProfileStorage");
+            var doc = new XmlDocument();
+            doc.Load(source);
+            foreach (XmlNode node in doc.SelectNodes("/StorageRoot/AcApData/StartupInfo | /StorageRoot/AcApData/ToolsInfo"))
+                node.ParentNode.RemoveChild(node);
+            doc.Save(source);
+            Assert.True(Example.MigrateProfileStorage(m_logger, m_source, m_target));
+            Assert.Equal("Source", Xml(storage, "/StorageRoot/@Name"));
+
+            File.Delete(source);
             Assert.True(Example.MigrateProfileStorage(m_logger, m_source, m_target));
             Assert.Equal("Shipped", Xml(storage, "/StorageRoot/@Name"));
         }
@@ -120,6 +134,16 @@ namespace MigratorTests
             Assert.True(File.Exists(m_target.Roaming + @"Support\custom.cuix"));
             Assert.True(File.Exists(m_target.Local + @"Template\site.dwt"));
             Assert.Contains(m_target.Local.Replace("\\", "\\\\") + "Template", File.ReadAllText(MySettingsMigrator.GetMySettingsFile(m_target.Info)));
+        }
+
+        [Fact]
+        public void AMenuFileNamedWithoutItsExtensionIsPackagedWithItsPartialMenus()
+        {
+            using (RegistryKey config = Registry.CurrentUser.CreateSubKey(m_source.RootKey + @"\FixedProfile\General Configuration"))
+                config.SetValue("MenuFile", m_source.Roaming + @"Support\custom");
+            ProductInfo package = Example.Export(m_rules, m_source, Path.Combine(m_work, "settings.zip"), m_logger);
+            using (ZipArchive zip = ZipFile.OpenRead(package.zipInt.ZipFile))
+                Assert.Contains(zip.Entries, e => e.Name == "partial.cuix");
         }
 
         [Fact]
