@@ -68,6 +68,8 @@ public class DrawingObjectToolTests
         Assert.Contains("\"totalCount\":6,\"returnedCount\":2", r[1]);
         Assert.Contains("[{\"textString\":\"Exit door\"}]", r[2]);
         Assert.Contains("[{\"layer\":{\"name\":\"DOORS\",\"handle\":\"16\"}}]", r[2]);
+        // No array here is turned into a table, so no decoding hint is added.
+        Assert.DoesNotContain("__decode_hints", r[2]);
         Assert.Contains("\"effectiveName\":\"DoorBlock\",\"attributes\":[{\"tag\":\"NUMBER\",\"value\":\"D1\"}]", r[3]);
         Assert.Contains("\"radius\":\"2.0000\"", r[4]);
         Assert.Contains("\"autoLimited\":true", r[4]);
