@@ -91,10 +91,10 @@ namespace Autodesk.AutoCAD.CustomMigrator {
                 // The files are listed from the source entry after the destination value has been
                 // written; the source path itself is not touched.
                 var files = sourceEntry.GetFiles(this.migrator, string.Empty);
-                MachineMySettingsEntry? machineSettngsEntry = sourceEntry as MachineMySettingsEntry;
+                MachineMySettingsEntry? machineSettingsEntry = sourceEntry as MachineMySettingsEntry;
                 // Only a machine source entry carries a pair of its own; otherwise null is passed
                 // and CopyFiles falls back to the listed files.
-                var values = machineSettngsEntry?.Values.FindWithName(key);
+                var values = machineSettingsEntry?.Values.FindWithName(key);
                 destEntry.CopyFiles(migrator, values, files);
             } else if (value is JsonArray jsonArray) {
                 // ToList forces the lazy Select to run; without it no element would be visited.

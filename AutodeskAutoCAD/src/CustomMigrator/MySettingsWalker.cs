@@ -140,10 +140,10 @@ namespace Autodesk.AutoCAD.CustomMigrator
             projectOnly = visitor.VisitProjectConfigProjectOnly(projectOnly);
 
             // Get the ProjectOnly/PartialCUIs array
-            JsonArray? paritalCUIsArray = projectOnly[MySettingsKeys.KeyNamePart("ProjectOnly/PartialCUIs")] as JsonArray;
-            if (paritalCUIsArray != null)
+            JsonArray? partialCUIsArray = projectOnly[MySettingsKeys.KeyNamePart("ProjectOnly/PartialCUIs")] as JsonArray;
+            if (partialCUIsArray != null)
             {
-                foreach (var item in paritalCUIsArray)
+                foreach (var item in partialCUIsArray)
                 {
                     var pcjsonObject = item as JsonObject;
                     if (pcjsonObject != null)

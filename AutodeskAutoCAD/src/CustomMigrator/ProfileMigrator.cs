@@ -320,14 +320,14 @@ public class ProfileMigrator : SettingsMigrator {
         rw.Walk(@"\Profiles", ValidateRegEntry, false, this);
 
         // walk these keys as well when they exist in the source.
-        String[] regKeysWithoutModication =
+        String[] regKeysWithoutModification =
         { @"\FixedProfile\Editor Configuration", @"\FixedProfile\General",
             @"\FixedProfile\General Configuration", @"\Variables"};
         // For a machine-type source the settings come from a file, so existence is checked there
         // rather than in HKCU.
         bool IsMachineMigration = (SrcProdInfo.m_migrationType == ProductInfo.MigrationType.Machine);
 
-        foreach (String strRegKey in regKeysWithoutModication )
+        foreach (String strRegKey in regKeysWithoutModification )
         {
             // Walking a missing key is avoided, so only keys the source actually has are
             // processed.

@@ -113,23 +113,23 @@ namespace Autodesk.AutoCAD.CustomMigrator
             if ((SrcParser != null) || (DstParser != null))
                 return true;
             string srcProfileStorageFile = ProfileUtil.GetProfileStorageFileFromRegistry(SrcProdRegKey, ProfileName);
-            string DstProfileStorageFile = ProfileUtil.GetProfileStorageFileFromRegistry(DstProdRegKey, ProfileName);
+            string dstProfileStorageFile = ProfileUtil.GetProfileStorageFileFromRegistry(DstProdRegKey, ProfileName);
             LogHelper.LogMessage("Source profile storage file: {0}", srcProfileStorageFile);
-            LogHelper.LogMessage("Target profile storage file: {0}", DstProfileStorageFile);
+            LogHelper.LogMessage("Target profile storage file: {0}", dstProfileStorageFile);
             // The target parser is created only when the source file exists. A missing source
             // aborts migration without touching the target.
             if (System.IO.File.Exists(srcProfileStorageFile))
             {
                 LogHelper.LogMessage("Source profile storage file exists.");
                 SrcParser = new ProfileStorageFileParser(srcProfileStorageFile);
-                DstParser = new ProfileStorageFileParser(DstProfileStorageFile);
+                DstParser = new ProfileStorageFileParser(dstProfileStorageFile);
                 SrcParser.Parse();
                 DstParser.Parse();
                 LogHelper.LogMessage("Source and target profile storage file successfully loaded.");
                 SummaryReportLogUtil.LogData.AddProfileXMLElement(ProfileName, SummaryReportLogSection.ProfileStorage,
                     LogOperation.Message, SummaryReportLogCategory.FromPath, srcProfileStorageFile);
                 SummaryReportLogUtil.LogData.AddProfileXMLElement(ProfileName, SummaryReportLogSection.ProfileStorage,
-                    LogOperation.Message, SummaryReportLogCategory.ToPath, DstProfileStorageFile);
+                    LogOperation.Message, SummaryReportLogCategory.ToPath, dstProfileStorageFile);
                 return true;
             }
             else

@@ -164,19 +164,19 @@ namespace Autodesk.AutoCAD.CustomMigrator {
                         break;
                     } else {
                         // iterate over this to support multiple dirs
-                        bool islistofDirs = false;
+                        bool isListOfDirs = false;
                         // Palette path values hold several folders joined by ";", so each folder
                         // is handed to the palette file lister instead of the plain wildcard
                         // lister.
                         if (RegKeyMatch("General\\ToolPalettePath")) {
                             // since a sequence of dirs are delimited with ";"
                             // don't split on it
-                            islistofDirs = true;
+                            isListOfDirs = true;
                         }
                         if (RegKeyMatch("General\\AuthorPalettePath")) {
                             // since a sequence of dirs are delimited with ";"
                             // don't split on it
-                            islistofDirs = true;
+                            isListOfDirs = true;
                         }
                         // Files to copy with wildcards
                         string[] ListOfExts = curAppInfo.Extension.Split(new char[] { ';' }, 100);
@@ -195,7 +195,7 @@ namespace Autodesk.AutoCAD.CustomMigrator {
                                     if (isNetworked && !settingsMigrator.IncludeNetworkedFiles) {
                                         continue;
                                     }
-                                    var filesToCopy = islistofDirs ? CreateToolPaletteFileList(curPath, wildext)
+                                    var filesToCopy = isListOfDirs ? CreateToolPaletteFileList(curPath, wildext)
                                         : CreateFileList(curPath, new string[] { wildext });
                                     if (filesToCopy != null) {
                                         foreach (string file2copy in filesToCopy) {

@@ -165,7 +165,7 @@ namespace Autodesk.Civil.Mcp.PropertyExtractors
             Dictionary<string, List<string>> labels = new Dictionary<string, List<string>>();
 
             // Alignment Major Station label styles
-            List<string> alignmentmajorstationLabels = new List<string>();
+            List<string> alignmentMajorStationLabels = new List<string>();
             // Objects are opened ForRead only, so the caller's transaction may be aborted or
             // committed without changing the drawing.
             foreach (ObjectId id in civilDoc.Styles.LabelStyles.AlignmentLabelStyles.MajorStationLabelStyles)
@@ -173,22 +173,22 @@ namespace Autodesk.Civil.Mcp.PropertyExtractors
                 Autodesk.Civil.DatabaseServices.Styles.LabelStyle labelStyle = trans.GetObject(id, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Styles.LabelStyle;
                 if (labelStyle != null)
                 {
-                    alignmentmajorstationLabels.Add(labelStyle.Name);
+                    alignmentMajorStationLabels.Add(labelStyle.Name);
                 }
             }
-            labels.Add("Alignment Major Station Label Styles", alignmentmajorstationLabels);
+            labels.Add("Alignment Major Station Label Styles", alignmentMajorStationLabels);
 
             // Alignment Minor Station label styles
-            List<string> alignmentminorstationLabels = new List<string>();
+            List<string> alignmentMinorStationLabels = new List<string>();
             foreach (ObjectId id in civilDoc.Styles.LabelStyles.AlignmentLabelStyles.MinorStationLabelStyles)
             {
                 Autodesk.Civil.DatabaseServices.Styles.LabelStyle labelStyle = trans.GetObject(id, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Styles.LabelStyle;
                 if (labelStyle != null)
                 {
-                    alignmentminorstationLabels.Add(labelStyle.Name);
+                    alignmentMinorStationLabels.Add(labelStyle.Name);
                 }
             }
-            labels.Add("Alignment Minor Station Label Styles", alignmentminorstationLabels);
+            labels.Add("Alignment Minor Station Label Styles", alignmentMinorStationLabels);
 
             // Alignment Geometry Point label styles
             List<string> alignmentGeometryPointLabels = new List<string>();

@@ -296,12 +296,12 @@ namespace Autodesk.Civil.Mcp.PropertyExtractors
             // --- Superelevation Regions
             for (int i = 0; i < alignment.SuperelevationCriticalStations.Count; i++)
             {
-                var SuperelevationCriticalStation = alignment.SuperelevationCriticalStations[i];
+                var superelevationCriticalStation = alignment.SuperelevationCriticalStations[i];
 
                 // Critical stations are reported under the "Region" keys, and their count is the
                 // one stored under "Superelevation Regions Count" above.
-                properties.Add($"Superelevation Region {i + 1} name", SuperelevationCriticalStation.SuperelevationCurveName.ToString());
-                properties.Add($"Superelevation Region {i + 1} Station", SuperelevationCriticalStation.Station.ToString());
+                properties.Add($"Superelevation Region {i + 1} name", superelevationCriticalStation.SuperelevationCurveName.ToString());
+                properties.Add($"Superelevation Region {i + 1} Station", superelevationCriticalStation.Station.ToString());
             }
 
             // --- Corridors Using This Alignment
@@ -629,9 +629,9 @@ namespace Autodesk.Civil.Mcp.PropertyExtractors
             // This check is not part of the else-if chain below. Terrain statistics are added for
             // any surface type that implements ITerrainSurface, and the type-specific block that
             // follows still runs.
-            if (surface is ITerrainSurface TerrainSurface)
+            if (surface is ITerrainSurface terrainSurface)
             {
-                AddTerrainProperties(properties, TerrainSurface);
+                AddTerrainProperties(properties, terrainSurface);
             }
             // The volume types are tested before their base TIN and grid types. If TinSurface or
             // GridSurface were tested first, a volume surface would match that branch and lose its
@@ -673,9 +673,9 @@ namespace Autodesk.Civil.Mcp.PropertyExtractors
 
             return properties;
         }
-        private static void AddTerrainProperties(Dictionary<string, string> properties, ITerrainSurface TerrainSurface)
+        private static void AddTerrainProperties(Dictionary<string, string> properties, ITerrainSurface terrainSurface)
         {
-            var terrainSurfaceProperties = TerrainSurface.GetTerrainProperties();
+            var terrainSurfaceProperties = terrainSurface.GetTerrainProperties();
             // The grade or slope values are copied as reported by the terrain properties, with no
             // unit conversion.
             properties.Add("MaximumGradeOrSlope", terrainSurfaceProperties.MaximumGradeOrSlope.ToString());
