@@ -31,8 +31,8 @@ namespace Autodesk.AutoCAD.CustomMigrator
         // returns true if file was copied
         protected bool CopyGeneralFile(SettingsMigrator settingsMigrator, string comparePath, string actualFilePath, bool bOverwrite)
         {
-            string copied;
-            string tmpDstFile = string.Empty;
+            string message;
+            string dstFile = string.Empty;
 
             try
             {
@@ -43,38 +43,38 @@ namespace Autodesk.AutoCAD.CustomMigrator
 
                 // The destination is derived from comparePath, the logical source path, not from
                 // the extracted actual file.
-                tmpDstFile = settingsMigrator.TranslateFilePath(comparePath);
-                string dir = Path.GetDirectoryName(tmpDstFile);
+                dstFile = settingsMigrator.TranslateFilePath(comparePath);
+                string dir = Path.GetDirectoryName(dstFile);
 
                 if (!String.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                 {
                     Directory.CreateDirectory(dir);
                 }
 
-                CachedFileCopier.Copy(actualFilePath, tmpDstFile, bOverwrite);
+                CachedFileCopier.Copy(actualFilePath, dstFile, bOverwrite);
 
-                copied = String.Format(SettingsMigrator.LocalResources.GetString("COPY_SUMMARY"), comparePath, tmpDstFile);
-                settingsMigrator.Logger.Log2File(copied);
-                settingsMigrator.Logger.LogXMLElement(LogOperation.Registry, LogCategory.FileCopy, copied);
+                message = String.Format(SettingsMigrator.LocalResources.GetString("COPY_SUMMARY"), comparePath, dstFile);
+                settingsMigrator.Logger.Log2File(message);
+                settingsMigrator.Logger.LogXMLElement(LogOperation.Registry, LogCategory.FileCopy, message);
 
                 // Delete translation and encryption remant file for custom UI. 
-                string extFileName = Path.GetExtension(tmpDstFile).ToLower();
+                string extFileName = Path.GetExtension(dstFile).ToLower();
                 // Stale .mnr companion files next to a copied menu file are deleted, presumably so
                 // they are rebuilt from the new file.
                 if (extFileName == ".cuix" || extFileName == ".cui" || extFileName == ".mnu" || extFileName == ".mns")
                 {
-                    string strFileNamelight = Path.Combine(Path.GetDirectoryName(tmpDstFile), Path.GetFileNameWithoutExtension(tmpDstFile)) + "_light.mnr";
-                    string encryptedFileNamelight = Path.ChangeExtension(tmpDstFile, "mnr");
+                    string lightMnrFile = Path.Combine(Path.GetDirectoryName(dstFile), Path.GetFileNameWithoutExtension(dstFile)) + "_light.mnr";
+                    string mnrFile = Path.ChangeExtension(dstFile, "mnr");
 
                     // Delete the files from destination
-                    MigUtil.DeleteFile(strFileNamelight, false);
-                    MigUtil.DeleteFile(encryptedFileNamelight, false);
+                    MigUtil.DeleteFile(lightMnrFile, false);
+                    MigUtil.DeleteFile(mnrFile, false);
                 }
             }
             catch (Exception ex)
             {
-                copied = String.Format(SettingsMigrator.LocalResources.GetString("ERROR_FILE_IO"), ex.Message);
-                settingsMigrator.Logger.Log2File(copied);
+                message = String.Format(SettingsMigrator.LocalResources.GetString("ERROR_FILE_IO"), ex.Message);
+                settingsMigrator.Logger.Log2File(message);
 
                 var logCategory = LogCategory.Error;
                 if (ex is UnauthorizedAccessException)
@@ -84,14 +84,14 @@ namespace Autodesk.AutoCAD.CustomMigrator
                     if (RegKeyMatch("General\\ACAD") ||
                         RegKeyMatch("General\\ColorBookLocation"))
                     {
-                        if (settingsMigrator.DestProdInfo.EnvVars.Encode(tmpDstFile).StartsWith("%InstallFolder%", StringComparison.InvariantCultureIgnoreCase))
+                        if (settingsMigrator.DestProdInfo.EnvVars.Encode(dstFile).StartsWith("%InstallFolder%", StringComparison.InvariantCultureIgnoreCase))
                         {
                             logCategory = LogCategory.HiddenError;
                         }
                     }
                 }
 
-                settingsMigrator.Logger.LogXMLElement(LogOperation.Registry, logCategory, copied);
+                settingsMigrator.Logger.LogXMLElement(LogOperation.Registry, logCategory, message);
                 Migrator.m_bErrors = true;
 
                 // Update Plot Files summary section
@@ -100,12 +100,12 @@ namespace Autodesk.AutoCAD.CustomMigrator
                     // A plot-file error is added to the summary only when no PMP section entry
                     // exists yet.
                     if (!SummaryReportLogUtil.LogData.PlotFilesSections.DictLogElements.ContainsKey(SummaryReportLogSection.PMP))
-                        SummaryReportLogUtil.LogData.AddPlotFilesXMLElement(SummaryReportLogSection.Error, LogOperation.Message, SummaryReportLogCategory.Error, copied);
+                        SummaryReportLogUtil.LogData.AddPlotFilesXMLElement(SummaryReportLogSection.Error, LogOperation.Message, SummaryReportLogCategory.Error, message);
                 }
 
                 // Update shp font file summary section
                 if ((Path.GetExtension(comparePath).ToLower()) == ".shx")
-                    SummaryReportLogUtil.LogData.AddGeneralXMLElement(SummaryReportLogSection.Shapes, LogOperation.Message, SummaryReportLogCategory.Error, copied);
+                    SummaryReportLogUtil.LogData.AddGeneralXMLElement(SummaryReportLogSection.Shapes, LogOperation.Message, SummaryReportLogCategory.Error, message);
 
                 return false;
             }
@@ -129,8 +129,8 @@ namespace Autodesk.AutoCAD.CustomMigrator
                     if (string.IsNullOrEmpty(sourceDwtDirectory))
                     {
                         sourceDwtDirectory = Path.GetDirectoryName(actualFilePaths[i]);
-                        string tmpDstFile = settingsMigrator.TranslateFilePath(comparePaths[i]);
-                        targetDwtDirectory = Path.GetDirectoryName(tmpDstFile);
+                        string dstFile = settingsMigrator.TranslateFilePath(comparePaths[i]);
+                        targetDwtDirectory = Path.GetDirectoryName(dstFile);
                     }
                     if (settingsMigrator.WillMigrateTemplateFiles && CopyTemplateFile(settingsMigrator, comparePaths[i], actualFilePaths[i]))
                     {
@@ -148,8 +148,8 @@ namespace Autodesk.AutoCAD.CustomMigrator
         // returns true if file was copied
         protected bool CopyTemplateFile(SettingsMigrator settingsMigrator, string comparePath, string actualFilePath)
         {
-            string copied;
-            string tmpDstFile = String.Empty;
+            string message;
+            string dstFile = String.Empty;
             try
             {
                 if (!File.Exists(actualFilePath))
@@ -157,9 +157,9 @@ namespace Autodesk.AutoCAD.CustomMigrator
                     return false;
                 }
 
-                tmpDstFile = settingsMigrator.TranslateFilePath(comparePath);
+                dstFile = settingsMigrator.TranslateFilePath(comparePath);
 
-                string dir = Path.GetDirectoryName(tmpDstFile);
+                string dir = Path.GetDirectoryName(dstFile);
                 if (!String.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                 {
                     Directory.CreateDirectory(dir);
@@ -168,27 +168,27 @@ namespace Autodesk.AutoCAD.CustomMigrator
                 // An existing destination template is overwritten only when the source file's
                 // folder equals StringVal exactly (ignoring case). Otherwise the existing file is
                 // kept.
-                if (!File.Exists(tmpDstFile) ||                                               // Doesn't exist in the target
+                if (!File.Exists(dstFile) ||                                                  // Doesn't exist in the target
                      (Path.GetDirectoryName(actualFilePath).Equals(StringVal, StringComparison.InvariantCultureIgnoreCase)))
-                    CachedFileCopier.Copy(actualFilePath, tmpDstFile, true);
+                    CachedFileCopier.Copy(actualFilePath, dstFile, true);
                 else                                                                        // Cannot overwrite preferred file
                     return false;
 
-                copied = String.Format(SettingsMigrator.LocalResources.GetString("COPY_SUMMARY"), comparePath, tmpDstFile);
-                settingsMigrator.Logger.Log2File(copied);
-                settingsMigrator.Logger.LogXMLElement(LogOperation.Registry, LogCategory.FileCopy, copied);
+                message = String.Format(SettingsMigrator.LocalResources.GetString("COPY_SUMMARY"), comparePath, dstFile);
+                settingsMigrator.Logger.Log2File(message);
+                settingsMigrator.Logger.LogXMLElement(LogOperation.Registry, LogCategory.FileCopy, message);
 
                 return true;
             }
             catch (Exception ex)
             {
-                copied = String.Format(SettingsMigrator.LocalResources.GetString("ERROR_FILE_IO"), ex.Message);
-                settingsMigrator.Logger.Log2File(copied);
-                settingsMigrator.Logger.LogXMLElement(LogOperation.Registry, LogCategory.Error, copied);
+                message = String.Format(SettingsMigrator.LocalResources.GetString("ERROR_FILE_IO"), ex.Message);
+                settingsMigrator.Logger.Log2File(message);
+                settingsMigrator.Logger.LogXMLElement(LogOperation.Registry, LogCategory.Error, message);
                 Migrator.m_bErrors = true;
 
                 // Update Drawing Templates summary section
-                SummaryReportLogUtil.LogData.AddGeneralXMLElement(SummaryReportLogSection.DrawingTemplates, LogOperation.Message, SummaryReportLogCategory.Error, copied);
+                SummaryReportLogUtil.LogData.AddGeneralXMLElement(SummaryReportLogSection.DrawingTemplates, LogOperation.Message, SummaryReportLogCategory.Error, message);
 
                 return false;
             }

@@ -881,11 +881,11 @@ namespace Autodesk.AutoCAD.CustomMigrator
     {
       string fileCopyResult = string.Empty;
 
-      bool sameMachine = settingsMigrator.SrcProdInfo.m_migrationType == ProductInfo.MigrationType.Machine;
+      bool machineMigration = settingsMigrator.SrcProdInfo.m_migrationType == ProductInfo.MigrationType.Machine;
       bool diffProdExeLocations = !StringUtil.EqualsIgnoreCase(settingsMigrator.TranslateFilePath(this.StringVal), this.StringVal);
       // Outside a Machine migration, when translation changes the style-sheet path, files go to
       // the default target folder instead of the translated path.
-      bool exceptionToCopy = !sameMachine && diffProdExeLocations;
+      bool exceptionToCopy = !machineMigration && diffProdExeLocations;
       string outFilePath = string.Empty;
 
       if (exceptionToCopy)
@@ -1190,12 +1190,12 @@ namespace Autodesk.AutoCAD.CustomMigrator
       return retval;
     }
 
-    internal override object GetSrcValue(string value)
+    internal override object GetSrcValue(string valueName)
     {
       RegistryKey reg_key = Registry.CurrentUser.OpenSubKey(MigUtil.StripWOWFromCURegKey(NodeName));
       if (reg_key == null)
         return null;
-      return reg_key.GetValue(value);
+      return reg_key.GetValue(valueName);
     }
 
     internal override StringCollection GetSrcSubKeyNames()
@@ -1204,9 +1204,9 @@ namespace Autodesk.AutoCAD.CustomMigrator
       if (reg_key == null)
         return null;
 
-      String[] val_names = reg_key.GetSubKeyNames();
+      String[] subKeyNames = reg_key.GetSubKeyNames();
       StringCollection retval = new StringCollection();
-      retval.AddRange(val_names);
+      retval.AddRange(subKeyNames);
 
       return retval;
     }

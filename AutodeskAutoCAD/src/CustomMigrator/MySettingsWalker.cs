@@ -77,7 +77,7 @@ namespace Autodesk.AutoCAD.CustomMigrator
             JsonObject? generalNode = projectConfiguration["General"] as JsonObject;
             if (generalNode != null)
             {
-                Walk(generalNode);
+                WalkProjectConfigGeneral(generalNode);
             }
 
             // Variables
@@ -101,7 +101,7 @@ namespace Autodesk.AutoCAD.CustomMigrator
         /// Walks the project configuration general items
         /// </summary>
         /// <param name="projectGeneral">The settings Node</param>
-        JsonObject Walk(JsonObject projectGeneral)
+        JsonObject WalkProjectConfigGeneral(JsonObject projectGeneral)
         {            projectGeneral = visitor.VisitProjectConfigGenernal(projectGeneral);
 
             // ToList takes a snapshot, so a visitor can change the object while items are being

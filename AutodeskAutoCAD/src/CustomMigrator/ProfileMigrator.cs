@@ -350,8 +350,8 @@ public class ProfileMigrator : SettingsMigrator {
     {
         if (bCheckInRegistry)
         {
-            using (RegistryKey awsKeyRead = Registry.CurrentUser.OpenSubKey(strKeyPath))
-                return awsKeyRead != null;
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(strKeyPath))
+                return key != null;
         }
         else
             return SrcProdInfo.GetRegEntryFromFile(strKeyPath) != null;

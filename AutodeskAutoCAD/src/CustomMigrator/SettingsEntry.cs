@@ -39,7 +39,7 @@ namespace Autodesk.AutoCAD.CustomMigrator
         internal abstract StringCollection GetFiles(SettingsMigrator settingsMigrator, string profileName);
         internal abstract void CopyFiles(SettingsMigrator settingsMigrator, RegValuePair sourceValue, StringCollection sc);
         internal abstract StringCollection GetSrcValueNames();
-        internal abstract object GetSrcValue(string value);
+        internal abstract object GetSrcValue(string valueName);
         internal abstract StringCollection GetSrcSubKeyNames();
         #endregion
 

@@ -106,12 +106,12 @@ namespace Autodesk.AutoCAD.CustomMigrator {
             // tells us the log file.  But for "General Configuration/Menu File",
             // actualFilePaths tells us the cui file but we need the Menu file part of it
             for (int i = 0; i < settingsMigrator.DestProfile.TransRule.Length; i++) {
-                MigrationAppProfileTransRule curAppInfo = settingsMigrator.DestProfile.TransRule[i];
-                if (null == curAppInfo.Extension) {
+                MigrationAppProfileTransRule transRule = settingsMigrator.DestProfile.TransRule[i];
+                if (null == transRule.Extension) {
                     continue;
                 }
                 // Match the current value up with the extension
-                if (RegKeyMatch(curAppInfo.SrcRegKey)) {
+                if (RegKeyMatch(transRule.SrcRegKey)) {
                     // An empty value or "." names no file, so nothing is collected for it.
                     if (StringVal == null || StringVal.Length == 0 || StringVal == ".") {
                         return;
@@ -121,7 +121,7 @@ namespace Autodesk.AutoCAD.CustomMigrator {
                     string file1ToCopy = StringVal;
 
                     // Add an extension, if necessary
-                    string dotExt = "." + curAppInfo.Extension.ToLowerInvariant();
+                    string dotExt = "." + transRule.Extension.ToLowerInvariant();
                     // The extension test is case-insensitive, so "Custom.CUIX" is kept as it is
                     // while "Custom" gains the rule's extension.
                     if (!file1ToCopy.ToLowerInvariant().EndsWith(dotExt, StringComparison.Ordinal)) {
@@ -179,7 +179,7 @@ namespace Autodesk.AutoCAD.CustomMigrator {
                             isListOfDirs = true;
                         }
                         // Files to copy with wildcards
-                        string[] ListOfExts = curAppInfo.Extension.Split(new char[] { ';' }, 100);
+                        string[] ListOfExts = transRule.Extension.Split(new char[] { ';' }, 100);
                         string[] ListOfPaths = this.StringVal.Split(new char[] { ';' }, 100);
                         foreach (string wildext in ListOfExts) {
                             foreach (string curPath in ListOfPaths) {
@@ -469,7 +469,7 @@ namespace Autodesk.AutoCAD.CustomMigrator {
             throw new NotSupportedException();
         }
 
-        internal override object? GetSrcValue(string value) {
+        internal override object? GetSrcValue(string valueName) {
             return this.jsonValue;
         }
 
@@ -629,8 +629,8 @@ namespace Autodesk.AutoCAD.CustomMigrator {
 
             }
         }
-        internal override object? GetSrcValue(string value) {
-            var rp = Values.FindWithName(value);
+        internal override object? GetSrcValue(string valueName) {
+            var rp = Values.FindWithName(valueName);
             return rp?.Value as JsonValue;
         }
 

@@ -229,11 +229,11 @@ public static class Civil3DUtils
                             objectIds.Add(featureLineId);
                     }
                 }
-                foreach (ObjectId siteId in civilDoc.GetSitelessFeatureLineIds())
+                foreach (ObjectId featureLineId in civilDoc.GetSitelessFeatureLineIds())
                 {
-                    var featureLine = (Autodesk.Civil.DatabaseServices.FeatureLine)siteId.GetObject(OpenMode.ForRead);
+                    var featureLine = (Autodesk.Civil.DatabaseServices.FeatureLine)featureLineId.GetObject(OpenMode.ForRead);
                     if (featureLine.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
-                        objectIds.Add(siteId);
+                        objectIds.Add(featureLineId);
                 }
                 break;
         }

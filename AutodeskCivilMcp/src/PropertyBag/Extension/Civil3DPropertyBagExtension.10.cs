@@ -113,7 +113,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                     // The resolver receives the parent object untyped; anything other than a
                     // BaselineRegion yields an empty collection instead of a cast failure, so the
                     // level degrades to no rows.
-                    if (obj is not BaselineRegion baseline)
+                    if (obj is not BaselineRegion region)
                     {
                         return Array.Empty<SubassemblyTargetInfo>();
                     }
@@ -124,7 +124,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                     {
                         // Cast is lazy, so an element that is not a SubassemblyTargetInfo fails
                         // during enumeration by the caller, outside this try block, not here.
-                        return baseline.GetTargets().Cast<SubassemblyTargetInfo>();
+                        return region.GetTargets().Cast<SubassemblyTargetInfo>();
                     }
                     catch
                     {

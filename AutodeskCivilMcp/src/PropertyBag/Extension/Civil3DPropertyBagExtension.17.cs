@@ -184,11 +184,11 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                         // listed only if it hangs off an alignment in this document's alignment
                         // collection.
                         var civilDocument = CivilDocument.GetCivilDocument(database);
-                        var alignmentIds = Utils.GetAllIdsFromCollection<Alignment>(
+                        var profileViewIds = Utils.GetAllIdsFromCollection<Alignment>(
                             database,
                             civilDocument.GetAlignmentIds(),
                             alignment => alignment.GetProfileViewIds());
-                        return GetEntitiesOfType<ProfileView>(database, alignmentIds);
+                        return GetEntitiesOfType<ProfileView>(database, profileViewIds);
                     });
         }
 

@@ -91,14 +91,14 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                     var doc = CivilDocument.GetCivilDocument(db);
 
                     // Each helper call maps one level of ids to the next: here alignment ids
-                    // become sample line group ids, despite the variable name.
-                    var alignmentIds = Utils.GetAllIdsFromCollection<Alignment>(db, doc.GetAlignmentIds(), alignment => alignment.GetSampleLineGroupIds());
+                    // become sample line group ids.
+                    var sampleLineGroupIds = Utils.GetAllIdsFromCollection<Alignment>(db, doc.GetAlignmentIds(), alignment => alignment.GetSampleLineGroupIds());
                     // Sample line group ids become sample line ids at this step.
-                    var sampleLineGroupIds = Utils.GetAllIdsFromCollection<SampleLineGroup>(db, alignmentIds, sampleLineGroup => sampleLineGroup.GetSampleLineIds());
+                    var sampleLineIds = Utils.GetAllIdsFromCollection<SampleLineGroup>(db, sampleLineGroupIds, sampleLineGroup => sampleLineGroup.GetSampleLineIds());
                     // Sample line ids become section view ids; the final filter keeps only
                     // SectionView entities.
-                    var sampleLineIds = Utils.GetAllIdsFromCollection<SampleLine>(db, sampleLineGroupIds, sampleLine => sampleLine.GetSectionViewIds());
-                    return GetEntitiesOfType<SectionView>(db, sampleLineIds);
+                    var sectionViewIds = Utils.GetAllIdsFromCollection<SampleLine>(db, sampleLineIds, sampleLine => sampleLine.GetSectionViewIds());
+                    return GetEntitiesOfType<SectionView>(db, sectionViewIds);
                 });
         }
 

@@ -356,18 +356,17 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
             return Array.Empty<object>();
         }
 
-        // Despite its name, this holds the recession multiplier value. The duration of peak stays
-        // null unless the method is ModifiedRational.
-        object? row;
+        // The duration of peak stays null unless the method is ModifiedRational.
+        object? recessionMultiplier;
         object? durationOfPeak = null;
         if (string.Equals(method, "ModifiedRational", StringComparison.OrdinalIgnoreCase))
         {
-            row = GetRunoffValue(catchment, "RecessionMultiplier", "ModifiedRationalRunoffData.RecessionMultiplier");
+            recessionMultiplier = GetRunoffValue(catchment, "RecessionMultiplier", "ModifiedRationalRunoffData.RecessionMultiplier");
             durationOfPeak = GetRunoffValue(catchment, "DurationOfPeak", "ModifiedRationalRunoffData.DurationOfPeak");
         }
         else
         {
-            row = GetRunoffValue(catchment, "RecessionMultiplier", "RationalRunoffData.RecessionMultiplier");
+            recessionMultiplier = GetRunoffValue(catchment, "RecessionMultiplier", "RationalRunoffData.RecessionMultiplier");
         }
 
         return new object[]
@@ -375,7 +374,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
             new Dictionary<string, object?>
             {
                 ["runoffMethod"] = method,
-                ["recessionMultiplier"] = row,
+                ["recessionMultiplier"] = recessionMultiplier,
                 ["durationOfPeak"] = durationOfPeak
             }
         };

@@ -470,15 +470,15 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
         {
             // The AutoCAD units are built first, and the Civil 3D ambient values are then filled
             // into that same object.
-            var ambient = GetDrawingUnitsForAutoCAD(db);
+            var units = GetDrawingUnitsForAutoCAD(db);
             var civilDoc = CivilDocument.GetCivilDocument(db);
             // If there is no Civil document, the plain AutoCAD units are returned without ambient
             // settings.
             if (civilDoc != null)
             {
-                FillCivil3DAmbientUnits(ambient, civilDoc);
+                FillCivil3DAmbientUnits(units, civilDoc);
             }
-            return ambient;
+            return units;
         }
     }
 }

@@ -137,7 +137,7 @@ public static partial class Utils
     /// <returns>Collection of Deck ObjectIds</returns>
     public static IEnumerable<ObjectId> GetBridgeDecksIds(Database db)
     {
-        var bridgeIds = new List<ObjectId>();
+        var deckIds = new List<ObjectId>();
         // Failures inside GetCivilDocument are not caught here and reach the caller; only failures
         // on a single bridge are skipped, and the remaining bridges are still read.
         foreach (ObjectId bridgeId in CivilDocument.GetCivilDocument(db).GetBridgeIds())
@@ -153,7 +153,7 @@ public static partial class Utils
                     // there are bridges.
                     if (!bridge.DeckId.IsNull)
                     {
-                        bridgeIds.Add(bridge.DeckId);
+                        deckIds.Add(bridge.DeckId);
                     }
                 }
             }
@@ -162,7 +162,7 @@ public static partial class Utils
                 // ignore
             }
         }
-        return bridgeIds;
+        return deckIds;
     }
     #endregion
     /// <summary>
