@@ -235,8 +235,8 @@ namespace Autodesk.AutoCAD.CustomMigrator
               RegistryKey CU = Registry.CurrentUser;
               // Stripping the value name from NodeName leaves the profile path under the
               // destination root. The source value itself is never copied (Ignore).
-              string temp = settingsMigrator.DestProdInfo.m_regRootKey + "\\Profiles\\" + NodeName.Replace("NoStartUpDialog", "");
-              RegistryKey profileKey = CU.OpenSubKey(MigUtil.StripWOWFromCURegKey(temp), true);
+              string profileKeyPath = settingsMigrator.DestProdInfo.m_regRootKey + "\\Profiles\\" + NodeName.Replace("NoStartUpDialog", "");
+              RegistryKey profileKey = CU.OpenSubKey(MigUtil.StripWOWFromCURegKey(profileKeyPath), true);
               if (profileKey != null)
               {
                 profileKey.SetValue("UseStartUpDialog", 0);
@@ -250,8 +250,8 @@ namespace Autodesk.AutoCAD.CustomMigrator
               RegistryKey CU = Registry.CurrentUser;
               // The setting is mapped onto the profile's General key. An existing UseStartUpDialog
               // value, such as one set by the NoStartUpDialog case, is left unchanged.
-              string temp = settingsMigrator.DestProdInfo.m_regRootKey + "\\Profiles\\" + NodeName.Replace("\\General Configuration\\Use TODAY as Startup dialog", "\\General");
-              RegistryKey profileKey = CU.OpenSubKey(MigUtil.StripWOWFromCURegKey(temp), true);
+              string profileKeyPath = settingsMigrator.DestProdInfo.m_regRootKey + "\\Profiles\\" + NodeName.Replace("\\General Configuration\\Use TODAY as Startup dialog", "\\General");
+              RegistryKey profileKey = CU.OpenSubKey(MigUtil.StripWOWFromCURegKey(profileKeyPath), true);
 
               // set the migrated profile's "Use Settings From Current or Recent Drawing" to 1 if not exist.
               if ((profileKey is not null) && (profileKey.GetValue("UseStartUpDialog") == null))
@@ -733,13 +733,13 @@ namespace Autodesk.AutoCAD.CustomMigrator
       // Copy '.pmp' Plotter Model Parameters registry values
       else if (RegKeyMatch("General\\PrinterDescDir"))
       {
-        int i_pmp = CopyGeneralFiles(settingsMigrator, comparePaths, actualFilePaths, true);
+        int pmpCount = CopyGeneralFiles(settingsMigrator, comparePaths, actualFilePaths, true);
 
         // Only the first profile to copy PMP files writes this summary section. Later profiles add
         // no entries.
         if (!SummaryReportLogUtil.LogData.PlotFilesSections.DictLogElements.ContainsKey(SummaryReportLogSection.PMP))
         {
-          string pmpLog = string.Format(SettingsMigrator.LocalResources.GetString("PMP_SUMMARY_WITHOUT_PATH"), i_pmp);
+          string pmpLog = string.Format(SettingsMigrator.LocalResources.GetString("PMP_SUMMARY_WITHOUT_PATH"), pmpCount);
           SummaryReportLogUtil.LogData.AddPlotFilesXMLElement(SummaryReportLogSection.PMP, 
                                                               LogOperation.Message,
                                                               SummaryReportLogCategory.MigrationItemCount,
@@ -801,7 +801,7 @@ namespace Autodesk.AutoCAD.CustomMigrator
 
         wizLink.Save();
 
-        int numCors = 0;
+        int pc3Count = 0;
         for (int i = 0; i < comparePaths.Count; i++)
         {
           try
@@ -812,7 +812,7 @@ namespace Autodesk.AutoCAD.CustomMigrator
               // different folders overwrite one another.
               string targetFilePath = pc3Dir + "\\" + Path.GetFileName(comparePaths[i]);
               CachedFileCopier.Copy(actualFilePaths[i], targetFilePath, true);
-              numCors++;
+              pc3Count++;
               fileCopyResult = String.Format(SettingsMigrator.LocalResources.GetString("COPY_SUMMARY"),
                                              actualFilePaths[i], targetFilePath);
               settingsMigrator.Logger.Log2File(fileCopyResult);
@@ -836,7 +836,7 @@ namespace Autodesk.AutoCAD.CustomMigrator
           (SummaryReportLogSection.PlotterConfig))
         {
           string plotterLog = string.Format(SettingsMigrator.LocalResources.GetString("PLOT_CONFIG_SUMMARY_WITHOUT_PATH"),
-                                         numCors);
+                                         pc3Count);
           SummaryReportLogUtil.LogData.AddPlotFilesXMLElement(SummaryReportLogSection.PlotterConfig,
                                                               LogOperation.Message,
                                                               SummaryReportLogCategory.MigrationItemCount,
@@ -898,8 +898,8 @@ namespace Autodesk.AutoCAD.CustomMigrator
                          "Plotters\\Plot Styles");
       }
 
-      string from_out = "";
-      string to_out = "";
+      string fromPath = "";
+      string toPath = "";
       int styleCount = 0;
       for (int i = 0; i < comparePaths.Count; i++)
       {
@@ -919,10 +919,10 @@ namespace Autodesk.AutoCAD.CustomMigrator
             // Case of multiple profiles referring to the same plotter config (.pc3) files
             if (!actualFilePaths[i].Equals(targetFilePath, StringComparison.OrdinalIgnoreCase))
             {
-              if (String.IsNullOrEmpty(from_out) || String.IsNullOrEmpty(to_out))
+              if (String.IsNullOrEmpty(fromPath) || String.IsNullOrEmpty(toPath))
               {
-                from_out = Path.GetDirectoryName(actualFilePaths[i]);
-                to_out = targetDirPath;
+                fromPath = Path.GetDirectoryName(actualFilePaths[i]);
+                toPath = targetDirPath;
               }
               CachedFileCopier.Copy(actualFilePaths[i], targetFilePath, true);
               styleCount++;
@@ -955,11 +955,11 @@ namespace Autodesk.AutoCAD.CustomMigrator
         SummaryReportLogUtil.LogData.AddPlotFilesXMLElement(SummaryReportLogSection.PlotterStyle,
                                                             LogOperation.Message,
                                                             SummaryReportLogCategory.FromPath,
-                                                            from_out);
+                                                            fromPath);
         SummaryReportLogUtil.LogData.AddPlotFilesXMLElement(SummaryReportLogSection.PlotterStyle,
                                                             LogOperation.Message,
                                                             SummaryReportLogCategory.ToPath,
-                                                            to_out);
+                                                            toPath);
       }
     }
 
@@ -990,11 +990,11 @@ namespace Autodesk.AutoCAD.CustomMigrator
         string roamableRootFolderSupport = MigUtil.GetRoamableRootFolder(_prodInfo.m_regRootKey) + "Support";
         // Only shape files in the roamable Support folder are collected. Custom support folders
         // are not scanned.
-        foreach (String j in GetActualPathList(StringVal))
+        foreach (String path in GetActualPathList(StringVal))
         {
-          if (StringUtil.EqualsIgnoreCase(roamableRootFolderSupport, j))
+          if (StringUtil.EqualsIgnoreCase(roamableRootFolderSupport, path))
           {
-            string[] fileList = CreateFileList(j, new string[] { "shx" });
+            string[] fileList = CreateFileList(path, new string[] { "shx" });
             if (fileList != null)
               listOfFiles.AddRange(fileList);
           }
@@ -1011,11 +1011,11 @@ namespace Autodesk.AutoCAD.CustomMigrator
         if (String.IsNullOrEmpty(defaultPath))
           defaultPath = MigUtil.GetRoamableRootFolder(_prodInfo.m_regRootKey) + "Plotters\\PMP Files";
 
-        foreach (String j in GetActualPathList(StringVal))
+        foreach (String path in GetActualPathList(StringVal))
         {
-          if (StringUtil.EqualsIgnoreCase(defaultPath, j))
+          if (StringUtil.EqualsIgnoreCase(defaultPath, path))
           {
-            string[] fileList = CreateFileList(j, new string[] { "pmp" });
+            string[] fileList = CreateFileList(path, new string[] { "pmp" });
             if (fileList != null)
               listOfFiles.AddRange(fileList);
           }
@@ -1042,11 +1042,11 @@ namespace Autodesk.AutoCAD.CustomMigrator
             defaultPath = defaultPath.Replace("\\Plotters", "");
         }
 
-        foreach (String j in GetActualPathList(StringVal))
+        foreach (String path in GetActualPathList(StringVal))
         {
-          if (j.Length != 0) // skip if zero length sub-path
+          if (path.Length != 0) // skip if zero length sub-path
           {
-            String cleanpath = j;
+            String cleanpath = path;
             if (cleanpath.EndsWith("\\", StringComparison.Ordinal))
               cleanpath = cleanpath.Substring(0, cleanpath.Length - 1);
             // no need to create any extra .lnk if paths match default
@@ -1082,11 +1082,11 @@ namespace Autodesk.AutoCAD.CustomMigrator
         if (_prodInfo.IsBeforePostRio())
         {
           string roamableRootTexturesPath = MigUtil.GetLocalRootFolder(_prodInfo.m_regRootKey) + "Textures";
-          foreach (String j in GetActualPathList(StringVal))
+          foreach (String path in GetActualPathList(StringVal))
           {
-            if (StringUtil.EqualsIgnoreCase(roamableRootTexturesPath, j))
+            if (StringUtil.EqualsIgnoreCase(roamableRootTexturesPath, path))
             {
-              string[] fileList = CreateFileList(j, new string[] { "*.*" });
+              string[] fileList = CreateFileList(path, new string[] { "*.*" });
               if (fileList != null)
                 listOfFiles.AddRange(fileList);
             }
@@ -1099,11 +1099,11 @@ namespace Autodesk.AutoCAD.CustomMigrator
           defaultAvemapPaths.Add(MigUtil.GetAllUsersFolder(_prodInfo.m_regRootKey) + "Textures\\Bump");
           defaultAvemapPaths.Add(MigUtil.GetAllUsersFolder(_prodInfo.m_regRootKey) + "Textures\\Cutout");
 
-          foreach (String j in GetActualPathList(StringVal))
+          foreach (String path in GetActualPathList(StringVal))
           {
-            if (StringCollectionUtil.IgnoreCaseIndex(defaultAvemapPaths, j) > -1)
+            if (StringCollectionUtil.IgnoreCaseIndex(defaultAvemapPaths, path) > -1)
             {
-              string[] fileList = CreateFileList(j, new string[] { "*.*" });
+              string[] fileList = CreateFileList(path, new string[] { "*.*" });
               if (fileList != null)
                 listOfFiles.AddRange(fileList);
             }
@@ -1133,12 +1133,12 @@ namespace Autodesk.AutoCAD.CustomMigrator
         if (String.IsNullOrEmpty(defaultPath))
           defaultPath = MigUtil.GetRoamableRootFolder(settingsMigrator.SrcProdInfo.m_regRootKey) + "plotters";
 
-        foreach (String j in GetActualPathList(StringVal))
+        foreach (String path in GetActualPathList(StringVal))
         {
-          if (StringUtil.EqualsIgnoreCase(defaultPath, j))
+          if (StringUtil.EqualsIgnoreCase(defaultPath, path))
           {
             Dictionary<String, String> pc3FilesDict = new Dictionary<String, String>();
-            var pc3Dir = j;
+            var pc3Dir = path;
             String[] pc3Files = CreateFileList(pc3Dir, new string[] { "pc3" });
             if (pc3Files != null)
             {

@@ -167,21 +167,21 @@ namespace Autodesk.AutoCAD.CustomMigrator
             XmlNode srcAcApDataNode = SrcParser.AcApDataSection;
             if (srcAcApDataNode != null)
             {
-                XmlNode startupInfoNode1 = srcAcApDataNode.SelectSingleNode("StartupInfo");
+                XmlNode srcStartupInfoNode = srcAcApDataNode.SelectSingleNode("StartupInfo");
                 XmlNode dstAcApDataNode = DstParser.GetAcApDataSection();
-                if (dstAcApDataNode == null || startupInfoNode1 == null)
+                if (dstAcApDataNode == null || srcStartupInfoNode == null)
                     return;
-                XmlNode startupInfoNode2 = dstAcApDataNode.SelectSingleNode("StartupInfo");
-                if (startupInfoNode2 == null)
+                XmlNode dstStartupInfoNode = dstAcApDataNode.SelectSingleNode("StartupInfo");
+                if (dstStartupInfoNode == null)
                 {
                     // An existing StartupInfo is replaced as a whole, not merged, so target-only
                     // children are lost.
-                    XmlNode newNode = DstParser.XmlDoc.ImportNode(startupInfoNode1, true);
+                    XmlNode newNode = DstParser.XmlDoc.ImportNode(srcStartupInfoNode, true);
                     dstAcApDataNode.AppendChild(newNode);
                 }
                 else
-                    dstAcApDataNode.ReplaceChild(DstParser.XmlDoc.ImportNode(startupInfoNode1, true),
-                        startupInfoNode2);
+                    dstAcApDataNode.ReplaceChild(DstParser.XmlDoc.ImportNode(srcStartupInfoNode, true),
+                        dstStartupInfoNode);
             }
             LogHelper.LogMessage("Startup Info is migrated.");
         }
@@ -193,19 +193,19 @@ namespace Autodesk.AutoCAD.CustomMigrator
             {
                 // ToolsInfo follows the same rules as StartupInfo: it is appended when absent and
                 // replaced whole when present.
-                XmlNode toolsInfoNode1 = srcAcApDataNode.SelectSingleNode("ToolsInfo");
+                XmlNode srcToolsInfoNode = srcAcApDataNode.SelectSingleNode("ToolsInfo");
                 XmlNode dstAcApDataNode = DstParser.GetAcApDataSection();
-                if (dstAcApDataNode == null || toolsInfoNode1 == null)
+                if (dstAcApDataNode == null || srcToolsInfoNode == null)
                     return;
-                XmlNode toolsInfoNode2 = dstAcApDataNode.SelectSingleNode("ToolsInfo");
-                if (toolsInfoNode2 == null)
+                XmlNode dstToolsInfoNode = dstAcApDataNode.SelectSingleNode("ToolsInfo");
+                if (dstToolsInfoNode == null)
                 {
-                    XmlNode newNode = DstParser.XmlDoc.ImportNode(toolsInfoNode1, true);
+                    XmlNode newNode = DstParser.XmlDoc.ImportNode(srcToolsInfoNode, true);
                     dstAcApDataNode.AppendChild(newNode);
                 }
                 else
-                    dstAcApDataNode.ReplaceChild(DstParser.XmlDoc.ImportNode(toolsInfoNode1, true),
-                        toolsInfoNode2);
+                    dstAcApDataNode.ReplaceChild(DstParser.XmlDoc.ImportNode(srcToolsInfoNode, true),
+                        dstToolsInfoNode);
             }
             LogHelper.LogMessage("Tools Info are migrated.");
         }
@@ -218,27 +218,27 @@ namespace Autodesk.AutoCAD.CustomMigrator
             // only when the source has it, so a target scheme the source lacks is kept.
             if (srcStorageRootNode != null && dstStorageRootNode != null)
             {
-                XmlNode toolPaletteSchemeNode1 = srcStorageRootNode.SelectSingleNode("ToolPaletteScheme");
-                if (toolPaletteSchemeNode1 != null)
+                XmlNode srcToolPaletteSchemeNode = srcStorageRootNode.SelectSingleNode("ToolPaletteScheme");
+                if (srcToolPaletteSchemeNode != null)
                 {
-                    XmlNode toolPaletteSchemeNode2_copy = DstParser.XmlDoc.ImportNode(toolPaletteSchemeNode1, true);
-                    XmlNode toolPaletteSchemeNode2 = dstStorageRootNode.SelectSingleNode("ToolPaletteScheme");
-                    if (toolPaletteSchemeNode2 == null)
-                        dstStorageRootNode.AppendChild(toolPaletteSchemeNode2_copy);
+                    XmlNode importedToolPaletteSchemeNode = DstParser.XmlDoc.ImportNode(srcToolPaletteSchemeNode, true);
+                    XmlNode dstToolPaletteSchemeNode = dstStorageRootNode.SelectSingleNode("ToolPaletteScheme");
+                    if (dstToolPaletteSchemeNode == null)
+                        dstStorageRootNode.AppendChild(importedToolPaletteSchemeNode);
                     else
-                        dstStorageRootNode.ReplaceChild(toolPaletteSchemeNode2_copy,
-                            toolPaletteSchemeNode2);
+                        dstStorageRootNode.ReplaceChild(importedToolPaletteSchemeNode,
+                            dstToolPaletteSchemeNode);
                 }
-                XmlNode authorPaletteSchemeNode1 = srcStorageRootNode.SelectSingleNode("AuthorPaletteScheme");
-                if (authorPaletteSchemeNode1 != null)
+                XmlNode srcAuthorPaletteSchemeNode = srcStorageRootNode.SelectSingleNode("AuthorPaletteScheme");
+                if (srcAuthorPaletteSchemeNode != null)
                 {
-                    XmlNode authorPaletteSchemeNode2_copy = DstParser.XmlDoc.ImportNode(authorPaletteSchemeNode1, true);
-                    XmlNode authorPaletteSchemeNode2 = dstStorageRootNode.SelectSingleNode("AuthorPaletteScheme");
-                    if (authorPaletteSchemeNode2 == null)
-                        dstStorageRootNode.AppendChild(authorPaletteSchemeNode2_copy);
+                    XmlNode importedAuthorPaletteSchemeNode = DstParser.XmlDoc.ImportNode(srcAuthorPaletteSchemeNode, true);
+                    XmlNode dstAuthorPaletteSchemeNode = dstStorageRootNode.SelectSingleNode("AuthorPaletteScheme");
+                    if (dstAuthorPaletteSchemeNode == null)
+                        dstStorageRootNode.AppendChild(importedAuthorPaletteSchemeNode);
                     else
-                        dstStorageRootNode.ReplaceChild(authorPaletteSchemeNode2_copy,
-                            authorPaletteSchemeNode2);
+                        dstStorageRootNode.ReplaceChild(importedAuthorPaletteSchemeNode,
+                            dstAuthorPaletteSchemeNode);
                 }
             }
             LogHelper.LogMessage("Tool Palette and Author Palette Schemes are migrated.");

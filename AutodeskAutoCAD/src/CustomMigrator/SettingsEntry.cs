@@ -165,29 +165,29 @@ namespace Autodesk.AutoCAD.CustomMigrator
             // map the source path to the target path and add to destination path
             for (int j = 0; j < sSourcePaths.Length; j++)
             {
-                string name = sSourcePaths[j];
-                name = name.TrimEnd(new[] { '\\' });
-                if (name.Length > 0)
+                string sourcePath = sSourcePaths[j];
+                sourcePath = sourcePath.TrimEnd(new[] { '\\' });
+                if (sourcePath.Length > 0)
                 {
-                    string tmpName = settingsMigrator.TranslateFilePath(name);
-                    tmpName = tmpName.Trim();
+                    string translatedPath = settingsMigrator.TranslateFilePath(sourcePath);
+                    translatedPath = translatedPath.Trim();
 
                     bool bFound = false;
                     for (int i = 0; i < existingPaths.Count; i++)
                     {
-                        string name2 = existingPaths[i];
+                        string existingPath = existingPaths[i];
 
                         // the first source path is already present in the target
                         // Example: %AppData%\Autodesk\AutoCAD\Acad2020\R23.0\enu\Support
-                        if (StringUtil.EqualsIgnoreCase(settingsMigrator.DestProdInfo.EnvVars.Encode(name2), settingsMigrator.SrcProdInfo.EnvVars.Encode(sSourcePaths[0])))
+                        if (StringUtil.EqualsIgnoreCase(settingsMigrator.DestProdInfo.EnvVars.Encode(existingPath), settingsMigrator.SrcProdInfo.EnvVars.Encode(sSourcePaths[0])))
                         {
                             bAppend = false;
                         }
 
-                        name2 = name2.TrimEnd(new[] { '\\' });
+                        existingPath = existingPath.TrimEnd(new[] { '\\' });
                         // The comparison ignores case and trailing backslashes. The destination
                         // entry has no whitespace trim.
-                        if (name2.ToLowerInvariant().Equals(tmpName.ToLowerInvariant()))
+                        if (existingPath.ToLowerInvariant().Equals(translatedPath.ToLowerInvariant()))
                         {
                             bFound = true;
                             break;
@@ -196,7 +196,7 @@ namespace Autodesk.AutoCAD.CustomMigrator
 
                     if (!bFound)
                     {
-                        sDestPath += tmpName + ";";
+                        sDestPath += translatedPath + ";";
                     }
                 }
             }

@@ -151,9 +151,9 @@ namespace Autodesk.AutoCAD.CustomMigrator {
                             // Partial customization files named inside a menu file are resolved
                             // against the default support search path and archived with it, so the
                             // new version can still load them.
-                            foreach (string partialcuiin in cust.PartialCuiFiles) {
+                            foreach (string partialCuiFile in cust.PartialCuiFiles) {
                                 // Find them, add them.
-                                string foundfile = Migrator.FindFirstDefaultSupportFile(_prodInfo.isAcad, partialcuiin, _prodInfo.m_regRootKey);
+                                string foundfile = Migrator.FindFirstDefaultSupportFile(_prodInfo.isAcad, partialCuiFile, _prodInfo.m_regRootKey);
                                 if (File.Exists(foundfile)) {
                                     _prodInfo.zipInt.addFileToZip(foundfile);
                                     rp.Files.Add(foundfile);
@@ -611,20 +611,20 @@ namespace Autodesk.AutoCAD.CustomMigrator {
             
             //  Loop over all registry entries to determine if we've stored a value for this yet
             foreach (object obj in _prodInfo.dataFile.MySettingsNodes) {
-                if (!(obj is RegValuePair tmp)) {
+                if (!(obj is RegValuePair existingPair)) {
                     continue;
                 }
-                if (tmp.Name != currentValueName) {
+                if (existingPair.Name != currentValueName) {
                     continue;
                 }
-                if (tmp.Files == null) {
+                if (existingPair.Files == null) {
                     break;
                 }
 
                 //  If here, then we have identified that it's an existing pair
                 //  so reuse the existing entry.
                 //
-                rp.Files = tmp.Files;
+                rp.Files = existingPair.Files;
                 break;
 
             }

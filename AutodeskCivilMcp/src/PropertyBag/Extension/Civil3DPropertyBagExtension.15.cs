@@ -205,8 +205,8 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                     // The resolver receives the entity as object; the cast assumes this level is
                     // only resolved for PressurePipeNetwork instances, and a wrong type throws
                     // InvalidCastException here.
-                    var network_ = (PressurePipeNetwork)network;
-                    var stats = ExtractPressureNetworkStatistics(network_);
+                    var pressureNetwork = (PressurePipeNetwork)network;
+                    var stats = ExtractPressureNetworkStatistics(pressureNetwork);
                     // Wrapped in a one-element array so the level resolves to a single statistics
                     // row; the two fields below index that dictionary by key through dynamic
                     // dispatch.

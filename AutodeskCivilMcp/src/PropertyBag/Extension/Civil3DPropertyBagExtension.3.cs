@@ -361,9 +361,9 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                     {
                         return Array.Empty<RailAlignmentInfo>();
                     }
-                    RailAlignmentInfo[] array2 = new RailAlignmentInfo[1];
-                    array2[0] = (obj as Alignment).RailAlignmentInfo;
-                    return array2;
+                    RailAlignmentInfo[] array = new RailAlignmentInfo[1];
+                    array[0] = (obj as Alignment).RailAlignmentInfo;
+                    return array;
                 }).AddField("trackWidth", "number", (RailAlignmentInfo obj) => obj.TrackWidth, "Track width (gauge) for the rail alignment");
             })
             .AddLevel<ConnectedAlignmentInfo>("connectedalignmentinfo", delegate(JsonLevelBuilder level)
@@ -377,9 +377,9 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                     {
                         return Array.Empty<ConnectedAlignmentInfo>();
                     }
-                    ConnectedAlignmentInfo[] array3 = new ConnectedAlignmentInfo[1];
-                    array3[0] = (obj as Alignment).ConnectedAlignmentInfo;
-                    return array3;
+                    ConnectedAlignmentInfo[] array = new ConnectedAlignmentInfo[1];
+                    array[0] = (obj as Alignment).ConnectedAlignmentInfo;
+                    return array;
                 }).AddField<ConnectedAlignmentInfo>("incomingParentAlignment", "object{name?:string, handle:string}", (ConnectedAlignmentInfo obj) => obj.IncomingParentAlignmentId)
                     .AddField<ConnectedAlignmentInfo>("outgoingParentAlignment", "object{name?:string, handle:string}", (ConnectedAlignmentInfo obj) => obj.OutgoingParentAlignmentId)
                     .AddField<ConnectedAlignmentInfo>("updateMode", "string", (ConnectedAlignmentInfo obj) => obj.UpdateMode)

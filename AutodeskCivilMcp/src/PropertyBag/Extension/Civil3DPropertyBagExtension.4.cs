@@ -145,13 +145,13 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                     .WithCustomResolver(obj => {
                         // Offset assemblies are returned as objects, not ids, so the "groups"
                         // level below can cast them directly.
-                        var core = (Autodesk.Civil.DatabaseServices.Assembly)obj;
-                        var ovoAssemblies = new List<object>();
-                        foreach (Autodesk.Civil.DatabaseServices.OffsetAssembly oAssembly in core.OffsetAssemblies.Cast<Autodesk.Civil.DatabaseServices.OffsetAssembly>())
+                        var assembly = (Autodesk.Civil.DatabaseServices.Assembly)obj;
+                        var offsetAssemblies = new List<object>();
+                        foreach (Autodesk.Civil.DatabaseServices.OffsetAssembly offsetAssembly in assembly.OffsetAssemblies.Cast<Autodesk.Civil.DatabaseServices.OffsetAssembly>())
                         {
-                            ovoAssemblies.Add(oAssembly);
+                            offsetAssemblies.Add(offsetAssembly);
                         }
-                        return ovoAssemblies.ToArray();
+                        return offsetAssemblies.ToArray();
                     })
                     .AddField<Autodesk.Civil.DatabaseServices.OffsetAssembly>("name", "string", obj => obj.Name)
                     .AddField<Autodesk.Civil.DatabaseServices.OffsetAssembly>("offset", "array[number]", obj => new[] { obj.Offset.X, obj.Offset.Y }, "Offset vector from main assembly [x, y]")
@@ -161,13 +161,13 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                     .WithCustomResolver(obj => {
                         // The input here is an offset assembly produced by the resolver above, not
                         // a group.
-                        var asgrOvo = (Autodesk.Civil.DatabaseServices.OffsetAssembly)obj;
-                        var assemblygroups = new List<object>();
-                        foreach (Autodesk.Civil.DatabaseServices.AssemblyGroup grOvo in asgrOvo.Groups.Cast<Autodesk.Civil.DatabaseServices.AssemblyGroup>())
+                        var offsetAssembly = (Autodesk.Civil.DatabaseServices.OffsetAssembly)obj;
+                        var assemblyGroups = new List<object>();
+                        foreach (Autodesk.Civil.DatabaseServices.AssemblyGroup assemblyGroup in offsetAssembly.Groups.Cast<Autodesk.Civil.DatabaseServices.AssemblyGroup>())
                         {
-                            assemblygroups.Add(grOvo);
+                            assemblyGroups.Add(assemblyGroup);
                         }
-                        return assemblygroups.ToArray();
+                        return assemblyGroups.ToArray();
                     })
                     .AddField<Autodesk.Civil.DatabaseServices.AssemblyGroup>("name", "string", obj => obj.Name)
                     .AddField<Autodesk.Civil.DatabaseServices.AssemblyGroup>("subassemblyCount", "number", obj => obj.GetSubassemblyIds().Count))
