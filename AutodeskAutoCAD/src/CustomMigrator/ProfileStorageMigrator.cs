@@ -27,7 +27,7 @@ namespace Autodesk.AutoCAD.CustomMigrator
             string srcRegRootKey,
             string dstRegRootKey,
             string profileName)
-            : base((IXmlLog)logger)
+            : base(logger)
         {
             SrcProdRegKey = srcRegRootKey;
             DstProdRegKey = dstRegRootKey;

@@ -79,7 +79,7 @@ namespace Autodesk.AutoCAD.CustomMigrator
             try
             {
                 // try to load the Vertical dll
-                if ((Assembly)null == VerticalAssembly)
+                if (null == VerticalAssembly)
                 {
                     // Loaded once; later calls reuse the assembly.
                     LoadVerticalAssembly();

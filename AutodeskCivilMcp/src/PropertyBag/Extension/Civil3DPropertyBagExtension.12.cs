@@ -100,7 +100,7 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                     .AddField<LabelGroup>("subEntityCount", "number", obj => obj.SubEntityCount)
                     .Build(),
                 "civil3d_grouplabel",
-                db => ((IEnumerable)GetEntitiesOfType<LabelGroup>(db)).Cast<LabelGroup>().Where(lg => lg.SubEntityCount != 0)
+                db => GetEntitiesOfType<LabelGroup>(db).Where(lg => lg.SubEntityCount != 0)
             );
         }
 

@@ -27,33 +27,33 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
 			.AddField(
 				"location", 
 				"array[number]", 
-				(StormWaterControl obj) => (object)obj.Location, 
+				(StormWaterControl obj) => obj.Location, 
 				"Centroid of the facility's outer boundary")
 			.AddField(
 				"topElevation", 
 				"number", 
-				(StormWaterControl obj) => (object)obj.TopElevation)
+				(StormWaterControl obj) => obj.TopElevation)
 			.AddField(
 				"bottomElevation", 
 				"number", 
-				(StormWaterControl obj) => (object)obj.BottomElevation)
+				(StormWaterControl obj) => obj.BottomElevation)
 			.AddField(
 				"depth", 
 				"number", 
-				(StormWaterControl obj) => (object)obj.Depth)
+				(StormWaterControl obj) => obj.Depth)
 			.AddField(
 				"sideInfiltrationRate", 
 				"number", 
-				(StormWaterControl obj) => (object)obj.SideInfiltrationRate)
+				(StormWaterControl obj) => obj.SideInfiltrationRate)
 			.AddField(
 				"safetyFactor", 
 				"number", 
-				(StormWaterControl obj) => (object)obj.SafetyFactor, 
+				(StormWaterControl obj) => obj.SafetyFactor, 
 				"Reduces the infiltration rate during analysis (range: 1.0–50.0)")
 			.AddField(
 				"enableInfiltration", 
 				"boolean", 
-				(StormWaterControl obj) => (object)obj.EnableInfiltration)
+				(StormWaterControl obj) => obj.EnableInfiltration)
 			.AddField(
 				"inflowPipes", 
 				"array[object{name?:string, handle:string}]", 
@@ -105,16 +105,16 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
 			.AddField(
 				"pondType", 
 				"string", 
-				(Pond obj) => (object)obj.PondType.ToString(), 
+				(Pond obj) => obj.PondType.ToString(), 
 				"ContourBased or SurfaceBased")
 			.AddField(
 				"stageStorageCalculationMethod", 
 				"string", 
-				(Pond obj) => (object)obj.GetStageStorageCalculationMethod().ToString(), 
+				(Pond obj) => obj.GetStageStorageCalculationMethod().ToString(), 
 				"SurfaceVolume, ConicApproximation, or AverageEndArea. SurfaceBased ponds always use SurfaceVolume");
 		// Fields shared by both facility types are added through one helper so the pond and
 		// underground storage schemas keep the same names, types and descriptions.
-		AddSharedStorageFields<Pond>(pondBuilder, (Pond obj) => obj.BottomInfiltrationRate, (Pond obj) => obj.InfiltrationType.ToString(), (Pond obj) => (object)obj.TravelTimeLength, (Pond obj) => (object)obj.Freeboard, (Pond obj) => (object)obj.Porosity, (Pond obj) => (object)obj.InitialDepth, (Pond obj) => obj.PerimeterType.ToString(), (Pond obj) => obj.VelocityType.ToString(), (Pond obj) => (object)obj.VelocityRoughness);
+		AddSharedStorageFields<Pond>(pondBuilder, (Pond obj) => obj.BottomInfiltrationRate, (Pond obj) => obj.InfiltrationType.ToString(), (Pond obj) => obj.TravelTimeLength, (Pond obj) => obj.Freeboard, (Pond obj) => obj.Porosity, (Pond obj) => obj.InitialDepth, (Pond obj) => obj.PerimeterType.ToString(), (Pond obj) => obj.VelocityType.ToString(), (Pond obj) => obj.VelocityRoughness);
 		JsonSchemaRegistrationExtensions.Register(pondBuilder.Build(), "civil3d_pond", (Database db) => base.GetEntitiesOfType<Pond>(db, CivilDocumentStormWaterControlExtension.GetPondIds(CivilDocument.GetCivilDocument(db)).Cast<ObjectId>()), Array.Empty<string>());
 		JsonSchemaBuilder<UndergroundStorage> undergroundStorageBuilder = JsonSchemaBuilder.Create<UndergroundStorage>()
 			.WithDescription("Civil3D underground storage stormwater control entity")
@@ -164,7 +164,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
 			});
 		// Added after the type-specific levels; the builder is returned by the helper but the same
 		// instance is built in the next step.
-		AddSharedStorageFields<UndergroundStorage>(undergroundStorageBuilder, (UndergroundStorage obj) => obj.BottomInfiltrationRate, (UndergroundStorage obj) => obj.InfiltrationType.ToString(), (UndergroundStorage obj) => (object)obj.TravelTimeLength, (UndergroundStorage obj) => (object)obj.Freeboard, (UndergroundStorage obj) => (object)obj.Porosity, (UndergroundStorage obj) => (object)obj.InitialDepth, (UndergroundStorage obj) => obj.PerimeterType.ToString(), (UndergroundStorage obj) => obj.VelocityType.ToString(), (UndergroundStorage obj) => (object)obj.VelocityRoughness);
+		AddSharedStorageFields<UndergroundStorage>(undergroundStorageBuilder, (UndergroundStorage obj) => obj.BottomInfiltrationRate, (UndergroundStorage obj) => obj.InfiltrationType.ToString(), (UndergroundStorage obj) => obj.TravelTimeLength, (UndergroundStorage obj) => obj.Freeboard, (UndergroundStorage obj) => obj.Porosity, (UndergroundStorage obj) => obj.InitialDepth, (UndergroundStorage obj) => obj.PerimeterType.ToString(), (UndergroundStorage obj) => obj.VelocityType.ToString(), (UndergroundStorage obj) => obj.VelocityRoughness);
 		JsonSchemaRegistrationExtensions.Register(undergroundStorageBuilder.Build(), "civil3d_undergroundstorage", (Database db) => base.GetEntitiesOfType<UndergroundStorage>(db, CivilDocumentStormWaterControlExtension.GetUndergroundStorageIds(CivilDocument.GetCivilDocument(db)).Cast<ObjectId>()), Array.Empty<string>());
 	}
 
@@ -299,7 +299,7 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
 	private static JsonSchemaBuilder<TStorage> AddSharedStorageFields<TStorage>(JsonSchemaBuilder<TStorage> builder, Func<TStorage, double> bottomInfiltrationRateResolver, Func<TStorage, object> infiltrationTypeResolver, Func<TStorage, object> travelTimeLengthResolver, Func<TStorage, object> freeboardResolver, Func<TStorage, object> porosityResolver, Func<TStorage, object> initialDepthResolver, Func<TStorage, object> perimeterTypeResolver, Func<TStorage, object> velocityTypeResolver, Func<TStorage, object> velocityRoughnessResolver) where TStorage : StormWaterControl
 	{
 		return builder
-			.AddField("bottomInfiltrationRate", "number", (TStorage obj) => (object)bottomInfiltrationRateResolver(obj))
+			.AddField("bottomInfiltrationRate", "number", (TStorage obj) => bottomInfiltrationRateResolver(obj))
 			.AddField("infiltrationType", "string", infiltrationTypeResolver, "BottomAndSide, Side, or Bottom")
 			.AddField("travelTimeLength", "number", travelTimeLengthResolver)
 			.AddField("freeboard", "number", freeboardResolver)

@@ -46,12 +46,11 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
 				.AddField<Turnout>("mainProfile", "object{name?:string, handle:string}", obj => obj.MainProfileId)
 				.Build()
 				.Register("civil3d_turnout",
-					(Func<Database, IEnumerable<object>>)(db =>
+					db =>
 						GetEntitiesOfType<Turnout>(
 							db,
 							Turnout.GetAllTurnoutIds(db).Cast<ObjectId>()
 						)
-					)
 				);
 
 			JsonSchemaBuilder.Create<TurnoutCatalog>()
@@ -61,7 +60,7 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
 				.AddField<TurnoutCatalog>("name", "string", obj => ((Autodesk.Civil.DatabaseServices.Entity)obj).Name)
 				.Build()
 				.Register("civil3d_turnoutcatalog",
-					(Func<Database, IEnumerable<object>>)(db =>
+					db =>
 					{
 						// The null-conditional keeps a drawing without a turnout catalog manager
 						// from throwing; a null id list yields an empty sequence instead of
@@ -70,7 +69,7 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
 						return catalogIds == null
 							? Enumerable.Empty<TurnoutCatalog>()
 							: GetEntitiesOfType<TurnoutCatalog>(db, catalogIds.Cast<ObjectId>());
-					})
+					}
 				);
 		}
 

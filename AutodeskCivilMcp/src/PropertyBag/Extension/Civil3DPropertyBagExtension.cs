@@ -354,7 +354,7 @@ namespace Autodesk.Civil.Mcp.PropertyBag.Extension
                         ScaleInDrawingLength = lt.ScaleInDrawingLength.HasValue ? Math.Round(lt.ScaleInDrawingLength.Value * metersPerUnit, 6) : null,
                         DrawingLengthUnit = unitName
                     };
-                    return (object)updated;
+                    return updated;
                 })
             );
             // Concrete Civil3D Entity base
