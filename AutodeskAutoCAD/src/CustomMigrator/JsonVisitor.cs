@@ -102,7 +102,6 @@ namespace Autodesk.AutoCAD.CustomMigrator {
                     .Select(v => MigrateValueAndFiles(key, v))
                     .ToList();
             } else if (value is JsonObject jsonObject) {
-                JsonObject objectToAdd = new();
                 if (jsonObject["items"] is JsonArray items) {
                     foreach (var item in items) {
                         if (item is JsonObject obj
@@ -216,7 +215,6 @@ namespace Autodesk.AutoCAD.CustomMigrator {
                     .Select(v => VisitValue(key, v))
                     .ToList();
             } else if (value is JsonObject jsonObject) {
-                JsonObject objectToAdd = new();
                 if (jsonObject["items"] is JsonArray jsonArrayItems) {
                     foreach (var item in jsonArrayItems) {
                         if (item!["absolutePath"] is JsonValue jsonValueDir
