@@ -176,28 +176,28 @@ public partial class Civil3DPropertyBagExtension : AutoCADPropertyBagExtension
                 .WithCategory("Civil3D_Entities")
                 .InheritsFrom("civil3d_entity")
 
-                // Level 3: Parcels (direct children of site)
+                // Parcels (direct children of site)
                 .AddLevel<Parcel>("parcels", level => level
                     .WithDescription("Parcels in this site")
                     .WithCustomResolver(obj => ExtractSiteEntities<Parcel>(obj, site => site.GetParcelIds(), "parcels"))
                     .AddField<object>("id", "object{name?:string, handle:string}", dict => ((Dictionary<string, object?>)dict)["id"])
                     .AddField<object>("description", "string", dict => ((Dictionary<string, object?>)dict)["description"]))
 
-                // Level 3b: Catchments (direct children of site)
+                // Catchments (direct children of site)
                 .AddLevel<Catchment>("catchments", level => level
                     .WithDescription("Catchments associated with this site")
                     .WithCustomResolver(obj => ExtractSiteEntities<Catchment>(obj, site => GetCatchmentIdsForSiteFromGroups(site), "catchments"))
                     .AddField<object>("id", "object{name?:string, handle:string}", dict => ((Dictionary<string, object?>)dict)["id"])
                     .AddField<object>("description", "string", dict => ((Dictionary<string, object?>)dict)["description"]))
 
-                // Level 4: Alignments (children of site)
+                // Alignments (children of site)
                 .AddLevel<Alignment>("alignments", level => level
                     .WithDescription("Alignments in this site")
                     .WithCustomResolver(obj => ExtractSiteEntities<Alignment>(obj, site => site.GetAlignmentIds(), "alignments"))
                     .AddField<object>("id", "object{name?:string, handle:string}", dict => ((Dictionary<string, object?>)dict)["id"])
                     .AddField<object>("description", "string", dict => ((Dictionary<string, object?>)dict)["description"]))
 
-                // Level 5: Feature lines (children of site)
+                // Feature lines (children of site)
                 .AddLevel<FeatureLine>("featurelines", level => level
                     .WithDescription("Feature lines in this site")
                     .WithCustomResolver(obj => ExtractSiteEntities<FeatureLine>(obj, site => site.GetFeatureLineIds(), "feature lines"))
