@@ -77,7 +77,7 @@ namespace Autodesk.AutoCAD.CustomMigrator
             JsonObject? generalNode = projectConfiguration["General"] as JsonObject;
             if (generalNode != null)
             {
-                Walk(generalNode);
+                WalkProjectConfigGeneral(generalNode);
             }
 
             // Variables
@@ -101,7 +101,7 @@ namespace Autodesk.AutoCAD.CustomMigrator
         /// Walks the project configuration general items
         /// </summary>
         /// <param name="projectGeneral">The settings Node</param>
-        JsonObject Walk(JsonObject projectGeneral)
+        JsonObject WalkProjectConfigGeneral(JsonObject projectGeneral)
         {            projectGeneral = visitor.VisitProjectConfigGenernal(projectGeneral);
 
             // ToList takes a snapshot, so a visitor can change the object while items are being
@@ -140,10 +140,10 @@ namespace Autodesk.AutoCAD.CustomMigrator
             projectOnly = visitor.VisitProjectConfigProjectOnly(projectOnly);
 
             // Get the ProjectOnly/PartialCUIs array
-            JsonArray? paritalCUIsArray = projectOnly[MySettingsKeys.KeyNamePart("ProjectOnly/PartialCUIs")] as JsonArray;
-            if (paritalCUIsArray != null)
+            JsonArray? partialCUIsArray = projectOnly[MySettingsKeys.KeyNamePart("ProjectOnly/PartialCUIs")] as JsonArray;
+            if (partialCUIsArray != null)
             {
-                foreach (var item in paritalCUIsArray)
+                foreach (var item in partialCUIsArray)
                 {
                     var pcjsonObject = item as JsonObject;
                     if (pcjsonObject != null)

@@ -106,12 +106,12 @@ namespace Autodesk.AutoCAD.CustomMigrator {
             // tells us the log file.  But for "General Configuration/Menu File",
             // actualFilePaths tells us the cui file but we need the Menu file part of it
             for (int i = 0; i < settingsMigrator.DestProfile.TransRule.Length; i++) {
-                MigrationAppProfileTransRule curAppInfo = settingsMigrator.DestProfile.TransRule[i];
-                if (null == curAppInfo.Extension) {
+                MigrationAppProfileTransRule transRule = settingsMigrator.DestProfile.TransRule[i];
+                if (null == transRule.Extension) {
                     continue;
                 }
                 // Match the current value up with the extension
-                if (RegKeyMatch(curAppInfo.SrcRegKey)) {
+                if (RegKeyMatch(transRule.SrcRegKey)) {
                     // An empty value or "." names no file, so nothing is collected for it.
                     if (StringVal == null || StringVal.Length == 0 || StringVal == ".") {
                         return;
@@ -121,7 +121,7 @@ namespace Autodesk.AutoCAD.CustomMigrator {
                     string file1ToCopy = StringVal;
 
                     // Add an extension, if necessary
-                    string dotExt = "." + curAppInfo.Extension.ToLowerInvariant();
+                    string dotExt = "." + transRule.Extension.ToLowerInvariant();
                     // The extension test is case-insensitive, so "Custom.CUIX" is kept as it is
                     // while "Custom" gains the rule's extension.
                     if (!file1ToCopy.ToLowerInvariant().EndsWith(dotExt, StringComparison.Ordinal)) {
@@ -151,9 +151,9 @@ namespace Autodesk.AutoCAD.CustomMigrator {
                             // Partial customization files named inside a menu file are resolved
                             // against the default support search path and archived with it, so the
                             // new version can still load them.
-                            foreach (string partialcuiin in cust.PartialCuiFiles) {
+                            foreach (string partialCuiFile in cust.PartialCuiFiles) {
                                 // Find them, add them.
-                                string foundfile = Migrator.FindFirstDefaultSupportFile(_prodInfo.isAcad, partialcuiin, _prodInfo.m_regRootKey);
+                                string foundfile = Migrator.FindFirstDefaultSupportFile(_prodInfo.isAcad, partialCuiFile, _prodInfo.m_regRootKey);
                                 if (File.Exists(foundfile)) {
                                     _prodInfo.zipInt.addFileToZip(foundfile);
                                     rp.Files.Add(foundfile);
@@ -164,22 +164,22 @@ namespace Autodesk.AutoCAD.CustomMigrator {
                         break;
                     } else {
                         // iterate over this to support multiple dirs
-                        bool islistofDirs = false;
+                        bool isListOfDirs = false;
                         // Palette path values hold several folders joined by ";", so each folder
                         // is handed to the palette file lister instead of the plain wildcard
                         // lister.
                         if (RegKeyMatch("General\\ToolPalettePath")) {
                             // since a sequence of dirs are delimited with ";"
                             // don't split on it
-                            islistofDirs = true;
+                            isListOfDirs = true;
                         }
                         if (RegKeyMatch("General\\AuthorPalettePath")) {
                             // since a sequence of dirs are delimited with ";"
                             // don't split on it
-                            islistofDirs = true;
+                            isListOfDirs = true;
                         }
                         // Files to copy with wildcards
-                        string[] ListOfExts = curAppInfo.Extension.Split(new char[] { ';' }, 100);
+                        string[] ListOfExts = transRule.Extension.Split(new char[] { ';' }, 100);
                         string[] ListOfPaths = this.StringVal.Split(new char[] { ';' }, 100);
                         foreach (string wildext in ListOfExts) {
                             foreach (string curPath in ListOfPaths) {
@@ -195,7 +195,7 @@ namespace Autodesk.AutoCAD.CustomMigrator {
                                     if (isNetworked && !settingsMigrator.IncludeNetworkedFiles) {
                                         continue;
                                     }
-                                    var filesToCopy = islistofDirs ? CreateToolPaletteFileList(curPath, wildext)
+                                    var filesToCopy = isListOfDirs ? CreateToolPaletteFileList(curPath, wildext)
                                         : CreateFileList(curPath, new string[] { wildext });
                                     if (filesToCopy != null) {
                                         foreach (string file2copy in filesToCopy) {
@@ -469,7 +469,7 @@ namespace Autodesk.AutoCAD.CustomMigrator {
             throw new NotSupportedException();
         }
 
-        internal override object? GetSrcValue(string value) {
+        internal override object? GetSrcValue(string valueName) {
             return this.jsonValue;
         }
 
@@ -611,26 +611,26 @@ namespace Autodesk.AutoCAD.CustomMigrator {
             
             //  Loop over all registry entries to determine if we've stored a value for this yet
             foreach (object obj in _prodInfo.dataFile.MySettingsNodes) {
-                if (!(obj is RegValuePair tmp)) {
+                if (!(obj is RegValuePair existingPair)) {
                     continue;
                 }
-                if (tmp.Name != currentValueName) {
+                if (existingPair.Name != currentValueName) {
                     continue;
                 }
-                if (tmp.Files == null) {
+                if (existingPair.Files == null) {
                     break;
                 }
 
                 //  If here, then we have identified that it's an existing pair
                 //  so reuse the existing entry.
                 //
-                rp.Files = tmp.Files;
+                rp.Files = existingPair.Files;
                 break;
 
             }
         }
-        internal override object? GetSrcValue(string value) {
-            var rp = Values.FindWithName(value);
+        internal override object? GetSrcValue(string valueName) {
+            var rp = Values.FindWithName(valueName);
             return rp?.Value as JsonValue;
         }
 
