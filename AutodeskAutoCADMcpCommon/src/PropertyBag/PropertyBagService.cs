@@ -1243,18 +1243,18 @@ public class PropertyBagService
     /// <summary>
     /// GraphQL-style parent validation - reject child levels whose ancestor levels were not requested
     /// </summary>
-    private LevelQuery[] ValidateGraphQLStyleParentRequirements(LevelQuery[] levelQuerys)
+    private LevelQuery[] ValidateGraphQLStyleParentRequirements(LevelQuery[] levelQueries)
     {
-        if (levelQuerys == null || levelQuerys.Length == 0)
-            return levelQuerys;
+        if (levelQueries == null || levelQueries.Length == 0)
+            return levelQueries;
 
         var validatedLevels = new List<LevelQuery>();
         var requestedLevelPaths = new HashSet<string>(
-            levelQuerys.Select(lp => lp.Level),
+            levelQueries.Select(lp => lp.Level),
             StringComparer.OrdinalIgnoreCase
         );
 
-        foreach (var levelQuery in levelQuerys)
+        foreach (var levelQuery in levelQueries)
         {
             var levelParts = levelQuery.Level.Split('.');
 
@@ -1597,18 +1597,18 @@ public class PropertyBagService
             .ToArray();
 
         // Flatten the auto-expanded levels before validation
-        var flattenedLevelss = levelsByDepth
+        var flattenedLevels = levelsByDepth
             .SelectMany(g => g)
             .ToArray();
 
         // Run GraphQL-style parent validation AFTER auto-expansion
-        var validatedLevelss = ValidateGraphQLStyleParentRequirements(flattenedLevelss);
+        var validatedLevels = ValidateGraphQLStyleParentRequirements(flattenedLevels);
 
-        if (validatedLevelss.Length == 0)
+        if (validatedLevels.Length == 0)
             return rootObj;
 
         // Re-group the validated levels
-        levelsByDepth = validatedLevelss
+        levelsByDepth = validatedLevels
             .GroupBy(lp => lp.Level.Count(c => c == '.'))
             .OrderBy(g => g.Key)
             .ToArray();
@@ -1623,10 +1623,10 @@ public class PropertyBagService
         foreach (var depthLevel in levelsByDepth)
         {
             var depth = depthLevel.Key;
-            var depthLevelQuerys = depthLevel.ToArray();
+            var depthLevelQueries = depthLevel.ToArray();
 
             // Navigate and filter at this depth level
-            currentObjectsByPath = ProcessDepthLevelPhase1(currentObjectsByPath, depthLevelQuerys, objectType);
+            currentObjectsByPath = ProcessDepthLevelPhase1(currentObjectsByPath, depthLevelQueries, objectType);
         }
 
         // Return the root object (children are stored in the hierarchy map during navigation)
@@ -1642,7 +1642,7 @@ public class PropertyBagService
         if (levelQueries == null || levelQueries.Length == 0)
             return levelQueries;
 
-        var expandedLevelss = new List<LevelQuery>();
+        var expandedLevels = new List<LevelQuery>();
         var explicitLevelPaths = new HashSet<string>(
             levelQueries.Select(lp => lp.Level),
             StringComparer.OrdinalIgnoreCase
@@ -1652,7 +1652,7 @@ public class PropertyBagService
         _autoExpandedLevels.Clear();
 
         // Add all explicit level queries
-        expandedLevelss.AddRange(levelQueries);
+        expandedLevels.AddRange(levelQueries);
 
         // Track which levels need auto-expansion
         foreach (var levelQuery in levelQueries)
@@ -1678,7 +1678,7 @@ public class PropertyBagService
                             Filter = null
                         };
 
-                        expandedLevelss.Add(ancestorLevelQuery);
+                        expandedLevels.Add(ancestorLevelQuery);
                         explicitLevelPaths.Add(ancestorPath); // Prevent duplicates
                         _autoExpandedLevels.Add(ancestorPath); // Track for validation
                     }
@@ -1686,7 +1686,7 @@ public class PropertyBagService
             }
         }
 
-        return expandedLevelss.ToArray();
+        return expandedLevels.ToArray();
     }
 
     /// <summary>
@@ -1694,12 +1694,12 @@ public class PropertyBagService
     /// Processes all LevelQuerys at the current depth, populating the object collection for the next level.
     /// </summary>
     private Dictionary<string, object[]> ProcessDepthLevelPhase1(Dictionary<string, object[]> currentObjectsByPath,
-                                                                      LevelQuery[] depthLevelQuerys, string rootObjectType)
+                                                                      LevelQuery[] depthLevelQueries, string rootObjectType)
     {
         var nextObjectsByPath = new Dictionary<string, object[]>();
 
         // Process each LevelQuery at this depth
-        foreach (var levelQuery in depthLevelQuerys)
+        foreach (var levelQuery in depthLevelQueries)
         {
             // Find parent path using dot notation (empty for root level)
             var pathParts = levelQuery.Level.Split('.');

@@ -230,7 +230,7 @@ public static class ToolHelper
         doc.LayoutSwitched -= OnLayoutSwitched;
     }
 
-    private static Document LastDocumentForQuerry = null;
+    private static Document LastDocumentForQuery = null;
     private static string _lockedLayout = "";
     /// <summary>
     /// Each failed check puts a message in tcs and returns false; the caller must not enqueue the
@@ -278,10 +278,10 @@ public static class ToolHelper
         if (toolExecution == ToolExecutionType.Mutation || toolExecution == ToolExecutionType.Navigation)
         {
             // With no earlier query on record, this check passes.
-            if (LastDocumentForQuerry != null && ActiveDocument != LastDocumentForQuerry)
+            if (LastDocumentForQuery != null && ActiveDocument != LastDocumentForQuery)
             {
                 // User switched drawings after querying - ObjectIds are invalid
-                tcs.TrySetResult($"Drawing changed (current: '{ActiveDocument?.Name}', last queried: '{LastDocumentForQuerry?.Name}'). " +
+                tcs.TrySetResult($"Drawing changed (current: '{ActiveDocument?.Name}', last queried: '{LastDocumentForQuery?.Name}'). " +
                                 "Execute a query tool (queryAutoCADObjects) first to get valid information about new drawing, then retry this operation.");
                 return false;
             }
@@ -310,7 +310,7 @@ public static class ToolHelper
         // The query document is recorded only after every check passes, so a rejected query
         // does not count as the last queried drawing.
         if (toolExecution == ToolExecutionType.Query)
-            LastDocumentForQuerry = ActiveDocument;
+            LastDocumentForQuery = ActiveDocument;
 
         // Locking happens last, so no earlier rejection leaves the layout handler attached.
         LockLayoutChange(ActiveDocument);
