@@ -152,12 +152,12 @@ public class PropertyBagService
         var typeName = op.Type;
 
         // Execute aggregations - creates typed nested objects per spec
-        var firstTypeVersion = _contextProvider.GetObjectsByType(op.Type).FirstOrDefault();
+        var firstObjectOfType = _contextProvider.GetObjectsByType(op.Type).FirstOrDefault();
         var results = new List<object>();
         // Root items are queried in numeric-formatting mode so values stay numbers for the math.
         // The non-numeric mode here then formats results using the first object of the type as
         // context.
-        using (_contextProvider.PushNumericFormattingMode(false, firstTypeVersion))
+        using (_contextProvider.PushNumericFormattingMode(false, firstObjectOfType))
         {
             foreach (var spec in aggregations)
             {
@@ -978,7 +978,7 @@ public class PropertyBagService
         }
     }
 
-    protected string ExtractGroupingValue(JsonElement item, string baseField, string[] countByParts)
+    protected string ExtractGroupingValue(JsonElement item, string baseField, string[] groupByParts)
     {
         try
         {
@@ -989,9 +989,9 @@ public class PropertyBagService
 
             // If there are more parts, navigate into the nested structure
             var currentValue = baseValue;
-            for (int i = 1; i < countByParts.Length; i++)
+            for (int i = 1; i < groupByParts.Length; i++)
             {
-                var propertyName = countByParts[i];
+                var propertyName = groupByParts[i];
 
                 // Navigate into the nested object
                 if (currentValue.ValueKind == JsonValueKind.Object &&
@@ -1419,10 +1419,10 @@ public class PropertyBagService
                 isNeededAddNotices = false;
             }
 
-            var omittedCount2 = (int)((Dictionary<string, object>)result["meta"])["omittedCount"];
-            if (omittedCount2 > 0)
+            var omittedCount = (int)((Dictionary<string, object>)result["meta"])["omittedCount"];
+            if (omittedCount > 0)
             {
-                ((Dictionary<string, object>)result["meta"])["hint"] = $"{omittedCount2} objects were omitted because required levels were empty.";
+                ((Dictionary<string, object>)result["meta"])["hint"] = $"{omittedCount} objects were omitted because required levels were empty.";
             }
 
             results.Add(result);
@@ -1857,7 +1857,7 @@ public class PropertyBagService
         var resultList = new List<object>();
 
         // Get the field LevelQuery for this level
-        var effectiveLevelQuerys = GetEffectivePropertiesForLevel(levelQuery, objectType);
+        var effectiveProperties = GetEffectivePropertiesForLevel(levelQuery, objectType);
 
         foreach (var childObj in childObjects)
         {
@@ -1871,7 +1871,7 @@ public class PropertyBagService
                 // serialisation.
                 resultItem["__nativeObject"] = actualObj;
 
-                ExtractWhitelistedProperties(actualObj, resultItem, effectiveLevelQuerys, parentForCivilFormatting);
+                ExtractWhitelistedProperties(actualObj, resultItem, effectiveProperties, parentForCivilFormatting);
                 resultList.Add(resultItem);
             }
         }
