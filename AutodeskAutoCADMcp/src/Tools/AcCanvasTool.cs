@@ -1051,9 +1051,9 @@ public sealed class AcCanvasTool
         // The set holds layer ids, not object ids, so many entities on one layer count once.
         // Viewports are ranked by how many distinct layers they show, not by how many entities
         // they show.
-        var objectIds = new HashSet<ObjectId>(objectIdsInsideViewPort.Select(objId => 
+        var layerIds = new HashSet<ObjectId>(objectIdsInsideViewPort.Select(objId => 
             ((Entity)trans.GetObject(objId, OpenMode.ForRead)).LayerId));
-        objectIds.UnionWith(objectIdsOutsideViewPort.Select(objId => 
+        layerIds.UnionWith(objectIdsOutsideViewPort.Select(objId => 
             ((Entity)trans.GetObject(objId, OpenMode.ForRead)).LayerId));
         
         using (BlockTable bt = (BlockTable)db.BlockTableId.GetObject(OpenMode.ForRead))
@@ -1063,7 +1063,7 @@ public sealed class AcCanvasTool
             // Filter the objects are not off or frozen completely by APPLICATION, allow viewport off/frozen layer
             var workingLayerIds = new HashSet<string>();
 
-            foreach (ObjectId layerId in objectIds)
+            foreach (ObjectId layerId in layerIds)
             {
                 LayerTableRecord layerRecord = (LayerTableRecord)trans.GetObject(layerId, OpenMode.ForRead);
                 

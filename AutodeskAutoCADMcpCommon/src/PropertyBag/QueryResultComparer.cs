@@ -340,26 +340,26 @@ public class QueryResultComparer
 
         bool isLastLevel = (depth == pathParts.Length - 1);
 
-        foreach (var solidElement in levelElement.EnumerateArray())
+        foreach (var itemElement in levelElement.EnumerateArray())
         {
             // Items without a string name get "?", so two unnamed siblings share a path and can
             // collide in the level lookup.
-            string? solidName = solidElement.TryGetProperty("name", out var nameProperty) ? nameProperty.GetString() : "?";
-            var currentPath = new List<string>(parentPath) { solidName ?? "?" };
+            string? itemName = itemElement.TryGetProperty("name", out var nameProperty) ? nameProperty.GetString() : "?";
+            var currentPath = new List<string>(parentPath) { itemName ?? "?" };
 
             if (isLastLevel)
             {
                 // This is a leaf level - add it with path context
                 result.Add(new LevelItem
                 {
-                    Object = solidElement,
+                    Object = itemElement,
                     ParentKey = rootParentKey,
                     ParentPath = string.Join(" > ", currentPath)
                 });
                 continue;
             }
 
-            NavigateLevel(solidElement, pathParts, depth + 1, rootParentKey, currentPath, result);
+            NavigateLevel(itemElement, pathParts, depth + 1, rootParentKey, currentPath, result);
         }
     }
 

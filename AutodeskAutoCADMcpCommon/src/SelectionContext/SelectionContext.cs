@@ -87,8 +87,8 @@ public static class SelectionContextService
             if (objectId.IsNull || objectId.IsErased || !objectId.IsValid)
                 continue;
 
-            string BlockHandle = ToolHelper.ObjectIdToString(objectId);
-            allHandles.Add(BlockHandle);
+            string handle = ToolHelper.ObjectIdToString(objectId);
+            allHandles.Add(handle);
 
             DBObject obj = trans.GetObject(objectId, OpenMode.ForRead);
             string[] typeNames = TypeRegistry.GetTypeNames(obj);
@@ -100,7 +100,7 @@ public static class SelectionContextService
             {
                 typeGroups[typeName] = new List<string>();
             }
-            typeGroups[typeName].Add(BlockHandle);
+            typeGroups[typeName].Add(handle);
         }
 
         // Build groups array

@@ -251,8 +251,8 @@ public static class ToolHelper
             return false;
         }
 
-        int curCmdEcho = Convert.ToInt32(Core.Application.GetSystemVariable("TRACEMODE"));
-        if (curCmdEcho == 2)
+        int traceMode = Convert.ToInt32(Core.Application.GetSystemVariable("TRACEMODE"));
+        if (traceMode == 2)
         {
             tcs.TrySetResult("The command cannot be used while editing a trace. To exit trace editing, use the TRACECLOSE command");
             return false;

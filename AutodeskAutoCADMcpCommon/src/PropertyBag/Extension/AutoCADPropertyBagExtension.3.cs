@@ -546,9 +546,9 @@ public partial class AutoCADPropertyBagExtension : IPropertyBagExtension
         {
             // Use the source DBObject as context for list elements, otherwise queryContext
             object? listElementContext = sourceObject as DBObject ?? queryContext;
-            var graphCount = list.Count;
-            var formattedList = new object[graphCount];
-            for (int i = 0; i < graphCount; i++)
+            var itemCount = list.Count;
+            var formattedList = new object[itemCount];
+            for (int i = 0; i < itemCount; i++)
             {
                 var element = list[i];
                 var formattedElement = FormatValue(element, propertyName, sourceObject, listElementContext);

@@ -482,21 +482,21 @@ namespace Autodesk.AutoCAD.Mcp.Common.PropertyBag.Registry
             var headCore = coreTypes.Where(t => t == "entity" || t == "drawing");
             var headAutocad = coreTypes.Where(t => t != "entity" && t != "drawing");
             
-            var carriageLines = new List<string>();
+            var verticalTypeLines = new List<string>();
             foreach (var vp in verticalPrefixes.OrderBy(p => p.Key))
             {
                 var prefix = vp.Key;
                 var label = vp.Value;
                 var types = groupedTypes[prefix];
                 if (types.Any())
-                    carriageLines.Add($"{label} (prefix \"{prefix}\"): {string.Join(", ", types)}");
+                    verticalTypeLines.Add($"{label} (prefix \"{prefix}\"): {string.Join(", ", types)}");
             }
             
             var description = "Discover types and schemas. ALWAYS call BEFORE query/check/update (unless schemas already known).\n\n";
             description += "AVAILABLE TYPES:\n";
             description += $"Core: {string.Join(", ", headCore)}\n";
             description += $"AutoCAD: {string.Join(", ", headAutocad)}\n";
-            foreach (var line in carriageLines)
+            foreach (var line in verticalTypeLines)
                 description += line + "\n";
             
             description += "\nUsage: types=[";

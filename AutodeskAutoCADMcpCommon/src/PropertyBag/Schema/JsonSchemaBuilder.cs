@@ -107,10 +107,10 @@ namespace Autodesk.AutoCAD.Mcp.Common.PropertyBag.Schema
 
         private bool PropertyExists<TObject>(string propertyName)
         {
-            var propertyType = typeof(TObject);
+            var objectType = typeof(TObject);
             // Only the named type's public instance properties are checked, and the match is
             // case-sensitive.
-            var propertyInfo = propertyType.GetProperty(propertyName, BindingFlags.Public | BindingFlags.Instance);
+            var propertyInfo = objectType.GetProperty(propertyName, BindingFlags.Public | BindingFlags.Instance);
             return propertyInfo != null;
         }
     }
