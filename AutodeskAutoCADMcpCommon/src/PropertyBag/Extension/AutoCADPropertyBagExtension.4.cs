@@ -29,8 +29,8 @@ namespace Autodesk.AutoCAD.Mcp.Common.PropertyBag.Extension
                 case Layout layout:
                     ExtractLayoutProperties(layout, propertyBag);
                     break;
-                case HostApplicationServices hasSvc:
-                    ExtractHasSvcProperties(hasSvc, propertyBag);
+                case HostApplicationServices hostServices:
+                    ExtractHostApplicationServicesProperties(hostServices, propertyBag);
                     break;
                 case MLeaderStyle style:
                     ExtractMLeaderStyleProperties(style, propertyBag);
@@ -215,7 +215,7 @@ namespace Autodesk.AutoCAD.Mcp.Common.PropertyBag.Extension
                 GetValue: layout.TabSelected));
         }
 
-        private static void ExtractHasSvcProperties(HostApplicationServices svc, List<PropertyBagEntry> properties)
+        private static void ExtractHostApplicationServicesProperties(HostApplicationServices svc, List<PropertyBagEntry> properties)
         {
             properties.Add(new PropertyBagEntry(
                 Name: "Product",
