@@ -36,7 +36,7 @@ public static class AutoCADUnitConverter
             {
                 case UnitType.Distance:
                     // aReal2String applies Lunits format and precision from Luprec
-                    return Converter.DistanceToString(value, (DistanceUnitFormat)(int)lunits, luprec);
+                    return Converter.DistanceToString(value, (DistanceUnitFormat)lunits, luprec);
 
                 case UnitType.Angle:
                     // rAngle2String applies Aunits format and Auprec precision

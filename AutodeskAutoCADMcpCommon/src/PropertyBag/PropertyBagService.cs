@@ -1292,7 +1292,7 @@ public class PropertyBagService
     /// </summary>
     internal static bool GetLayerUsed(LayerTableRecord layer)
     {
-        var db = ((DBObject)layer).Database;
+        var db = layer.Database;
         lock (_layerUsageLock)
         {
             if (!_layerUsageDataGenerated.Contains(db))

@@ -158,7 +158,7 @@ public static class ToolHelper
             {
                 // Exceptions become the result text instead of faulting the task, so a tool caller
                 // always receives a string.
-                tcs.TrySetResult(e.Message.ToString());
+                tcs.TrySetResult(e.Message);
             }
             return await tcs.Task;
         }
@@ -198,7 +198,7 @@ public static class ToolHelper
             }
             catch (System.Exception e)
             {
-                tcs.TrySetResult(e.Message.ToString());
+                tcs.TrySetResult(e.Message);
                 // The lock may not have been taken when the exception occurred; removing a handler
                 // that was never added has no effect.
                 UnlockLayoutChange(ActiveDocument);
