@@ -241,8 +241,7 @@ AggregationSpec: type, field, groupBy, orderBy, ascending
                 try
                 {
                     var service = new PropertyBagService(new ContextProvider(db));
-                    var result = service.AggregatePropertyBags(operations);
-                    return result;
+                    return service.AggregatePropertyBags(operations);
                 }
                 catch (Exception ex)
                 {

@@ -247,12 +247,10 @@ public class PropertyBagService
 
         // Only the text left of the first matching operator is taken as the field name. Duplicates
         // are removed ignoring case.
-        var filterFields = ExtractFilterFieldNames(op.Filter)
+        return ExtractFilterFieldNames(op.Filter)
             .Where(field => IsUnresolvedFilterField(field, schemaFields))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
-
-        return filterFields;
     }
 
     private static IEnumerable<string> ExtractFilterFieldNames(string filter)
