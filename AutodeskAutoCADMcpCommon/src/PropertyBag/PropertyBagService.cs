@@ -152,12 +152,12 @@ public class PropertyBagService
         var typeName = op.Type;
 
         // Execute aggregations - creates typed nested objects per spec
-        var firstTypeVersion = _contextProvider.GetObjectsByType(op.Type).FirstOrDefault();
+        var firstObjectOfType = _contextProvider.GetObjectsByType(op.Type).FirstOrDefault();
         var results = new List<object>();
         // Root items are queried in numeric-formatting mode so values stay numbers for the math.
         // The non-numeric mode here then formats results using the first object of the type as
         // context.
-        using (_contextProvider.PushNumericFormattingMode(false, firstTypeVersion))
+        using (_contextProvider.PushNumericFormattingMode(false, firstObjectOfType))
         {
             foreach (var spec in aggregations)
             {
@@ -247,12 +247,10 @@ public class PropertyBagService
 
         // Only the text left of the first matching operator is taken as the field name. Duplicates
         // are removed ignoring case.
-        var filterFields = ExtractFilterFieldNames(op.Filter)
+        return ExtractFilterFieldNames(op.Filter)
             .Where(field => IsUnresolvedFilterField(field, schemaFields))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
-
-        return filterFields;
     }
 
     private static IEnumerable<string> ExtractFilterFieldNames(string filter)
@@ -978,7 +976,7 @@ public class PropertyBagService
         }
     }
 
-    protected string ExtractGroupingValue(JsonElement item, string baseField, string[] countByParts)
+    protected string ExtractGroupingValue(JsonElement item, string baseField, string[] groupByParts)
     {
         try
         {
@@ -989,9 +987,9 @@ public class PropertyBagService
 
             // If there are more parts, navigate into the nested structure
             var currentValue = baseValue;
-            for (int i = 1; i < countByParts.Length; i++)
+            for (int i = 1; i < groupByParts.Length; i++)
             {
-                var propertyName = countByParts[i];
+                var propertyName = groupByParts[i];
 
                 // Navigate into the nested object
                 if (currentValue.ValueKind == JsonValueKind.Object &&
@@ -1243,18 +1241,18 @@ public class PropertyBagService
     /// <summary>
     /// GraphQL-style parent validation - reject child levels whose ancestor levels were not requested
     /// </summary>
-    private LevelQuery[] ValidateGraphQLStyleParentRequirements(LevelQuery[] levelQuerys)
+    private LevelQuery[] ValidateGraphQLStyleParentRequirements(LevelQuery[] levelQueries)
     {
-        if (levelQuerys == null || levelQuerys.Length == 0)
-            return levelQuerys;
+        if (levelQueries == null || levelQueries.Length == 0)
+            return levelQueries;
 
         var validatedLevels = new List<LevelQuery>();
         var requestedLevelPaths = new HashSet<string>(
-            levelQuerys.Select(lp => lp.Level),
+            levelQueries.Select(lp => lp.Level),
             StringComparer.OrdinalIgnoreCase
         );
 
-        foreach (var levelQuery in levelQuerys)
+        foreach (var levelQuery in levelQueries)
         {
             var levelParts = levelQuery.Level.Split('.');
 
@@ -1292,7 +1290,7 @@ public class PropertyBagService
     /// </summary>
     internal static bool GetLayerUsed(LayerTableRecord layer)
     {
-        var db = ((DBObject)layer).Database;
+        var db = layer.Database;
         lock (_layerUsageLock)
         {
             if (!_layerUsageDataGenerated.Contains(db))
@@ -1419,10 +1417,10 @@ public class PropertyBagService
                 isNeededAddNotices = false;
             }
 
-            var omittedCount2 = (int)((Dictionary<string, object>)result["meta"])["omittedCount"];
-            if (omittedCount2 > 0)
+            var omittedCount = (int)((Dictionary<string, object>)result["meta"])["omittedCount"];
+            if (omittedCount > 0)
             {
-                ((Dictionary<string, object>)result["meta"])["hint"] = $"{omittedCount2} objects were omitted because required levels were empty.";
+                ((Dictionary<string, object>)result["meta"])["hint"] = $"{omittedCount} objects were omitted because required levels were empty.";
             }
 
             results.Add(result);
@@ -1597,18 +1595,18 @@ public class PropertyBagService
             .ToArray();
 
         // Flatten the auto-expanded levels before validation
-        var flattenedLevelss = levelsByDepth
+        var flattenedLevels = levelsByDepth
             .SelectMany(g => g)
             .ToArray();
 
         // Run GraphQL-style parent validation AFTER auto-expansion
-        var validatedLevelss = ValidateGraphQLStyleParentRequirements(flattenedLevelss);
+        var validatedLevels = ValidateGraphQLStyleParentRequirements(flattenedLevels);
 
-        if (validatedLevelss.Length == 0)
+        if (validatedLevels.Length == 0)
             return rootObj;
 
         // Re-group the validated levels
-        levelsByDepth = validatedLevelss
+        levelsByDepth = validatedLevels
             .GroupBy(lp => lp.Level.Count(c => c == '.'))
             .OrderBy(g => g.Key)
             .ToArray();
@@ -1623,10 +1621,10 @@ public class PropertyBagService
         foreach (var depthLevel in levelsByDepth)
         {
             var depth = depthLevel.Key;
-            var depthLevelQuerys = depthLevel.ToArray();
+            var depthLevelQueries = depthLevel.ToArray();
 
             // Navigate and filter at this depth level
-            currentObjectsByPath = ProcessDepthLevelPhase1(currentObjectsByPath, depthLevelQuerys, objectType);
+            currentObjectsByPath = ProcessDepthLevelPhase1(currentObjectsByPath, depthLevelQueries, objectType);
         }
 
         // Return the root object (children are stored in the hierarchy map during navigation)
@@ -1642,7 +1640,7 @@ public class PropertyBagService
         if (levelQueries == null || levelQueries.Length == 0)
             return levelQueries;
 
-        var expandedLevelss = new List<LevelQuery>();
+        var expandedLevels = new List<LevelQuery>();
         var explicitLevelPaths = new HashSet<string>(
             levelQueries.Select(lp => lp.Level),
             StringComparer.OrdinalIgnoreCase
@@ -1652,7 +1650,7 @@ public class PropertyBagService
         _autoExpandedLevels.Clear();
 
         // Add all explicit level queries
-        expandedLevelss.AddRange(levelQueries);
+        expandedLevels.AddRange(levelQueries);
 
         // Track which levels need auto-expansion
         foreach (var levelQuery in levelQueries)
@@ -1678,7 +1676,7 @@ public class PropertyBagService
                             Filter = null
                         };
 
-                        expandedLevelss.Add(ancestorLevelQuery);
+                        expandedLevels.Add(ancestorLevelQuery);
                         explicitLevelPaths.Add(ancestorPath); // Prevent duplicates
                         _autoExpandedLevels.Add(ancestorPath); // Track for validation
                     }
@@ -1686,7 +1684,7 @@ public class PropertyBagService
             }
         }
 
-        return expandedLevelss.ToArray();
+        return expandedLevels.ToArray();
     }
 
     /// <summary>
@@ -1694,12 +1692,12 @@ public class PropertyBagService
     /// Processes all LevelQuerys at the current depth, populating the object collection for the next level.
     /// </summary>
     private Dictionary<string, object[]> ProcessDepthLevelPhase1(Dictionary<string, object[]> currentObjectsByPath,
-                                                                      LevelQuery[] depthLevelQuerys, string rootObjectType)
+                                                                      LevelQuery[] depthLevelQueries, string rootObjectType)
     {
         var nextObjectsByPath = new Dictionary<string, object[]>();
 
         // Process each LevelQuery at this depth
-        foreach (var levelQuery in depthLevelQuerys)
+        foreach (var levelQuery in depthLevelQueries)
         {
             // Find parent path using dot notation (empty for root level)
             var pathParts = levelQuery.Level.Split('.');
@@ -1857,7 +1855,7 @@ public class PropertyBagService
         var resultList = new List<object>();
 
         // Get the field LevelQuery for this level
-        var effectiveLevelQuerys = GetEffectivePropertiesForLevel(levelQuery, objectType);
+        var effectiveProperties = GetEffectivePropertiesForLevel(levelQuery, objectType);
 
         foreach (var childObj in childObjects)
         {
@@ -1871,7 +1869,7 @@ public class PropertyBagService
                 // serialisation.
                 resultItem["__nativeObject"] = actualObj;
 
-                ExtractWhitelistedProperties(actualObj, resultItem, effectiveLevelQuerys, parentForCivilFormatting);
+                ExtractWhitelistedProperties(actualObj, resultItem, effectiveProperties, parentForCivilFormatting);
                 resultList.Add(resultItem);
             }
         }
