@@ -299,7 +299,7 @@ namespace Autodesk.AutoCAD.Mcp.InProcess
             }
             // Shape: {"MCPServer":{"autodesk-autocad-mcp-server":{"Description":"AutoCAD MCP"}}};
             // property names keep their PascalCase.
-            return System.Text.Json.JsonSerializer.Serialize(new { MCPServer = serverInfoDict }); ;
+            return System.Text.Json.JsonSerializer.Serialize(new { MCPServer = serverInfoDict });
         }
 
         /// <summary>
