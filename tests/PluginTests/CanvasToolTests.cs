@@ -30,7 +30,8 @@ public class CanvasToolTests
             + Canvas(8, """[{"operation":"zoomObjects","handles":["102"]}]""") + "VIEWCTR\n\n"
             + Canvas(11, """[{"operation":"zoomObjects","handles":["101","102"]}]""") + "VIEWCTR\n\n"
             + Canvas(9, """[{"operation":"zoomScale"},{"operation":"zoomWindow","minPoint":[0,0],"maxPoint":[1,1]},{"operation":"spin"},{"operation":"select","handleFilters":{"nosuch":"name = X"}}]""")
-            + Canvas(10, """[{"operation":"select","handleFilters":{"line":"layer.name = 'WALLS'"}},{"operation":"getSelection"}]"""),
+            + Canvas(10, """[{"operation":"select","handleFilters":{"line":"layer.name = 'WALLS'"}},{"operation":"getSelection"}]""")
+            + Canvas(12, """[{"operation":"select","handleFilters":{"line":"layer.name = 'Fire and Safety'"}},{"operation":"getSelection"}]"""),
             null, HostProcess.Drawing("canvas.json"));
 
         // getSelection runs after select whatever the request order.
@@ -52,6 +53,8 @@ public class CanvasToolTests
         Assert.Contains("Invalid operation type", errors);
         Assert.Contains("Query failed for 1 type(s): nosuch: No collection resolver registered for type 'nosuch'", errors.Replace("\\u0027", "'"));
         Assert.Contains("\"count\":3,\"handles\":[\"100\",\"101\",\"106\"]", Result(output, 10));
+        // A quoted value keeps its "and".
+        Assert.Contains("\"count\":1,\"handles\":[\"108\"]", Result(output, 12));
     }
 
     [Fact]
