@@ -449,7 +449,6 @@ public static class Civil3DUtils
             "white" => 7,      // White
             "gray" or "grey" => 8,  // Gray
             "lightgray" or "lightgrey" => 9,  // Light Gray
-            "black" => 0,      // Black
             "bylayer" => 256,  // ByLayer
             "byblock" => 0,    // ByBlock (context dependent)
             // Additional common colors
