@@ -62,7 +62,8 @@ public class CivilToolsTests
             ? ",\"levelQueries\":[" + string.Join(",", t[1].Split(',').Select(l => "{\"level\":\"" + l + "\"}")) + "]" : "") + "}");
         var counts = types.Select(t => "{\"type\":\"civil3d_" + t.Split(':')[0] + "\",\"aggregations\":[{\"type\":\"count\"}]}");
         var r = Civil(("queryAutoCADObjects", "{\"queries\":[" + string.Join(",", queries) + "],\"context\":\"drawing\"}"),
-            ("aggregateAutoCADObjects", "{\"operations\":[" + string.Join(",", counts) + ",{\"type\":\"civil3d_pipe\",\"aggregations\":[{\"type\":\"sum\",\"field\":\"length2D\"}]}],\"context\":\"drawing\"}"));
+            ("aggregateAutoCADObjects", "{\"operations\":[" + string.Join(",", counts) + ",{\"type\":\"civil3d_pipe\",\"aggregations\":[{\"type\":\"sum\",\"field\":\"length2D\"}]}"
+                + ",{\"type\":\"civil3d_corridor\",\"level\":\"baselines.regions.offsetbaselines\",\"rollupBy\":{\"regions\":[\"name\"]}}],\"context\":\"drawing\"}"));
 
         var results = JsonNode.Parse(r[0])!["results"]!["__rows"]!.AsArray(); // [queryIndex, type, data, meta]
         Assert.Equal(types.Length, results.Count);
@@ -87,6 +88,8 @@ public class CivilToolsTests
         foreach (var row in rows.Take(types.Length))
             Assert.True((int)row![3]![0]!["value"]! > 0, row[0] + " counted nothing");
         Assert.Contains("[{\"type\":\"sum\",\"field\":\"length2D\",\"value\":\"196.85'\",\"n\":2}]", r[1]);
+        // rollupBy on a level between the root and the aggregated one groups by that level's value.
+        Assert.Contains("[{\"rollup\":{\"regions\":{\"name\":\"Region (1)\"}},\"value\":2},{\"rollup\":{\"regions\":{\"name\":\"Region (2)\"}},\"value\":1}]", r[1]);
     }
 
     [Fact]

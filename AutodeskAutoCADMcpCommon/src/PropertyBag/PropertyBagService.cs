@@ -389,6 +389,22 @@ public class PropertyBagService
                     Take = int.MaxValue
                 }
             };
+
+            // Rollup fields on an ancestor level are requested on that level, so the
+            // auto-expanded navigation hop does not drop them.
+            if (includeRollupFields && op.RollupBy != null)
+            {
+                var levelParts = op.Level.Split('.');
+                query.LevelQueries = query.LevelQueries.Concat(op.RollupBy
+                    .Where(kvp => kvp.Key != "__root")
+                    .Select(kvp => new LevelQuery
+                    {
+                        Level = string.Join(".", levelParts.Take(Array.IndexOf(levelParts, kvp.Key) + 1)),
+                        Fields = kvp.Value,
+                        Skip = 0,
+                        Take = int.MaxValue
+                    })).ToArray();
+            }
         }
 
         string resultJson;
