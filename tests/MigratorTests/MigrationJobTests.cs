@@ -123,6 +123,9 @@ namespace MigratorTests
         [Fact]
         public void PackageExportsAndImportsTheSettings()
         {
+            // A My Settings number comes back a number.
+            string source = MySettingsMigrator.GetMySettingsFile(m_source.Info);
+            File.WriteAllText(source, File.ReadAllText(source).Replace("\"ProjectOnly\"", "\"Variables\":{\"PICKBOX\":7},\"ProjectOnly\""));
             ProductInfo package = Example.Export(m_rules, m_source, Path.Combine(m_work, "settings.zip"), m_logger);
             using (ZipArchive zip = ZipFile.OpenRead(package.zipInt.ZipFile))
                 Assert.Contains(zip.Entries, e => e.Name == "custom.cuix");
@@ -133,7 +136,9 @@ namespace MigratorTests
             Assert.Equal(m_target.Roaming + @"Support\custom.cuix", m_target.FixedValue("General Configuration", "MenuFile"));
             Assert.True(File.Exists(m_target.Roaming + @"Support\custom.cuix"));
             Assert.True(File.Exists(m_target.Local + @"Template\site.dwt"));
-            Assert.Contains(m_target.Local.Replace("\\", "\\\\") + "Template", File.ReadAllText(MySettingsMigrator.GetMySettingsFile(m_target.Info)));
+            string imported = File.ReadAllText(MySettingsMigrator.GetMySettingsFile(m_target.Info));
+            Assert.Contains(m_target.Local.Replace("\\", "\\\\") + "Template", imported);
+            Assert.Contains("\"PICKBOX\": 7", imported);
         }
 
         [Fact]

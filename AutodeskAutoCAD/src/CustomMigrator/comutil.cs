@@ -649,7 +649,10 @@ namespace Autodesk.AutoCAD.CustomMigrator {
             // The pair holding the JSON node is created by SetCurrentValue, which must run before
             // this method.
             var jsonValue = (Values.FindWithName(currentValueName).Value as JsonValue);
-            jsonValue.ReplaceWith(JsonValue.Create(destinationFolderFileName));
+            // A value the translation leaves as it was is not replaced, so a number or a boolean
+            // keeps its JSON type.
+            if (destinationFolderFileName != StringVal)
+                jsonValue.ReplaceWith(JsonValue.Create(destinationFolderFileName));
 
             return true;
         }
