@@ -64,7 +64,9 @@ public class CanvasToolTests
             "CTAB\nLayout1\n"
             + Canvas(1, """[{"operation":"showme","handles":["100","101"]}]""")
             // 106 lies outside every viewport's view; 107's layer is frozen in both viewports.
-            + Canvas(2, """[{"operation":"select","handles":["100","106","107"]}]"""),
+            + Canvas(2, """[{"operation":"select","handles":["100","106","107"]}]""")
+            // Only viewport 3, which is locked, shows both layers: 102 lies inside its view, 108 outside.
+            + Canvas(3, """[{"operation":"zoomObjects","handles":["102","108"]}]"""),
             null, HostProcess.Drawing("canvas.json"));
 
         string first = Result(output, 1);
@@ -74,5 +76,8 @@ public class CanvasToolTests
         Assert.Contains("\"selectedCount\":1", second);
         Assert.Contains("\"outsideViewportHandles\":[\"106\"]", second);
         Assert.Contains("\"frozenInAllViewportsHandles\":[\"107\"]", second);
+        string third = Result(output, 3);
+        Assert.Contains("\"zoomedCount\":1,", third);
+        Assert.Contains("\"not_visible_in_viewport\":[\"108\"]", third);
     }
 }

@@ -990,10 +990,9 @@ public sealed class AcCanvasTool
                 // entities already inside the viewport stay in the zoom.
                 warning = $"Viewport {bestViewport} locked - excluded {entitiesOutsideViewports.Count} entities outside viewport from zoom {viewportEntities.Count}";
                 notVisibleInViewportIds.AddRange(entitiesOutsideViewports.Select(id => id.Handle.ToString()));
-                // This clears the caller's list. ZoomToEntities then sees zero valid objects and
-                // returns its failure result, even when some entities are inside the locked
-                // viewport.
-                validObjectIds.Clear();
+                // Only the outside entities leave the caller's list, so ZoomToEntities reports the
+                // inside ones as zoomed.
+                validObjectIds.RemoveAll(entitiesOutsideViewports.Contains);
                 
                 if (viewportEntities.Count == 0)
                 {
