@@ -1214,9 +1214,12 @@ public class PropertyBagService
     /// Gets objects by type.
     /// Returns both the paged objects and the total count after filtering.
     /// </summary>
-    protected virtual (object[] objects, int totalCount) GetObjectsByTypeWithCount(string type, string filter, int skip, int take)
+    protected virtual (object[] objects, int totalCount) GetObjectsByTypeWithCount(string type, string filter, int skip, int take, string[] handles = null)
     {
         var allObjects = _contextProvider.GetObjectsByType(type);
+        // A selection narrows the objects to the selected ones before filtering and paging.
+        if (handles != null)
+            allObjects = allObjects.Where(obj => handles.Contains(GetObjectHandle(obj)));
 
         // Apply filtering to the full set before paging
         if (!string.IsNullOrEmpty(filter))
@@ -1365,6 +1368,7 @@ public class PropertyBagService
             // Check if we should use selection context
             var selectionContext = ToolHelper.SelectionContext;
             var context = "drawing"; // Default context
+            string[] selectionHandles = null;
 
             if (selectionContext != null)
             {
@@ -1387,9 +1391,9 @@ public class PropertyBagService
                     // Only use selection context if we found relevant handles
                     if (relevantHandles.Count > 0)
                     {
-                        // This writes into the caller's QueryOperation, so a query object reused
-                        // later keeps these handles and no longer consults the selection.
-                        query.Handles = relevantHandles.ToArray();
+                        // The selected handles narrow the type query, so its filter and paging
+                        // still apply.
+                        selectionHandles = relevantHandles.ToArray();
                         context = "selection";
                     }
                 }
@@ -1397,7 +1401,7 @@ public class PropertyBagService
 
             // Execute query and build result
             isNeededAddNotices = false;
-            var resultJson = ExecuteQueryOperation(new[] { query.Type }, query.Handles, query.Fields, query.Filter, query.Skip, query.Take, query.LevelQueries, query.RequireNonEmptyLevels);
+            var resultJson = ExecuteQueryOperation(new[] { query.Type }, query.Handles, query.Fields, query.Filter, query.Skip, query.Take, query.LevelQueries, query.RequireNonEmptyLevels, selectionHandles);
             var queryResult = JsonSerializer.Deserialize<JsonElement>(resultJson);
 
 
@@ -1450,7 +1454,7 @@ public class PropertyBagService
     /// </summary>
     private string ExecuteQueryOperation(string[] types, string[] handles = null,
                                         string[] fields = null, string rootFilter = null,
-                                        int skip = 0, int take = 200, LevelQuery[] levelQueries = null, bool requireNonEmptyLevels = false)
+                                        int skip = 0, int take = 200, LevelQuery[] levelQueries = null, bool requireNonEmptyLevels = false, string[] selectionHandles = null)
     {
         try
         {
@@ -1483,7 +1487,7 @@ public class PropertyBagService
                 // Approach 2: No object IDs - query by type with filtering
                 foreach (var type in types)
                 {
-                    var (items, typeTotalCount, emptyLevelCount) = QueryObjectsByType(type, fields, rootFilter, skip, take, levelQueries, requireNonEmptyLevels);
+                    var (items, typeTotalCount, emptyLevelCount) = QueryObjectsByType(type, fields, rootFilter, skip, take, levelQueries, requireNonEmptyLevels, selectionHandles);
                     allItems.AddRange(items);
                     totalCount += typeTotalCount;
                     omittedCount += emptyLevelCount;
@@ -1533,9 +1537,9 @@ public class PropertyBagService
     /// Query objects by type
     /// </summary>
     private (JsonElement[] items, int totalCount, int filteredOutCount) QueryObjectsByType(string type, string[] fields, string rootFilter,
-                                                int skip, int take, LevelQuery[] levelQueries, bool requireNonEmptyLevels = false)
+                                                int skip, int take, LevelQuery[] levelQueries, bool requireNonEmptyLevels = false, string[] selectionHandles = null)
     {
-        var (rawObjects, totalCount) = GetObjectsByTypeWithCount(type, rootFilter, skip, take);
+        var (rawObjects, totalCount) = GetObjectsByTypeWithCount(type, rootFilter, skip, take, selectionHandles);
 
         var items = new List<JsonElement>();
         int filteredOutCount = 0;
