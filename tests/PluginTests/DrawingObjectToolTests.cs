@@ -60,7 +60,8 @@ public class DrawingObjectToolTests
             HostProcess.CallTool(5, "queryAutoCADObjects", Query("[{\"type\":\"circle\"}]")),
             HostProcess.CallTool(6, "queryAutoCADObjects", "{\"queries\":[{\"type\":\"layer\",\"fields\":[\"name\"],\"filter\":\"name = GRID\"}],\"context\":\"drawing\",\"sideDrawingPath\":\"" + Template + "\"}"),
             HostProcess.McpExecute(7, "tools/call", "{\"name\":\"queryAutoCADObjects\",\"arguments\":" + Query("[{\"type\":\"line\",\"fields\":[\"handle\"]}]", "auto") + Selection + "}"),
-            HostProcess.McpExecute(8, "tools/call", "{\"name\":\"queryAutoCADObjects\",\"arguments\":" + Query("[{\"type\":\"line\",\"fields\":[\"handle\"]}]") + Selection + "}"));
+            HostProcess.McpExecute(8, "tools/call", "{\"name\":\"queryAutoCADObjects\",\"arguments\":" + Query("[{\"type\":\"line\",\"fields\":[\"handle\"]}]") + Selection + "}"),
+            HostProcess.McpExecute(9, "tools/call", "{\"name\":\"queryAutoCADObjects\",\"arguments\":" + Query("[{\"type\":\"line\",\"fields\":[\"handle\"],\"filter\":\"layer.name = DOORS\"}]", "auto") + Selection + "}"));
 
         Assert.Contains("[{\"length\":\"5.0000\",\"layer.name\":\"WALLS\"},{\"length\":\"3.0000\",\"layer.name\":\"DOORS\"}]", r[0]);
         // Six entities are not on WALLS (1C, 1D, 1E, 1F, 20, A0); skip 1, take 2.
@@ -76,6 +77,8 @@ public class DrawingObjectToolTests
         Assert.Contains("[{\"name\":\"GRID\"}]", r[5]);
         Assert.Contains("[{\"handle\":\"1B\"}],\"meta\":{\"totalCount\":1,\"returnedCount\":1,\"omittedCount\":0,\"hasMore\":false,\"context\":\"selection\"", r[6]);
         Assert.Contains("\"totalCount\":3,\"returnedCount\":3,\"omittedCount\":0,\"hasMore\":false,\"context\":\"drawing\"", r[7]);
+        // The filter still applies within the selection: the selected line 1B is on WALLS.
+        Assert.Contains("\"totalCount\":0,\"returnedCount\":0,\"omittedCount\":0,\"hasMore\":false,\"context\":\"selection\"", r[8]);
     }
 
     [Fact]
@@ -101,11 +104,14 @@ public class DrawingObjectToolTests
             HostProcess.CallTool(1, "checkAutoCADObjects", "{\"queries\":[{\"type\":\"layer\",\"fields\":[\"name\",\"color\"]}],\"templatePath\":\"" + Template + "\"}"),
             HostProcess.CallTool(2, "checkAutoCADObjects", "{\"queries\":[{\"type\":\"layer\",\"fields\":[\"name\"]}],\"templatePath\":\"/no/such/template.json\"}"),
             // A selection sent with the call narrows neither drawing: all three lines meet the template's one.
-            HostProcess.McpExecute(3, "tools/call", "{\"name\":\"checkAutoCADObjects\",\"arguments\":{\"queries\":[{\"type\":\"line\",\"fields\":[\"layer.name\"]}],\"templatePath\":\"" + Template + "\",\"compareByField\":\"layer.name\"}" + Selection + "}"));
+            HostProcess.McpExecute(3, "tools/call", "{\"name\":\"checkAutoCADObjects\",\"arguments\":{\"queries\":[{\"type\":\"line\",\"fields\":[\"layer.name\"]}],\"templatePath\":\"" + Template + "\",\"compareByField\":\"layer.name\"}" + Selection + "}"),
+            // The key field matches the field list's "name" whatever its case.
+            HostProcess.CallTool(4, "checkAutoCADObjects", "{\"queries\":[{\"type\":\"layer\",\"fields\":[\"name\",\"color\"]}],\"templatePath\":\"" + Template + "\",\"compareByField\":\"Name\"}"));
 
         Assert.Contains("[[\"GRID\",{\"colorIndex\":8},\"missing_in_current\"],[\"DOORS\",{\"colorIndex\":3},\"current\"],[\"DOORS\",{\"colorIndex\":5},\"template\"]]", r[0]);
         Assert.Contains("\"missingCount\":1,\"nonStandardCount\":0,\"differentCount\":1", r[0]);
         Assert.Contains("Template file does not exist: /no/such/template.json", r[1]);
         Assert.Contains("[[\"GRID\",\"missing_in_current\"],[\"DOORS\",\"non_standard\"],[\"WALLS\",\"non_standard\"]]", r[2]);
+        Assert.Contains("\"missingCount\":1,\"nonStandardCount\":0,\"differentCount\":1", r[3]);
     }
 }

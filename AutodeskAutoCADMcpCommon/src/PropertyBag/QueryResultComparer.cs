@@ -82,8 +82,8 @@ public class QueryResultComparer
             // Validate compareByField is in fields arrays for ALL queries
             var validationErrors = new List<string>();
             // An empty or null field list means every field is returned, so the key field is only
-            // required when an explicit list is given. The check ignores case, but later property
-            // lookups are exact, so a differently cased key passes here yet finds nothing.
+            // required when an explicit list is given. The check ignores case, as do the later
+            // property lookups.
             if (query.Fields != null && query.Fields.Length > 0 && !query.Fields.Contains(compareByField, StringComparer.OrdinalIgnoreCase))
             {
                 validationErrors.Add($"Root level: compareByField '{compareByField}' must be included in fields array");
@@ -281,7 +281,7 @@ public class QueryResultComparer
         if (fields == null || fields.Length == 0)
             return obj;
 
-        var filteredDict = new Dictionary<string, JsonElement>();
+        var filteredDict = new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase);
 
         // Add requested fields
         foreach (var field in fields)
@@ -290,7 +290,7 @@ public class QueryResultComparer
             if (excludeFields != null && excludeFields.Contains(field))
                 continue;
 
-            if (obj.TryGetProperty(field, out var value))
+            if (TryGetPropertyIgnoreCase(obj, field, out var value))
             {
                 filteredDict[field] = value.Clone();
             }
@@ -300,7 +300,7 @@ public class QueryResultComparer
         // This ensures we can display the object identifier (e.g., name) without modifying the query
         if (!string.IsNullOrEmpty(compareByField) && !filteredDict.ContainsKey(compareByField))
         {
-            if (obj.TryGetProperty(compareByField, out var compareValue))
+            if (TryGetPropertyIgnoreCase(obj, compareByField, out var compareValue))
             {
                 filteredDict[compareByField] = compareValue.Clone();
             }
@@ -373,7 +373,7 @@ public class QueryResultComparer
 
         foreach (var obj in objects)
         {
-            if (obj.TryGetProperty(keyField, out var keyProperty))
+            if (TryGetPropertyIgnoreCase(obj, keyField, out var keyProperty))
             {
                 // Safe conversion - handles strings, numbers, booleans, nulls
                 string key = keyProperty.ToString();
@@ -386,6 +386,23 @@ public class QueryResultComparer
         }
 
         return lookup;
+    }
+
+    /// <summary>
+    /// Field names are matched without regard to case, as the query and the key check match them.
+    /// </summary>
+    private static bool TryGetPropertyIgnoreCase(JsonElement obj, string name, out JsonElement value)
+    {
+        foreach (var property in obj.EnumerateObject())
+        {
+            if (string.Equals(property.Name, name, StringComparison.OrdinalIgnoreCase))
+            {
+                value = property.Value;
+                return true;
+            }
+        }
+        value = default;
+        return false;
     }
 
     /// <summary>
@@ -473,7 +490,7 @@ public class QueryResultComparer
 
         foreach (var item in currentItems)
         {
-            if (item.Object.TryGetProperty(compareByField, out var fieldProperty))
+            if (TryGetPropertyIgnoreCase(item.Object, compareByField, out var fieldProperty))
             {
                 string key = $"{item.ParentPath}::{fieldProperty}";
                 currentLookup[key] = item;
@@ -482,7 +499,7 @@ public class QueryResultComparer
 
         foreach (var item in templateItems)
         {
-            if (item.Object.TryGetProperty(compareByField, out var fieldProperty))
+            if (TryGetPropertyIgnoreCase(item.Object, compareByField, out var fieldProperty))
             {
                 string key = $"{item.ParentPath}::{fieldProperty}";
                 templateLookup[key] = item;
