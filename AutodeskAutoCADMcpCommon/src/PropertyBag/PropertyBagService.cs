@@ -1219,7 +1219,10 @@ public class PropertyBagService
         var allObjects = _contextProvider.GetObjectsByType(type);
         // A selection narrows the objects to the selected ones before filtering and paging.
         if (handles != null)
-            allObjects = allObjects.Where(obj => handles.Contains(GetObjectHandle(obj)));
+        {
+            var selected = new HashSet<string>(handles);
+            allObjects = allObjects.Where(obj => selected.Contains(GetObjectHandle(obj)));
+        }
 
         // Apply filtering to the full set before paging
         if (!string.IsNullOrEmpty(filter))
